@@ -1,0 +1,27 @@
+namespace BraleTra.Services.Risoluzioni;
+
+/// <summary>
+/// NonLetto marks a state not yet read, kept apart from any real reading.
+/// </summary>
+public enum ModalitaDefender { NonLetto, Attivo, Passivo, Spento }
+
+public enum ModoRisoluzione { Esegue, Porta, ApreWindows }
+
+public enum StatoCifratura { NonLetto, NonCifrato, Cifrato, InCifratura, InAttesa }
+
+/// <summary>
+/// Annullata and Aperta are outcomes apart from success or failure, so callers need not treat them
+/// as either.
+/// </summary>
+public enum StatoEsito { Annullata, Riuscita, NonRiuscita, Aperta }
+
+public enum StatoIntegrita { NonLetto, NessunDannoAnnotato, DannoRiparabile, DannoNonRiparabile }
+
+/// <summary>
+/// Records what a setting was before an action, so an undo can restore it.
+/// </summary>
+public enum StatoPrimaDellAnnulla { NonCePiu, GiaSpento, Acceso }
+
+public enum StatoServizio { NonLetto, InEsecuzione, Fermo, InTransizione }
+
+public enum TipoAvvio { NonLetto, Automatico, Manuale, Disabilitato }

@@ -1,0 +1,26 @@
+using Microsoft.Win32;
+
+namespace BraleTra.Services.Risoluzioni;
+
+/// <summary>
+/// Operations on a user profile's ProfileList entry, addressed by SID for reading and by key name
+/// for changes.
+/// </summary>
+public interface IProfileList
+{
+    StatoProfileList Leggi(string sid);
+    bool Esporta(string nome, string file);
+    bool Importa(string file);
+    bool Cancella(string nome);
+    bool Rinomina(string da, string a);
+    bool Sistema(string nome, string nuovoPercorso);
+}
+
+/// <summary>
+/// Nullable value: null stands for the value being absent, both when read and when written.
+/// </summary>
+public interface IRegistroEfi
+{
+    int? Leggi();
+    bool Scrivi(int? valore);
+}

@@ -1,0 +1,3 @@
+using System.Windows.Controls;
+namespace BraleTra.Views;
+public partial class AutomationCardControl : UserControl { public AutomationCardControl() => InitializeComponent(); }
