@@ -112,7 +112,7 @@ public static class GuideVicine
 
         foreach (var d in g.Destinazioni ?? Array.Empty<string>()) set.Add("d:" + d);
 
-        if (g.Esegue != GuidaEsegue.Nessuno) set.Add("e:" + g.Esegue);
+        if (g.Esegue != AzioneGuida.Nessuna) set.Add("e:" + g.Esegue);
 
         return set;
     }

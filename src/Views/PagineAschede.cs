@@ -26,7 +26,7 @@ internal sealed class PagineAschede
     public int Aperta => _aperta;
 
     /// <summary>Il chiedi-all-assistente che segue la scheda aperta.</summary>
-    public Controls.ChiediAllAssistente? Chiedi { get; set; }
+    public BraleTra.Controls.ChiediAllAssistente? Chiedi { get; set; }
     /// <summary>Vero se le schede sono già state costruite.</summary>
     public bool Costruite => _contenitore != null;
 

@@ -49,7 +49,7 @@ namespace BraleTra.Views
                     pagina: this,
                     lavagna: PannelloCoach,
                     scorrimento: Scorrimento,
-                    cartella: "prest",
+                    guidaId: "prest",
                     guida: GuidaDellEnergia.Crea(() => vm.StatoPerIlCoach),
                     bersaglio: BersaglioDelPasso)
                 .Guarda(vm)
