@@ -2,7 +2,7 @@ using System.Windows.Media;
 
 namespace BraleTra.Helpers
 {
-    public static class Brushes
+    public static class Pennelli
     {
         /// <summary>
         /// Throws on a string that BrushConverter cannot parse; a null result would surface as a

@@ -50,14 +50,14 @@ public static class Componenti
     public static bool GetIconaPiena(DependencyObject d) => (bool)d.GetValue(IconaPienaProperty);
     public static void SetIconaPiena(DependencyObject d, bool v) => d.SetValue(IconaPienaProperty, v);
     // --- Colori (trasparenti finché lo stile non li imposta) -----------------
-    public static readonly DependencyProperty FondoSopraProperty = Pennello(nameof(FondoSopra));
+    public static readonly DependencyProperty FondoSopraProperty = Pennello("FondoSopra");
     /// <summary>
     /// Every brush registered through Pennello defaults to Transparent, so an unset colour draws
     /// nothing rather than falling back to a theme brush.
     /// </summary>
-    public static readonly DependencyProperty BordoSopraProperty = Pennello(nameof(BordoSopra));
-    public static readonly DependencyProperty FondoPremutoProperty = Pennello(nameof(FondoPremuto));
-    public static readonly DependencyProperty BordoPremutoProperty = Pennello(nameof(BordoPremuto));
+    public static readonly DependencyProperty BordoSopraProperty = Pennello("BordoSopra");
+    public static readonly DependencyProperty FondoPremutoProperty = Pennello("FondoPremuto");
+    public static readonly DependencyProperty BordoPremutoProperty = Pennello("BordoPremuto");
     public static Brush GetFondoSopra(DependencyObject d) => (Brush)d.GetValue(FondoSopraProperty);
     public static void SetFondoSopra(DependencyObject d, Brush v) => d.SetValue(FondoSopraProperty, v);
     public static Brush GetBordoSopra(DependencyObject d) => (Brush)d.GetValue(BordoSopraProperty);
@@ -152,7 +152,7 @@ public static class Componenti
     public static void SetLivello(DependencyObject d, string v) => d.SetValue(LivelloProperty, v);
     /// <summary>Colori del punto e del suo bordo.</summary>
     public static readonly DependencyProperty PuntoBordoProperty = Pennello("PuntoBordo");
-    public static readonly DependencyProperty PuntoProperty = Pennello(nameof(Punto));
+    public static readonly DependencyProperty PuntoProperty = Pennello("Punto");
     public static Brush GetPuntoBordo(DependencyObject d) => (Brush)d.GetValue(PuntoBordoProperty);
     public static void SetPuntoBordo(DependencyObject d, Brush v) => d.SetValue(PuntoBordoProperty, v);
     public static Brush GetPunto(DependencyObject d) => (Brush)d.GetValue(PuntoProperty);

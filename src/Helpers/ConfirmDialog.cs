@@ -62,7 +62,7 @@ public sealed class ConfirmDialog : Window
         f.Chiudi.Click += (_, _) => Chiudi(false);
         // Spacing under the message is only needed when something follows it in the body.
         bool conseguenze = serveParola || avvertenza.Length > 0 || nota.Length > 0;
-        f.Paragrafo(message, marginaUnder: conseguenze ? 14 : 0);
+        f.Paragrafo(message, sotto: conseguenze ? 14 : 0);
         if (avvertenza.Length > 0)
         {
             var riquadro = new ContentControl

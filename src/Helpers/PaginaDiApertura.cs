@@ -40,7 +40,7 @@ public static class PaginaDiApertura
         if (pagina is null) return null;
         // A page held inside another is remembered by its container, so reopening lands on a menu
         // page.
-        Type voce = MappaDelleSchede.Dove(pagina).Maggiordomo ?? pagina;
+        Type voce = MappaDelleSchede.Dove(pagina).Ospite ?? pagina;
         return VoceDelMenu(voce.Name) is not null ? voce.Name : null;
     }
 

@@ -179,7 +179,7 @@ public static class Schermi
         var lavoro = SystemParameters.WorkArea; // già in punti, dello schermo principale
         return new Schermo(
             new Rect(0, 0, SystemParameters.PrimaryScreenWidth, SystemParameters.PrimaryScreenHeight),
-            lavoro, Scala: 1.0);
+            lavoro, scala: 1.0);
     }
 
     private static Schermo Da(nint monitor)

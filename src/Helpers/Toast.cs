@@ -137,7 +137,7 @@ public static class Toast
     /// stile secondo il tipo. Le azioni vanno nel Tag, dove le prende il
     /// template: o il pannello già pronto, o un collegamento per l'azione.
     /// </summary>
-    internal static FrameworkElement CostruisciCard(string titolo, string frase, ToastKind kind, string azione, Action? alClic, FrameworkElement azioni)
+    internal static FrameworkElement CostruisciCard(string titolo, string frase, ToastKind kind, string azione, Action? alClic, FrameworkElement azioni = null)
     {
         var card = new HeaderedContentControl
         {

@@ -352,7 +352,7 @@ public partial class DashboardPage : Page
 
         var mostrare = new BraleTra.Cervello.RichiestaDallaSchermata { Fatti = fatti ?? "" };
         // When no assistant handler is registered, Consegna is null and nothing happens.
-        Controls.ChiediSuQuesto.Consegna?.Invoke(mostrare, Loc.T("Il mio PC scalda troppo?", "Is my PC running too hot?"));
+        BraleTra.Controls.ChiediSuQuesto.Consegna?.Invoke(mostrare, Loc.T("Il mio PC scalda troppo?", "Is my PC running too hot?"));
     }
 
 	internal static Type? PaginaDellArea(string area) => area switch

@@ -117,7 +117,7 @@ public sealed class NovitaWindow : System.Windows.Window
         g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
         // The top margin of 1 pixel lines the icon up with the first line of a sentence that
         // wraps.
-        var ic = new Controls.Icona { Symbol = icona, FontSize = 18, Margin = new Thickness(0, 1, 10, 0), VerticalAlignment = System.Windows.VerticalAlignment.Top };
+        var ic = new BraleTra.Controls.Icona { Symbol = icona, FontSize = 18, Margin = new Thickness(0, 1, 10, 0), VerticalAlignment = System.Windows.VerticalAlignment.Top };
         ic.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "BluTesto");
         g.Children.Add(ic);
         var t = new System.Windows.Controls.TextBlock { Text = frase, TextWrapping = System.Windows.TextWrapping.Wrap };
