@@ -1007,7 +1007,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
         // The plan separates protected items from the rest, and items that fit in the Recycle Bin
         // from those that would be deleted for good. When every chosen item is protected, the
         // batch stops before any dialog is shown.
-        var piano = LottoDaEliminare.Prepara(tutto, v => SafetyGuard.PercheNonSiElimina(v.Percorso, v.Cartella) != SafetyGuard.MotivoDelRifiuto.Nessuno,
+        var piano = LottoDaEliminare.Prepara(tutto, v => SafetyGuard.PercheNonSiElimina(v.Percorso, v.Cartella) != MotivoProtezione.Nessuno,
             v => SafetyGuard.CiStaNelCestino(v.Percorso, v.ByteDeiFile, out _) != SafetyGuard.PostoNelCestino.NonCiSta);
         if (piano.DaEliminare == 0)
         {
