@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
+using BraleTra.Services;
 
 namespace BraleTra.Helpers;
 
