@@ -18,7 +18,7 @@ namespace BraleTra.Cervello
         public string   Risposta  = "";
         public string[] Dettagli  = Array.Empty<string>();
 
-        public VocePaura(string chiave, string[] parole, string risposta, string[] dettagli)
+        public VocePaura(string chiave, string[] parole, string risposta, params string[] dettagli)
         {
             Chiave    = chiave;
             Parole    = parole   ?? Array.Empty<string>();
