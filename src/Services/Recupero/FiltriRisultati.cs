@@ -87,7 +87,7 @@ public static class FiltriRisultati
     /// <summary>Il criterio unico per cui un file non va elencato tra i risultati.
     /// Usato identico da conteggio, elenco e spunta, cosi' i tre pezzi coincidono.
     /// NON accenna al periodo: ogni chiamante lo aggiunge.</summary>
-    public static bool DaNonMostrare(FileRecuperabile file, bool ancheIDanneggiati = false)
+    public static bool DaNonMostrare(FileRecuperabile file, bool confinatoInUnaCartella = false)
         => SoloIlNome(file) || NonSiSaSeTorna(file) || Vuoto(file);
 
     /// <summary>

@@ -2,6 +2,9 @@ using System;
 
 namespace BraleTra.Services.Recupero.Firme
 {
+    /// <summary>Legge fino a quanti byte a una posizione del file; meno, se il file finisce prima.</summary>
+    public delegate byte[] LettoreByte(long posizione, int quanti);
+
     /// <summary>
     /// Describes a file type: its starting bytes, and how to find where the file ends.
     /// </summary>
