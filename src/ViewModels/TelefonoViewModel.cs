@@ -615,8 +615,8 @@ namespace BraleTra.ViewModels
                 var gruppo = new DrawingGroup();
                 // White background covering the whole image including the border, so the code can
                 // be scanned on a dark theme.
-                gruppo.Children.Add(new GeometryDrawing(Brushes.White, null, new RectangleGeometry(new Rect(0, 0, n + 2 * bordo, n + 2 * bordo))));
-                gruppo.Children.Add(new GeometryDrawing(Brushes.Black, null, moduli));
+                gruppo.Children.Add(new GeometryDrawing(System.Windows.Media.Brushes.White, null, new RectangleGeometry(new Rect(0, 0, n + 2 * bordo, n + 2 * bordo))));
+                gruppo.Children.Add(new GeometryDrawing(System.Windows.Media.Brushes.Black, null, moduli));
                 // Freezing makes the drawing read-only, so it can be shared across threads and WPF
                 // does not track it for changes.
                 gruppo.Freeze();
