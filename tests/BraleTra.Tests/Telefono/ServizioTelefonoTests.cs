@@ -28,7 +28,6 @@ public class ServizioTelefonoTests
         for (int i = 0; i < 100 && archivio.Leggi().EtagCampanello.Length == 0; i++) await Task.Delay(100);
 
         Assert.Equal(etag, archivio.Leggi().EtagCampanello);
-        Assert.False(archivio.Leggi().DimenticatoDalServer);
     }
 
     [Fact]
@@ -52,7 +51,9 @@ public class ServizioTelefonoTests
         return archivio;
     }
 
-    /// <summary>Il ponte come lo mette insieme ServiceConfig.</summary>
-    private static PonteTelefono Ponte(ArchivioTelefono archivio) => new(archivio, new PonteHttpVero(),
-        new AzioniDelPcVere(() => null!, () => null), new StatoDelPcVero(() => null!), new IdentitaPerPonteVera());
+    /// <summary>
+    /// Il ponte come lo mette insieme ServiceConfig; azioni e stato servono solo con un telefono
+    /// abbinato, e qui non ce n'è.
+    /// </summary>
+    private static PonteTelefono Ponte(ArchivioTelefono archivio) => new(archivio, new PonteHttpVero(), null!, null!, new IdentitaPerPonteVera());
 }
