@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BraleTra.Comuni;
 namespace BraleTra.Cervello;
 internal static class ComponentiDiSfondo
 {

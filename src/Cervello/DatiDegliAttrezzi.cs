@@ -30,6 +30,8 @@ public sealed class DiagnosiDelDottore
     public string CuraTitolo { get; set; } = "";
     public string CuraConferma { get; set; } = "";
     public bool CuraAnnullabile { get; set; }
+    /// <summary>La cura riaccende qualcosa che era stato spento.</summary>
+    public bool ServeRiattivare { get; set; }
 }
 
 /// <summary>Quanto si può pulire adesso, categoria per categoria.</summary>
@@ -117,6 +119,7 @@ public sealed class GruppoDoppi
 /// <summary>Cosa c'è nel Cestino.</summary>
 public sealed class RilevazioneCestino
 {
+    public bool Riuscita { get; set; }
     public int Quanti { get; set; }
     public List<string> PrimiNomi { get; set; } = new();
     public string PiuRecente { get; set; } = "";
@@ -176,8 +179,8 @@ public sealed class VoceAggiornamento
 {
     public string Id { get; set; } = "";
     public string Nome { get; set; } = "";
-    public string Versione { get; set; } = "";
-    public string Disponibile { get; set; } = "";
+    public string VersioneAttuale { get; set; } = "";
+    public string VersioneNuova { get; set; } = "";
 }
 
 /// <summary>Un processo in esecuzione.</summary>
@@ -235,6 +238,12 @@ public sealed class EsitoPunto
 public sealed class DriverLetti
 {
     public bool Misurato { get; set; }
+    /// <summary>I driver installati in tutto.</summary>
+    public int Totale { get; set; }
+    /// <summary>I driver dei componenti chiave, quelli guardati.</summary>
+    public int Controllati { get; set; }
+    /// <summary>Da quanti anni un driver conta come da controllare.</summary>
+    public int SogliaAnni { get; set; }
     public string Spiegazione { get; set; } = "";
     public List<VoceDriverDaControllare> DaControllare { get; set; } = new();
     public List<string> SoloDriverDiWindows { get; set; } = new();
@@ -244,6 +253,16 @@ public sealed class DriverLetti
 public sealed class VoceDriverDaControllare
 {
     public string Categoria { get; set; } = "";
+    /// <summary>La categoria con l'articolo, per dirla in una frase ("la scheda video").</summary>
+    public string ConArticolo { get; set; } = "";
+    /// <summary>I produttori, già uniti in una riga.</summary>
+    public string Produttori { get; set; } = "";
+    /// <summary>La data del driver più vecchio e del più recente, già scritte.</summary>
+    public string Data { get; set; } = "";
+    public string DataPiuRecente { get; set; } = "";
+    public int Anni { get; set; }
+    public int Quanti { get; set; }
+    public List<string> Dispositivi { get; set; } = new();
     public string DoveCercare { get; set; } = "";
     /// <summary>La pagina sicura del produttore, "" se non se ne conosce una.</summary>
     public string Pagina { get; set; } = "";

@@ -71,4 +71,7 @@ public interface IAttrezzi
     bool SpegniBackupAutomatico();
     string ProtezioneDelSistema();
     EsitoPunto CreaPunto(string nome);
+
+    /// <summary>Prepara il report del computer e restituisce dove l'ha salvato, "" se non ci è riuscito.</summary>
+    string CreaReport();
 }

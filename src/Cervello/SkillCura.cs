@@ -49,10 +49,13 @@ public sealed class SkillCura : ISkill
     /// <summary>La frase che sceglie la riparazione data.</summary>
     public static string FrasePer(string chiaveCatalogo) => Prefisso + (chiaveCatalogo ?? "").Trim();
 
-    public List<PassoSkill> Passi(ContestoSkill contesto)
+    public List<PassoSkill> Passi(ContestoSkill contesto) => PassiDi(ChiaveDallaFrase(contesto?.FraseGrezza), contesto);
+
+    /// <summary>I passi della riparazione data: gli skill che fanno una cura del catalogo passano di qui.</summary>
+    internal static List<PassoSkill> PassiDi(string chiave, ContestoSkill? contesto)
     {
-        // With a null context the key is "" and a single explanatory step is built.
-        string chiave = ChiaveDallaFrase(contesto?.FraseGrezza);
+        // With a null context or no key a single explanatory step is built.
+        chiave ??= "";
 
         SchedaCura? scheda = null;
         if (chiave.Length > 0 && contesto?.Attrezzi != null)

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Media;
 using Microsoft.Win32;
-using BraleTra.Cervello.Somiglianza;
 using BraleTra.Helpers;
 
 namespace BraleTra.Services;

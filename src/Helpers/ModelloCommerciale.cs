@@ -1,0 +1,8 @@
+namespace BraleTra.Helpers;
+
+/// <summary>Come si paga BraleTra: non si paga. Il sostegno è facoltativo e non sblocca niente.</summary>
+public static class ModelloCommerciale
+{
+    /// <summary>La frase che lo dice, nella lingua dell'app.</summary>
+    public static string Frase => Loc.T("BraleTra è gratuito.", "BraleTra is free.");
+}
