@@ -140,6 +140,9 @@ internal static class ServiceConfig
         // Dove il Meccanico legge e scrive: i suoi appunti e il registro delle azioni.
         services.AddSingleton<BraleTra.Cervello.IArchivioProfilo, BraleTra.Cervello.ArchivioProfiloFile>();
         services.AddSingleton<BraleTra.Cervello.IRegistroAzioni, BraleTra.Cervello.RegistroAzioniFile>();
+        // L'assistente: un solo motore e una sola conversazione, per la pagina e per la barra.
+        services.AddSingleton<BraleTra.Cervello.MotoreCervello>();
+        services.AddSingleton<AssistenteViewModel>();
         // Il backup di ogni cura: una classe di mezzo tra il Meccanico e il ripristino.
         services.AddSingleton<BraleTra.Services.IAttivatoreBackup, BraleTra.Services.AttivatoreBackup>();
         services.AddSingleton<BraleTra.Services.INavigationService, BraleTra.Services.NavigationService>();

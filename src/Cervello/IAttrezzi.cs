@@ -22,6 +22,8 @@ public interface IAttrezzi
     bool EseguiRisoluzione(string chiave);
     bool EseguiRiparazione(string id);
     bool UltimaCuraAnnullabile(string chiave);
+    /// <summary>Rimette com'era quello che una riparazione ha cambiato (la voce del registro delle cure).</summary>
+    bool AnnullaCura(string idVoce, out string dettaglio);
     /// <summary>Il racconto dell'ultima riparazione eseguita.</summary>
     string? UltimoEsitoRiparazione { get; }
     /// <summary>La voce del registro delle cure che annulla l'ultima riparazione, "" se non ce n'è.</summary>
