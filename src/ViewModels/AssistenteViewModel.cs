@@ -206,11 +206,11 @@ public partial class AssistenteViewModel : ObservableObject
         finally { StaPensando = false; }
 
         var risposta = Mostra(r);
-        if (risposta == null) return;
-        if (r.ApriSubito && risposta.AzionePage != null) Naviga(risposta.AzionePage);
+        if (r.ApriSubito && PaginaDiSchermata(r.Schermata) is { } pagina) Naviga(pagina);
         if (r.AvviaSubito && r.Skill.Length > 0)
         {
-            risposta.AzioneFatta = true;
+            // Lo skill che parte subito non lascia il pulsante: parla con i suoi passi.
+            if (risposta != null) risposta.AzioneFatta = true;
             await EseguiSkillAsync(r.Skill, r.FraseSkill.Length > 0 ? r.FraseSkill : domanda, r.PianoSkill.Skip(1).ToList());
         }
     }
@@ -220,7 +220,8 @@ public partial class AssistenteViewModel : ObservableObject
     {
         if (r == null) return null;
         SenzaTrattini.Pulisci(r);
-        if (r.Testo.Length == 0 && r.Dettagli.Count == 0 && r.Skill.Length == 0 && r.Parti.Count == 0) return null;
+        // Una risposta senza parole non fa riga: uno skill che parte subito parla coi suoi passi.
+        if (r.Testo.Length == 0 && r.Dettagli.Count == 0 && r.Parti.Count == 0 && (r.Skill.Length == 0 || r.AvviaSubito)) return null;
 
         var riga = new RigaConversazione
         {
