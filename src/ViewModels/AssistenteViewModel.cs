@@ -123,7 +123,7 @@ public partial class AssistenteViewModel : ObservableObject
         // Ogni lettura che non riesce lascia la sua parte non misurata: il motore lo dice.
         try { dati.Diario = _diario?.Load() ?? new List<DiarioPoint>(); } catch (Exception ex) { Log.Warn("assistente", "diario: " + ex.Message); }
         try { dati.Salute = _salute?.Load() ?? new List<HealthPoint>(); } catch (Exception ex) { Log.Warn("assistente", "salute: " + ex.Message); }
-        try { dati.Misure = _attrezzi.LeggiMisure(Misure.Consumi | Misure.Spazio | Misure.Batteria); } catch (Exception ex) { Log.Warn("assistente", "misure: " + ex.Message); }
+        try { dati.Misure = _attrezzi.LeggiMisure(Misure.Spazio | Misure.Batteria); } catch (Exception ex) { Log.Warn("assistente", "misure: " + ex.Message); }
         StatoBackup? backup = null;
         try { backup = _attrezzi.LeggiStatoBackup(); } catch (Exception ex) { Log.Warn("assistente", "backup: " + ex.Message); }
         return (RaccoglitoreSegnali.Componi(dati), backup);
