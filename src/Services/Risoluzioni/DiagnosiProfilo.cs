@@ -52,17 +52,17 @@ public interface IMondoProfilo
 {
     (string Utente, string Cartella) ProfiloCorrente();
     (bool Presente, int Stato) VoceDelRegistro();
-    (int ErroriProfilo, DateTime? Ultimo) Errori(int giorni);
-    (int ErroriProfilo, DateTime? Ultimo,
-     List<DateTime> Fino) ErroriConLeDate(int giorni)
+    (int Conta, DateTime? Ultimo) Errori(int giorni);
+    (int Conta, DateTime? Ultimo,
+     List<DateTime> Date) ErroriConLeDate(int giorni)
     {
         // Default for worlds that can only count errors: keeps the count and last date but returns
-        // an empty date list, so an empty Fino does not mean zero errors.
+        // an empty date list, so an empty Date does not mean zero errors.
         var (n, ultimo) = Errori(giorni);
         return (n, ultimo, new List<DateTime>());
     }
     double CartellaGb(string cartella);
     bool EsportaProfileList(string file);
     StatoProfileList LeggiVoci();
-    (int Desktop, int Documenti) ContaElementi(string cartella);
+    (int Desktop, int Documents) ContaElementi(string cartella);
 }

@@ -83,10 +83,8 @@ public sealed class DiagnosiOra : DiagnosiGuaio
 /// </summary>
 public interface IMondoOra
 {
-	/// <summary>
-	/// A pair of strings; the names of its parts are not given here.
-	/// </summary>
-	System.ValueTuple<string, string> Sincronizzazione();
+	/// <summary>Il tipo di sincronizzazione e il server da cui prende l'ora.</summary>
+	(string Tipo, string Server) Sincronizzazione();
 
 	/// <summary>Scrive il tipo di sincronizzazione del servizio.</summary>
 	bool ImpostaTipo(string tipo);
@@ -95,7 +93,7 @@ public interface IMondoOra
 	double? ScartoDalServer(string server);
 
 	/// <summary>Zona e se si imposta da sola.</summary>
-	(string Zona, bool Automatico) Fuso();
+	(string Nome, bool FusoAutomatico) Fuso();
 
 	/// <summary>
 	/// Asks the service to sync now; the result is the command's outcome.

@@ -25,3 +25,17 @@ public enum StatoPrimaDellAnnulla { NonCePiu, GiaSpento, Acceso }
 public enum StatoServizio { NonLetto, InEsecuzione, Fermo, InTransizione }
 
 public enum TipoAvvio { NonLetto, Automatico, Manuale, Disabilitato }
+
+/// <summary>
+/// How serious a finding is, from least to worst: the order matters, since the worst signal of a
+/// list is its largest value. The other names are the words some doctors use for the same three
+/// steps.
+/// </summary>
+public enum GravitaGuaio
+{
+    Nessuna, DaGuardare, InDifficolta,
+    Nessuno = Nessuna, Niente = Nessuna, Ok = Nessuna, OK = Nessuna, Sano = Nessuna,
+    Tranquilla = Nessuna, Tranquillo = Nessuna, DaSapere = Nessuna,
+    DaControllare = DaGuardare, Sospetto = DaGuardare, Attenzione = DaGuardare,
+    Urgente = InDifficolta, Critica = InDifficolta, DaSistemare = InDifficolta,
+}

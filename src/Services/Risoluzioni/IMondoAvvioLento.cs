@@ -8,7 +8,7 @@ namespace BraleTra.Services.Risoluzioni;
 public interface IMondoAvvioLento
 {
     /// <summary>Quanto ha messo l'ultima accensione e quella tipica; -1 se non li sa.</summary>
-    (double Tipico, double Ultimo) SecondiDiAccensione();
+    (double Solito, double UltimaVolta) SecondiDiAccensione();
     /// <summary>
     /// Every entry, enabled or not; callers filter.
     /// </summary>

@@ -11,7 +11,7 @@ namespace BraleTra.Services.Risoluzioni;
 public interface IMondoVideo
 {
     List<SchedaVideo> Schede();
-    (int quanti, DateTime? quandoUltimo) RipristiniDriver(int giorni);
+    (int quanti, DateTime? ultimo) RipristiniDriver(int giorni);
     DateTime? UltimoAggiornamentoWindows(int giorni);
     EsitoComando Pnputil(params string[] argomenti);
     void Aspetta(int millisecondi);

@@ -57,7 +57,7 @@ public interface IMondoProcesso
     bool FermaServizio(string nome, out string messaggio);
     bool AvviaServizio(string nome, out string messaggio);
     bool ChiudiProcesso(int pid, out string messaggio);
-    IdentitaProcesso? Identita(int pid);
+    IdentitaProcesso Identita(int pid);
     void Aspetta(int millisecondi);
 
     /// <summary>

@@ -330,7 +330,7 @@ namespace BraleTra.Services.Risoluzioni
         }
 
         /// <summary>Tutto cio' che serve a ricrearlo: percorso, nome visibile, avvio.</summary>
-        public (string Percorso, string Visibile, int Avvio)? LeggiServizio(string nome)
+        public (string Comando, string NomeVisibile, int Avvio)? LeggiServizio(string nome)
         {
             try
             {

@@ -15,12 +15,3 @@ public interface IProfileList
     bool Rinomina(string da, string a);
     bool Sistema(string nome, string nuovoPercorso);
 }
-
-/// <summary>
-/// Nullable value: null stands for the value being absent, both when read and when written.
-/// </summary>
-public interface IRegistroEfi
-{
-    int? Leggi();
-    bool Scrivi(int? valore);
-}

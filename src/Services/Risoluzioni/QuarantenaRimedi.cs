@@ -50,7 +50,7 @@ public interface IMondoQuarantena
 
     public bool ServizioEsiste(string nome) => false;
 
-    public (string, string, int)? LeggiServizio(string nome) => null;
+    public (string Comando, string NomeVisibile, int Avvio)? LeggiServizio(string nome) => null;
 
     public bool TogliServizio(string nome) => false;
 

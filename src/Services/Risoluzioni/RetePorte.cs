@@ -103,7 +103,7 @@ public interface IMondoRete
     bool? Internet();
     EsitoComando Esegui(string exe, string[] argomenti, int millisecondi);
     void Aspetta(int millisecondi);
-    (bool? attivo, string indirizzo) Proxy();
+    (bool? Attivo, string Server) Proxy();
     /// <summary>
     /// Default members let a network world implement only the probes it needs; the defaults report
     /// "not measured" (null) or false.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace BraleTra.Services.WindowsStartup
+namespace BraleTra.Services.Risoluzioni
 {
     /// <summary>
     /// Quello che si sa dopo il riavvio, letto tutto prima in un solo posto: le letture di

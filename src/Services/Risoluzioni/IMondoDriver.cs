@@ -1,0 +1,7 @@
+namespace BraleTra.Services.Risoluzioni;
+
+/// <summary>Dove si leggono i driver dei dispositivi.</summary>
+public interface IMondoDriver
+{
+    FattiDriver Leggi();
+}
