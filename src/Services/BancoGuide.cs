@@ -8,12 +8,6 @@ namespace BraleTra.Services;
 /// l'istruzione di aprire uno strumento: a riceverla e' la finestra principale, e le schermate non
 /// si conoscono mai a vicenda.
 /// </summary>
-public sealed class GuidaChiesta : EventArgs
-{
-    public string Schermata { get; }
-    public GuidaChiesta(string schermata) => Schermata = schermata;
-}
-
 public static class BancoGuide
 {
     /// <summary>
