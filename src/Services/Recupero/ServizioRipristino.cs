@@ -156,7 +156,9 @@ public sealed class ServizioRipristino
         if (nome.Length == 0) nome = "recuperato";
         if (!f.Cartella && f.TipoDalContenuto && TipiFile.Estensione(nome).Length == 0 && f.Estensione.Length > 0)
             nome += "." + f.Estensione;
-        string destinazione = Libero(Path.Combine(cartella, nome));
+        string destinazione = Path.Combine(cartella, nome);
+        // Una cartella senza contenuto da copiare si ricrea, e se c'è già va bene quella.
+        if (!f.Cartella || !string.IsNullOrEmpty(f.FileSorgente) || File.Exists(destinazione)) destinazione = Libero(destinazione);
         riga.Destinazione = destinazione;
 
         RegoleDiSicurezza.VietaScritturaSullOrigine(radiceOrigine, destinazione);

@@ -122,9 +122,9 @@ public sealed class ScansioneNtfs
             if (!EIlContenuto(v.Voce.Nome)) continue;
             var r = v.Voce;
             string chiave = r.PercorsoOriginale + "|" + Sigla(r.Nome);
-            // The "service" category is captured before renaming, so the state can be reset below
-            // if the real name moves the file out of it.
-            bool soloLeSchede = r.Stato == StatoRecupero.Recuperabile && !r.ContenutoNonInterpretabile
+            // The "service" category is captured before renaming, so the state it lowered to
+            // Sconosciuto can be reset below if the real name moves the file out of it.
+            bool soloLeSchede = r.Stato == StatoRecupero.Sconosciuto && !r.ContenutoNonInterpretabile
                                 && CategorieRisultati.DiServizio(r);
             string vero = vere.TryGetValue(chiave, out var doppione) ? PercorsoDallaSchedina(doppione, lettore) : "";
             if (vero.Length > 0)
