@@ -360,7 +360,7 @@ public sealed class AzioniDelPcVere : IAzioniDelPc
                                   "Removed {0} of useless files ({1}).",
                                   CleanupService.FormatBytes(r.BytesFreed),
                                   r.FilesDeleted == 1 ? T("1 file", "1 file") : T("{0} file", "{0} files", r.FilesDeleted)))) +
-                     CleanupService.FraseDelResto(r, plurale: true),
+                     CleanupService.FraseDelResto(r),
             Stato = "ok"
         };
     }

@@ -75,7 +75,7 @@ public static class RegolaRiparazioniDaRemoto
     /// </summary>
     public static bool Ammessa(BraleTra.Services.Risoluzioni.Risoluzione? r)
     {
-        if (r is null || r.Modo != BraleTra.Services.Risoluzioni.ModoRisoluzione.Fisso || !r.HaUnaCura)
+        if (r is null || r.Modo != BraleTra.Services.Risoluzioni.ModoRisoluzione.Esegue || !r.HaUnaCura)
         {
             return false;
         }
