@@ -22,7 +22,7 @@ public sealed class PonteDiProva : IDisposable
     private sealed class Pc
     {
         public string Id = "", Gettone = "", Campanello = "", Codice = "";
-        public long Rev, Seq; public int G, Revoche;
+        public long Rev, Seq, ApertoFino; public int G, Revoche;
         public JsonObject? Stato;
         public Abbinamento? Abb;
         public readonly List<JsonObject> Comandi = new(), Avvisi = new();
@@ -100,9 +100,9 @@ public sealed class PonteDiProva : IDisposable
         {
             var p = _pc.FirstOrDefault(x => x.Campanello == via);
             if (p == null) return No(404, "sconosciuto");
-            var etag = "\"" + p.Rev + "-" + p.Comandi.Count + "\"";
+            var etag = "\"" + p.Rev + "-" + p.Comandi.Count + "-" + p.ApertoFino + "\"";
             if (seNon == etag) return (304, null, etag);
-            return (200, Ok(new JsonObject { ["r"] = p.Rev, ["a"] = 0, ["c"] = p.Comandi.Count }), etag);
+            return (200, Ok(new JsonObject { ["r"] = p.Rev, ["a"] = p.ApertoFino, ["c"] = p.Comandi.Count }), etag);
         }
         if (via == "api/pc/registra")
         {
@@ -119,7 +119,7 @@ public sealed class PonteDiProva : IDisposable
         {
             case "api/pc/battito":
                 var rev = pc.Revoche; pc.Revoche = 0;
-                return (200, Ok(new JsonObject { ["in_coda"] = pc.Comandi.Count, ["revoche_da_telefono"] = rev, ["aperto_fino"] = 0, ["ritmi"] = Ritmi() }), "");
+                return (200, Ok(new JsonObject { ["in_coda"] = pc.Comandi.Count, ["revoche_da_telefono"] = rev, ["aperto_fino"] = pc.ApertoFino, ["ritmi"] = Ritmi() }), "");
             case "api/pc/cancella": _pc.Remove(pc); return (200, Ok(), "");
             case "api/pc/collegamento": pc.Codice = S(b, "codice"); return (200, Ok(), "");
             case "api/pc/scollega":
@@ -214,7 +214,10 @@ public sealed class PonteDiProva : IDisposable
                 pc.Comandi.Add(new JsonObject { ["cid"] = S(b, "cid"), ["tel"] = tel.Id, ["busta"] = b["busta"]?.DeepClone(), ["scade"] = b["scade"]?.DeepClone() });
                 pc.Rev++;
                 return (200, Ok(), "");
-            case "stato": return (200, Ok(pc.Stato?.DeepClone().AsObject()), "");
+            case "stato":
+                // Il telefono sta guardando: per cinque minuti il PC lo sa dal campanello.
+                pc.ApertoFino = Adesso() + 300;
+                return (200, Ok(pc.Stato?.DeepClone().AsObject()), "");
             case "esiti": return (200, Ok(new JsonObject { ["esiti"] = pc.Esiti.TryGetValue(q["cid"] ?? "", out var es) ? es.DeepClone() : new JsonArray() }), "");
             case "avvisi":
                 return (200, Ok(new JsonObject { ["avvisi"] = new JsonArray(pc.Avvisi.Where(x => x["buste"]?[tel.Id] != null)
