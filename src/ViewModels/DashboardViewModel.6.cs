@@ -7,7 +7,7 @@ using BraleTra.Helpers;
 using BraleTra.Services;
 using BraleTra.Services.CustomApps;
 using BraleTra.Services.Risoluzioni;
-using BraleTra.Services.SystemInfoService;
+using static BraleTra.Services.SystemInfoService;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;

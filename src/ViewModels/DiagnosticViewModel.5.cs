@@ -26,7 +26,7 @@ public partial class DiagnosticViewModel
     }
 
     [RelayCommand]
-    private void Certificati()
+    private void GestioneCertificati()
     {
         var motivo = Apri.SchermataDiWindows(BraleTra.Services.ProcessRunner.ResolveSystemExe("certmgr.msc"));
         StatusText = ApertaODetta(motivo, Loc.T(
