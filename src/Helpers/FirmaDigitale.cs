@@ -143,9 +143,11 @@ public static class FirmaDigitale
     private static bool Verifica<T>(uint scelta, T unione) where T : struct
     {
         nint blocco = Marshal.AllocHGlobal(Marshal.SizeOf<T>());
+        bool scritta = false;
         try
         {
             Marshal.StructureToPtr(unione, blocco, false);
+            scritta = true;
             var dati = new DatiFiducia
             {
                 cbStruct = (uint)Marshal.SizeOf<DatiFiducia>(),
@@ -160,7 +162,7 @@ public static class FirmaDigitale
         catch { return false; }
         finally
         {
-            Marshal.DestroyStructure<T>(blocco);
+            if (scritta) Marshal.DestroyStructure<T>(blocco);
             Marshal.FreeHGlobal(blocco);
         }
     }
