@@ -40,21 +40,21 @@ public static class Sintomi
             Intenti.Blocchi, new[] { ("schermo", Intenti.Periferiche), ("mouse", Intenti.Periferiche), ("tastiera", Intenti.Periferiche) }),
         new("scalda", new[] { "scalda", "scotta", "bollent", "surriscald", "fa rumore", "rumoros", "overheat" },
             Intenti.Temperatura, new[] { ("batteria", Intenti.Batteria) }),
-        new("pieno", new[] { "pieno", "piena", "senza spazio", "spazio finito", "manca spazio", "non c e piu spazio", "esaurit" },
+        new("pieno", new[] { "pieno", "piena", "senza spazio", "spazio finito", "manca spazio", "non c e piu spazio" },
             Intenti.Spazio, new[] { ("ram", Intenti.Memoria), ("cestino", Intenti.Pulizia), ("cache", Intenti.Pulizia) }),
-        new("non-si-accende", new[] { "non si accende", "non si avvia", "non parte", "non si carica", "non si apre" },
+        new("non-si-accende", new[] { "non si accende", "non si avvia", "non si carica" },
             Intenti.Avvio, new[] { ("batteria", Intenti.Batteria), ("programma", Intenti.Riparazioni), ("schermo", Intenti.Periferiche), ("webcam", Intenti.Periferiche) }),
-        new("si-scarica", new[] { "si scarica", "dura poco", "non tiene la carica", "non carica" },
+        new("si-scarica", new[] { "si scarica", "dura poco", "non tiene la carica" },
             Intenti.Batteria, Array.Empty<(string, string)>()),
         new("errore", new[] { "da errore", "da un errore", "messaggio di errore", "codice di errore", "segnala un errore" },
             Intenti.Errori, Array.Empty<(string, string)>()),
         new("sparito", new[] { "sparit", "scompars", "non trovo piu", "cancellato per sbaglio", "cancellati per sbaglio" },
             Intenti.FileSpariti, new[] { ("programma", Intenti.Disinstalla) }),
         new("non-funziona", new[] { "non funzion", "non va piu", "non va", "non risponde", "smesso di funzionare", "non si sente", "non stampa", "non si connette", "non si collega", "non riconosce", "non vede" },
-            Intenti.Riparazioni, Array.Empty<(string, string)>()),
+            "", Array.Empty<(string, string)>()),
         new("qualcosa-non-va", new[] { "qualcosa non va", "c e qualcosa che non va", "c e un problema", "ho un problema", "ha un problema", "ha dei problemi", "fa cose strane", "si comporta in modo strano" },
             Intenti.Salute, Array.Empty<(string, string)>()),
-        new("pagare", new[] { "pagare", "pagament", "si paga", "costa", "gratis" },
+        new("pagare", new[] { "pagare", "pagament", "si paga", "quanto costa", "costa qualcosa", "gratis" },
             Intenti.Licenza, Array.Empty<(string, string)>()),
     };
 
@@ -121,7 +121,8 @@ public static class Sintomi
             bool trovato = false;
             foreach (var (s, i) in sintomo.PerSoggetto)
                 if (s == soggetto) { l.Intento = i; trovato = true; break; }
-            // Un sintomo generico prende l'argomento dal soggetto, quando ce n'è uno.
+            // Un sintomo generico prende l'argomento dal soggetto, quando ce n'è uno; «non
+            // funziona» senza dire cosa resta senza argomento.
             if (!trovato && soggetto.Length > 0 && (sintomo.Chiave == "non-funziona" || sintomo.Chiave == "qualcosa-non-va"))
             {
                 string delSoggetto = DelSoggetto(soggetto);
