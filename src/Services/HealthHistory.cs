@@ -25,7 +25,7 @@ public sealed class HealthHistoryService
         () => FilePath,
         InterpretaStorico,
         punti => JsonSerializer.Serialize(punti, WriteOptions),
-        etichetta: "storico della salute", duplicaSuFallimento: true);
+        cosa: "storico della salute", conRiserva: true);
 
     /// <summary>Il tetto del feed in giorni.</summary>
     public const int MaxDays = 180;
