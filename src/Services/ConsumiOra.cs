@@ -1,15 +1,16 @@
+using System.Collections.Generic;
+
 namespace BraleTra.Services;
 
 /// <summary>
-/// I processi che consumano di più in un giro, per processore, disco e memoria. Al primo giro il
-/// ritmo non si sa ancora (serve una misura prima): allora <see cref="RitmiValidi"/> è falso e
-/// processore e disco valgono zero.
+/// I processi che consumano di più in un giro di misura, per processore, disco e memoria.
+/// Il ritmo (CPU e disco al secondo) si sa solo dal secondo giro in poi.
 /// </summary>
 public sealed class ConsumiOra
 {
-    public DateTime Quando { get; set; } = DateTime.Now;
-    public bool RitmiValidi { get; set; }
     public List<VoceConsumo> PerCpu { get; set; } = new();
     public List<VoceConsumo> PerDisco { get; set; } = new();
     public List<VoceConsumo> PerRam { get; set; } = new();
+    /// <summary>Falso al primo giro: CPU e disco non hanno ancora un ritmo da confrontare.</summary>
+    public bool RitmiValidi { get; set; }
 }
