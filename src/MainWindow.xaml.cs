@@ -188,8 +188,6 @@ public partial class MainWindow : Window
     // Il menu
     // =====================================================================================
 
-    private static bool Esperto => AppSettings.Current.Mode == "esperto";
-
     /// <summary>
     /// Il menu: in cima l'assistente, poi le voci del catalogo visibili nel modo scelto, gruppo
     /// per gruppo, ciascuna col suo stato.
@@ -198,7 +196,7 @@ public partial class MainWindow : Window
     {
         Menu.Children.Clear();
         Menu.Children.Add(Voce(typeof(AssistentePage), Loc.T("Assistente", "Assistant"), SymbolRegular.Chat24));
-        foreach (var gruppo in ModuleCatalog.VisibleFor(Esperto).GroupBy(m => m.Group))
+        foreach (var gruppo in ModuleCatalog.VisibleFor(AppModeState.IsExpert).GroupBy(m => m.Group))
         {
             Menu.Children.Add(new TitoloGruppoMenu
             {
