@@ -18,6 +18,7 @@ namespace BraleTra;
 /// L'avvio di BraleTra. La riga di comando dice in che modo si parte:
 /// <list type="bullet">
 /// <item><c>--al-riavvio &lt;id&gt;</c>: il lavoro di una cura che si completa al riavvio, senza finestra.</item>
+/// <item><c>--auto &lt;id&gt;</c>: un'automazione a orario (salute, pulizia), senza finestra.</item>
 /// <item><c>--sentinella</c>: il giro della Sentinella, senza finestra: guarda, avvisa se serve, finisce.</item>
 /// <item>una seconda copia passa alla prima quello che le chiedeva la notifica (<c>--apri</c>,
 /// <c>--sistemalo</c>) e finisce.</item>
@@ -36,6 +37,13 @@ public partial class App : Application
     internal const string NomeIstanza = @"Local\BraleTra";
     /// <summary>Il campanello con cui una seconda copia dice alla prima di leggere la sua richiesta.</summary>
     internal const string NomeCampanello = @"Local\BraleTra.richiesta";
+
+    /// <summary>L'argomento delle automazioni a orario, come lo scrive AutomationService.</summary>
+    internal const string ArgomentoAutomazione = "--auto";
+
+    /// <summary>Quanto si aspetta che la copia aperta lasci il posto (riapertura come amministratore)
+    /// prima di considerarla una copia che resta.</summary>
+    private static readonly TimeSpan AttesaDellaCopiaCheEsce = TimeSpan.FromSeconds(2);
 
     /// <summary>Quanto aspetta il ponte col telefono prima del primo giro: la finestra prima di tutto.</summary>
     private static readonly TimeSpan PrimaAttesaDelTelefono = TimeSpan.FromSeconds(30);
@@ -68,6 +76,16 @@ public partial class App : Application
             return;
         }
 
+        // Un'automazione a orario (AutomationService la pianifica con «--auto id»): il lavoro, il
+        // suo rapporto, e basta.
+        if (ValoreDi(args, ArgomentoAutomazione) is { } automazione)
+        {
+            try { Services.GetRequiredService<AutomationService>().RunHeadless(automazione); }
+            catch (Exception ex) { Log.Warn("auto", "automazione " + automazione + " non eseguita: " + ex.Message); }
+            Shutdown();
+            return;
+        }
+
         if (args.Any(a => string.Equals(a, Sentinella.Argomento, StringComparison.OrdinalIgnoreCase)))
         {
             _ = GiroDellaSentinella();
@@ -75,6 +93,8 @@ public partial class App : Application
         }
 
         _istanza = new Mutex(true, NomeIstanza, out bool prima);
+        // La copia che si chiude per riaprirsi come amministratore lascia il segno un attimo dopo.
+        if (!prima) prima = AspettaIlSegno(_istanza);
         if (!prima)
         {
             PassaAllaPrimaCopia(args);
@@ -88,12 +108,20 @@ public partial class App : Application
     {
         SpegnimentoApp.Comincia();
         try { _ascolto?.Unregister(null); } catch { }
-        try { Services.GetService<AvvisiService>()?.Dispose(); } catch { }
+        // Only services already made are closed: a start without them does not build them now.
+        try { if (_servizi.IsValueCreated) Services.GetService<AvvisiService>()?.Dispose(); } catch { }
         try { _fumetto?.Dispose(); } catch { }
         try { if (_vassoio is not null) { _vassoio.Visible = false; _vassoio.Dispose(); } } catch { }
         try { _campanello?.Dispose(); } catch { }
-        try { _istanza?.ReleaseMutex(); _istanza?.Dispose(); } catch { }
+        try { _istanza?.ReleaseMutex(); } catch { }
+        _istanza?.Dispose();
         base.OnExit(e);
+    }
+
+    private static bool AspettaIlSegno(Mutex segno)
+    {
+        try { return segno.WaitOne(AttesaDellaCopiaCheEsce); }
+        catch (AbandonedMutexException) { return true; }
     }
 
     /// <summary>Un errore che nessuno ha preso: si scrive nel registro e si manda il rapporto.</summary>
