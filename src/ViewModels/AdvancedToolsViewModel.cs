@@ -200,8 +200,8 @@ public partial class AdvancedToolsViewModel : ObservableObject
                 Loc.T("Cancellare lo spazio libero di {0}?", "Wipe the free space of {0}?", SelectedDrive),
                 Loc.T("Viene sovrascritto tutto lo spazio libero dell'unità {0}, così i file già cancellati non si possono più recuperare.\n\nNon tocca i file attuali, ma può durare diverse ore e consuma molto i dischi SSD (ne accorcia la vita).",
                       "All free space on drive {0} is overwritten, so already-deleted files can no longer be recovered.\n\nIt doesn't touch your current files, but it can take hours and heavily wears SSDs (shortening their life).", SelectedDrive),
-                risky: false,
-                continueLabel: Loc.T("Cancella lo spazio libero", "Wipe the free space")))
+                annullabile: false,
+                testoSi: Loc.T("Cancella lo spazio libero", "Wipe the free space")))
         {
             // Both the local outcome and the bar get the canceled text, so an old result next to
             // the buttons is overwritten.
@@ -386,8 +386,8 @@ public partial class AdvancedToolsViewModel : ObservableObject
         if (!DangerGate.Confirm(
                 Loc.T("Rimuovere i residui scelti?", "Remove the chosen leftovers?"),
                 QuarantenaResidui.FraseDiConferma(selected.Count),
-                risky: true,
-                continueLabel: Loc.T("Rimuovi i residui", "Remove the leftovers")))
+                annullabile: true,
+                testoSi: Loc.T("Rimuovi i residui", "Remove the leftovers")))
         {
             StatusText = Loc.T("Operazione annullata.", "Operation canceled.");
             return;

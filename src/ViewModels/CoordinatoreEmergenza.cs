@@ -40,10 +40,9 @@ public sealed class CoordinatoreEmergenza
     /// sostituire, ad esempio in un banco di prova.
     /// </summary>
     public Func<string, string, bool> ConfermaAnnulla { get; set; } = (titolo, testo) =>
-        DangerGate.Confirm(titolo, testo, rischioso: true,
-            tornaIndietro: titolo,
-            procedi: Loc.T("Lascia com'è", "Leave it"),
-            procediRischioso: false, suggerisciTornaIndietro: false);
+        DangerGate.Confirm(titolo, testo, annullabile: true,
+            testoSi: titolo,
+            testoNo: Loc.T("Lascia com'è", "Leave it"));
 
     public CoordinatoreEmergenza(RiparazioneDiEmergenza emergenza) => _emergenza = emergenza;
 

@@ -39,7 +39,7 @@ public partial class DiagnosticViewModel : ObservableObject
             var piano = await Task.Run(() => RiparazioneDelProgramma.Pianifica(RiparazioneDelProgramma.Trova(ProgrammiInstallati(), riga.Percorso, riga.Prodotto, riga.Programma), null)).ConfigureAwait(true);
             // With no repair route only the explanation is shown; the uninstaller search is
             // offered for programs not from the Store, and nothing is run.
-            if (piano.Strada is RiparazioneDelProgramma.Strada.Niente or RiparazioneDelProgramma.Strada.SenzaStrumento) { riga.EsitoAggiornamento = RiparazioneDelProgramma.FraseSenzaStrada(piano, riga.Titolo, riga.Produttore); if (piano.Programma is { EAppStore: false }) riga.DaCercareInDisinstallazione = piano.Programma.Name; return; }
+            if (piano.Strada is RiparazioneDelProgramma.Strada.NonInstallato or RiparazioneDelProgramma.Strada.SenzaStrumento) { riga.EsitoAggiornamento = RiparazioneDelProgramma.FraseSenzaStrada(piano, riga.Titolo, riga.Produttore); if (piano.Programma is { EAppStore: false }) riga.DaCercareInDisinstallazione = piano.Programma.Name; return; }
             bool msiexec = piano.Strada == RiparazioneDelProgramma.Strada.WindowsInstaller;
             // Il testo di conferma per l'utente: nessuna parola tecnica del MSI
             // (reinstallazione, installatore, MsiExec).

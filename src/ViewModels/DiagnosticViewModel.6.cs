@@ -286,7 +286,7 @@ public partial class DiagnosticViewModel
         {
             var esito = await _motore.Applica(risoluzione, testo => Avanzamento.Passo(testo));
             // A cancel with no text shows a default message and no banner at the top.
-            if (esito.Stato == StatoEsito.Annullato)
+            if (esito.Stato == StatoEsito.Annullata)
             {
                 StatusText = esito.Testo.Length > 0
                     ? esito.Testo

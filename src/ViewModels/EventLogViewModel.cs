@@ -135,23 +135,23 @@ public class EventLogViewModel : ObservableObject, IDisposable
         Ordine = new OrdineElenco("errori-windows", new[]
         {
             ColonnaOrdine.Di<GruppoErrori>("errore", "Errore", "Error", x => x.NomeLeggibile),
-            ColonnaOrdine.Di<GruppoErrori>("volte", "Volte", "Times", x => x.Volte, primoIlPiuAlto: true),
+            ColonnaOrdine.Di<GruppoErrori>("volte", "Volte", "Times", x => x.Volte, partePerDecrescente: true),
             ColonnaOrdine.Di<GruppoErrori>("valutazione",
                 "Valutazione (prima le cose da fare)",
                 "Assessment (to-do first)",
                 x => Gruppi.IndexOf(x)),
-        }, chiaveDefault: "valutazione", ricercaSu: o => (o as GruppoErrori)?.NomeLeggibile);
+        }, predefinita: "valutazione", spareggio: o => (o as GruppoErrori)?.NomeLeggibile);
         Ordine.Applica(Gruppi);
 
         OrdineEventi = new OrdineElenco("errori-windows-eventi", new[]
         {
-            ColonnaOrdine.Di<SystemEvent>("data", "Data", "Date", x => x.Time, primoIlPiuAlto: true),
+            ColonnaOrdine.Di<SystemEvent>("data", "Data", "Date", x => x.Time, partePerDecrescente: true),
             ColonnaOrdine.Di<SystemEvent>("errore", "Errore", "Error", x => x.NomeLeggibile),
             ColonnaOrdine.Di<SystemEvent>("valutazione",
                 "Valutazione (prima le cose da fare)",
                 "Assessment (to-do first)",
                 x => x.Livello == "da-sistemare" ? 0 : x.Livello == "da-guardare" ? 1 : 2),
-        }, chiaveDefault: "data", ricercaSu: o => (o as SystemEvent)?.Time);
+        }, predefinita: "data", spareggio: o => (o as SystemEvent)?.Time);
         OrdineEventi.Cambiato += (_, _) => AggiornaEventiVisibili();
 
         Avanzamento = AvanzamentoDaStato.Segui(this, nameof(IsBusy), nameof(StatusText),

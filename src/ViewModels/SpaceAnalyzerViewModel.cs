@@ -417,7 +417,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
             cestino
                 ? Loc.T("Si svuota il Cestino: i file che contiene vengono eliminati. I file sul computer non si toccano.", "The Recycle Bin is emptied: the files in it are deleted. The files on the computer aren't touched.")
                 : Loc.T("Si tolgono i file temporanei dentro “{0}”: Windows e i programmi li rifanno da soli. I tuoi file non si toccano.", "The temporary files inside “{0}” are removed: Windows and the programs rebuild them. Your files aren't touched.", riga.Nome),
-            typing: true, actionLabel: Loc.T("Svuota", "Empty"))) return;
+            annullabile: true, testoSi: Loc.T("Svuota", "Empty"))) return;
 
         IsBusy = true;
         Avanzamento.Inizia(cestino ? Loc.T("Svuotamento del Cestino in corso…", "Emptying the Recycle Bin…")
@@ -508,8 +508,8 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
 
         var (titolo, messaggio, attenzione) = DomandaElimina(riga.Nome, riga.FullPath, riga.IsFolder,
             riga.Peso ?? riga.Byte ?? 0L, SafetyGuard.DentroAppData(riga.FullPath));
-        if (!DangerGate.Confirm(titolo, messaggio, typing: true,
-            actionLabel: Loc.T("Sposta nel Cestino", "Move to Recycle Bin"), attenzione: attenzione, symbol: Wpf.Ui.Controls.SymbolRegular.Delete24)) return;
+        if (!DangerGate.Confirm(titolo, messaggio, annullabile: true,
+            testoSi: Loc.T("Sposta nel Cestino", "Move to Recycle Bin"), avvertenza: attenzione, icona: Wpf.Ui.Controls.SymbolRegular.Delete24)) return;
 
         IsBusy = true;
         Avanzamento.Inizia(Loc.T("Spostamento nel Cestino in corso…", "Moving to the Recycle Bin…"), 0);
@@ -565,8 +565,8 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
     {
         var (titolo, messaggio, attenzione) = DomandaEliminaPerSempre(riga.Nome,
             riga.FullPath, riga.IsFolder, bytes, SafetyGuard.DentroAppData(riga.FullPath));
-        if (!DangerGate.Confirm(titolo, messaggio, typing: false,
-            actionLabel: Loc.T("Elimina per sempre", "Delete permanently"), destructiveSound: true, attenzione: attenzione, symbol: Wpf.Ui.Controls.SymbolRegular.Delete24)) return;
+        if (!DangerGate.Confirm(titolo, messaggio, annullabile: false,
+            testoSi: Loc.T("Elimina per sempre", "Delete permanently"), pericolo: true, avvertenza: attenzione, icona: Wpf.Ui.Controls.SymbolRegular.Delete24)) return;
 
         IsBusy = true;
         Avanzamento.Inizia(Loc.T("Eliminazione in corso…", "Deleting…"), 0);
@@ -1019,8 +1019,8 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
         // A plan that includes permanent deletions asks for a plain confirmation with the
         // destructive sound; a Recycle-Bin-only plan asks for a typed confirmation instead.
         if (!(piano.ChiedeLaParola
-            ? DangerGate.Confirm(titolo, messaggio, typing: false, actionLabel: Loc.T("Elimina", "Delete"), destructiveSound: true, attenzione: attenzione, symbol: Wpf.Ui.Controls.SymbolRegular.Delete24)
-            : DangerGate.Confirm(titolo, messaggio, typing: true, actionLabel: Loc.T("Sposta nel Cestino", "Move to Recycle Bin"), attenzione: attenzione, symbol: Wpf.Ui.Controls.SymbolRegular.Delete24))) return;
+            ? DangerGate.Confirm(titolo, messaggio, annullabile: false, testoSi: Loc.T("Elimina", "Delete"), pericolo: true, avvertenza: attenzione, icona: Wpf.Ui.Controls.SymbolRegular.Delete24)
+            : DangerGate.Confirm(titolo, messaggio, annullabile: true, testoSi: Loc.T("Sposta nel Cestino", "Move to Recycle Bin"), avvertenza: attenzione, icona: Wpf.Ui.Controls.SymbolRegular.Delete24))) return;
 
         var esiti = await EseguiIlLottoAsync(piano);
         // An empty result list means the batch threw before returning; the error message kept by

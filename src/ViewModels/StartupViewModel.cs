@@ -84,21 +84,21 @@ public class StartupViewModel : ObservableObject
         DangerGate.Confirm(
             Loc.T("Disattivare {0} all’avvio?", "Disable {0} at startup?", scelto.NomeVisibile),
             Loc.T("{0} non partirà più insieme a Windows. Si rimette quando si vuole con “Rimetti”.", "{0} will no longer start with Windows. You can put it back whenever you want with “Put back”.", scelto.NomeVisibile),
-            danger: true, confirmLabel: Loc.T("Disattiva", "Disable"));
+            annullabile: true, testoSi: Loc.T("Disattiva", "Disable"));
 
     internal Func<StartupItem, bool> ConfermaProtetto = scelto =>
         DangerGate.Confirm(
             Loc.T("Togliere {0} dall’avvio?", "Remove {0} from startup?", scelto.NomeVisibile),
             Loc.T("{0} è tra quelli che hai scelto di lasciare sempre all’avvio. Toglierlo comunque? Così non sarà più tra quelli da lasciare all’avvio; si rimette quando si vuole con “Rimetti”.", "{0} is one of the programs you chose to always leave at startup. Remove it anyway? If you do, it will no longer be one of them; you can put it back whenever you want with “Put back”.", scelto.NomeVisibile),
-            danger: true, confirmLabel: Loc.T("Togli comunque", "Remove anyway"),
-            caution: Loc.T("Lascia all’avvio", "Leave at startup"));
+            annullabile: true, testoSi: Loc.T("Togli comunque", "Remove anyway"),
+            testoNo: Loc.T("Lascia all’avvio", "Leave at startup"));
 
     internal Func<StartupItem, bool> ConfermaSistema = scelto =>
         DangerGate.Confirm(
             Loc.T("Disattivare un componente di sistema?", "Disable a system component?"),
             Loc.T("{0} è un componente di Windows o di sistema ({1}). Disattivarlo può togliere una protezione, la rete aziendale o un driver. Se non sei sicuro, lascialo com'è.", "{0} is a Windows or system component ({1}). Disabling it may remove a protection, the company network or a driver. If you aren't sure, leave it as it is.", scelto.NomeVisibile, scelto.MotivoSistema),
-            danger: true, confirmLabel: Loc.T("Disattiva comunque", "Disable anyway"),
-            caution: Loc.T("Lascia com'è", "Leave it"));
+            annullabile: true, testoSi: Loc.T("Disattiva comunque", "Disable anyway"),
+            testoNo: Loc.T("Lascia com'è", "Leave it"));
 
     private const double SecondiPesanti = 3.0;
 
@@ -130,7 +130,7 @@ public class StartupViewModel : ObservableObject
                 "The entry will no longer start by itself: a task is disabled, a service becomes “manual” (a program that needs it can still start it). “Turn all back on” restores it.",
                 "The {0} entries will no longer start by themselves: tasks are disabled, services become “manual” (a program that needs them can still start them). “Turn all back on” restores them.")
             + (g.Voci.Any(v => !v.SiPuoCambiare) ? " " + Loc.T("Le voci che non si toccano (antivirus, driver, BraleTra, servizi che non partono da soli) restano come sono.", "Entries that aren't touched (antivirus, drivers, BraleTra, services that don't start by themselves) stay as they are.") : ""),
-            danger: true, confirmLabel: Loc.T("Spegni tutte", "Turn all off"));
+            annullabile: true, testoSi: Loc.T("Spegni tutte", "Turn all off"));
     private string _esitoAltri = "";
     /// <summary>Stessa cosa per una voce sola: la domanda c'e' solo per spegnere.</summary>
     internal Func<AltroAvvio, bool> ConfermaSpegniAltro = v =>
@@ -139,7 +139,7 @@ public class StartupViewModel : ObservableObject
             v.Tipo == TipoAltroAvvio.Servizio
                 ? Loc.T("Il servizio non partirà più da solo all’accensione (passa a “manuale”: se un programma ne ha bisogno, lo può ancora avviare). Con “Riaccendi” torna com’era.", "The service will no longer start by itself at boot (it becomes “manual”: a program that needs it can still start it). “Turn back on” restores it.")
                 : Loc.T("{0} non partirà più da solo. Non si cancella niente: con “Riaccendi” torna com’era.", "{0} will no longer start by itself. Nothing is deleted: “Turn back on” restores it.", v.Nome),
-            danger: true, confirmLabel: Loc.T("Spegni", "Turn off"));
+            annullabile: true, testoSi: Loc.T("Spegni", "Turn off"));
 
     private string _esitoAzione = "";
 
@@ -169,8 +169,8 @@ public class StartupViewModel : ObservableObject
         DangerGate.Confirm(
             Loc.T("Togliere {0} dall’avvio?", "Remove {0} from startup?", p.Nome),
             TestoConfermaProgramma(p),
-            danger: true, confirmLabel: Loc.T("Togli dall’avvio", "Remove from startup"),
-            caution: Loc.T("Lascia com'è", "Leave it"));
+            annullabile: true, testoSi: Loc.T("Togli dall’avvio", "Remove from startup"),
+            testoNo: Loc.T("Lascia com'è", "Leave it"));
 
     /// <summary>Piu' voci accese, quindi piu' righe: la domanda lo dice, non solo "tutto il programma".</summary>
     internal static string TestoConfermaProgramma(ProgrammaDiAvvio p)

@@ -37,18 +37,18 @@ public class UninstallerViewModel : ObservableObject
 
     /// <summary>Le colonne per cui si può ordinare l'elenco, con quella predefinita.</summary>
     internal static OrdineElenco NuovoOrdine(bool salva = true) => new(
-        chiave: "disinstallazione",
+        schermata: "disinstallazione",
         colonne:
         [
             ColonnaOrdine.Di<InstalledProgram>("nome", "Programma", "Program", p => p.Name),
             ColonnaOrdine.Di<InstalledProgram>("produttore", "Produttore", "Publisher", p => p.Publisher),
             ColonnaOrdine.Di<InstalledProgram>("data", "Installato il", "Installed on",
-                p => InstalledProgram.DataDiInstallazione(p.InstallDate), scendeIniziale: true),
+                p => InstalledProgram.DataDiInstallazione(p.InstallDate), partePerDecrescente: true),
             ColonnaOrdine.Di<InstalledProgram>("dimensione", "Dimensione", "Size",
-                p => p.EstimatedSize > 0 ? p.EstimatedSize : null, scendeIniziale: true),
+                p => p.EstimatedSize > 0 ? p.EstimatedSize : null, partePerDecrescente: true),
         ],
         predefinita: "nome",
-        chiaveDi: o => (o as InstalledProgram)?.Name,
+        spareggio: o => (o as InstalledProgram)?.Name,
         salva: salva);
     private OrdineElenco? _ordineComune;
 
@@ -725,7 +725,7 @@ public class UninstallerViewModel : ObservableObject
 
         // The count in the confirmation is the number of selected rows in the snapshot, so it
         // matches exactly what is passed to RemoveLeftovers.
-        if (!DangerGate.Confirm(Loc.T("Togliere i residui scelti?", "Remove the chosen leftovers?"), QuarantenaResidui.FraseDiConferma(scelti), dangerous: true, yesText: Loc.T("Rimuovi i residui", "Remove the leftovers")))
+        if (!DangerGate.Confirm(Loc.T("Togliere i residui scelti?", "Remove the chosen leftovers?"), QuarantenaResidui.FraseDiConferma(scelti), annullabile: true, testoSi: Loc.T("Rimuovi i residui", "Remove the leftovers")))
             return;
 
         IsBusy = true;
@@ -769,7 +769,7 @@ public class UninstallerViewModel : ObservableObject
     {
         if (!DangerGate.Confirm(Loc.T("Togliere l'app dello Store?", "Remove the Store app?"),
             Loc.T("“{0}” verrà tolta per questo utente di Windows. Si potrà reinstallare dal Microsoft Store; i suoi dati salvati dentro l'app andranno persi.", "“{0}” will be removed for this Windows user. It can be installed again from the Microsoft Store; its data saved inside the app will be lost.", program.Name), dangerous: false,
-            yesText: Loc.T("Togli l'app", "Remove the app"), "", false, true))
+            true, testoSi: Loc.T("Togli l'app", "Remove the app"), "", false, true))
         {
             StatusText = Loc.T("Rimozione di “{0}” annullata: non è stato tolto niente.", "Removal of “{0}” was canceled: nothing was removed.", program.Name);
             return;
@@ -948,15 +948,15 @@ public class UninstallerViewModel : ObservableObject
 
     // Sostituibile per i test: chiede conferma prima di disinstallare.
     internal static Func<string, string, bool> ChiediConferma { get; set; } = (domanda, spiegazione) => new Helpers.ConfirmDialog(
-        domanda, spiegazione, dangerous: true,
-        yesText: Loc.T("Disinstalla", "Uninstall"),
-        noText: Loc.T("Annulla", "Cancel"))
+        domanda, spiegazione, true,
+        testoSi: Loc.T("Disinstalla", "Uninstall"),
+        testoNo: Loc.T("Annulla", "Cancel"))
     { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog() == true;
 
     /// <summary>Chiede conferma prima di togliere una voce rimasta; sostituibile per i test.</summary>
     internal static Func<string, string, bool> ChiediVoceRimasta { get; set; } = (domanda, spiegazione) => new Helpers.ConfirmDialog(
-        domanda, spiegazione, dangerous: true,
-        yesText: Loc.T("Togli la voce", "Remove the entry"),
-        noText: Loc.T("Annulla", "Cancel"))
+        domanda, spiegazione, true,
+        testoSi: Loc.T("Togli la voce", "Remove the entry"),
+        testoNo: Loc.T("Annulla", "Cancel"))
     { Owner = System.Windows.Application.Current?.MainWindow }.ShowDialog() == true;
 }

@@ -272,11 +272,11 @@ public partial class DashboardPage : Page
         var voce = ContoDelleCose.NomeBreve(cosa);
         var dialogo = cosa.DaSistemare
             ? new ConfirmDialog(Loc.T("Rimandare “{0}” di {1} giorni?", "Postpone “{0}” for {1} days?", voce, 30),
-                Loc.T("È una cosa da sistemare: non si può ignorare per sempre. Per {0} giorni non conta e non dà avvisi, poi torna. Se peggiora, torna subito.", "This needs fixing: it can’t be ignored forever. For {0} days it won’t count and won’t give alerts, then it comes back. If it gets worse, it comes back right away.", 30) + " " + dove,
-                yesText: Loc.T("Rimanda", "Postpone"), noText: Loc.T("Annulla", "Cancel"))
+                Loc.T("È una cosa da sistemare: non si può ignorare per sempre. Per {0} giorni non conta e non dà avvisi, poi torna. Se peggiora, torna subito.", "This needs fixing: it can’t be ignored forever. For {0} days it won’t count and won’t give alerts, then it comes back. If it gets worse, it comes back right away.", 30) + " " + dove, true,
+                testoSi: Loc.T("Rimanda", "Postpone"), testoNo: Loc.T("Annulla", "Cancel"))
             : new ConfirmDialog(Loc.T("Non contare “{0}”?", "Don’t count “{0}”?", voce),
-                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things to check and won't give alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, cosa)) + " " + dove,
-                yesText: Loc.T("Non contare", "Don’t count"), noText: Loc.T("Annulla", "Cancel"));
+                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things to check and won't give alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, cosa)) + " " + dove, true,
+                testoSi: Loc.T("Non contare", "Don’t count"), testoNo: Loc.T("Annulla", "Cancel"));
         dialogo.Owner = Window.GetWindow(this);
         // A null result from ShowDialog, meaning the dialog was closed without answering, counts
         // as cancel, and nothing is stored.
@@ -299,12 +299,12 @@ public partial class DashboardPage : Page
         var dove = Loc.T("Si trova in Impostazioni → Cosa fa da solo → Cose ignorate.", "It's in Settings → What it does on its own → Ignored items.");
         var dialogo = scheda.DaSistemare
             ? new ConfirmDialog(Loc.T("Rimandare questa segnalazione di {0} giorni?", "Postpone this item for {0} days?", 30),
-                Loc.T("È una cosa da sistemare: non si può ignorare per sempre. Per {0} giorni non conta nelle cose da controllare e non dà avvisi, poi torna. Se peggiora, torna subito.", "This needs fixing: it can't be ignored forever. For {0} days it won't count among the things to check and won't give alerts, then it comes back. If it gets worse, it comes back right away.", 30) + " " + dove,
-                yesText: Loc.T("Rimanda", "Postpone"), noText: Loc.T("Annulla", "Cancel"))
+                Loc.T("È una cosa da sistemare: non si può ignorare per sempre. Per {0} giorni non conta nelle cose da controllare e non dà avvisi, poi torna. Se peggiora, torna subito.", "This needs fixing: it can't be ignored forever. For {0} days it won't count among the things to check and won't give alerts, then it comes back. If it gets worse, it comes back right away.", 30) + " " + dove, true,
+                testoSi: Loc.T("Rimanda", "Postpone"), testoNo: Loc.T("Annulla", "Cancel"))
             : new ConfirmDialog(Loc.T("Ignorare questa segnalazione?", "Ignore this item?"),
                 // A sommare i punti si leva meno di quello che la voce pesa: il voto resta alto e io sembro scontento dopo aver fatto la scelta.
-                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things to check and won't give alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, DaFare.CoseDellaScheda(scheda, SaluteCorrente.Cose ?? Array.Empty<CosaDaGuardare>()))) + " " + dove,
-                yesText: Loc.T("Ignora", "Ignore"), noText: Loc.T("Annulla", "Cancel"));
+                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things to check and won't give alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, DaFare.CoseDellaScheda(scheda, SaluteCorrente.Cose ?? Array.Empty<CosaDaGuardare>()))) + " " + dove, true,
+                testoSi: Loc.T("Ignora", "Ignore"), testoNo: Loc.T("Annulla", "Cancel"));
         dialogo.Owner = Window.GetWindow(this);
         if (!(dialogo.ShowDialog() ?? false)) return;
         // The card is set aside against the current list of items, so every item behind the card

@@ -133,7 +133,7 @@ namespace BraleTra.Views
                     {
                         if (atv.IsBusy)
                             Toast.Show(AdvancedToolsViewModel.FraseOccupata, ToastKind.Info);
-                        else _ = atv.RileggiAsync(forza: true);
+                        else _ = atv.RileggiAsync(ancheIResidui: true);
                     }
                     return;
                 }

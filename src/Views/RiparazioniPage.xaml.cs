@@ -131,8 +131,8 @@ public partial class RiparazioniPage : Page
         // Anything other than an explicit true, including closing the dialog, leaves the item
         // counted.
         if (new ConfirmDialog(Loc.T("Non contare “{0}”?", "Don’t count “{0}”?", nome),
-                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things that need checking and gives no alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, lista)) + " " + dove,
-                yesLabel: Loc.T("Non contare", "Don’t count"), cancelLabel: Loc.T("Annulla", "Cancel")) { Owner = Window.GetWindow(this) }.ShowDialog() != true)
+                Loc.T("Non conta più nelle cose da controllare e non dà avvisi. {0} Se peggiora, ricompare.", "It no longer counts among the things that need checking and gives no alerts. {0} If it gets worse, it comes back.", ModelloDelVoto.FraseDelVotoTogliendo(SaluteCorrente.Cose, lista)) + " " + dove, true,
+                testoSi: Loc.T("Non contare", "Don’t count"), testoNo: Loc.T("Annulla", "Cancel")) { Owner = Window.GetWindow(this) }.ShowDialog() != true)
         {
             return;
         }
