@@ -111,7 +111,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         // thread pool.
         Task.Run(() =>
         {
-            var storico = StoricoGrafici.Leggi(DateTime.Today, StoricoGrafici.Durata, voto, disco);
+            var storico = StoricoGrafici.Leggi(DateTime.Now);
             return (storico, SpazioDisco.DiWindows());
         }).ContinueWith(letta =>
         {

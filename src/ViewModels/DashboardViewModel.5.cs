@@ -358,7 +358,7 @@ namespace BraleTra.ViewModels
                 completo ? coseNuove : -1,
                 completo ? rossaNuova : (bool?)null,
                 _giudizioSenzaCoda is { Length: > 0 } giudizio ? giudizio : (string?)null,
-                controlliDaSistemare: controlliRossi!,
+                cose: controlliRossi!,
                 nascoste: completo ? nascoste! : null,
                 informazioni: completo ? _informazioni : null);
             var puntoFermo2 = SaluteCorrente.Punteggio;

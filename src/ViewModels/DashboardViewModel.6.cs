@@ -465,7 +465,7 @@ namespace BraleTra.ViewModels
                 {
                     var info = Helpers.TempiDelleLetture.Misura("protezione: antivirus e sistema (WMI)", () => _sysInfo.GetSystemInfo());
                     FattiFirewall firewall = null;
-                    try { firewall = Helpers.TempiDelleLetture.Misura("protezione: firewall", () => ProtezioneDiBase.LeggiFirewall(includiStandard: true)); }
+                    try { firewall = Helpers.TempiDelleLetture.Misura("protezione: firewall", () => ProtezioneDiBase.LeggiFirewall(true)); }
                     catch { firewall = null; }   // netsh che non risponde non punisce: resta "non so"
                     // ApplySystemInfo and the recount must run on the UI thread, because they
                     // raise property changes bound by the view.

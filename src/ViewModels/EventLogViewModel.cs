@@ -38,7 +38,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
         if (!cambiato) return;
         ErroriQuadro.UnaVoltaSola(_eventiRecenti);
         _gruppiGrezzi = ErroriQuadro.Gruppi(_eventiRecenti,
-            onServizio: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null);
+            nomeInterno: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null);
         ApplicaStatoAiGruppi();
         // The weekly recount runs only on real reads; with test readers or counters the totals are
         // left as they are.
@@ -327,8 +327,8 @@ public class EventLogViewModel : ObservableObject, IDisposable
     internal (int guardare, int volte, int sistemare) DaGuardareDellaPagina => _daGuardare;
     /// <summary>La stessa misura sui conti degli ultimi errori, per una
     /// pagina che si apre senza rileggere.</summary>
-    public static int UltimiDaGuardare => ErroriQuadro.UltimiDaControllare.guardare;
-    public static int UltimiDaSistemare => ErroriQuadro.UltimiDaControllare.sistemare;
+    public static int UltimiDaGuardare => ErroriQuadro.UltimiDaControllare.Errori;
+    public static int UltimiDaSistemare => ErroriQuadro.UltimiDaControllare.DaSistemare;
     public static event Action? DaGuardareCambiato;
     static EventLogViewModel()
         => ErroriQuadro.AvvisaCambiato = () => DaGuardareCambiato?.Invoke();
@@ -566,7 +566,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
                         ? LeggiEventi(7, 100)
                         : _service.GetRecentErrors(7, 100);
                     var gruppi = ErroriQuadro.GruppiDellaPagina(lista,
-                        onServizio: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null).ToList();
+                        nomeInterno: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null).ToList();
                     // Root causes are looked for only on real reads with a catalogue; a failure
                     // here is logged and the scan goes on without them, except for running out of
                     // memory.
@@ -746,7 +746,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
         // Anche i riquadri guardano la pezza (NOTE-0108): i conti non
         // cambiano da soli quando un gruppo è sistemato e la pagina non
         // viene riletta. Chi sistema, smette di comparire.
-        int NonSistemato(SystemEvent e)
+        bool NonSistemato(SystemEvent e)
             => !chiaviSistemate.Contains(ErroriQuadro.ChiaveDi(e)) && !_stato.EIgnorato(ErroriQuadro.ChiaveDi(e));
         // Counts add up repetitions, and groups that are fixed or set aside drop out of attention
         // and review so the tiles match the list.
@@ -778,7 +778,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
     /// </summary>
     internal static int RigheDaGuardare(IEnumerable<GruppoErrori> gruppi,
         Func<string, bool> ignorato)
-        => ErroriQuadro.DaGuardare(gruppi, g => g.SistematoDavvero || ignorato(g.Chiave)).guardare;
+        => ErroriQuadro.DaGuardare(gruppi, g => g.SistematoDavvero || ignorato(g.Chiave)).Gruppi;
 
     /// <summary>
     /// I gruppi nel modo con cui la schermata li mostra (NOTE-0109), non

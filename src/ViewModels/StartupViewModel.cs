@@ -37,7 +37,7 @@ public class StartupViewModel : ObservableObject
         // Riletta dopo una cura e in silenzio, cosi' l'elenco mostra subito come e' finita. Se
         // l'utente non e' su questa pagina legge al prossimo ingresso, in RileggiSeVecchia.
         BraleTra.Services.Risoluzioni.AggiornamentoDopoCura.Aggancia(
-            nome: "avvio", vm: this, occupato: vm => vm.IsBusy, aggiorna: (vm, _) => vm.LoadAsync());
+            pagina: "avvio", bersaglio: this, occupato: vm => vm.IsBusy, ricarica: (vm, _) => vm.LoadAsync());
     }
 
     private readonly StartupService _service;

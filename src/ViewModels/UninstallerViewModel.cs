@@ -768,8 +768,8 @@ public class UninstallerViewModel : ObservableObject
     private async Task TogliAppDelloStoreAsync(InstalledProgram program)
     {
         if (!DangerGate.Confirm(Loc.T("Togliere l'app dello Store?", "Remove the Store app?"),
-            Loc.T("“{0}” verrà tolta per questo utente di Windows. Si potrà reinstallare dal Microsoft Store; i suoi dati salvati dentro l'app andranno persi.", "“{0}” will be removed for this Windows user. It can be installed again from the Microsoft Store; its data saved inside the app will be lost.", program.Name), dangerous: false,
-            true, testoSi: Loc.T("Togli l'app", "Remove the app"), "", false, true))
+            Loc.T("“{0}” verrà tolta per questo utente di Windows. Si potrà reinstallare dal Microsoft Store; i suoi dati salvati dentro l'app andranno persi.", "“{0}” will be removed for this Windows user. It can be installed again from the Microsoft Store; its data saved inside the app will be lost.", program.Name), false,
+            testoSi: Loc.T("Togli l'app", "Remove the app"), "", false, true))
         {
             StatusText = Loc.T("Rimozione di “{0}” annullata: non è stato tolto niente.", "Removal of “{0}” was canceled: nothing was removed.", program.Name);
             return;

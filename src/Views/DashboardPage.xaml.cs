@@ -190,7 +190,7 @@ public partial class DashboardPage : Page
     {
         // Coda is empty as declared here, so the section queue stays empty unless entries are
         // added.
-        _ospitate.Costruisci(CodaSezioni, Coda, inIntestazione: true);
+        _ospitate.Costruisci(CodaSezioni, Coda, filoPrimaDellaPrima: true);
         _ospitate.Aggancia();
     }
 
