@@ -616,7 +616,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
                     // rather than dropped.
                     esiste = r.IsFolder ? Directory.Exists(r.FullPath) : File.Exists(r.FullPath);
                     if (esiste) misura = r.IsFolder
-                        ? DirectorySize.Measure(r.FullPath).Bytes
+                        ? DirectorySize.Measure(r.FullPath).bytes
                         : new FileInfo(r.FullPath).Length;
                 }
                 catch { }

@@ -99,7 +99,7 @@ public sealed class VocePunteggio
         // cleanup alone doesn't recover this area.
         if (PassoDelRecupero(area, misure) is { } passo)
             return Helpers.Loc.T("{0} liberando spazio: la pulizia qui non basta, “{1}”", "{0} by freeing space: cleanup isn't enough here, “{1}”", punti, passo.Azione);
-        string strumento = StrumentiDelPunteggio.SulPc(area).Item1;
+        string strumento = StrumentiDelPunteggio.SulPc(area, null).Item1;
         // The "disco" area also asks for a backup of the files alongside the tool.
         if (area == "disco") return Helpers.Loc.T("{0} con “{1}” e un backup dei tuoi file", "{0} with “{1}” and a backup of your files", punti, strumento);
         return Helpers.Loc.T("{0} con “{1}”", "{0} with “{1}”", punti, strumento);
@@ -113,7 +113,7 @@ public sealed class VocePunteggio
 
     /// <summary>Vero quando l'area toglie punti e c'e' uno strumento con una pagina che la sistema.</summary>
     internal static bool AreaConStrumento(string area) =>
-        StrumentiDelPunteggio.TogliePunti(area) && StrumentiDelPunteggio.SulPc(area).Item2 is not null;
+        StrumentiDelPunteggio.TogliePunti(area) && StrumentiDelPunteggio.SulPc(area, null).Item2 is not null;
 
     public string Nome { get; }
     public string Area { get; }
