@@ -1,0 +1,22 @@
+using BraleTra.Services;
+using BraleTra.ViewModels;
+using Xunit;
+
+namespace BraleTra.Tests.Pages;
+
+public class DischiDellAnalisiTests
+{
+    [Fact]
+    public void UnaRigaPerDiscoConLoSpazioUsatoMaiSottoZero()
+    {
+        var righe = SpaceAnalyzerViewModel.RigheDeiDischi(new[]
+        {
+            new SceltaDisco { Chiave = @"C:\", Nome = "Windows", Lettura = new LetturaDisco { Radice = @"C:\", TotaleByte = 100, LiberiByte = 40 } },
+            new SceltaDisco { Chiave = @"D:\", Nome = "Dati", Lettura = new LetturaDisco { Radice = @"D:\", TotaleByte = 50, LiberiByte = 60 } },
+            new SceltaDisco { Chiave = DiscoScelto.Tutti, Nome = "Tutti", Lettura = new LetturaDisco { TotaleByte = 150, LiberiByte = 100 } },
+        });
+
+        Assert.Equal(new[] { @"C:\", @"D:\" }, righe.Select(r => r.FullPath));
+        Assert.Equal(new long?[] { 60, 0 }, righe.Select(r => r.Byte));
+    }
+}
