@@ -859,7 +859,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
             var esito = await _motore.Applica(r, riga =>
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => StatusText = riga));
 
-            if (esito.Stato == EsitoStato.Annullata)
+            if (esito.Stato == StatoEsito.Annullata)
             {
                 StatusText = esito.Testo.Length > 0 ? esito.Testo
                     : Loc.T("Annullato: non è stato toccato niente.",

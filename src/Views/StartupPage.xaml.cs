@@ -84,10 +84,10 @@ public partial class StartupPage : Page
         // Un filtro lasciato dalla navigazione si applica al caricamento, una volta sola.
         Loaded += (_, __) =>
         {
-            var ancora = Risoluzioni.AncoraDiNavigazione.Filtro;
+            var ancora = Services.Risoluzioni.AncoraDiNavigazione.Filtro;
             if (ancora.Length == 0) return;
             // The anchor is cleared before use so a later load does not reapply the same filter.
-            Risoluzioni.AncoraDiNavigazione.Filtro = "";
+            Services.Risoluzioni.AncoraDiNavigazione.Filtro = "";
             vm.Filtro = ancora;
         };
         Unloaded += (_, __) => vm.ChiudiPrimaDopo();
