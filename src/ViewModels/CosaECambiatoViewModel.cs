@@ -431,7 +431,7 @@ public class CosaECambiatoViewModel : ObservableObject
     private string _azioneTesto = "";
 
     /// <summary>La pagina dove si guarda una voce del confronto, e il suo nome.</summary>
-    public static (string, string) DoveSiGuarda(string chiave)
+    public static (string pagina, string nome) DoveSiGuarda(string chiave)
     {
         switch (chiave)
         {
