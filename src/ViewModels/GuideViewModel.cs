@@ -319,8 +319,8 @@ namespace BraleTra.ViewModels
             // If the restore point failed, the user must explicitly accept going on without it;
             // cancelling here stops before anything is launched.
             if (!puntoOk
-                && !DangerGate.Confirm(voce.EtichettaEsecuzione, DangerGate.TestoSenzaPunto(DangerGate.UltimoMotivoPuntoNonCreato ?? ""), detail: true,
-                    confirmText: Loc.T("Continua senza punto di ripristino", "Continue without a restore point"), Loc.T("Annulla", "Cancel")))
+                && !DangerGate.Confirm(voce.EtichettaEsecuzione, DangerGate.TestoSenzaPunto(DangerGate.UltimoMotivoPuntoNonCreato ?? ""), true,
+                    Loc.T("Continua senza punto di ripristino", "Continue without a restore point"), Loc.T("Annulla", "Cancel")))
             {
                 voce.Stato = Loc.T("Operazione annullata: il punto di ripristino non si è potuto creare.", "Operation canceled: the restore point couldn't be created.");
                 return;
@@ -347,7 +347,7 @@ namespace BraleTra.ViewModels
                 dettaglio += "\n\n" + DangerGate.FraseDelPuntoPrima(Loc.T(
                     "Prima di cominciare viene creato un punto di ripristino, cioè una fotografia del sistema a cui tornare se qualcosa andasse storto.",
                     "Before starting, a restore point is created: a snapshot of the system to go back to if anything goes wrong."));
-            return DangerGate.Confirm(voce.EtichettaEsecuzione, dettaglio, detail: true, confirmText: voce.EtichettaEsecuzione, Loc.T("Annulla", "Cancel"));
+            return DangerGate.Confirm(voce.EtichettaEsecuzione, dettaglio, true, voce.EtichettaEsecuzione, Loc.T("Annulla", "Cancel"));
         }
 
         private bool Avvia(AzioneGuida azione)

@@ -1528,7 +1528,7 @@ public class SettingsViewModel : ObservableObject
         if (!DangerGate.Confirm(
                 Loc.T("Cancellare il diario?", "Delete the history?"),
                 Loc.T("Vengono tolti i file di storico che BraleTra accumula giorno per giorno (misure, punteggio di salute, contatori dei dischi). Le impostazioni e i backup non vengono toccati. Lo storico non si può recuperare: riparte da zero e si riaccumula un giorno alla volta.", "This removes the history files BraleTra builds day by day (measurements, score, drive counters). Your settings and backups aren't touched. The history can't be recovered: it starts from zero and builds up again one day at a time."),
-                positivo: false, etichettaPositiva: Loc.T("Cancella il diario", "Delete the history")))
+                true, Loc.T("Cancella il diario", "Delete the history"), pericolo: true))
         {
             return;
         }
@@ -1553,7 +1553,7 @@ public class SettingsViewModel : ObservableObject
         if (!DangerGate.Confirm(
                 Loc.T("Riportare le impostazioni come appena installate?", "Reset settings to first install?"),
                 Loc.T("Tema, lingua, avvisi e consensi tornano ai valori predefiniti. Il diario e i backup non vengono toccati. Alcune modifiche si vedono del tutto alla prossima apertura dell'app.", "Theme, language, alerts and consents go back to their default values. The history and backups aren't touched. Some changes fully appear the next time you open the app."),
-                positivo: true, etichettaPositiva: Loc.T("Rimetti le impostazioni predefinite", "Restore default settings")))
+                true, Loc.T("Rimetti le impostazioni predefinite", "Restore default settings")))
         {
             return;
         }

@@ -284,7 +284,7 @@ namespace BraleTra.ViewModels
         }
 
         private static bool Chiedi(string titolo, string testo, string si) => DangerGate.Confirm(titolo, testo, true,
-            primaryText: si, secondaryText: Loc.T("Annulla", "Cancel"));
+            testoSi: si, testoNo: Loc.T("Annulla", "Cancel"));
 
         private bool _occupato, _preparoCodice, _codiceNonArrivato, _acceso;
         private string _messaggio = "", _codice = "", _indirizzo = "", _sas = "", _etichettaNuovo = "";
@@ -362,7 +362,7 @@ namespace BraleTra.ViewModels
             // Il consenso: cosa esce dal computer e che le azioni da remoto
             // restano spente finché non si accendono.
             if (!DangerGate.Confirm(Loc.T("Vedere questo computer dal telefono?", "See this computer from the phone?"), TestoConsenso, true,
-                                    primaryText: Loc.T("Accendi", "Turn on"), secondaryText: Loc.T("Non ora", "Not now")))
+                                    testoSi: Loc.T("Accendi", "Turn on"), testoNo: Loc.T("Non ora", "Not now")))
             {
                 // Reloading after a refusal puts the on/off toggle back to the stored state.
                 Rileggi();
@@ -383,7 +383,7 @@ namespace BraleTra.ViewModels
             if (!Acceso) return;
             if (!DangerGate.Confirm(Loc.T("Spegnere e cancellare tutto dal server?", "Turn off and delete everything from the server?"),
                                     Loc.T("I telefoni abbinati non vedranno più questo computer e non potranno più chiedere niente. Il server cancella subito tutto ciò che ha di questo computer. Il registro delle richieste resta qui.", "The paired phones will no longer see this computer and can no longer ask anything. The server deletes everything it has about this computer right away. The log of what arrived stays here."), true,
-                                    primaryText: Loc.T("Spegni e cancella", "Turn off and delete"), secondaryText: Loc.T("Annulla", "Cancel")))
+                                    testoSi: Loc.T("Spegni e cancella", "Turn off and delete"), testoNo: Loc.T("Annulla", "Cancel")))
             { Rileggi(); return; }
 
             await Lavora(async () =>
@@ -399,7 +399,7 @@ namespace BraleTra.ViewModels
 
         private static bool ChiediRiparazioni() => DangerGate.Confirm(Loc.T("Permettere le riparazioni dal telefono?", "Allow repairs from the phone?"),
             Loc.T("Dal telefono si potranno avviare le riparazioni sicure di BraleTra, quelle che si possono annullare. Partono subito, senza un'altra conferma qui sul computer, anche se nessuno è davanti allo schermo. Prima di toccare il sistema BraleTra crea un punto di ripristino quando la riparazione lo prevede: se non ci riesce, la riparazione non parte. Ogni riparazione si annulla anche dal telefono, e tutto finisce nel registro qui sotto.", "From the phone it will be possible to start BraleTra's safe repairs, the ones that can be undone. They start right away, with no further confirmation here on the computer, even if nobody is in front of the screen. Before touching the system BraleTra creates a restore point when the repair calls for one: if it can't, the repair doesn't start. Every repair can be undone from the phone too, and everything goes into the log below."), true,
-            primaryText: Loc.T("Permetti le riparazioni", "Allow repairs"), secondaryText: Loc.T("Annulla", "Cancel"));
+            testoSi: Loc.T("Permetti le riparazioni", "Allow repairs"), testoNo: Loc.T("Annulla", "Cancel"));
 
         // ------------------------------------------------------------ abbinamento
 
@@ -511,11 +511,11 @@ namespace BraleTra.ViewModels
 
         private async Task CambiaCodiceAsync()
         {
-            // typeToConfirm asks for a stronger confirmation, because every linked phone loses
+            // Not cancellable (the confirm word is typed) asks for a stronger confirmation, because every linked phone loses
             // access.
             if (!DangerGate.Confirm(Loc.T("Cambiare il codice univoco del PC?", "Change the PC's unique code?"),
-                                    Loc.T("Serve se il codice è finito in mani sbagliate. Il codice di adesso smette di valere e tutti i telefoni collegati vengono scollegati: per riaverli si abbinano di nuovo, con il codice nuovo. Statistiche e recensione passano al codice nuovo.", "Use it if the code ended up in the wrong hands. The current code stops working and every connected phone is disconnected: to get them back you pair them again, with the new code. Statistics and your review move to the new code."), true,
-                                    primaryText: Loc.T("Cambia codice", "Change code"), secondaryText: Loc.T("Annulla", "Cancel"), typeToConfirm: true))
+                                    Loc.T("Serve se il codice è finito in mani sbagliate. Il codice di adesso smette di valere e tutti i telefoni collegati vengono scollegati: per riaverli si abbinano di nuovo, con il codice nuovo. Statistiche e recensione passano al codice nuovo.", "Use it if the code ended up in the wrong hands. The current code stops working and every connected phone is disconnected: to get them back you pair them again, with the new code. Statistics and your review move to the new code."), false,
+                                    testoSi: Loc.T("Cambia codice", "Change code"), testoNo: Loc.T("Annulla", "Cancel")))
                 return;
             await Lavora(async () =>
             {
@@ -532,7 +532,7 @@ namespace BraleTra.ViewModels
             if (telefono is null) return;
             if (!DangerGate.Confirm(Loc.T("Scollegare “{0}”?", "Disconnect “{0}”?", telefono.Nome),
                                     Loc.T("Il telefono non vedrà più questo computer e non potrà più chiedere niente. Per riaverlo serve un abbinamento nuovo.", "The phone will no longer see this computer and can no longer ask anything. To get it back a new pairing is needed."), true,
-                                    primaryText: Loc.T("Scollega", "Disconnect"), secondaryText: Loc.T("Annulla", "Cancel")))
+                                    testoSi: Loc.T("Scollega", "Disconnect"), testoNo: Loc.T("Annulla", "Cancel")))
                 return;
             await Lavora(async () =>
             {

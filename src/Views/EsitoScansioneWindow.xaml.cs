@@ -319,7 +319,7 @@ public partial class EsitoScansioneWindow : Window
         if (!DangerGate.Confirm(
             Loc.T("Cancellare i file temporanei e le cache?", "Delete temporary files and caches?"),
             Loc.T("Vengono tolti solo i file temporanei e le cache, come nella pulizia normale. Il Cestino, la cronologia dei browser e i documenti non vengono toccati.", "Only temporary files and caches are removed, as in the normal cleanup. The Recycle Bin, browser history and documents aren't touched."),
-            warningCaption: true, confirmText: Loc.T("Cancella i file", "Delete the files"), cancelText: Loc.T("Annulla", "Cancel")))
+            true, testoSi: Loc.T("Cancella i file", "Delete the files"), testoNo: Loc.T("Annulla", "Cancel")))
             return;
 
         // All space rows still to do are cleaned in one pass, so they are marked busy together and
@@ -397,7 +397,7 @@ public partial class EsitoScansioneWindow : Window
         if (!DangerGate.Confirm(
             daFare.Count == 1 ? Loc.T("Applicare 1 ottimizzazione?", "Apply 1 optimization?") : Loc.T("Applicare {0} ottimizzazioni?", "Apply {0} optimizations?", daFare.Count),
             Loc.T("Sono modifiche di sistema reversibili: si annullano in qualsiasi momento dalla pagina Regolazioni di Windows.", "These are reversible system changes: they can be undone at any time from the Windows tweaks page."),
-            warningCaption: true, confirmText: Loc.T("Applica", "Apply"), cancelText: Loc.T("Annulla", "Cancel")))
+            true, testoSi: Loc.T("Applica", "Apply"), testoNo: Loc.T("Annulla", "Cancel")))
             return;
 
         voce.Stato = StatoVoce.InLavorazione;

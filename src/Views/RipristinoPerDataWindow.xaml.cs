@@ -291,12 +291,11 @@ namespace BraleTra.Views
                 // files.
                 if (piano.Mancanti > 0 && !DangerGate.Confirm(
                         Loc.T("Rimettere i file al loro posto?", "Put the files back in place?"),
-                        RipristinoPerData.FraseAnteprimaAlPosto(piano), useToggle: true,
-                        yesLabel: Loc.T("Rimetti", "Restore"),
-                        noLabel: "",
-                        showWarningIcon: false,
-                        toggleOnByDefault: false,
-                        toggleLabel: Loc.T("Com'erano al backup di {0}", "As they were in the backup of {0}", giorno)))
+                        RipristinoPerData.FraseAnteprimaAlPosto(piano), true,
+                        testoSi: Loc.T("Rimetti", "Restore"),
+                        testoNo: "",
+                        nienteAllarme: true,
+                        sottotitolo: Loc.T("Com'erano al backup di {0}", "As they were in the backup of {0}", giorno)))
                     return;
                 // Changed files are replaced only on an explicit yes; declining still lets the
                 // missing ones be put back.
@@ -304,12 +303,11 @@ namespace BraleTra.Views
                     Loc.N(piano.Diversi,
                         "Sostituire anche il file cambiato?", "Sostituire anche i {0} file cambiati?",
                         "Replace the changed file too?", "Replace the {0} changed files too?"),
-                    RipristinoPerData.FraseSostituire(piano, sostituiti), useToggle: true,
-                    yesLabel: Loc.T("Sostituisci", "Replace"),
-                    noLabel: Loc.T("Lascia come sono", "Leave them as they are"),
-                    showWarningIcon: false,
-                    toggleOnByDefault: false,
-                    toggleLabel: Loc.T("Com'erano al backup di {0}", "As they were in the backup of {0}", giorno));
+                    RipristinoPerData.FraseSostituire(piano, sostituiti), true,
+                    testoSi: Loc.T("Sostituisci", "Replace"),
+                    testoNo: Loc.T("Lascia come sono", "Leave them as they are"),
+                    nienteAllarme: true,
+                    sottotitolo: Loc.T("Com'erano al backup di {0}", "As they were in the backup of {0}", giorno));
                 // With nothing missing and replacement declined there is no work left, so the
                 // restore is not started.
                 if (piano.Mancanti == 0 && !sostituisci)

@@ -133,8 +133,8 @@ public partial class SettingsPage : Page
             Loc.T("Il programma viene disinstallato da Windows. Subito dopo si sceglie se tenere o cancellare i dati salvati su questo computer.",
                 "The program is removed from Windows. Right after, you choose whether to keep or delete the data saved on this computer."),
             true, false,
-            primaryText: Loc.T("Disinstalla BraleTra", "Uninstall BraleTra"),
-            secondaryText: Loc.T("Annulla", "Cancel")) { Owner = owner };
+            testoSi: Loc.T("Disinstalla BraleTra", "Uninstall BraleTra"),
+            testoNo: Loc.T("Annulla", "Cancel")) { Owner = owner };
         // Closing or cancelling the first dialog ends the uninstall before anything else is asked.
         if (scelta.ShowDialog() != true) return;
 
@@ -143,9 +143,9 @@ public partial class SettingsPage : Page
             Loc.T("I dati sono il diario del computer (le misure raccolte giorno per giorno), le impostazioni e i report salvati. Tenendoli, una reinstallazione futura riparte da dove era rimasta.",
                 "The data is the computer’s history (the measurements collected day by day), the settings and the saved reports. If you keep them, a future reinstall picks up where it left off."),
             false, false,
-            primaryText: Loc.T("Cancella anche i dati", "Delete the data too"),
-            secondaryText: Loc.T("Annulla", "Cancel"),
-            tertiaryText: Loc.T("Tieni i dati", "Keep the data"),
+            testoSi: Loc.T("Cancella anche i dati", "Delete the data too"),
+            testoNo: Loc.T("Annulla", "Cancel"),
+            testoTerzo: Loc.T("Tieni i dati", "Keep the data"),
             nota: Loc.T("Non si può annullare: i dati cancellati non si recuperano.",
                 "It can't be undone: deleted data can't be recovered.")) { Owner = owner };
         var detto = cancellaDati.ShowDialog();
