@@ -24,8 +24,9 @@ public static class AppIndex
     public static IEnumerable<IndexEntry> VisibiliPer(bool esperto) => Tutte.Where(e => esperto || !e.SoloEsperto);
 
     /// <summary>
-    /// Le funzioni che hanno ogni parola cercata nel nome, nel posto o nelle loro parole (senza
-    /// accenti né maiuscole), prima quelle col nome che la contiene; al più <paramref name="quante"/>.
+    /// Le funzioni che hanno ogni parola cercata (o la sua radice) nel nome, nel posto o nelle loro
+    /// parole, senza accenti né maiuscole; prima quelle col nome che la contiene; al più
+    /// <paramref name="quante"/>.
     /// </summary>
     public static IEnumerable<IndexEntry> Cerca(string filtro, bool esperto, int quante)
     {
@@ -36,7 +37,9 @@ public static class AppIndex
             .Select(e => (Voce: e, Nome: Testo.Normalizza(e.TitleIt + " " + e.TitleEn),
                 Tutto: Testo.Normalizza(string.Join(" ", e.TitleIt, e.TitleEn, e.SezioneIt, e.SezioneEn,
                     e.DoveIt, e.DoveEn, e.Parole))))
-            .Where(x => parole.All(p => x.Tutto.Contains(p, StringComparison.Ordinal)))
+            .Where(x => parole.All(p => x.Tutto.Contains(p, StringComparison.Ordinal)
+                // Le parole delle schermate sono radici: «virtual» vale per «virtuale».
+                || x.Tutto.Split(' ').Any(r => r.Length >= 4 && p.StartsWith(r, StringComparison.Ordinal))))
             .OrderBy(x => x.Nome.Contains(cercato, StringComparison.Ordinal) ? 0 : 1)
             .Select(x => x.Voce)
             .Take(quante)
