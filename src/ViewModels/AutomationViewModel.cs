@@ -25,7 +25,7 @@ public sealed class AutomationItem : ObservableObject
 
     /// <summary>Elenco orari per il menu a tendina (00:00 … 23:00).</summary>
     public string[] Orari { get; } = Enumerable.Range(0, 24)
-        .Select(h => Loc.T("alle {0}", "at {0}", Loc.Orario(h))).ToArray();
+        .Select(h => Loc.T("alle {0}", "at {0}", Loc.Orario(h, 0))).ToArray();
 
     /// <summary>Elenco frequenze per il menu a tendina.</summary>
     public string[] Frequenze { get; } = new[] { Loc.T("Ogni giorno", "Every day"), Loc.T("Ogni domenica", "Every Sunday") };

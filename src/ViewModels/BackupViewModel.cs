@@ -1213,7 +1213,7 @@ public class BackupViewModel : ObservableObject, IDisposable
     /// Apre la domanda solo se togliere una cosa è davvero possibile: senza disco locale, o già al minimo,
     /// non c'è da avvisare nessuno e sarebbe un rumore in più a ogni giro.
     /// </summary>
-    public (string titolo, string testo, string chiudi)? DomandaPerTogliere()
+    public (string Titolo, string Corpo, string Nota)? DomandaPerTogliere()
     {
         // Returns null when nothing can be removed, so no question is shown when the destination
         // is on the network or there is only one version.

@@ -159,7 +159,7 @@ public sealed class CosaCresceViewModel : ObservableObject
             // Other screens are asked to remeasure only when something was actually freed. A
             // cleanup already in progress counts as nothing done here.
             if (!esito.GiaInCorso && (esito.BytesFreed > 0 || esito.FilesDeleted > 0))
-                Risoluzioni.CureEventi.Rimisura("spazio");
+                Services.Risoluzioni.CureEventi.Rimisura("spazio");
             // Rereading after the cleanup rebuilds the list through MostraTemporanei, so the rows
             // still there get fresh handlers and the removed ones lose theirs.
             var rilette = await Task.Run(() => _temporanei.Leggi());
@@ -171,30 +171,30 @@ public sealed class CosaCresceViewModel : ObservableObject
 
     /// <summary>Gli elenchi si possono riordinare, e l'ordine sopravvive ai re-render e al riavvio (♥001644).</summary>
     public OrdineElenco OrdineCartelle => _ordineCartelle ??= Crea("spazio-cresce-cartelle", Cartelle, "cresciuti", o => (o as CartellaCheCresce)?.Nome,
-        ColonnaOrdine.Di<CartellaCheCresce>("cresciuti", "Quanto è cresciuta", "How much it grew", x => x.ByteCresciuti, dalGrandeAlPiccolo: true),
-        ColonnaOrdine.Di<CartellaCheCresce>("oggi", "Quanto pesa oggi", "Size today", x => x.ByteOggi, dalGrandeAlPiccolo: true),
+        ColonnaOrdine.Di<CartellaCheCresce>("cresciuti", "Quanto è cresciuta", "How much it grew", x => x.ByteCresciuti, partePerDecrescente: true),
+        ColonnaOrdine.Di<CartellaCheCresce>("oggi", "Quanto pesa oggi", "Size today", x => x.ByteOggi, partePerDecrescente: true),
         ColonnaOrdine.Di<CartellaCheCresce>("nome", "Nome", "Name", x => x.Nome));
     private OrdineElenco _ordineCartelle;
 
     public OrdineElenco OrdineMacchine => _ordineMacchine ??= Crea("spazio-cresce-macchine", Macchine, "dimensione", o => (o as MacchinaConIstantanee)?.Nome,
-        ColonnaOrdine.Di<MacchinaConIstantanee>("dimensione", "Dimensione", "Size", x => x.Byte, dalGrandeAlPiccolo: true),
-        ColonnaOrdine.Di<MacchinaConIstantanee>("istantanee", "Quante istantanee", "How many checkpoints", x => x.Istantanee, dalGrandeAlPiccolo: true),
+        ColonnaOrdine.Di<MacchinaConIstantanee>("dimensione", "Dimensione", "Size", x => x.Byte, partePerDecrescente: true),
+        ColonnaOrdine.Di<MacchinaConIstantanee>("istantanee", "Quante istantanee", "How many checkpoints", x => x.Istantanee, partePerDecrescente: true),
         ColonnaOrdine.Di<MacchinaConIstantanee>("nome", "Nome", "Name", x => x.Nome));
     private OrdineElenco _ordineMacchine;
 
     /// <summary>Di default l'ordine di BraleTra, per ramo, cioè quello in cui arrivano da Hyper-V.</summary>
     public OrdineElenco OrdineIstantanee => _ordineIstantanee ??= Crea("spazio-cresce-istantanee", Istantanee, "braletra", o => (o as IstantaneaHyperV)?.Nome,
         ColonnaOrdine.Di<IstantaneaHyperV>("braletra", "Ordine di BraleTra (per ramo)", "BraleTra order (by branch)", x => Istantanee.IndexOf(x)),
-        ColonnaOrdine.Di<IstantaneaHyperV>("dimensione", "Dimensione", "Size", x => x.Byte, dalGrandeAlPiccolo: true),
-        ColonnaOrdine.Di<IstantaneaHyperV>("data", "Data", "Date", x => x.Creata, dalGrandeAlPiccolo: true),
+        ColonnaOrdine.Di<IstantaneaHyperV>("dimensione", "Dimensione", "Size", x => x.Byte, partePerDecrescente: true),
+        ColonnaOrdine.Di<IstantaneaHyperV>("data", "Data", "Date", x => x.Creata, partePerDecrescente: true),
         ColonnaOrdine.Di<IstantaneaHyperV>("nome", "Nome", "Name", x => x.Nome),
         ColonnaOrdine.Di<IstantaneaHyperV>("macchina", "Macchina", "Machine", x => x.NomeMacchina));
     private OrdineElenco _ordineIstantanee;
 
     /// <summary>Le spunte restano fuori dall'ordine: cambiare ordine non deve deselezionare.</summary>
     public OrdineElenco OrdineTemporanei => _ordineTemporanei ??= Crea("spazio-cresce-temporanei", Temporanei, "dimensione", o => (o as GrandeNeiTemporanei)?.Nome,
-        ColonnaOrdine.Di<GrandeNeiTemporanei>("dimensione", "Dimensione", "Size", x => x.Byte, dalGrandeAlPiccolo: true),
-        ColonnaOrdine.Di<GrandeNeiTemporanei>("data", "Ultima modifica", "Last modified", x => x.UltimaUtc, dalGrandeAlPiccolo: true),
+        ColonnaOrdine.Di<GrandeNeiTemporanei>("dimensione", "Dimensione", "Size", x => x.Byte, partePerDecrescente: true),
+        ColonnaOrdine.Di<GrandeNeiTemporanei>("data", "Ultima modifica", "Last modified", x => x.UltimaUtc, partePerDecrescente: true),
         ColonnaOrdine.Di<GrandeNeiTemporanei>("nome", "Nome", "Name", x => x.Nome));
     private OrdineElenco _ordineTemporanei;
 
@@ -294,7 +294,7 @@ public sealed class CosaCresceViewModel : ObservableObject
                 trovate = new List<CartellaCheCresce>();
                 Cartelle.Clear();
                 OnPropertyChanged(nameof(HaCartelle));
-                FraseCartelle = CartelleCheCrescono.Frase(0, 0, misurate: false) + " "
+                FraseCartelle = CartelleCheCrescono.Frase(0, 0, misurataOggi: false) + " "
                               + Loc.T("Premi “Misura adesso” (fino a 20 secondi).", "Press “Measure now” (up to 20 seconds).");
                 NotaCartelle = "";
                 return;
@@ -308,7 +308,7 @@ public sealed class CosaCresceViewModel : ObservableObject
             Cartelle.Clear();
             foreach (var c in trovate) Cartelle.Add(c);
             OnPropertyChanged(nameof(HaCartelle));
-            FraseCartelle = CartelleCheCrescono.Frase(giorni, trovate.Count, misurate: true);
+            FraseCartelle = CartelleCheCrescono.Frase(giorni, trovate.Count, misurataOggi: true);
             // The note stays empty for a cached comparison, because lettura is still null there.
             NotaCartelle = lettura is { NonMisurate.Count: > 0 }
                 ? Loc.N(lettura.NonMisurate.Count,
@@ -473,7 +473,7 @@ public sealed class CosaCresceViewModel : ObservableObject
             if (!ok) BraleTra.Services.Log.Warn("hyperv", "rimozione delle istantanee scelte non riuscita del tutto: " + (string.IsNullOrWhiteSpace(messaggio) ? "?" : messaggio));
             // The remeasure follows what was actually removed, even when the overall result
             // failed.
-            if (tolte > 0) Risoluzioni.CureEventi.Rimisura("spazio");
+            if (tolte > 0) Services.Risoluzioni.CureEventi.Rimisura("spazio");
             // The list is always reread after an attempt, so the rows show what Hyper-V really
             // kept.
             var rilette = await Task.Run(() => _hyperV.Leggi());
@@ -573,7 +573,7 @@ public sealed class CosaCresceViewModel : ObservableObject
                 : Loc.T("Non riuscito: Hyper-V non ha accettato la richiesta e le istantanee sono rimaste. Si possono togliere anche da Gestione Hyper-V; il dettaglio è nel registro di BraleTra.",
                         "Failed: Hyper-V didn't accept the request and the checkpoints are still there. They can also be removed in Hyper-V Manager; the detail is in the BraleTra log.");
             if (!ok) BraleTra.Services.Log.Warn("hyperv", "rimozione delle istantanee di " + m.Id + " non riuscita: " + (string.IsNullOrWhiteSpace(messaggio) ? "?" : messaggio));
-            else Risoluzioni.CureEventi.Rimisura("spazio");
+            else Services.Risoluzioni.CureEventi.Rimisura("spazio");
             var rilette = await Task.Run(() => _hyperV.Leggi());
             MostraHyperV(rilette);
         }

@@ -295,7 +295,7 @@ namespace BraleTra.ViewModels
                         System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() => voce.Stato = riga)));
                     // A cancelled resolution gets the same fixed message as the other paths;
                     // otherwise the engine's own text is shown.
-                    voce.Stato = (esito.Stato == EsitoRisoluzione.Annullato) ? Loc.T("Operazione annullata.", "Operation canceled.") : esito.Testo;
+                    voce.Stato = (esito.Stato == StatoEsito.Annullata) ? Loc.T("Operazione annullata.", "Operation canceled.") : esito.Testo;
                 }
                 finally
                 {

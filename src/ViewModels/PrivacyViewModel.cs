@@ -94,16 +94,16 @@ public sealed class PrivacyViewModel : ObservableObject
                     x => x.Gruppo.Consigliata ? 0 : 1),
                 ColonnaOrdine.Di<RigaPrivacy>("adesso", "Stato (prima da applicare)", "Status (to apply first)",
                     x => x.Fatta ? 2 : (x.GiaCosi > 0 ? 1 : 0)),
-            }, postoDefault: "consiglio", chiaveLocale: o => (o as RigaPrivacy)?.Nome);
+            }, predefinita: "consiglio", spareggio: o => (o as RigaPrivacy)?.Nome);
         // Ordine is bound to Righe once here; CaricaAsync only clears and refills the same
         // collection, so that binding stays valid.
         Ordine.Applica(Righe);
         OrdineCronologia = new OrdineElenco("i-tuoi-dati-cronologia",
             new[]
             {
-                ColonnaOrdine.Di<RigaLotto>("data", "Data", "Date", x => x.Lotto.Quando, inversoDiDefault: true),
-                ColonnaOrdine.Di<RigaLotto>("voci", "Quante voci", "How many items", x => x.Lotto.Gruppi.Count, inversoDiDefault: true),
-            }, postoDefault: "data", chiaveLocale: o => (o as RigaLotto)?.Lotto.Quando);
+                ColonnaOrdine.Di<RigaLotto>("data", "Data", "Date", x => x.Lotto.Quando, partePerDecrescente: true),
+                ColonnaOrdine.Di<RigaLotto>("voci", "Quante voci", "How many items", x => x.Lotto.Gruppi.Count, partePerDecrescente: true),
+            }, predefinita: "data", spareggio: o => (o as RigaLotto)?.Lotto.Quando);
         OrdineCronologia.Applica(Cronologia);
         // The orderings are created before the service is assigned; they use only the collections,
         // not the service.

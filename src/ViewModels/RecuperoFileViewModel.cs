@@ -598,7 +598,7 @@ public sealed class RecuperoFileViewModel : ObservableObject, IDisposable
             // FiltriRisultati.Confronta, not through the columns.
             colonne.Add(new ColonnaOrdine(chiave, nome, notaPerChiSente, _ => null, numerica));
         }
-        var ordine = new OrdineElenco("recupero-file", colonne, criterioIniziale: "recuperabilita");
+        var ordine = new OrdineElenco("recupero-file", colonne, predefinita: "recuperabilita");
         ordine.Cambiato += (_, __) => DopoCambioOrdine();
         return ordine;
     }

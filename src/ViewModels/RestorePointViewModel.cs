@@ -156,7 +156,7 @@ public class RestorePointViewModel : ObservableObject
                 // this field to decide whether to go on and create the point.
                 _statoProtezione      = RestorePointService.StatoProtezione.Attiva;
                 Toast.Show(Loc.T("Protezione sistema accesa.", "System Protection is on."), ToastKind.Success);
-                CureEventi.Rimisura();
+                CureEventi.Rimisura("");
             }
         }
         catch (Exception ex) { StatusText = MessaggioDiErrore.PerLUtente("ripristino", "l'accensione della Protezione sistema", ex); }
@@ -303,7 +303,7 @@ public class RestorePointViewModel : ObservableObject
             ColonnaOrdine.Di<RestorePoint>("descrizione", "Descrizione", "Description", x => x.Description, false),
             ColonnaOrdine.Di<RestorePoint>("creatoda", "Creato da", "Created by", x => x.CreatoDa, false),
             ColonnaOrdine.Di<RestorePoint>("data", "Data", "Date", x => x.CreationTime, true),
-        }, "data", o => (o as RestorePoint)?.Description, discendente: true);
+        }, "data", o => (o as RestorePoint)?.Description);
         // Sorting is hooked up before any point is loaded.
         Ordine.Applica(Points);
         _service = service;
@@ -766,7 +766,7 @@ public class RestorePointViewModel : ObservableObject
                 // The message is held for thirty seconds, so later reloads don't wipe it right
                 // away.
                 TieniLEsito();
-                CureEventi.Rimisura();
+                CureEventi.Rimisura("");
                 Toast.ShowConPagina(Loc.T("Punto di ripristino creato", "Restore point created"),
                     Loc.T("Se qualcosa non funziona, da qui si torna a com'è il computer adesso.", "If something goes wrong, you can go back to how the computer is now."),
                     ToastKind.Success, Loc.T("Vedi i punti", "See the points"), typeof(Views.RestorePointPage));

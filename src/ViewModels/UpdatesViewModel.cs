@@ -730,7 +730,7 @@ public class UpdatesViewModel : ObservableObject, IDisposable
         {
             var n = _service?.UltimeNote ?? (0, 0, 0);
             // With no note from the service, all counts are zero and the plain sentence is used.
-            return n.bloccati + n.aParte <= 0
+            return n.aChiesti + n.inCima <= 0
                 ? Helpers.Loc.T("Nessun programma installato ha una versione più recente. Windows e i driver hanno le loro schede qui sopra.",
                     "No installed program has a newer version. Windows and drivers have their cards above.")
                 : Helpers.Loc.T("Nessun programma da aggiornare adesso: quelli con una versione nuova sono spiegati qui sotto. Windows e i driver hanno le loro schede qui sopra.",
@@ -744,7 +744,7 @@ public class UpdatesViewModel : ObservableObject, IDisposable
     private void AggiornaLaNota()
     {
         var n = _service?.UltimeNote ?? (0, 0, 0);
-        NotaProgrammi = FraseDelleNote(n.senzaVersione, n.bloccati, n.aParte);
+        NotaProgrammi = FraseDelleNote(n.gia, n.aChiesti, n.inCima);
         OnPropertyChanged(nameof(SpiegazioneTuttoAggiornato));
     }
 

@@ -275,7 +275,7 @@ public partial class EsitoScansioneWindow : Window
             var esito = await cura.Applica(r, riga => Dispatcher.BeginInvoke(() => { voce.Dettaglio = riga; voce.Cambiata(nameof(voce.Dettaglio)); }));
             // A refused resolution puts the row back to "to do" without touching detail or
             // outcome, so the button shows again.
-            if (esito.Stato == StatoEsito.Rifiutata) { voce.Stato = StatoVoce.DaFare; return; }
+            if (esito.Stato == StatoEsito.Annullata) { voce.Stato = StatoVoce.DaFare; return; }
             // The live progress lines are only temporary: the detail goes back to its earlier text
             // once the resolution ends.
             voce.Dettaglio = dettaglioPrima; voce.Cambiata(nameof(voce.Dettaglio));

@@ -29,7 +29,7 @@ public sealed class NovitaWindow : System.Windows.Window
             Loc.T("Le novità di BraleTra", "What's new in BraleTra"),
             Loc.T("BraleTra {0}",
                 "BraleTra {0}", AppUpdateService.CurrentVersionText ?? "9.0"),
-            icona: "Tf.Finestra.Icona.Info",
+            stileIcona: "Tf.Finestra.Icona.Info", icona: Wpf.Ui.Controls.SymbolRegular.Info24,
             larghezza: 600);
         cornice.Chiudi.Click += (_, _) => Chiudi(false);
 

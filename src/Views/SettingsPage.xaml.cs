@@ -98,9 +98,9 @@ public partial class SettingsPage : Page
             try
             {
                 BraleTra.Helpers.Animazioni.Breve(
-                    schede[quale].Scheda, UIElement.OpacityProperty, from: 0, to: 1,
+                    schede[quale].Scheda, UIElement.OpacityProperty, da: 0, a: 1,
                     durata: PagineAschede.CambioDiScheda,
-                    ease: new CubicEase { EasingMode = EasingMode.EaseOut });
+                    andamento: new CubicEase { EasingMode = EasingMode.EaseOut });
             }
             catch (InvalidOperationException) { }
         }
