@@ -1,10 +1,14 @@
 using System.Diagnostics;
+using System.IO;
 using BraleTra.Helpers;
 
 namespace BraleTra.Services;
 
 public static class ProcessRunner
 {
+    /// <summary>Quanto si aspetta un programma quando chi lo chiama non dice altro: un minuto.</summary>
+    public const int TempoMassimoDiSerie = 60_000;
+
     /// <summary>
     /// Filo grafico osservato: riceve il nome di ogni programma esterno
     /// aspettato sul filo grafico. Finché è nullo non costa nulla.
@@ -133,16 +137,11 @@ public static class ProcessRunner
     /// massimo: false = abbattilo (con gli eventuali processi-figlio);
     /// true = staccati e lascia che finisca da solo, poi raccoglilo.</param>
     /// <param name="outputEncoding">Codifica dell'output (es. OEM per cmd in italiano).</param>
-    public static ProcessResult Run(string exe, string[] args, int timeoutMs, bool elevate = false,
-                                    System.Text.Encoding? outputEncoding = null)
-        => Run(exe, args, timeoutMs, elevate, outputEncoding, lasciaFinire: false);
-
-    /// <summary>
-    /// Call this overload directly when lasciaFinire is needed; the short overload always passes
-    /// false.
-    /// </summary>
-    public static ProcessResult Run(string exe, string[] args, int timeoutMs, bool elevate,
-                                    System.Text.Encoding? outputEncoding, bool lasciaFinire)
+    /// <param name="redirectStdout">false: l'output non serve e non si legge (StdOut resta vuoto);
+    /// gli errori si leggono comunque.</param>
+    public static ProcessResult Run(string exe, string[] args, int timeoutMs = TempoMassimoDiSerie, bool elevate = false,
+                                    System.Text.Encoding? outputEncoding = null, bool lasciaFinire = false,
+                                    bool redirectStdout = true)
     {
         // Filo grafico osservato: se siamo sul filo grafico, lo segnaliamo.
         if (FiloGrafico.SonoQui) SulFiloGrafico(exe);
@@ -168,11 +167,11 @@ public static class ProcessRunner
             {
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
-                psi.RedirectStandardOutput = true;
+                psi.RedirectStandardOutput = redirectStdout;
                 psi.RedirectStandardError = true;
                 if (outputEncoding != null)
                 {
-                    psi.StandardOutputEncoding = outputEncoding;
+                    if (redirectStdout) psi.StandardOutputEncoding = outputEncoding;
                     psi.StandardErrorEncoding = outputEncoding;
                 }
             }
@@ -204,7 +203,7 @@ public static class ProcessRunner
 
             // Both streams are drained concurrently before waiting: reading them one after the
             // other can deadlock once a full pipe blocks the child.
-            var readOut = p.StandardOutput.ReadToEndAsync();
+            var readOut = redirectStdout ? p.StandardOutput.ReadToEndAsync() : Task.FromResult("");
             var readErr = p.StandardError.ReadToEndAsync();
 
             if (!p.WaitForExit(timeoutMs))
