@@ -336,7 +336,7 @@ public sealed class AttrezziVeri : IAttrezzi
             if (errori >= 0) m.ErroriQuanti = errori;
         }
         if (sensori.HasFlag(Misure.Sospetti) || sensori.HasFlag(Misure.Accensione))
-            m.ProgrammiAllAvvio = _avvio.GetStartupItems().Where(i => i.IsEnabled).Select(i => i.NomeDaMostrare).ToList();
+            m.ProgrammiAllAvvio = _avvio.GetStartupItems().Select(i => i.NomeVisibile).ToList();
         return m;
     }
 
@@ -611,11 +611,11 @@ public sealed class AttrezziVeri : IAttrezzi
 
     public (int Totale, int Abilitati) ContoAvvio()
     {
-        try { return (_avvio.GetStartupItems().Count, _avvio.QuantiPartonoConWindows()); }
+        try { return (_avvio.TutteLeVoci().Count, _avvio.QuantiPartonoConWindows()); }
         catch { return (-1, -1); }
     }
 
-    public List<string>? LeggiAvvio() => _avvio.GetStartupItems().Select(i => i.NomeDaMostrare).ToList();
+    public List<string>? LeggiAvvio() => _avvio.GetStartupItems().Select(i => i.NomeVisibile).ToList();
 
     public ProfiloEnergia? LeggiProfiloEnergia()
     {
