@@ -367,7 +367,7 @@ public static class DopoIlRiavvio
     /// storico di Windows Update, la riparazione dei file in sospeso, l'ultimo
     /// resoconto di chkdsk e il dirty bit dell'unità di Windows.</summary>
     public static LettureDopoIlRiavvio LeggiDavvero(
-        Func<string, DiagnosiGuaio?> diagnosi,
+        Func<string, DiagnosiGuaio?>? diagnosi = null,
         Func<string, EsitoDopoIlRiavvio?>? lavoro = null)
     {
         // Adesso and UltimoAvvio share one clock read moment closely enough for the day

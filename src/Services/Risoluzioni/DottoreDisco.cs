@@ -17,6 +17,8 @@ public sealed class UltimiContatoriDisco
     public long? InAttesa { get; set; }
     public long? NonCorreggibili { get; set; }
     public long? NonLeggibili { get; set; }
+    /// <summary>Quanti dei quattro contatori sono sopra zero.</summary>
+    public int QuantiSopraZero => new[] { Riallocati, InAttesa, NonCorreggibili, NonLeggibili }.Count(x => x > 0);
 }
 
 /// <summary>

@@ -16,6 +16,8 @@ public sealed class FattiWifi
     public int Canale { get; set; }
     /// <summary>La velocità del collegamento con il router; 0 se non letta.</summary>
     public int VelocitaMbps { get; set; }
+    /// <summary>Il risparmio energetico della scheda; null se non letto.</summary>
+    public EnergiaWifi? Energia { get; set; }
 }
 
 /// <summary>Una volta in cui il Wi-Fi si è staccato da solo.</summary>
@@ -25,16 +27,20 @@ public sealed class CadutaWifi
     public string Motivo { get; set; } = "";
 }
 
-/// <summary>Il risparmio energetico della scheda Wi-Fi: come lo si legge, per poterlo rimettere.</summary>
+/// <summary>Il risparmio energetico della scheda Wi-Fi: com'è, e i valori per poterlo rimettere.</summary>
 public sealed class EnergiaWifi
 {
+    public bool Letta { get; set; }
+    /// <summary>Windows può spegnere la scheda per risparmiare energia (Gestione dispositivi).</summary>
+    public bool SpegnimentoConsentito { get; set; }
+    /// <summary>Il piano energetico fa risparmiare la scheda wireless.</summary>
+    public bool PianoRisparmia { get; set; }
     /// <summary>La chiave della scheda nella classe delle schede di rete.</summary>
     public string ChiaveClasse { get; set; } = "";
-    /// <summary>PnPCapabilities della scheda (“Consenti al computer di spegnere il dispositivo”); null se non c'è.</summary>
+    /// <summary>PnPCapabilities della scheda; null se il valore non c'è.</summary>
     public int? Pnp { get; set; }
-    /// <summary>Il piano energetico in uso.</summary>
+    /// <summary>Il piano energetico in uso e il suo risparmio della scheda wireless, a corrente e a batteria.</summary>
     public string Piano { get; set; } = "";
-    /// <summary>Il risparmio della scheda wireless nel piano, a corrente e a batteria.</summary>
-    public int CorrenteAlternata { get; set; }
-    public int CorrenteContinua { get; set; }
+    public int RisparmioCa { get; set; }
+    public int RisparmioCc { get; set; }
 }

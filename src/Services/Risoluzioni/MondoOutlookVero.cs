@@ -35,7 +35,7 @@ public sealed class MondoOutlookVero : IMondoOutlook
         f.InEsecuzione = OutlookAperto() == false ? false : true;
 
         // Dal registro Application: i crash (1000) e i blocchi (1002) di Outlook.
-        const string giorni = "TimeCreated[timediff(@SystemTime) <= " + EventiPerIDottori.Ms(30) + "]";
+        string giorni = "TimeCreated[timediff(@SystemTime) <= " + EventiPerIDottori.Ms(30) + "]";
         try
         {
             EventiPerIDottori.Leggi("Application",

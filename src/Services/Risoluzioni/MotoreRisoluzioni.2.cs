@@ -141,7 +141,7 @@ namespace BraleTra.Services.Risoluzioni
             // already given back to the user.
             lavoro.ContinueWith(_ =>
             {
-                _ancoraAlLavoro.TryRemove(chiave, out _);
+                _ancoraAlLavoro.TryRemove(chiave, out var _);
                 Log.Info("risoluzioni", chiave + ": finita dopo il tempo massimo");
                 try { CureEventi.Segnala(chiave, lavoro.IsCompletedSuccessfully, false); }
                 catch (Exception ex) { Log.Warn("risoluzioni", "dopo il tempo massimo: " + ex.Message); }

@@ -340,9 +340,10 @@ public sealed class RiparazioneDiEmergenza
             var nomePasso = "emergenza:" + Guid.NewGuid().ToString("N");
             _registro.PassoInCorso = nomePasso;
             EsitoRisoluzione esito;
-            // autoVerifica asks the engine to read the result again after the fix. An exception
-            // does not stop the loop: the step is recorded as failed and the next one runs.
-            try { esito = await _motore.Applica(passo.Risoluzione, avanzamento, autoVerifica: true); }
+            // The plan was confirmed, and its restore point made, once for all the steps; the
+            // engine still reads the result again after each fix. An exception does not stop the
+            // loop: the step is recorded as failed and the next one runs.
+            try { esito = await _motore.Applica(passo.Risoluzione, avanzamento, giaConfermata: true); }
             catch (Exception ex)
             {
                 esito = new EsitoRisoluzione

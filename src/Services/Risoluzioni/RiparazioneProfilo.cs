@@ -10,6 +10,8 @@ public enum EsitoPianoProfilo
     /// <summary>Qualcosa non va, ma non c'è una riparazione sicura da scrivere.</summary>
     NonSicuro,
     DaRiparare,
+    /// <summary>Names some callers use for APosto: the profile is already right.</summary>
+    Corretto = APosto, Segnalazione = APosto,
 }
 
 /// <summary>Una voce del profilo nel registro, com'è stata letta.</summary>

@@ -1,0 +1,71 @@
+using BraleTra.Services.Risoluzioni;
+using Xunit;
+
+namespace BraleTra.Tests.Risoluzioni;
+
+public class CuraServiziTests
+{
+    [Fact]
+    public void RiattivaRimetteLAvvioDiWindowsEAnnullaLoRiportaComEra()
+    {
+        var windows = new ServiziFinti().Con("Spooler", StatoServizio.Fermo, TipoAvvio.Disabilitato);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+
+        var esito = cure.Riattiva("Spooler");
+
+        Assert.True(esito.Riuscita);
+        Assert.Equal(TipoAvvio.Automatico, windows.Servizi["Spooler"].Avvio);
+        Assert.Equal(StatoServizio.InEsecuzione, windows.Servizi["Spooler"].Stato);
+        var voce = registro.Elenco().Single(v => v.Annullabile);
+        Assert.Equal(TipoAvvio.Disabilitato, voce.AvvioPrima);
+
+        var annullo = cure.Annulla(voce);
+
+        Assert.True(annullo.Riuscita);
+        Assert.Equal(TipoAvvio.Disabilitato, windows.Servizi["Spooler"].Avvio);
+        Assert.True(registro.Trova(voce.Id).Annullata);
+    }
+
+    [Fact]
+    public void IServiziDiSicurezzaNonSiToccano()
+    {
+        var windows = new ServiziFinti().Con("WinDefend", StatoServizio.Fermo, TipoAvvio.Disabilitato);
+        var cure = new CuraServizi(windows, ServiziFinti.RegistroNuovo());
+
+        Assert.True(cure.Riattiva("WinDefend").Rifiutata);
+        Assert.True(cure.FermaLavoraRiavvia("WinDefend", () => true).Rifiutata);
+        Assert.Equal(0, windows.Cambi);
+        Assert.Equal(0, windows.Fermate);
+    }
+
+    [Fact]
+    public void ChiSiRifermaSubitoDopoEssereStatoAvviatoNonSiRiavviaAncora()
+    {
+        var windows = new ServiziFinti().Con("Spooler", StatoServizio.Fermo, TipoAvvio.Automatico);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        Assert.True(cure.Avvia("Spooler").Riuscita);
+        windows.Servizi["Spooler"].Stato = StatoServizio.Fermo;
+
+        var esito = cure.Riavvia("Spooler");
+
+        Assert.True(esito.Rifiutata);
+        Assert.Equal(StatoServizio.Fermo, windows.Servizi["Spooler"].Stato);
+    }
+
+    [Fact]
+    public void LAnnulloPassaAChiHaScrittoLaVoceETieneQuelloCheResta()
+    {
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var resta = new Dictionary<string, string> { ["id"] = "2" };
+        cure.Annullatori["prova"] = _ => new EsitoCura { Riuscita = false, DatiRimasti = resta, Testo = "a metà" };
+        var voce = registro.Registra(new VoceCura { Chiave = "prova.cura", Ripristino = "prova", Riuscita = true, Dati = new() { ["id"] = "1|2" } });
+
+        Assert.Equal("a metà", cure.Annulla(voce).Testo);
+        Assert.Equal("2", registro.Trova(voce.Id).Dati["id"]);
+        Assert.False(registro.Trova(voce.Id).Annullata);
+        Assert.True(cure.Annulla(new VoceCura { Ripristino = "sconosciuto" }).Rifiutata);
+    }
+}
