@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using BraleTra.Helpers;
 using BraleTra.Services;
 using BraleTra.Services.Risoluzioni;
-using BraleTra.Services.Risoluzioni.Sistema;
 
 namespace BraleTra.ViewModels;
 

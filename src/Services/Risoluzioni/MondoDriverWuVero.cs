@@ -1,7 +1,5 @@
 using System.Threading;
 
-using BraleTra.Modelli;
-
 namespace BraleTra.Services.Risoluzioni;
 
 /// <summary>
