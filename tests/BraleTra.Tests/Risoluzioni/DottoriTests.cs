@@ -1,0 +1,77 @@
+using BraleTra.Services;
+using BraleTra.Services.Risoluzioni;
+using Xunit;
+
+namespace BraleTra.Tests.Risoluzioni;
+
+public class DottoriTests
+{
+    private sealed class UsbFinto : IMondoUsb
+    {
+        public List<DispositivoUsb>? Elenco;
+        public int Pnputil_;
+        public List<DispositivoUsb> Dispositivi() => Elenco ?? throw new InvalidOperationException("non letto");
+        public (int? Corrente, int? Batteria) SospensioneSelettiva() => (1, 1);
+        public bool ImpostaSospensione(int corrente, int batteria) => true;
+        public EsitoComando Pnputil(params string[] argomenti) { Pnputil_++; return new EsitoComando(); }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    private static DottoreUsb Usb(UsbFinto mondo) =>
+        new(mondo, new CuraServizi(new ServiziFinti(), ServiziFinti.RegistroNuovo()), ServiziFinti.RegistroNuovo());
+
+    [Fact]
+    public void UsbTrovaIlDispositivoNonRiconosciutoELoRiavvia()
+    {
+        var mondo = new UsbFinto { Elenco = new()
+        {
+            new DispositivoUsb { Nome = "Hub", Id = "USB\\ROOT", Controller = true },
+            new DispositivoUsb { Nome = "Chiavetta", Id = "USB\\X", CodiceErrore = 43 },
+        } };
+        var dottore = Usb(mondo);
+
+        var d = dottore.Rileva();
+
+        Assert.True(d.InDifficolta);
+        Assert.True(d.Ha("dispositivo-non-riconosciuto"));
+        dottore.Ripara();
+        Assert.True(mondo.Pnputil_ > 0);
+    }
+
+    [Fact]
+    public void UsbSenzaGuaiOIlleggibileNonDiceAPosto()
+    {
+        var sano = Usb(new UsbFinto { Elenco = new() { new DispositivoUsb { Nome = "Hub", Id = "USB\\ROOT", Controller = true } } }).Rileva();
+        var illeggibile = Usb(new UsbFinto()).Rileva();
+
+        Assert.True(sano.APosto);
+        Assert.False(illeggibile.Letta);
+        Assert.False(illeggibile.APosto);
+    }
+
+    [Fact]
+    public void LaCacheDeiCaratteriSiMetteDaParteESiRimette()
+    {
+        var radice = Path.Combine(Path.GetTempPath(), "braletra-caratteri-" + Guid.NewGuid().ToString("N"));
+        var cache = Path.Combine(radice, "FontCache");
+        Directory.CreateDirectory(cache);
+        File.WriteAllText(Path.Combine(cache, "a.dat"), "x");
+        File.WriteAllText(Path.Combine(cache, "b.dat"), "y");
+        var windows = new ServiziFinti().Con(DottoreCaratteri.ServizioDellaCache, StatoServizio.InEsecuzione, TipoAvvio.Automatico);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        var dottore = new DottoreCaratteri(new MondoCaratteriSuCartella(cache), cure, registro, Path.Combine(radice, "ripristini"));
+
+        var esito = dottore.RicostruisciCache();
+
+        Assert.True(esito.Riuscita);
+        Assert.Empty(Directory.GetFiles(cache));
+        Assert.Equal(StatoServizio.InEsecuzione, windows.Servizi[DottoreCaratteri.ServizioDellaCache].Stato);
+
+        var annullo = cure.Annulla(esito.Voce);
+
+        Assert.True(annullo.Riuscita);
+        Assert.Equal(2, Directory.GetFiles(cache).Length);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+    }
+}
