@@ -245,3 +245,19 @@ public sealed class DottoreWifi
         return e;
     }
 }
+
+/// <summary>Il mondo che non legge niente: la diagnosi dice che il Wi-Fi non si è potuto leggere.</summary>
+public sealed class MondoWifiVuoto : IMondoWifi
+{
+    public FattiWifi Leggi() => new() { Letti = false };
+    public List<CadutaWifi> Cadute(int giorni) => new();
+    public EnergiaWifi LeggiEnergia() => new();
+    public bool ImpostaEnergia(string chiaveClasse, int? pnp, string piano, int ca, int cc) => false;
+    public bool SalvaRapporto(out string file, out string messaggio)
+    {
+        file = "";
+        messaggio = Loc.T("il Wi-Fi non si legge da qui", "the Wi-Fi can't be read from here");
+        return false;
+    }
+    public void Apri(string file) { }
+}
