@@ -1,0 +1,96 @@
+using BraleTra.Services.Risoluzioni;
+
+namespace BraleTra.Tests.Risoluzioni2;
+
+/// <summary>I servizi di Windows come li racconta la prova: quelli non scritti non ci sono.</summary>
+internal sealed class ServiziDiProva : IServiziDiWindows
+{
+    public Dictionary<string, InfoServizio> Servizi { get; } = new(StringComparer.OrdinalIgnoreCase);
+    public InfoServizio Leggi(string nome) => Servizi.TryGetValue(nome, out var s) ? s : new InfoServizio { Nome = nome };
+    public string NomeInterno(string nomeOVisibile) => nomeOVisibile;
+    public int Avvia(string nome, int secondi) => 0;
+    public int Ferma(string nome, int secondi) => 0;
+    public int ImpostaAvvio(string nome, TipoAvvio tipo) => 0;
+    public List<string> Dipendenti(string nome) => new();
+}
+
+internal sealed class OraDiProva : IMondoOra
+{
+    public string Tipo = "NTP";
+    public double? Scarto;
+    public (string Tipo, string Server) Sincronizzazione() => (Tipo, "time.windows.com,0x9");
+    public bool ImpostaTipo(string tipo) { Tipo = tipo; return true; }
+    public double? ScartoDalServer(string server) => Scarto;
+    public (string Nome, bool FusoAutomatico) Fuso() => ("Europa occidentale", true);
+    public EsitoComando Risincronizza() => new() { Codice = 0 };
+    public void Aspetta(int millisecondi) { }
+}
+
+internal sealed class StoreDiProva : IMondoStore
+{
+    public List<DateTime> Fallite = new();
+    public bool StorePresente() => true;
+    public (long Byte, int Voci) Cache() => (50L << 20, 3);
+    public (int Fallite, DateTime? Ultima, List<DateTime> Date) InstallazioniFallite(int giorni, DateTime dal)
+        => (Fallite.Count, Fallite.Count > 0 ? Fallite.Max() : null, Fallite);
+    public int MettiDaParteLaCache(string cartella) => 3;
+    public int RimettiLaCache(string cartella) => 3;
+    public EsitoComando Wsreset() => new() { Codice = 0 };
+    public void Aspetta(int millisecondi) { }
+}
+
+internal sealed class SospensioneDiProva : IMondoSospensione
+{
+    public int Timer = 0;
+    public List<Risveglio> Sveglie = new();
+    public List<string> TimerArmati() => new();
+    public (int? Corrente, int? Batteria) TimerConsentiti() => (Timer, Timer);
+    public bool ImpostaTimerConsentiti(int corrente, int batteria) { Timer = corrente; return true; }
+    public List<string> RichiesteAttive() => new();
+    public List<Risveglio> Risvegli(int giorni) => Sveglie;
+    public List<string> DispositiviCheSvegliano() => new() { "Mouse HID" };
+    public List<string> SchedeDiRete() => new() { "Intel(R) Ethernet Connection" };
+    public bool ImpostaSveglia(string dispositivo, bool consentita) => true;
+}
+
+internal sealed class TemperaturaDiProva : IMondoTemperatura
+{
+    public double Cpu = 50;
+    public List<ProcessoCaldo> Processi = new();
+    public (double cpu, double gpu, double ventolaGiri) Temperature() => (Cpu, -1, 1200);
+    public (double gradi, string nome) DiscoPiuCaldo() => (-1, "");
+    public DiscoCaldo DiscoPiuCaldoColTipo() => new();
+    public List<ProcessoCaldo> ProcessiPerCpu(int quanti) => Processi;
+    public bool Portatile() => false;
+    public bool Chiudi(int pid, out string messaggio) { messaggio = ""; return true; }
+    public IdentitaProcesso Identita(int pid) => IdentitaProcesso.Nessuno;
+    public void Aspetta(int millisecondi) { }
+}
+
+internal sealed class SpazioDiProva : IMondoSpazioNascosto
+{
+    public (double, double, bool)? Componenti;
+    public (double Ibernazione, bool? Abilitata) Ibernazione() => (3.2, true);
+    public double PagingGb() => 2;
+    public double FileInstallazioneGb() => 0;
+    public double DumpGb() => 0;
+    public double WindowsOldGb() => 0;
+    public int GiorniPerTornareIndietro() => 10;
+    public int WindowsOldGiorni() => -1;
+    public (double Liberi, double Totale) DiscoDiSistema() => (80, 256);
+    public (double Recuperabile, double Provvisorio, bool Raccomandato)? AnalizzaComponenti() => Componenti;
+    public bool AnalisiInCorso() => false;
+    public EsitoComando PulisciComponenti(Action<string> avanzamento) => new() { Codice = 0 };
+}
+
+internal sealed class WifiDiProva : IMondoWifi
+{
+    public bool Risparmio;
+    public List<CadutaWifi> Staccato = new();
+    public FattiWifi Leggi() => new() { SchedaPresente = true, Connesso = true, Rete = "Casa", SegnalePercento = 80, Canale = 36 };
+    public List<CadutaWifi> Cadute(int giorni) => Staccato;
+    public EnergiaWifi LeggiEnergia() => new() { Letta = true, ChiaveClasse = "0001", SpegnimentoConsentito = Risparmio };
+    public bool ImpostaEnergia(string chiaveClasse, int? pnp, string piano, int ca, int cc) { Risparmio = false; return true; }
+    public bool SalvaRapporto(out string file, out string messaggio) { file = ""; messaggio = ""; return false; }
+    public void Apri(string file) { }
+}
