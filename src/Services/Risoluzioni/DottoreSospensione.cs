@@ -76,23 +76,30 @@ public sealed class DottoreSospensione
             return d;
         }
 
-        // — i timer —
+        // — i timer: contano quando hanno svegliato il computer davvero —
         var daTimer = f.Risvegli.Where(DaUnTimer).ToList();
-        if (f.TimerAccesi && (daTimer.Count > 0 || f.TimerArmati.Count > 0))
+        if (f.TimerAccesi && daTimer.Count > 0)
             d.Segnali.Add(new SegnaleGuaio
             {
                 Codice = "timer",
                 Gravita = GiorniDiversi.Insiste(daTimer.Select(r => r.Quando).ToList()) ? GravitaGuaio.InDifficolta : GravitaGuaio.DaGuardare,
-                Titolo = daTimer.Count > 0
-                    ? Loc.N(daTimer.Count, "Un timer ha svegliato il computer negli ultimi {1} giorni", "I timer hanno svegliato il computer {0} volte negli ultimi {1} giorni",
-                        "A timer woke the computer in the last {1} days", "Timers woke the computer {0} times in the last {1} days", GiorniGuardati)
-                    : Loc.N(f.TimerArmati.Count, "C'è un timer pronto a svegliare il computer", "Ci sono {0} timer pronti a svegliare il computer",
-                        "There's a timer ready to wake the computer", "There are {0} timers ready to wake the computer"),
+                Titolo = Loc.N(daTimer.Count, "Un timer ha svegliato il computer negli ultimi {1} giorni", "I timer hanno svegliato il computer {0} volte negli ultimi {1} giorni",
+                    "A timer woke the computer in the last {1} days", "Timers woke the computer {0} times in the last {1} days", GiorniGuardati),
                 Dettaglio = Loc.T("Programmi e attività pianificate possono accendere il computer dalla sospensione a un'ora stabilita{0}. La riparazione spegne «Consenti timer di riattivazione» nel piano attivo; da “Cosa è cambiato” si rimette com'era.",
                                   "Programs and scheduled tasks can turn the computer on from sleep at a set time{0}. The repair turns off “Allow wake timers” in the active plan; from “What changed” it can be put back.",
                                   Elenco(f.TimerArmati.Concat(daTimer.Select(r => r.Sorgente)))),
-                Quando = daTimer.FirstOrDefault()?.Quando.ToString(Loc.FormatoData("dd/MM HH:mm"), Loc.CulturaDelleDate) ?? "",
+                Quando = daTimer[0].Quando.ToString(Loc.FormatoData("dd/MM HH:mm"), Loc.CulturaDelleDate),
                 RisoltoDa = "sospensione.timer",
+            });
+        else if (f.TimerAccesi && f.TimerArmati.Count > 0)
+            d.Segnali.Add(new SegnaleGuaio
+            {
+                Codice = "timer-armati",
+                Gravita = GravitaGuaio.Nessuna,
+                Titolo = Loc.N(f.TimerArmati.Count, "C'è un timer pronto a svegliare il computer{1}", "Ci sono {0} timer pronti a svegliare il computer{1}",
+                    "There's a timer ready to wake the computer{1}", "There are {0} timers ready to wake the computer{1}", Elenco(f.TimerArmati)),
+                Dettaglio = Loc.T("Negli ultimi giorni non l'hanno svegliato: finché resta così, non è un guaio.", "In recent days they didn't wake it: as long as that holds, it isn't a problem."),
+                RisoltoDa = "nessuna",
             });
 
         // — la scheda di rete —
@@ -235,9 +242,10 @@ public sealed class DottoreSospensione
         Passo(Loc.T("Permesso di riattivazione tolto a {0}…", "Removing the wake permission from {0}…", scheda));
         bool detto = false;
         try { detto = _mondo.ImpostaSveglia(scheda, false); } catch (Exception ex) { Log.Warn("dottore-sospensione", ex.Message); }
-        List<string> dopo = new();
-        try { dopo = _mondo.DispositiviCheSvegliano() ?? new(); } catch { }
-        e.Riuscita = detto && !dopo.Any(x => string.Equals(x, scheda, StringComparison.OrdinalIgnoreCase));
+        // Only a reading that succeeded can confirm the permission is gone.
+        List<string>? dopo = null;
+        try { dopo = _mondo.DispositiviCheSvegliano(); } catch { }
+        e.Riuscita = detto && dopo != null && !dopo.Any(x => string.Equals(x, scheda, StringComparison.OrdinalIgnoreCase));
         if (e.Riuscita)
             try
             {
