@@ -167,12 +167,17 @@ public sealed class DottoreSospensione
         return nomi.Count == 0 ? "" : " (" + string.Join(", ", nomi) + ")";
     }
 
-    /// <summary>Di un percorso come lo scrive Windows resta il file, con quello che segue.</summary>
+    /// <summary>
+    /// Di un percorso come lo scrive Windows resta il file, con quello che segue; di un driver
+    /// resta il nome, senza l'identificativo del dispositivo fra parentesi.
+    /// </summary>
     public static string NomeBreve(string s)
     {
         s = (s ?? "").Trim();
-        int i = s.LastIndexOf('\\');
-        return i >= 0 ? s[(i + 1)..] : s;
+        if (s.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase) || (s.Length > 2 && s[1] == ':' && s[2] == '\\'))
+            return s[(s.LastIndexOf('\\') + 1)..];
+        int p = s.IndexOf(" (", StringComparison.Ordinal);
+        return p > 0 && s.IndexOf('\\', p) > 0 ? s[..p] : s;
     }
 
     // — riparazioni —
