@@ -38,7 +38,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
         if (!cambiato) return;
         ErroriQuadro.UnaVoltaSola(_eventiRecenti);
         _gruppiGrezzi = ErroriQuadro.Gruppi(_eventiRecenti,
-            onServizio: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null);
+            nomeInterno: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null);
         ApplicaStatoAiGruppi();
         // The weekly recount runs only on real reads; with test readers or counters the totals are
         // left as they are.
@@ -135,23 +135,23 @@ public class EventLogViewModel : ObservableObject, IDisposable
         Ordine = new OrdineElenco("errori-windows", new[]
         {
             ColonnaOrdine.Di<GruppoErrori>("errore", "Errore", "Error", x => x.NomeLeggibile),
-            ColonnaOrdine.Di<GruppoErrori>("volte", "Volte", "Times", x => x.Volte, primoIlPiuAlto: true),
+            ColonnaOrdine.Di<GruppoErrori>("volte", "Volte", "Times", x => x.Volte, partePerDecrescente: true),
             ColonnaOrdine.Di<GruppoErrori>("valutazione",
                 "Valutazione (prima le cose da fare)",
                 "Assessment (to-do first)",
                 x => Gruppi.IndexOf(x)),
-        }, chiaveDefault: "valutazione", ricercaSu: o => (o as GruppoErrori)?.NomeLeggibile);
+        }, predefinita: "valutazione", spareggio: o => (o as GruppoErrori)?.NomeLeggibile);
         Ordine.Applica(Gruppi);
 
         OrdineEventi = new OrdineElenco("errori-windows-eventi", new[]
         {
-            ColonnaOrdine.Di<SystemEvent>("data", "Data", "Date", x => x.Time, primoIlPiuAlto: true),
+            ColonnaOrdine.Di<SystemEvent>("data", "Data", "Date", x => x.Time, partePerDecrescente: true),
             ColonnaOrdine.Di<SystemEvent>("errore", "Errore", "Error", x => x.NomeLeggibile),
             ColonnaOrdine.Di<SystemEvent>("valutazione",
                 "Valutazione (prima le cose da fare)",
                 "Assessment (to-do first)",
                 x => x.Livello == "da-sistemare" ? 0 : x.Livello == "da-guardare" ? 1 : 2),
-        }, chiaveDefault: "data", ricercaSu: o => (o as SystemEvent)?.Time);
+        }, predefinita: "data", spareggio: o => (o as SystemEvent)?.Time);
         OrdineEventi.Cambiato += (_, _) => AggiornaEventiVisibili();
 
         Avanzamento = AvanzamentoDaStato.Segui(this, nameof(IsBusy), nameof(StatusText),
@@ -327,8 +327,8 @@ public class EventLogViewModel : ObservableObject, IDisposable
     internal (int guardare, int volte, int sistemare) DaGuardareDellaPagina => _daGuardare;
     /// <summary>La stessa misura sui conti degli ultimi errori, per una
     /// pagina che si apre senza rileggere.</summary>
-    public static int UltimiDaGuardare => ErroriQuadro.UltimiDaControllare.guardare;
-    public static int UltimiDaSistemare => ErroriQuadro.UltimiDaControllare.sistemare;
+    public static int UltimiDaGuardare => ErroriQuadro.UltimiDaControllare.Errori;
+    public static int UltimiDaSistemare => ErroriQuadro.UltimiDaControllare.DaSistemare;
     public static event Action? DaGuardareCambiato;
     static EventLogViewModel()
         => ErroriQuadro.AvvisaCambiato = () => DaGuardareCambiato?.Invoke();
@@ -566,7 +566,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
                         ? LeggiEventi(7, 100)
                         : _service.GetRecentErrors(7, 100);
                     var gruppi = ErroriQuadro.GruppiDellaPagina(lista,
-                        onServizio: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null).ToList();
+                        nomeInterno: _catalogo != null ? new Func<string, string>(_catalogo.NomeInternoServizio) : null).ToList();
                     // Root causes are looked for only on real reads with a catalogue; a failure
                     // here is logged and the scan goes on without them, except for running out of
                     // memory.
@@ -746,7 +746,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
         // Anche i riquadri guardano la pezza (NOTE-0108): i conti non
         // cambiano da soli quando un gruppo è sistemato e la pagina non
         // viene riletta. Chi sistema, smette di comparire.
-        int NonSistemato(SystemEvent e)
+        bool NonSistemato(SystemEvent e)
             => !chiaviSistemate.Contains(ErroriQuadro.ChiaveDi(e)) && !_stato.EIgnorato(ErroriQuadro.ChiaveDi(e));
         // Counts add up repetitions, and groups that are fixed or set aside drop out of attention
         // and review so the tiles match the list.
@@ -778,7 +778,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
     /// </summary>
     internal static int RigheDaGuardare(IEnumerable<GruppoErrori> gruppi,
         Func<string, bool> ignorato)
-        => ErroriQuadro.DaGuardare(gruppi, g => g.SistematoDavvero || ignorato(g.Chiave)).guardare;
+        => ErroriQuadro.DaGuardare(gruppi, g => g.SistematoDavvero || ignorato(g.Chiave)).Gruppi;
 
     /// <summary>
     /// I gruppi nel modo con cui la schermata li mostra (NOTE-0109), non
@@ -859,7 +859,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
             var esito = await _motore.Applica(r, riga =>
                 System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => StatusText = riga));
 
-            if (esito.Stato == EsitoStato.Annullata)
+            if (esito.Stato == StatoEsito.Annullata)
             {
                 StatusText = esito.Testo.Length > 0 ? esito.Testo
                     : Loc.T("Annullato: non è stato toccato niente.",
