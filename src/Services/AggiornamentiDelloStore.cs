@@ -1,6 +1,7 @@
 using System.Text;
 using Microsoft.Win32;
 using BraleTra.Helpers;
+using System.IO;
 
 namespace BraleTra.Services;
 

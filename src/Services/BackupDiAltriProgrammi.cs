@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Windows;
 using BraleTra.Helpers;
+using System.IO;
 
 public static class BackupDiAltriProgrammi
 {

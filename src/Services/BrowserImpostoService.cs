@@ -9,7 +9,7 @@ namespace BraleTra.Services;
 /// <summary>
 /// Che cosa è stato imposto a un browser.
 /// </summary>
-public enum CosaImposta { Estensione, Ricerca, Iniziale }
+public enum CosaImposta { Estensione, Ricerca, PaginaIniziale }
 
 /// <summary>
 /// Una cosa imposta a un browser: a quale browser, di che tipo, dove sta scritta

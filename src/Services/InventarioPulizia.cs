@@ -150,7 +150,7 @@ namespace BraleTra.Services
                         try
                         {
                             passoUnoAllaVolta?.Invoke(c.Name);
-                            pulizia.ScanCategory(c, ct, esistenza: false, perprimopiano: primoPiano);
+                            pulizia.ScanCategory(c, ct, prudente: false, primoPiano: primoPiano);
                             fattoUnoAllaVolta?.Invoke();
                             if (misurata != null) lock (serraturaDeiPassi) misurata(c);   // la pagina tiene una lista sola
                         }

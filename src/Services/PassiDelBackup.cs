@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Win32;
 using BraleTra.Services.Recupero;
+using System.IO;
 using Loc = BraleTra.Helpers.Loc;
 
 namespace BraleTra.Services;

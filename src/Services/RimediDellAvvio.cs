@@ -1,5 +1,6 @@
 using System.Text.Json;
 using BraleTra.Helpers;
+using System.IO;
 
 
 

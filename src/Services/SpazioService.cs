@@ -1,5 +1,6 @@
 using BraleTra.Helpers;
 using BraleTra.Services.Indice;
+using System.IO;
 
 namespace BraleTra.Services;
 
