@@ -1,10 +1,8 @@
-using System;
-
 namespace BraleTra.Services;
 
 /// <summary>
-/// Avvolge un notificatore: durante il <see cref="Silenzio"/> l'avviso non si mostra, si
-/// segnala come trattenuto e si riprova quando il silenzio è passato.
+/// Un notificatore che nel <see cref="Silenzio"/> non mostra niente: l'avviso si trattiene e chi
+/// lo ha dato viene avvisato, per ridirlo quando il silenzio finisce.
 /// </summary>
 public sealed class NotificatoreSilenzioso : INotificatoreAvvisi
 {
@@ -16,14 +14,15 @@ public sealed class NotificatoreSilenzioso : INotificatoreAvvisi
         _trattenuto = trattenuto;
     }
 
-    /// <summary>Il notificatore avvolto.</summary>
+    /// <summary>Il notificatore vero, che mostra fuori dal silenzio.</summary>
     public INotificatoreAvvisi Dentro { get; }
 
     public bool Mostra(AvvisoDaMostrare avviso, Action? quandoCliccato)
     {
+        if (avviso == null) return false;
         if (Silenzio.Adesso)
         {
-            _trattenuto?.Invoke(avviso);
+            try { _trattenuto?.Invoke(avviso); } catch { }
             return false;
         }
         return Dentro.Mostra(avviso, quandoCliccato);
