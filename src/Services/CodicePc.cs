@@ -22,7 +22,7 @@ public static class CodicePc
     /// 21 symbols over 10 positions give 21^10, roughly 1.7e13 possible codes.
     /// </summary>
     public const int Lunghezza = 10;
-    public const string Indirizzo = "https://portale.example/codice.php";
+    public static string Indirizzo => IndirizziDeiServer.Base(IndirizziDeiServer.Portale, "https://portale.example/") + "codice.php";
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(10) };
     /// <summary>

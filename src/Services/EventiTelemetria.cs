@@ -37,7 +37,7 @@ namespace BraleTra.Services
         /// <summary>
         /// Where the queued events are sent.
         /// </summary>
-        private const string Endpoint = "https://stats.example/eventi.php";
+        private static string Endpoint => IndirizziDeiServer.Base(IndirizziDeiServer.Statistiche, "https://stats.example/") + "eventi.php";
         /// <summary>
         /// At most 500 events are kept; when over the limit the oldest are dropped first.
         /// </summary>

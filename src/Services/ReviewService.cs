@@ -11,7 +11,7 @@ namespace BraleTra.Services;
 /// </summary>
 public sealed class ReviewService : IReviewService
 {
-    private const string Endpoint = "https://reviews.example/recensione.php";
+    private static string Endpoint => IndirizziDeiServer.Base(IndirizziDeiServer.Recensioni, "https://reviews.example/") + "recensione.php";
     private static readonly HttpClient Http =
         new() { Timeout = TimeSpan.FromSeconds(10) };
 

@@ -14,7 +14,7 @@ namespace BraleTra.Services;
 /// </summary>
 public static class SegnaleInstallazione
 {
-    public const string Indirizzo = "https://contatore.example/installazione.php";
+    public static string Indirizzo => IndirizziDeiServer.Base(IndirizziDeiServer.Contatore, "https://contatore.example/") + "installazione.php";
 
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
 

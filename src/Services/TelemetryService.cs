@@ -17,7 +17,7 @@ namespace BraleTra.Services
         /// Only the installation code, the version, or the uninstall event are appended to this
         /// address as query fields; nothing else is sent.
         /// </summary>
-        private const string Endpoint = "https://stats.example/ping.php";
+        private static string Endpoint => IndirizziDeiServer.Base(IndirizziDeiServer.Statistiche, "https://stats.example/") + "ping.php";
 
         private System.Threading.Timer? _timer;
         /// <summary>
