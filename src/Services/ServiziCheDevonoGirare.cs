@@ -1,45 +1,32 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
 namespace BraleTra.Services;
 
 /// <summary>
-/// I servizi di Windows che con l'avvio automatico devono girare: fermi, audio, rete, stampa o
-/// operazioni programmate smettono di funzionare senza spiegazioni. Lista stringente: quelli che
-/// Windows ferma da solo quando non servono non ci sono.
+/// I servizi di Windows che tengono in piedi audio, rete, stampa e operazioni programmate: con
+/// l'avvio automatico devono girare, e fermi o disattivati sono un guasto. Quelli che Windows
+/// ferma da solo quando non servono non ci sono.
 /// </summary>
 public static class ServiziCheDevonoGirare
 {
-    public static readonly IReadOnlyList<VoceServizio> Elenco = new[]
+    public static readonly IReadOnlyList<VoceServizio> Elenco = new List<VoceServizio>
     {
-        new VoceServizio("AudioEndpointBuilder", "Generatore endpoint audio", "Audio Endpoint Builder",
-            "fa vedere a Windows altoparlanti e cuffie", "lets Windows see speakers and headphones"),
-        new VoceServizio("Audiosrv", "Audio di Windows", "Windows Audio",
-            "senza, il computer non suona", "without it, the computer makes no sound"),
-        new VoceServizio("Dhcp", "Client DHCP", "DHCP Client",
-            "dà al computer il suo indirizzo nella rete", "gives the computer its address on the network"),
-        new VoceServizio("Dnscache", "Client DNS", "DNS Client",
-            "trova i siti dal loro nome", "finds websites by their name"),
-        new VoceServizio("NlaSvc", "Riconoscimento della rete", "Network Location Awareness",
-            "dice a Windows se c'è internet", "tells Windows whether there is internet"),
-        new VoceServizio("WlanSvc", "Configurazione automatica WLAN", "WLAN AutoConfig",
-            "collega il Wi-Fi", "connects the Wi-Fi"),
-        new VoceServizio("LanmanWorkstation", "Workstation", "Workstation",
-            "apre le cartelle condivise e i dischi di rete", "opens shared folders and network drives"),
-        new VoceServizio("Spooler", "Spooler di stampa", "Print Spooler",
-            "manda i documenti alla stampante", "sends documents to the printer", soloConUnaStampante: true),
-        new VoceServizio("Schedule", "Utilità di pianificazione", "Task Scheduler",
-            "fa partire le operazioni programmate, come i backup", "runs scheduled tasks, such as backups"),
+        new("Audiosrv", "Audio di Windows", "Windows Audio", "il suono del computer", "the computer's sound"),
+        new("AudioEndpointBuilder", "Generatore endpoint audio", "Windows Audio Endpoint Builder", "le casse, le cuffie e i microfoni", "speakers, headphones and microphones"),
+        new("Dhcp", "Client DHCP", "DHCP Client", "l'indirizzo di rete del computer", "the computer's network address"),
+        new("Dnscache", "Client DNS", "DNS Client", "trovare i siti per nome", "finding websites by name"),
+        new("NlaSvc", "Riconoscimento percorso di rete", "Network Location Awareness", "sapere a che rete si è collegati", "knowing which network you're on"),
+        new("LanmanWorkstation", "Workstation", "Workstation", "le cartelle condivise e i dischi di rete", "shared folders and network drives"),
+        new("Spooler", "Spooler di stampa", "Print Spooler", "stampare", "printing", soloConUnaStampante: true),
+        new("Schedule", "Utilità di pianificazione", "Task Scheduler", "le operazioni programmate, backup compresi", "scheduled tasks, backups included"),
+        new("EventLog", "Registro eventi di Windows", "Windows Event Log", "il registro di quello che succede nel computer", "the log of what happens on the computer"),
+        new("Winmgmt", "Strumentazione gestione Windows", "Windows Management Instrumentation", "le informazioni sul computer che i programmi leggono", "the computer information programs read"),
+        new("CryptSvc", "Servizi di crittografia", "Cryptographic Services", "i certificati e gli aggiornamenti", "certificates and updates"),
     };
 
-    /// <summary>La voce di un servizio dal suo nome interno, senza badare alle maiuscole; null se non è in elenco.</summary>
-    public static VoceServizio? Trova(string? chiave)
-        => string.IsNullOrEmpty(chiave) ? null
-            : Elenco.FirstOrDefault(v => string.Equals(v.Chiave, chiave, StringComparison.OrdinalIgnoreCase));
+    /// <summary>La voce del servizio con questo nome interno, senza badare alle maiuscole; null se non c'è.</summary>
+    public static VoceServizio? Trova(string chiave)
+        => Elenco.FirstOrDefault(v => string.Equals(v.Chiave, chiave?.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>I nomi da leggere dei servizi in elenco, uno per servizio; quelli fuori elenco si saltano.</summary>
-    public static List<string> NomiLeggibili(IEnumerable<string>? chiavi)
-        => (chiavi ?? Enumerable.Empty<string>()).Select(Trova).OfType<VoceServizio>()
-            .Distinct().Select(v => v.Nome).ToList();
+    /// <summary>I nomi da mostrare dei servizi dati; quelli che l'elenco non conosce restano col nome interno.</summary>
+    public static List<string> NomiLeggibili(IEnumerable<string> chiavi)
+        => (chiavi ?? Enumerable.Empty<string>()).Select(c => Trova(c)?.Nome ?? c).ToList();
 }
