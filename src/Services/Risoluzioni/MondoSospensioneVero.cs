@@ -80,9 +80,10 @@ public sealed class MondoSospensioneVero : IMondoSospensione
     /// <summary><c>powercfg /devicequery wake_armed</c>: un dispositivo per riga ("NONE" se nessuno).</summary>
     public List<string> DispositiviCheSvegliano()
     {
-        var r = Powercfg.Esegui("/devicequery", "wake_armed");
-        if (!r.Ok) throw new InvalidOperationException("powercfg /devicequery: " + ProcessRunner.Describe(r));
-        return r.StdOut.Split('\n').Select(x => x.Trim())
+        // Even with no device the answer is "NONE": an empty one is a failed reading.
+        var uscita = Powercfg.Uscita("/devicequery", "wake_armed");
+        if (uscita.Trim().Length == 0) throw new InvalidOperationException("powercfg /devicequery non ha risposto");
+        return uscita.Split('\n').Select(x => x.Trim())
             .Where(x => x.Length > 0 && !x.Equals("NONE", StringComparison.OrdinalIgnoreCase) && !x.Equals("NESSUNO", StringComparison.OrdinalIgnoreCase))
             .ToList();
     }

@@ -18,7 +18,8 @@ internal static class Powercfg
     {
         try
         {
-            var r = Esegui(argomenti);
+            // Esegui leaves the output unread, so the output is asked for here.
+            var r = ProcessRunner.Run("powercfg.exe", argomenti, 20_000);
             // Failure and exception both give an empty string, so callers cannot tell no output
             // from a failed run.
             return r.Ok ? r.StdOut : "";

@@ -1,5 +1,6 @@
 using System.IO;
 using BraleTra.Services.Risoluzioni;
+using BraleTra.Tests.Risoluzioni;
 using Xunit;
 
 namespace BraleTra.Tests.Risoluzioni2;
@@ -7,14 +8,9 @@ namespace BraleTra.Tests.Risoluzioni2;
 /// <summary>Ogni dottore, con un mondo di prova: un guaio trovato con la sua cura, e niente trovato.</summary>
 public class DottoriTests
 {
-    private static readonly ServiziDiProva Windows = new()
-    {
-        Servizi =
-        {
-            ["W32Time"] = new InfoServizio { Nome = "W32Time", Esiste = true, Avvio = TipoAvvio.Manuale, Stato = StatoServizio.Fermo },
-            ["InstallService"] = new InfoServizio { Nome = "InstallService", Esiste = true, Avvio = TipoAvvio.Manuale },
-        },
-    };
+    private static readonly ServiziFinti Windows = new ServiziFinti()
+        .Con("W32Time", StatoServizio.Fermo, TipoAvvio.Manuale)
+        .Con("InstallService", StatoServizio.Fermo, TipoAvvio.Manuale);
 
     private static CuraServizi Cure() => new(Windows);
 

@@ -2,18 +2,6 @@ using BraleTra.Services.Risoluzioni;
 
 namespace BraleTra.Tests.Risoluzioni2;
 
-/// <summary>I servizi di Windows come li racconta la prova: quelli non scritti non ci sono.</summary>
-internal sealed class ServiziDiProva : IServiziDiWindows
-{
-    public Dictionary<string, InfoServizio> Servizi { get; } = new(StringComparer.OrdinalIgnoreCase);
-    public InfoServizio Leggi(string nome) => Servizi.TryGetValue(nome, out var s) ? s : new InfoServizio { Nome = nome };
-    public string NomeInterno(string nomeOVisibile) => nomeOVisibile;
-    public int Avvia(string nome, int secondi) => 0;
-    public int Ferma(string nome, int secondi) => 0;
-    public int ImpostaAvvio(string nome, TipoAvvio tipo) => 0;
-    public List<string> Dipendenti(string nome) => new();
-}
-
 internal sealed class OraDiProva : IMondoOra
 {
     public string Tipo = "NTP";
