@@ -517,8 +517,9 @@ public sealed class AttrezziVeri : IAttrezzi
 
     public RilevazioneResidui? CercaResidui(CancellationToken annulla)
     {
-        var r = _strumenti.ScanOrphans();
-        if (!r.Success) return new RilevazioneResidui { Errore = r.ErrorMessage };
+        OrphanScanResult r;
+        try { r = _strumenti.ScanOrphans(); }
+        catch (Exception ex) { return new RilevazioneResidui { Errore = ex.Message }; }
         _avanzi = r.Candidates.ToList();
         return new RilevazioneResidui
         {
