@@ -21,7 +21,7 @@ public static class WmiATempo
     {
         var lavoro = Task.Run(() =>
         {
-            var opzioni = new EnumerationOptions { Timeout = Tempo, ReturnImmediately = true, Rewindable = false };
+            var opzioni = new System.Management.EnumerationOptions { Timeout = Tempo, ReturnImmediately = true, Rewindable = false };
             using var cerca = new ManagementObjectSearcher(ambito, query, opzioni);
             int letti = 0;
             foreach (ManagementBaseObject o in cerca.Get())
