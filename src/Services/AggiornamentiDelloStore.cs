@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using BraleTra.Helpers;
@@ -99,7 +100,7 @@ try {
     /// three-minute wait for the search.
     /// </summary>
     internal static Func<string, string[], ComeUtenteAlComputer.Esito> ComeUtente { get; set; } =
-        (exe, args) => ComeUtenteAlComputer.Esegui(exe, args, 240000, stdin: Copione);
+        (exe, args) => ComeUtenteAlComputer.Esegui(exe, args, 240000, ingresso: Copione);
 
     /// <summary>
     /// A null, unavailable or unstarted run is reported before the timeout, and both before reading

@@ -1,3 +1,4 @@
+using System.IO;
 using BraleTra.Helpers;
 using BraleTra.Services.Indice;
 
