@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using Microsoft.Win32;
 using BraleTra.Helpers;
+using System.IO;
 
 namespace BraleTra.Services;
 

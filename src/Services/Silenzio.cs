@@ -3,25 +3,23 @@ using System.Runtime.InteropServices;
 namespace BraleTra.Services;
 
 /// <summary>
-/// Il momento in cui non si disturba: un programma a tutto schermo, un gioco, una presentazione
-/// o le ore di non disturbo di Windows.
+/// Il momento in cui non si disturba: un gioco o una presentazione a tutto schermo, le ore di
+/// quiete di Windows, lo schermo bloccato. Lo dice Windows stesso.
 /// </summary>
 public static class Silenzio
 {
+    // QUERY_USER_NOTIFICATION_STATE: only "accepts notifications" lets an alert through.
+    private const int AccettaLeNotifiche = 5;
+
     [DllImport("shell32.dll")]
     private static extern int SHQueryUserNotificationState(out int stato);
 
-    /// <summary>Vero mentre Windows dice che la persona non va disturbata; falso se non si sa.</summary>
+    /// <summary>Vero se adesso un avviso disturberebbe; se Windows non risponde, non c'è silenzio.</summary>
     public static bool Adesso
     {
         get
         {
-            try
-            {
-                if (SHQueryUserNotificationState(out int stato) != 0) return false;
-                // 2 a tutto schermo, 3 un gioco Direct3D, 4 una presentazione, 6 le ore di non disturbo.
-                return stato is 2 or 3 or 4 or 6;
-            }
+            try { return SHQueryUserNotificationState(out int stato) == 0 && stato != AccettaLeNotifiche; }
             catch { return false; }
         }
     }
