@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using BraleTra.Helpers;
 using BraleTra.Services;
 using BraleTra.Services.Risoluzioni;
+using BraleTra.Services.Risoluzioni.Sistema;
 
 namespace BraleTra.ViewModels;
 

@@ -1,5 +1,7 @@
 using System.Threading;
 
+using BraleTra.Modelli;
+
 namespace BraleTra.Services.Risoluzioni;
 
 /// <summary>
