@@ -105,7 +105,7 @@ public static class CopiaDiSalvataggio
     /// sta cedendo.
     /// </summary>
     public static GiudizioDestinazione Giudica(string? destinazione,
-        ISet<string>? lettereDiscoCheCede, ISet<string>? lettereDiscoDeiFile)
+        ISet<string>? lettereDiscoCheCede, ISet<string>? lettereDiscoDeiFile = null)
     {
         var dest = (destinazione ?? "").Trim();
         if (dest.Length == 0) return GiudizioDestinazione.NonConfigurata;

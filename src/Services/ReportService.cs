@@ -599,7 +599,7 @@ public sealed class ReportService
     private static string QuantoPesa(VoceSalute v, IEnumerable<VoceSalute> voci)
     {
         // One term, one value: the figure on the screen and in the report.
-        var punti = ModelloDelVoto.Guadagno(voci, SaluteCorrente.Cose, v.Area);
+        var punti = ModelloDelVoto.Guadagno(voci, SaluteCorrente.Cose, new[] { v.Area });
         // A reading worth no points gets no weight note at all.
         if (punti <= 0) return "";
         return BraleTra.Helpers.Loc.N(punti,

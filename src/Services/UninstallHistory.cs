@@ -35,10 +35,10 @@ public static class StoricoDisinstallazioni
 	private const int Massimo = 300;
 
 	private static readonly FileInCoda<ProgrammaTolto> _file = new(
-		PercorsoDelFile: () => SondaFile(),
-		Leggi: testo => JsonSerializer.Deserialize<List<ProgrammaTolto>>(testo),
-		Scrivi: l => JsonSerializer.Serialize(l),
-		Nome: "programmi tolti");
+		percorso: () => SondaFile(),
+		interpreta: testo => JsonSerializer.Deserialize<List<ProgrammaTolto>>(testo),
+		scrivi: l => JsonSerializer.Serialize(l),
+		cosa: "programmi tolti");
 
 	/// <summary>Dove si trova il file. Sostituibile per le prove.</summary>
 	internal static Func<string> SondaFile { get; set; } = () => BraleTra.Services.Risoluzioni.CureDati.Percorso("programmi-tolti.json");
