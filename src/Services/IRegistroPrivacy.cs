@@ -1,10 +1,11 @@
 namespace BraleTra.Services;
 
-/// <summary>Dove stanno i valori della privacy: il registro di Windows, o uno finto nelle prove.</summary>
+/// <summary>Dove stanno i valori della privacy: il registro di Windows.</summary>
 public interface IRegistroPrivacy
 {
-    /// <summary>Il valore com'è scritto; null se non c'è.</summary>
+    /// <summary>Il valore come testo, o null se non c'è.</summary>
     string? Leggi(ValorePrivacy v);
-    /// <summary>Scrive il valore; null lo cancella.</summary>
+
+    /// <summary>Scrive il valore; null lo toglie.</summary>
     void Scrivi(ValorePrivacy v, string? valore);
 }
