@@ -78,6 +78,31 @@ namespace BraleTra.Services
             return report;
         }
 
+        /// <summary>
+        /// Come <see cref="Confronta(List{DiarioPoint}, List{HealthPoint}, int, IReadOnlyList{ProgrammaTolto})"/>,
+        /// senza le misure delle aree escluse dal punteggio (<see cref="AreeSalute.Escluse"/>): il verdetto
+        /// conta solo quelle che restano.
+        /// </summary>
+        public static ConfrontoReport Confronta(List<DiarioPoint> diario, List<HealthPoint> salute, int giorni, string areeEscluse)
+        {
+            var report = Confronta(diario, salute, giorni);
+            var escluse = AreeSalute.Escluse(areeEscluse);
+            if (report.Voci.RemoveAll(v => escluse.Contains(AreaDellaVoce(v.Chiave))) == 0) return report;
+            ScriviVerdetto(report, report.GiorniFinestra);
+            report.NotaStorico = NotaStorico(diario, salute, report.Voci.Count > 0);
+            return report;
+        }
+
+        /// <summary>L'area del punteggio di una voce del confronto; vuota per le voci che non ne hanno una.</summary>
+        static string AreaDellaVoce(string chiave) => chiave switch
+        {
+            "spazio" => "spazio",
+            "avvio-secondi" or "avvio-programmi" => "avvio",
+            "ram" => "memoria",
+            "temperatura" => "temperatura",
+            _ => "",
+        };
+
         // ----------------- una voce per misura (solo se ci sono le misure) -----------------
 
         /// <summary>Spazio libero: due punti veri del diario, quello di oggi e quello di allora.</summary>

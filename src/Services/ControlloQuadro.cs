@@ -944,7 +944,7 @@ public static class ControlloQuadro
 
         // L'integrità dei file di sistema: una lettura locale che Windows tiene già pronta.
         // Un danno annotato da Windows vale «Attenzione».
-        if (m.Integrita.HasValue && m.Integrita.Value != StatoIntegrita.Nulla)
+        if (m.Integrita.HasValue && m.Integrita.Value != StatoIntegrita.NonLetto)
         {
             var voce = new VoceControllo
             {

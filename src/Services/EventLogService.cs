@@ -367,7 +367,7 @@ public sealed class EventLogService
             // Volte below zero marks a failed earlier count, which is never reused.
             if (ultimo.Volte >= 0 &&
                 (DateTime.UtcNow - ultimo.Quando) < (freschezza ?? TimeSpan.FromSeconds(30)))
-                return (ultimo.DaControllare, ultimo.Volte, ultimo.Totale);
+                return (ultimo.Errori, ultimo.Volte, ultimo.DaSistemare);
             try
             {
                 var errori = EventiPerLeProve != null
@@ -378,7 +378,7 @@ public sealed class EventLogService
                     nomeInterno = catalogo.NomeInternoServizio;
                 var conto = ErroriQuadro.DaGuardareDalRegistro(
                     errori, nomeInterno, stato ?? new StatoErroriService());
-                ErroriQuadro.PubblicaDaControllare(conto.DaControllare, conto.Volte, conto.Totale);
+                ErroriQuadro.PubblicaDaControllare(conto.Gruppi, conto.Volte, conto.DaSistemare);
                 return conto;
             }
             catch (Exception ex)

@@ -599,7 +599,7 @@ public sealed class ReportService
     private static string QuantoPesa(VoceSalute v, IEnumerable<VoceSalute> voci)
     {
         // One term, one value: the figure on the screen and in the report.
-        var punti = ModelloDelVoto.Guadagno(voci, SaluteCorrente.Cose, v.Area);
+        var punti = ModelloDelVoto.Guadagno(voci, SaluteCorrente.Cose, new[] { v.Area });
         // A reading worth no points gets no weight note at all.
         if (punti <= 0) return "";
         return BraleTra.Helpers.Loc.N(punti,
@@ -758,7 +758,7 @@ public sealed class ReportService
                "<span class='tipo'>" + Esc(disk.Type) + "</span>" +
                "</div>" +
                "<span class='disk-salute'>" + BraleTra.Helpers.Loc.T("Salute: ", "Health: ") + Esc(disk.HealthStatus) +
-                    (disk.Health > DiskHealth.Good ? " (" + Esc(disk.OrigineSalute) + ")" : "") + temp + "</span>" +
+                    (disk.Health > BraleTra.Models.DiskHealth.Good ? " (" + Esc(disk.OrigineSalute) + ")" : "") + temp + "</span>" +
                "</div>" +
                "<div class='bar'><div class='bar-fill' style='width:" + disk.UsagePercent.ToString("0") + "%;background:" + color + ";'></div></div>" +
                "<div style='font-size:12px;color:#6A7585;'>" +

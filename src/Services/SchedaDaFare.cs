@@ -11,7 +11,7 @@ namespace BraleTra.Services;
 /// A card in the list of things to fix or check. Records compare by value, so two cards with the
 /// same fields are equal even if they were built separately.
 /// </summary>
-public sealed record SchedaDaFare(string Chiave, string Titolo, string Frase, string Azione, string Voce, Type Pagina, string Tessera, string Icona, bool DaSistemare, int Quante, string Pezzo = null, string Manca = null)
+public sealed record SchedaDaFare(string Chiave, string Titolo, string Frase, string Azione, string Voce, Type Pagina, string Tessera, string Icona, bool DaSistemare, int Quante = 1, string Pezzo = null, string Manca = null)
 {    
     public int Gradino { get; init; }
     public string Perche { get; init; } = "";

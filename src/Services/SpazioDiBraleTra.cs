@@ -73,8 +73,8 @@ public static class SpazioDiBraleTra
         long zona = 0, quarantena = 0;
         // Each part is read on its own, so a failure in one still leaves the other's size in the
         // result.
-        try { zona = ZonaDiSicurezza.DiSerie().ByteInZona(); } catch { }
-        try { quarantena = QuarantenaResidui.DiSerie().Elenco().Sum(e => e.Byte); } catch { }
+        try { zona = ZonaDiSicurezza.DiSerie(null).ByteInZona(); } catch { }
+        try { quarantena = QuarantenaResidui.DiSerie(null).Elenco().Sum(e => e.Byte); } catch { }
         return new Misura(zona, quarantena);
     }
 

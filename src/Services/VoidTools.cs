@@ -312,10 +312,10 @@ public static class SaluteCorrente
         // count is known.
         if (punteggio < 0) return;
         RegistroMisure.Pubblica("salute.punteggio", punteggio, "stato-del-pc",
-            GiudizioDelPunteggio.Livello(punteggio), giudizio, misuratoIl: quando);
+            GiudizioDelPunteggio.Livello(punteggio), giudizio, quando: quando);
         if (avvisi >= 0)
             RegistroMisure.Pubblica("salute.da-guardare", avvisi, "stato-del-pc",
-                SemaforoStato.Livello(punteggio, avvisi, daSistemare), FraseCompleta(), misuratoIl: quando);
+                SemaforoStato.Livello(punteggio, avvisi, daSistemare), FraseCompleta(), quando: quando);
     }
 
     /// <summary>La coda del giudizio dalla prima virgola in poi, vuota se non ce n'e'.</summary>

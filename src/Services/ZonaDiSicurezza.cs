@@ -27,7 +27,7 @@ public sealed class ZonaDiSicurezza
     public const string ChiaveCura = "pulizia.zona-sicurezza";
 
     /// <summary>La cartella della zona, nella stessa radice delle cure.</summary>
-    public static ZonaDiSicurezza DiSerie(RegistroCure registro) =>
+    public static ZonaDiSicurezza DiSerie(RegistroCure? registro) =>
         new(CureDati.Percorso(NomeRipristino), registro);
 
     private readonly string _cartella;

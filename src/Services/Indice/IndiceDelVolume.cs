@@ -106,7 +106,7 @@ internal sealed class IndiceDelVolume
     bool giornalePresente = InterrogaIlGiornale(volume, out ulong giornale, out long primoUsn, out long usn);
     // l'ora prima di leggere il catalogo: da qui parte l'aggiornamento
     DateTime ora = DateTime.UtcNow;
-    IndiceDelDisco.Tabella tutto = IndiceDelDisco.Leggi(volume, ct, saldaLeListeLunghe: true, passo);
+    IndiceDelDisco.Tabella tutto = IndiceDelDisco.Leggi(volume, ct, tuttiINomi: true, passo);
     if (tutto is null) return null;
     var d = new IndiceDelVolume(lettera, tutto)
     {
@@ -297,7 +297,7 @@ internal sealed class IndiceDelVolume
       return (int)Math.Min(diBase, int.MaxValue);
     estensioni.Clear();
     var elencoFuoriScheda = new IndiceDelDisco.ElencoFuoriScheda();
-    IndiceDelDisco.Interpreta(T, r, sua, conBase: true, estensioni, -1, elencoFuoriScheda);
+    IndiceDelDisco.Interpreta(T, r, sua, giaAggiustato: true, estensioni, -1, elencoFuoriScheda);
     if (elencoFuoriScheda.Pezzi is not null)
     {
       if (_byteCluster == 0)
@@ -319,7 +319,7 @@ internal sealed class IndiceDelVolume
     }
     foreach (int e in estensioni)
       if (e >= 0 && e < T.Record && ChiediIlRecord(volume, e, risposta, out int lettiE))
-        IndiceDelDisco.Interpreta(T, e, risposta.AsSpan(12, lettiE), conBase: true, null, r, null);
+        IndiceDelDisco.Interpreta(T, e, risposta.AsSpan(12, lettiE), giaAggiustato: true, null, r, null);
     return 0;
   }
 
@@ -584,6 +584,40 @@ internal sealed class IndiceDelVolume
     {
       Log.Warn("indice", $"indice del disco {Lettera} non salvato: {e.Message}");
       return false;
+    }
+  }
+
+  /// <summary>L'indice scritto da <see cref="Salva"/> per questo volume; <c>null</c> se manca, è di un'altra versione o di un altro disco, o non si legge</summary>
+  public static IndiceDelVolume? Carica(string file, string lettera, long numeroDiSerie)
+  {
+    try
+    {
+      if (!System.IO.File.Exists(file)) return null;
+      using var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
+      Span<byte> p = stackalloc byte[64];
+      f.ReadExactly(p);
+      if (BinaryPrimitives.ReadUInt32LittleEndian(p) != Firma || BinaryPrimitives.ReadInt32LittleEndian(p[4..]) != Versione
+          || BinaryPrimitives.ReadInt64LittleEndian(p[8..]) != numeroDiSerie)
+        return null;
+      int record = BinaryPrimitives.ReadInt32LittleEndian(p[40..]), archi = BinaryPrimitives.ReadInt32LittleEndian(p[44..]);
+      int nomi = BinaryPrimitives.ReadInt32LittleEndian(p[48..]), byteRecord = BinaryPrimitives.ReadInt32LittleEndian(p[52..]);
+      if (record <= 0 || archi < 0 || nomi < 0) return null;
+      var t = LeggiLaTabella(f, record, archi, nomi, byteRecord);
+      if (t is null) return null;
+      var letto = new DateTime(BinaryPrimitives.ReadInt64LittleEndian(p[32..]), DateTimeKind.Utc);
+      return new IndiceDelVolume(lettera, t)
+      {
+        NumeroDiSerie = numeroDiSerie,
+        Giornale = BinaryPrimitives.ReadUInt64LittleEndian(p[16..]),
+        Usn = BinaryPrimitives.ReadInt64LittleEndian(p[24..]),
+        LettoPerInteroUtc = letto,
+        AggiornatoUtc = letto,
+      };
+    }
+    catch (Exception e)
+    {
+      Log.Warn("indice", $"indice salvato del disco {lettera} non letto: {e.Message}");
+      return null;
     }
   }
 
