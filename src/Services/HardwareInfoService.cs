@@ -242,12 +242,14 @@ namespace BraleTra.Services
         /// <summary>
         /// Tutte le sezioni della schermata, costruite da un'unica lettura.
         /// </summary>
-        public List<HardwareSection> GetAllInfo()
-        {
-            // All seven sections are built from one Leggi call, so WMI is queried once and the
-            // sections cannot disagree with each other.
-            var letta = Leggi();
+        public List<HardwareSection> GetAllInfo() => Sezioni(Leggi());
 
+        /// <summary>
+        /// Le sezioni di una lettura già fatta: tutte e sette da una sola lettura, così WMI si
+        /// interroga una volta e le sezioni non si contraddicono.
+        /// </summary>
+        public static List<HardwareSection> Sezioni(LetturaHardware letta)
+        {
             return new List<HardwareSection>
             {
                 GetSystemInfo(letta),
