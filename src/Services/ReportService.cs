@@ -758,7 +758,7 @@ public sealed class ReportService
                "<span class='tipo'>" + Esc(disk.Type) + "</span>" +
                "</div>" +
                "<span class='disk-salute'>" + BraleTra.Helpers.Loc.T("Salute: ", "Health: ") + Esc(disk.HealthStatus) +
-                    (disk.Health > DiskHealth.Good ? " (" + Esc(disk.OrigineSalute) + ")" : "") + temp + "</span>" +
+                    (disk.Health > BraleTra.Models.DiskHealth.Good ? " (" + Esc(disk.OrigineSalute) + ")" : "") + temp + "</span>" +
                "</div>" +
                "<div class='bar'><div class='bar-fill' style='width:" + disk.UsagePercent.ToString("0") + "%;background:" + color + ";'></div></div>" +
                "<div style='font-size:12px;color:#6A7585;'>" +
