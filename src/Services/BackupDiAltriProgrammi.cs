@@ -1,3 +1,4 @@
+using System.IO;
 namespace BraleTra.Services;
 
 using System.Diagnostics;

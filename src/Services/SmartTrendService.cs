@@ -144,7 +144,7 @@ public static class SmartTrendService
 
         var riferimento = GiudizioContatori.Riferimento(dove, p => Valore(p, attributo));
         if (riferimento is null) return null;
-        var prima = riferimento.Value.valore;
+        var prima = riferimento.Value.Valore;
         // This is the latest snapshot that has the counter, which may be older than the disk's
         // latest snapshot.
         long adesso = Valore(dove[^1], attributo)!.Value;
@@ -153,7 +153,7 @@ public static class SmartTrendService
 
         // The reference date is formatted as ISO so Giorni parses it the same way as the stored
         // dates.
-        int giorni = Giorni(riferimento.Value.quando.ToString("yyyy-MM-dd"), dove[^1].Date);
+        int giorni = Giorni(riferimento.Value.Data.ToString("yyyy-MM-dd"), dove[^1].Date);
         var c = new ContatoreInAumento
         {
             Attributo = attributo,
@@ -161,7 +161,7 @@ public static class SmartTrendService
             Prima = prima,
             Adesso = adesso,
             Giorni = giorni,
-            Gravita = GiudizioContatori.Stato(attributo, adesso, aumenta: true)
+            Gravita = GiudizioContatori.Stato(attributo, adesso, inAumento: true)
         };
         c.Testo = Loc.T("{0} (attributo SMART {1}): erano {2}, oggi sono {3}.",
                         "{0} (SMART attribute {1}): they were {2}, today they are {3}.",

@@ -56,6 +56,9 @@ public sealed class AndamentoDisco
     public string PreGuastoDal { get; set; } = "";
     public List<ContatoreInAumento> Peggiorati { get; set; } = new();
 
+    /// <summary>Almeno un contatore è salito nel periodo osservato.</summary>
+    public bool Peggiorato => Peggiorati.Count > 0;
+
     /// <summary>Un disco da copiare subito.</summary>
     public bool DaCopiareSubito => PreGuasto || Peggiorati.Any(c => c.Gravita == "critical");
 }
