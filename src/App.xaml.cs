@@ -19,6 +19,7 @@ namespace BraleTra;
 /// <list type="bullet">
 /// <item><c>--al-riavvio &lt;id&gt;</c>: il lavoro di una cura che si completa al riavvio, senza finestra.</item>
 /// <item><c>--auto &lt;id&gt;</c>: un'automazione a orario (salute, pulizia), senza finestra.</item>
+/// <item><c>--backup</c>: il backup automatico dei file, senza finestra.</item>
 /// <item><c>--sentinella</c>: il giro della Sentinella, senza finestra: guarda, avvisa se serve, finisce.</item>
 /// <item>una seconda copia passa alla prima quello che le chiedeva la notifica (<c>--apri</c>,
 /// <c>--sistemalo</c>) e finisce.</item>
@@ -86,6 +87,15 @@ public partial class App : Application
             return;
         }
 
+        // Il backup automatico (BackupService lo pianifica con «--backup»): la copia, e basta.
+        if (args.Any(a => string.Equals(a, BackupService.ArgomentoOrario, StringComparison.OrdinalIgnoreCase)))
+        {
+            try { var backup = Services.GetRequiredService<BackupService>(); backup.RunFileBackupNow(backup.Load(), null, null, null, "orario"); }
+            catch (Exception ex) { Log.Warn("backup", "backup a orario non eseguito: " + ex.Message); }
+            Shutdown();
+            return;
+        }
+
         if (args.Any(a => string.Equals(a, Sentinella.Argomento, StringComparison.OrdinalIgnoreCase)))
         {
             _ = GiroDellaSentinella();
@@ -107,6 +117,8 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         SpegnimentoApp.Comincia();
+        // Una chiusura in ordine mentre si aprivano i sensori non conta come una caduta.
+        try { SentinellaSensori.ChiusuraInOrdine(); } catch { }
         try { _ascolto?.Unregister(null); } catch { }
         // Only services already made are closed: a start without them does not build them now.
         try { if (_servizi.IsValueCreated) Services.GetService<AvvisiService>()?.Dispose(); } catch { }
@@ -129,6 +141,8 @@ public partial class App : Application
     {
         if (SpegnimentoApp.EeSoloLaChiusura(ex)) return;
         try { Log.Error("app", ex); } catch { }
+        // Se a far cadere il programma è stata la lettura dei dischi, la volta dopo non la si ritenta.
+        try { SentinellaDischi.Segna(ex); } catch { }
         try { CrashReportService.ReportFatalAndWait("crash", ex); } catch { }
     }
 

@@ -370,8 +370,8 @@ public sealed class BackupService
 
     // --- la pianificazione ------------------------------------------------------------------------
 
-    /// <summary>Se l'attività pianificata del backup è registrata in Windows.</summary>
-    public bool IsScheduled() => ProcessRunner.Run("schtasks", new[] { "/query", "/tn", NomeAttivita }, 15000).Ok;
+    /// <summary>Se l'attività pianificata del backup di questo utente è registrata in Windows.</summary>
+    public bool IsScheduled() => AttivitaDellUtente.EsisteLaMia(NomeAttivita);
 
     /// <summary>
     /// Registra (o toglie, se il backup automatico è spento) l'attività pianificata: ogni giorno
@@ -386,7 +386,7 @@ public sealed class BackupService
             try
             {
                 File.WriteAllText(xml, AttivitaXml(c, Environment.ProcessPath ?? "BraleTra.exe"), Encoding.Unicode);
-                fatto = ProcessRunner.Run("schtasks", new[] { "/create", "/tn", NomeAttivita, "/xml", xml, "/f" }, 30000).Ok;
+                fatto = ProcessRunner.Run("schtasks", new[] { "/create", "/tn", AttivitaDellUtente.Nome(NomeAttivita), "/xml", xml, "/f" }, 30000).Ok;
             }
             catch (Exception e) { Log.Warn("backup", "attività pianificata non registrata: " + e.Message); fatto = false; }
             finally { try { File.Delete(xml); } catch { } }
@@ -395,7 +395,8 @@ public sealed class BackupService
         }
         else
         {
-            fatto = !IsScheduled() || ProcessRunner.Run("schtasks", new[] { "/delete", "/tn", NomeAttivita, "/f" }, 30000).Ok;
+            AttivitaDellUtente.TogliLaMia(NomeAttivita);
+            fatto = !IsScheduled();
             c.ScheduledKnown = fatto ? false : null;
             c.AutomaticoDaUtc = null;
         }
