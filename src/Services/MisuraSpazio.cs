@@ -1,41 +1,41 @@
 using System.IO;
+using System.Runtime.InteropServices;
 
 namespace BraleTra.Services;
 
-/// <summary>Lo spazio di un disco: quello che chi usa il computer può ancora occupare, quello libero e il totale, in GB.</summary>
+/// <summary>
+/// Lo spazio libero di un volume (anche una cartella di rete): quanto ne può usare chi è collegato
+/// (le quote lo riducono) e quanto ne resta sul disco. -1 dove non si è misurato.
+/// </summary>
 public sealed class MisuraSpazio
 {
-    public bool Misurato { get; init; }
-    public string Disco { get; init; } = "";
-    /// <summary>Lo spazio che l'utente può ancora usare (tiene conto delle quote).</summary>
+    /// <summary>Il volume o la cartella misurata.</summary>
+    public string Volume { get; init; } = "";
+    /// <summary>I GB liberi che l'utente può usare davvero.</summary>
     public double UsabiliGb { get; init; } = -1;
-    /// <summary>Lo spazio libero del disco.</summary>
-    public double LiberiGb { get; init; } = -1;
+    /// <summary>I GB liberi sul disco, quote a parte.</summary>
+    public double DisponibiliGb { get; init; } = -1;
     public double TotaleGb { get; init; } = -1;
-    /// <summary>Lo spazio a disposizione, lo stesso di <see cref="UsabiliGb"/>.</summary>
-    public double DisponibiliGb => UsabiliGb;
+    public bool Misurato => UsabiliGb >= 0 && DisponibiliGb >= 0;
 
-    private const double Gb = 1024d * 1024 * 1024;
+    private const double Giga = 1024d * 1024 * 1024;
 
-    public static MisuraSpazio Componi(long usabili, long liberi, string disco, long totale = -1)
-        => new()
-        {
-            Misurato = usabili >= 0, Disco = disco ?? "",
-            UsabiliGb = usabili >= 0 ? usabili / Gb : -1, LiberiGb = liberi >= 0 ? liberi / Gb : -1,
-            TotaleGb = totale > 0 ? totale / Gb : -1,
-        };
+    /// <summary>La misura dai byte già letti (per esempio da <see cref="DriveInfo"/>).</summary>
+    public static MisuraSpazio Componi(long usabili, long liberi, string volume)
+        => new() { Volume = volume ?? "", UsabiliGb = usabili < 0 ? -1 : usabili / Giga, DisponibiliGb = liberi < 0 ? -1 : liberi / Giga };
 
-    /// <summary>Lo spazio del disco su cui sta il percorso (anche di rete); non misurato se non si legge.</summary>
-    public static MisuraSpazio Leggi(string? percorso)
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool GetDiskFreeSpaceEx(string cartella, out ulong usabili, out ulong totale, out ulong liberi);
+
+    /// <summary>Lo spazio del volume che contiene la cartella; non misurato se la cartella non si raggiunge.</summary>
+    public static MisuraSpazio Leggi(string cartella)
     {
         try
         {
-            var radice = Path.GetPathRoot(percorso ?? "");
-            if (string.IsNullOrEmpty(radice)) return new MisuraSpazio();
-            var d = new DriveInfo(radice);
-            if (!d.IsReady) return new MisuraSpazio { Disco = radice };
-            return Componi(d.AvailableFreeSpace, d.TotalFreeSpace, d.Name, d.TotalSize);
+            if (!string.IsNullOrWhiteSpace(cartella) && GetDiskFreeSpaceEx(cartella, out var usabili, out var totale, out var liberi))
+                return new() { Volume = cartella, UsabiliGb = usabili / Giga, DisponibiliGb = liberi / Giga, TotaleGb = totale / Giga };
         }
-        catch { return new MisuraSpazio(); }
+        catch { }
+        return new() { Volume = cartella ?? "" };
     }
 }

@@ -1,5 +1,7 @@
+using System.IO;
 using BraleTra.Helpers;
 using BraleTra.Services.Indice;
+using System.IO;
 
 namespace BraleTra.Services;
 
