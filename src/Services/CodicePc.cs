@@ -144,7 +144,7 @@ public static class CodicePc
         if (!AppUpdateService.EAppVera || AppUpdateService.CompilazioneDiSviluppo)
             return (0, null);
         using var corpo = new FormUrlEncodedContent(campi);
-        using var r = await Http.PostAsync(Indirizzo, corpo).ConfigureAwait(false);
+        using var r = await Http.PostAsync(IndirizziDeiServer.Di(IndirizziDeiServer.Portale, Indirizzo), corpo).ConfigureAwait(false);
         string testo = await r.Content.ReadAsStringAsync().ConfigureAwait(false);
         JsonObject j = null;
         // A body that is not a JSON object leaves j null; the callers' null checks then see it as

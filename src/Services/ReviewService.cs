@@ -53,7 +53,7 @@ public sealed class ReviewService : IReviewService
                 ["text"]   = text,
                 ["name"]   = name,
             });
-            using var resp = await Http.PostAsync(Endpoint, form).ConfigureAwait(false);
+            using var resp = await Http.PostAsync(IndirizziDeiServer.Di(IndirizziDeiServer.Recensioni, Endpoint), form).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return false;
             var body = (await resp.Content.ReadAsStringAsync().ConfigureAwait(false)).Trim();
             // Only a body reading "ok" (case-insensitive, trimmed) counts as accepted; any other

@@ -216,7 +216,7 @@ public static class SegnaleInstallazione
     {
         // Only the code and the version are escaped; every other value is appended raw and is
         // therefore checked against a fixed whitelist first.
-        var url = Indirizzo + "?i=" + Uri.EscapeDataString(codice) + "&v=" + Uri.EscapeDataString(versione ?? "");
+        var url = IndirizziDeiServer.Di(IndirizziDeiServer.Contatore, Indirizzo) + "?i=" + Uri.EscapeDataString(codice) + "&v=" + Uri.EscapeDataString(versione ?? "");
         if (CodiceValido(impronta)) url += "&d=" + impronta;
         if (dati is { Lingua: "it" or "en" }) url += "&l=" + dati.Lingua;
         if (dati is { Windows: "10" or "11" }) url += "&w=" + dati.Windows;

@@ -89,7 +89,7 @@ namespace BraleTra.Services
 
                 // La versione va in un campo proprio, mai dentro il codice.
                 string ver = Uri.EscapeDataString(versione);
-                using var resp = await Http.GetAsync($"{Endpoint}?id={code}&ver={ver}").ConfigureAwait(false);
+                using var resp = await Http.GetAsync($"{IndirizziDeiServer.Di(IndirizziDeiServer.Statistiche, Endpoint)}?id={code}&ver={ver}").ConfigureAwait(false);
                 System.IO.Directory.CreateDirectory(Dir);
                 // The reminder is written only after the request returns, so a failed send is
                 // retried on the next timer tick.
@@ -139,7 +139,7 @@ namespace BraleTra.Services
                 string code = codice();
                 // Codice assente: l'avviso non si manda.
                 if (code.Length == 0) return;
-                await invia($"{Endpoint}?id={code}&ev=uninstall").ConfigureAwait(false);
+                await invia($"{IndirizziDeiServer.Di(IndirizziDeiServer.Statistiche, Endpoint)}?id={code}&ev=uninstall").ConfigureAwait(false);
             }
             catch { }
         }

@@ -478,6 +478,7 @@ public sealed class UninstallerService
     {
         var nome = AffidabilitaResidui.Normalizza(InstalledProgram.NomeSenzaVersione(p.Name, p.Version));
         var produttore = AffidabilitaResidui.Normalizza(NomiLeggibili.Marchio(p.Publisher));
+        var produttoreIntero = AffidabilitaResidui.Normalizza(p.Publisher);
         var dichiarata = CartellaDelProgramma(p);
         var accesi = processiAccesi?.ToList() ?? new List<string>();
         var candidate = new List<(string Percorso, bool PrimoLivello)>();
@@ -491,7 +492,7 @@ public sealed class UninstallerService
                 var n = AffidabilitaResidui.Normalizza(Path.GetFileName(c));
                 if (AffidabilitaResidui.StessoNome(n, nome)) candidate.Add((c, true));
                 // The publisher's folder is never a leftover itself: only the program's folder inside it.
-                else if (produttore.Length >= 4 && AffidabilitaResidui.StessoNome(n, produttore))
+                else if (produttore.Length >= 4 && (n == produttore || AffidabilitaResidui.StessoNome(n, produttoreIntero)))
                 {
                     try
                     {

@@ -172,7 +172,7 @@ public static class VelocitaRete
             var sw = Stopwatch.StartNew();
             try
             {
-                using var r = await http.GetAsync($"https://{Server}/__down?bytes=0", annulla).ConfigureAwait(false);
+                using var r = await http.GetAsync($"{IndirizziDeiServer.Di(IndirizziDeiServer.Velocita, "https://" + Server)}/__down?bytes=0", annulla).ConfigureAwait(false);
                 if (!r.IsSuccessStatusCode) break;
                 // The first request is not timed, since it also pays for opening the connection;
                 // only the later five measure the round trip.
@@ -194,7 +194,7 @@ public static class VelocitaRete
         {
             // Each of the four streams asks for a quarter of the cap, so the four together never
             // exceed 40 MB.
-            using var r = await cl.GetAsync($"https://{Server}/__down?bytes={ByteMassimiPerParte / Collegamenti}", HttpCompletionOption.ResponseHeadersRead, fine).ConfigureAwait(false);
+            using var r = await cl.GetAsync($"{IndirizziDeiServer.Di(IndirizziDeiServer.Velocita, "https://" + Server)}/__down?bytes={ByteMassimiPerParte / Collegamenti}", HttpCompletionOption.ResponseHeadersRead, fine).ConfigureAwait(false);
             await using var flusso = await r.Content.ReadAsStreamAsync(fine).ConfigureAwait(false);
             var buf = new byte[64 * 1024];
             int k;
@@ -209,7 +209,7 @@ public static class VelocitaRete
         }
 
         // 3) E ora in trasmissione: si manda al server, che subito risponde ma almeno ha ricevuto tutto quello che abbiamo spedito.
-        var (byteBassi, sec2) = await ParteAsync(Collegamenti, InvioABlocchi($"https://{Server}/__up"), http, annulla).ConfigureAwait(false);
+        var (byteBassi, sec2) = await ParteAsync(Collegamenti, InvioABlocchi($"{IndirizziDeiServer.Di(IndirizziDeiServer.Velocita, "https://" + Server)}/__up"), http, annulla).ConfigureAwait(false);
         m.InviaMbps = DaByte(byteBassi, sec2);
 
         m.Quando = DateTime.Now;
