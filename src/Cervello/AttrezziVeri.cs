@@ -336,7 +336,7 @@ public sealed class AttrezziVeri : IAttrezzi
             if (errori >= 0) m.ErroriQuanti = errori;
         }
         if (sensori.HasFlag(Misure.Sospetti) || sensori.HasFlag(Misure.Accensione))
-            m.ProgrammiAllAvvio = _avvio.GetStartupItems().Where(i => i.IsEnabled).Select(i => i.NomeDaMostrare).ToList();
+            m.ProgrammiAllAvvio = _avvio.GetStartupItems().Select(i => i.NomeVisibile).ToList();
         return m;
     }
 
@@ -517,8 +517,9 @@ public sealed class AttrezziVeri : IAttrezzi
 
     public RilevazioneResidui? CercaResidui(CancellationToken annulla)
     {
-        var r = _strumenti.ScanOrphans();
-        if (!r.Success) return new RilevazioneResidui { Errore = r.ErrorMessage };
+        OrphanScanResult r;
+        try { r = _strumenti.ScanOrphans(); }
+        catch (Exception ex) { return new RilevazioneResidui { Errore = ex.Message }; }
         _avanzi = r.Candidates.ToList();
         return new RilevazioneResidui
         {
@@ -611,11 +612,11 @@ public sealed class AttrezziVeri : IAttrezzi
 
     public (int Totale, int Abilitati) ContoAvvio()
     {
-        try { return (_avvio.GetStartupItems().Count, _avvio.QuantiPartonoConWindows()); }
+        try { return (_avvio.TutteLeVoci().Count, _avvio.QuantiPartonoConWindows()); }
         catch { return (-1, -1); }
     }
 
-    public List<string>? LeggiAvvio() => _avvio.GetStartupItems().Select(i => i.NomeDaMostrare).ToList();
+    public List<string>? LeggiAvvio() => _avvio.GetStartupItems().Select(i => i.NomeVisibile).ToList();
 
     public ProfiloEnergia? LeggiProfiloEnergia()
     {

@@ -14,7 +14,7 @@ namespace BraleTra.Services;
 /// </summary>
 public static class SegnaleInstallazione
 {
-    public const string Indirizzo = "https://contatore.example/installazione.php";
+    public static string Indirizzo => IndirizziDeiServer.Base(IndirizziDeiServer.Contatore, "https://contatore.example/") + "installazione.php";
 
     private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
 
@@ -216,7 +216,7 @@ public static class SegnaleInstallazione
     {
         // Only the code and the version are escaped; every other value is appended raw and is
         // therefore checked against a fixed whitelist first.
-        var url = IndirizziDeiServer.Di(IndirizziDeiServer.Contatore, Indirizzo) + "?i=" + Uri.EscapeDataString(codice) + "&v=" + Uri.EscapeDataString(versione ?? "");
+        var url = Indirizzo + "?i=" + Uri.EscapeDataString(codice) + "&v=" + Uri.EscapeDataString(versione ?? "");
         if (CodiceValido(impronta)) url += "&d=" + impronta;
         if (dati is { Lingua: "it" or "en" }) url += "&l=" + dati.Lingua;
         if (dati is { Windows: "10" or "11" }) url += "&w=" + dati.Windows;
