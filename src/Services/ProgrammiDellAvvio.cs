@@ -216,7 +216,7 @@ public static class ProgrammiDellAvvio
     /// </summary>
     internal static string CartellaDellAttivita(AltroAvvio? a)
     {
-        if (a is null || a.Tipo != TipoAvvio.PrioritarioDiAttivita) return "";
+        if (a is null || a.Tipo != TipoAltroAvvio.Attivita) return "";
         var pezzi = (a.Id ?? "").Trim('\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
         // Only a task inside a subfolder gets a folder; a task at the root gives "" and no link.
         return pezzi.Length > 1 ? pezzi[0].ToLowerInvariant() : "";

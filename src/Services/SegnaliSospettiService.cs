@@ -541,7 +541,7 @@ public sealed class SegnaliSospettiService
             SegnaleSospetto? segnale = null;
             if (SiPresentaComeWindows(a.Programma, a.Produttore, fdm, cartellaWindows))
                 segnale = SegnaleTravestimento(a.Nome, a.Programma);
-            else if (a.Tipo != TipoAvvio.PianificazioneAttivitaWindows
+            else if (a.Tipo != TipoAltroAvvio.Attivita
                      && CartellaDiPassaggio(a.Programma))
                 segnale = SegnalePassaggio(a.Nome, a.Programma);
 
