@@ -44,6 +44,7 @@ public sealed class AttrezziVeri : IAttrezzi
     private readonly ITelemetryService _telemetria;
     private readonly TemperaturaService _temperatura;
     private readonly CrashService _crash;
+    private readonly AttivazioneService _attivazione;
 
     /// <summary>Gli avanzi trovati dall'ultima ricerca, per toglierli per percorso.</summary>
     private List<OrphanCandidate> _avanzi = new();
@@ -54,14 +55,14 @@ public sealed class AttrezziVeri : IAttrezzi
         AdvancedToolsService strumenti, RestorePointService ripristino, BackupService backup, UninstallerService disinstallatore,
         OptimizationService ottimizzazioni, StartupService avvio, PowerTuningService energia, GamingModeService gioco,
         DriverDispositiviService driver, AutomationService automazioni, ThemeService tema, ITelemetryService telemetria,
-        TemperaturaService temperatura, CrashService crash)
+        TemperaturaService temperatura, CrashService crash, AttivazioneService? attivazione = null)
     {
         _risoluzioni = risoluzioni; _pulizia = pulizia; _pulizieProgrammi = pulizieProgrammi; _pulizieBrowser = pulizieBrowser;
         _file = file; _aggiornamenti = aggiornamenti; _processi = processi; _hardware = hardware; _monitor = monitor;
         _sistema = sistema; _report = report; _strumenti = strumenti; _ripristino = ripristino; _backup = backup;
         _disinstallatore = disinstallatore; _ottimizzazioni = ottimizzazioni; _avvio = avvio; _energia = energia;
         _gioco = gioco; _driver = driver; _automazioni = automazioni; _tema = tema; _telemetria = telemetria;
-        _temperatura = temperatura; _crash = crash;
+        _temperatura = temperatura; _crash = crash; _attivazione = attivazione ?? new AttivazioneService();
     }
 
     /// <summary>Il catalogo delle cure delle pagine.</summary>
@@ -330,6 +331,8 @@ public sealed class AttrezziVeri : IAttrezzi
             var c = _crash.Leggi(7);
             if (c.Misurato) { m.CrashTotali = c.Totale; m.CrashGiorni = c.GiorniGuardati; }
         }
+        if (sensori.HasFlag(Misure.Attivazione))
+            (m.WindowsAttivo, m.AttivazioneSpiegazione) = _attivazione.Leggi();
         if (sensori.HasFlag(Misure.Errori))
         {
             int errori = EventLogService.ErroriDellaSettimana();
