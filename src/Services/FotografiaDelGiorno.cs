@@ -1,12 +1,12 @@
 namespace BraleTra.Services;
 
-/// <summary>
-/// Una cosa da fare una volta al giorno (la fotografia del giorno): si fa solo se il segno scritto
-/// l'ultima volta non è già il giorno di oggi, e il segno si scrive dopo averla fatta.
-/// </summary>
+/// <summary>La fotografia che si scatta una volta al giorno: il segno dice l'ultimo giorno già fatto.</summary>
 public static class FotografiaDelGiorno
 {
-    /// <summary>Vero se oggi la fotografia si è fatta adesso; falso se era già fatta.</summary>
+    /// <summary>
+    /// Scatta se il giorno nel segno non è oggi, poi scrive oggi nel segno. Vero se ha scattato.
+    /// Un segno che non si legge vale "mai fatta"; se lo scatto lancia, il segno non si scrive.
+    /// </summary>
     public static bool SeServe(Func<string> leggi, Action scatta, Action<string> scrivi, DateTime oggi)
     {
         var giorno = oggi.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
@@ -14,7 +14,7 @@ public static class FotografiaDelGiorno
         try { segno = (leggi() ?? "").Trim(); } catch { segno = ""; }
         if (segno == giorno) return false;
         scatta();
-        try { scrivi(giorno); } catch (Exception ex) { Log.Warn("diario", "segno del giorno non scritto: " + ex.Message); }
+        try { scrivi(giorno); } catch (Exception ex) { Log.Warn("profondita", "segno del giorno non scritto: " + ex.Message); }
         return true;
     }
 }

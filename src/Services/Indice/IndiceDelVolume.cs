@@ -587,7 +587,7 @@ internal sealed class IndiceDelVolume
     }
   }
 
-  /// <summary>L'indice scritto da <see cref="Salva"/> per questo volume; <c>null</c> se manca, è di un'altra versione o di un altro disco, o non si legge</summary>
+  /// <summary>L'indice scritto da <see cref="Salva"/>, se è di questo volume (stesso numero di serie) e si legge per intero; altrimenti <c>null</c></summary>
   public static IndiceDelVolume? Carica(string file, string lettera, long numeroDiSerie)
   {
     try
@@ -596,22 +596,22 @@ internal sealed class IndiceDelVolume
       using var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
       Span<byte> p = stackalloc byte[64];
       f.ReadExactly(p);
+      // The header is the one Salva writes; another signature, version or volume is not this index.
       if (BinaryPrimitives.ReadUInt32LittleEndian(p) != Firma || BinaryPrimitives.ReadInt32LittleEndian(p[4..]) != Versione
           || BinaryPrimitives.ReadInt64LittleEndian(p[8..]) != numeroDiSerie)
         return null;
       int record = BinaryPrimitives.ReadInt32LittleEndian(p[40..]), archi = BinaryPrimitives.ReadInt32LittleEndian(p[44..]);
       int nomi = BinaryPrimitives.ReadInt32LittleEndian(p[48..]), byteRecord = BinaryPrimitives.ReadInt32LittleEndian(p[52..]);
-      if (record <= 0 || archi < 0 || nomi < 0) return null;
+      if (record < 0 || archi < 0 || nomi < 0) return null;
       var t = LeggiLaTabella(f, record, archi, nomi, byteRecord);
       if (t is null) return null;
-      var letto = new DateTime(BinaryPrimitives.ReadInt64LittleEndian(p[32..]), DateTimeKind.Utc);
       return new IndiceDelVolume(lettera, t)
       {
         NumeroDiSerie = numeroDiSerie,
         Giornale = BinaryPrimitives.ReadUInt64LittleEndian(p[16..]),
         Usn = BinaryPrimitives.ReadInt64LittleEndian(p[24..]),
-        LettoPerInteroUtc = letto,
-        AggiornatoUtc = letto,
+        LettoPerInteroUtc = new DateTime(BinaryPrimitives.ReadInt64LittleEndian(p[32..]), DateTimeKind.Utc),
+        AggiornatoUtc = DateTime.UtcNow,
       };
     }
     catch (Exception e)
