@@ -55,6 +55,21 @@ public sealed class StoricoGrafici
     public double?[] RamPct { get; init; } = Array.Empty<double?>();
     public double?[] TempMax { get; init; } = Array.Empty<double?>();
 
+    /// <summary>Una serie per nome: "voto", o "libero_gb" del disco di Windows; vuota se non c'è.</summary>
+    public double?[] Valori(string serie) => serie switch
+    {
+        "voto" => Punteggio,
+        "libero_gb" => DiscoDiWindows()?.GbLiberi ?? Array.Empty<double?>(),
+        _ => Array.Empty<double?>(),
+    };
+
+    /// <summary>"totale_gb": la grandezza del disco di Windows; NaN se non si sa.</summary>
+    public double Capacita(string serie)
+        => serie == "totale_gb" && DiscoDiWindows() is { ScaricoGbAlGiorno: > 0 } d ? d.ScaricoGbAlGiorno : double.NaN;
+
+    private (string Lettera, double?[] GbLiberi, double ScaricoGbAlGiorno)? DiscoDiWindows()
+        => Dischi.Where(d => d.Lettera == NormaLettera(BraleTra.Helpers.DiscoDiWindows.Lettera)).Select(d => ((string, double?[], double)?)d).FirstOrDefault();
+
     /// <summary>Quanti punti con un valore ci sono in una serie.</summary>
     public static int ConDato<T>(IEnumerable<T?>? serie) where T : struct =>
         (serie ?? Enumerable.Empty<T?>()).Count(v => v != null);

@@ -359,7 +359,7 @@ public partial class AdvancedToolsViewModel
             var esito = await _motore.Applica(cura, testo => Avanzamento.Passo(testo));
             // When there is nothing to do, the previous outcome was already cleared, and a
             // message, if any, is marked negative.
-            if (esito.Stato == StatoAzione.Nessuna)
+            if (esito.Stato == StatoEsito.Nessuna)
             {
                 // Niente da fare: si scrive qualcosa solo se il motore ha un testo.
                 if (esito.Testo.Length > 0) { r.Esito = esito.Testo; r.EsitoNegativo = true; }

@@ -357,8 +357,7 @@ public sealed class BigFilesViewModel : ObservableObject
                     if (copiaGiaSparitaOCambiata) fermati++;
                     // Each remaining path is kept only if its current size and modification time
                     // still match the scan. The others are counted in sonoCambiati.
-                    foreach (var percorso in BigFilesService.FileAncoraComeAllaRicerca(gruppo, darisparmiare, BigFilesService.DimensioneAdesso, BigFilesService.DataModificaAdesso, out var sonoCambiati))
-                        confermati.Add(percorso);
+                    confermati.UnionWith(BigFilesService.FileAncoraComeAllaRicerca(gruppo, darisparmiare, BigFilesService.DimensioneAdesso, BigFilesService.DataModificaAdesso, out var sonoCambiati));
                     cambiati += sonoCambiati;
                 }
                 // Quelle che il ricontrollo ha tolto non si cancellano.

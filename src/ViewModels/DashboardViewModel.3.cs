@@ -89,6 +89,10 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
         return Loc.T("{0} negli ultimi {1} giorni: da {2} a {3}", "{0} over the last {1} days: from {2} to {3}",
             cosa, serie!.Length, Num(valori.First()) + unita, Num(valori.Last()) + unita);
     }
+    /// <summary>The brush key of the last score in the history; Testo3 when there is none.</summary>
+    private static string ColoreVotoSerie(StoricoGrafici storico)
+        => storico.Punteggio.LastOrDefault(v => v.HasValue) is { } v ? ColoreDelPunteggioConverter.Chiave((int)Math.Round(v)) : "Testo3";
+
     /// <summary>
     /// Values within 0.05 of a whole number print without decimals. For example, 12.03 gives "12"
     /// and 12.4 gives "12.4", with the current culture's separator.
@@ -225,7 +229,7 @@ public partial class DashboardViewModel : ObservableObject, IDisposable
                 TaskScheduler.Default).Unwrap();
 
             var tRiassunto = LetturaDellaCard("backup: riassunto", BackupSummary);
-            var tBackup = LetturaDellaCard("backup: stato", LeggiStatoDelBackup);
+            var tBackup = LetturaDellaCard("backup: stato", LeggiIlBackup);
 
             var letturaDisco = LetturaDellaCard("spazio del disco di Windows", SpazioDelDiscoDiWindows);
             var letturaErrori = LetturaDellaCard("errori recenti di Windows",

@@ -922,7 +922,7 @@ public class StartupViewModel : ObservableObject
             EsitoRisoluzione esito = await motore.Applica(risoluzione, s => EsitoAzione = s);
             // The engine reports that nothing needed doing. Any progress text it wrote is cleared
             // and the list is left unread.
-            if (esito.Stato == StatoEsitoRisoluzione.NonPiuNecessaria)
+            if (esito.Stato == StatoEsito.Nessuna)
             {
                 EsitoAzione = "";
                 return;
