@@ -55,9 +55,6 @@ public sealed class AndamentoDisco
     /// <summary>Da quando l'annuncio compare senza interruzioni fino all'ultima fotografia.</summary>
     public string PreGuastoDal { get; set; } = "";
     public List<ContatoreInAumento> Peggiorati { get; set; } = new();
-    /// <summary>Almeno un contatore è salito nel periodo.</summary>
-    public bool Peggiorato => Peggiorati.Count > 0;
-
     /// <summary>Almeno un contatore è salito nel periodo osservato.</summary>
     public bool Peggiorato => Peggiorati.Count > 0;
 
