@@ -133,11 +133,11 @@ public sealed class DottoreAvvioSospetto
         // QuanteSiElencano (3) of them; any beyond that are counted in altre but never listed.
         foreach (var a in altre.Where(x => x.DaCartellaDiPassaggio).Take(DottoreAvvioSospetto.QuanteSiElencano))
         {
-            // The task is matched to a user startup entry by name, ignoring case; with no match,
+            // The task is matched to the scheduled-task startup entry of its name, ignoring case; with no match,
             // Quando and VoceDaCercare stay empty and it can't be turned off from the startup
             // page.
             var via = visto
-                ? f.Segnali!.AltriAvvii.FirstOrDefault(v => v != null && v.Tipo == TipoAltroAvvio.Utenza
+                ? f.Segnali!.AltriAvvii.FirstOrDefault(v => v != null && v.Tipo == TipoAltroAvvio.Attivita
                     && string.Equals(v.Id, a.Nome, StringComparison.OrdinalIgnoreCase))
                 : null;
             // An entry with a PercheProtetto reason gets "nessuna", because a protected entry
@@ -180,7 +180,7 @@ public sealed class DottoreAvvioSospetto
         // plus turnable-off signals other than the proxy and "notifiche-siti".
         d.SiSpegneInAvvio = visto && f.Segnali!.Segnali.Any(x => x != null && x.SiSpegneInAvvio && !string.Equals(x.Codice, DottoreAvvioSospetto.SegnaleDelProxy, StringComparison.Ordinal) && x.Codice != "notifiche-siti")
             || (visto && altre.Where(x => x.DaCartellaDiPassaggio)
-                .Any(a => f.Segnali!.AltriAvvii.Any(v => v?.Tipo == TipoAltroAvvio.Utenza
+                .Any(a => f.Segnali!.AltriAvvii.Any(v => v?.Tipo == TipoAltroAvvio.Attivita
                     && string.Equals(v.Id, a.Nome, StringComparison.OrdinalIgnoreCase)
                     && string.IsNullOrEmpty(v.PercheProtetto)))); // protetta: non si spegne da sola
         d.Gravita = DiagnosiGuaio.Peggiore(segnali);
