@@ -41,7 +41,7 @@ namespace BraleTra.Services.Risoluzioni
 
         /// <summary>Come si legge il firewall; chi ha privilegi lo preferisce alle amministrative.</summary>
         public Func<FattiFirewall> LeggiFirewall { get; set; }
-            = () => ProtezioneDiBase.LeggiFirewall(preferisceAmministrative: true);
+            = () => ProtezioneDiBase.LeggiFirewall(true);
 
         /// <summary>
         /// Production constructor: restore files go in the app data "ripristini" folder, and the

@@ -8,6 +8,7 @@ using System.Diagnostics.Eventing.Reader;
 using System.Management;
 using Microsoft.Win32;
 using BraleTra.Helpers;
+using BraleTra.Views;
 
 namespace BraleTra.Services.Risoluzioni;
 
