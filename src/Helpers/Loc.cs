@@ -82,14 +82,14 @@ public static class Loc
     private static string Resolve(string pref)
         => pref == Italian || pref == EnglishCode ? pref : LinguaDiWindows();
 
-    public static string T(this string it, string en)
+    public static string T(string it, string en)
     {
         if (Lang == Italian) return it;
         // An empty English text falls back to the Italian one.
         return !string.IsNullOrEmpty(en) ? en : it;
     }
 
-    public static string T(this string it, string en, params object[] args)
+    public static string T(string it, string en, params object[] args)
     {
         var testo = T(it, en);
         if (args == null || args.Length == 0) return testo;
