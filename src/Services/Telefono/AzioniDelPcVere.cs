@@ -539,7 +539,7 @@ public sealed class AzioniDelPcVere : IAzioniDelPc
         var prima = new HashSet<string>((reg?.Elenco() ?? new List<VoceCura>()).Select(v => v.Id), StringComparer.Ordinal);
         // Confirmation already happened on the phone. The engine's own prompt is turned into an
         // automatic no, and applying goes ahead without asking.
-        var esito = await new MotoreRisoluzioni { Conferma = (_, _, _) => false }.Applica(r, applicaSenzaChiedere: true).ConfigureAwait(false);
+        var esito = await new MotoreRisoluzioni { Conferma = (_, _, _) => false }.Applica(r, null, giaConfermata: true, puntoGiaFatto: false).ConfigureAwait(false);
         // La voce da annullare è quella nata con questo clic: non c'era prima ed è di questa riparazione.
         var mia = reg?.Elenco().LastOrDefault(v => !prima.Contains(v.Id) && v.Chiave == r.Chiave && v.Annullabile);
         var testo = esito.Testo ?? "";

@@ -147,7 +147,7 @@ public static class HardwareMeccanicoTelefono
                 var vol = volumi == null ? null : SchedaTecnica.VolumeDelGiudizio(d, volumi);
                 // An Unknown health leaves out both health fields, while temperature is still sent
                 // when above zero.
-                if (vol != null && vol.Health != SsdHealth.Unknown)
+                if (vol != null && vol.Health != DiskHealth.Unknown)
                 {
                     r["salute"] = ComponiStatoTelefono.StatoDaLivello(SchedaTecnica.LivelloDellaSalute(vol.Health));
                     if (!string.IsNullOrWhiteSpace(vol.HealthStatus))
