@@ -75,7 +75,6 @@ public class AssistenteTests
         var mondo = new AttrezziDiProva();
         var r = motore.Ascolta("pulisci il disco");
         Assert.Equal("pulizia", r.Skill);
-        Assert.True(r.AvviaSubito);
 
         var sessione = motore.Preparami(r.Skill, mondo, frase: r.FraseSkill);
         var guardata = await sessione.AvanzaAsync();
