@@ -6,6 +6,4 @@ public enum TipoAltroAvvio
     Attivita,
     Servizio,
     VecchioLoad,
-    /// <summary>The name the suspicious-startup doctor gives the user's scheduled tasks.</summary>
-    Utenza = Attivita,
 }
