@@ -275,7 +275,7 @@ public partial class EsitoScansioneWindow : Window
             var esito = await cura.Applica(r, riga => Dispatcher.BeginInvoke(() => { voce.Dettaglio = riga; voce.Cambiata(nameof(voce.Dettaglio)); }));
             // A refused resolution puts the row back to "to do" without touching detail or
             // outcome, so the button shows again.
-            if (esito.Stato == StatoEsito.Rifiutata) { voce.Stato = StatoVoce.DaFare; return; }
+            if (esito.Stato == StatoEsito.Annullata) { voce.Stato = StatoVoce.DaFare; return; }
             // The live progress lines are only temporary: the detail goes back to its earlier text
             // once the resolution ends.
             voce.Dettaglio = dettaglioPrima; voce.Cambiata(nameof(voce.Dettaglio));
@@ -319,7 +319,7 @@ public partial class EsitoScansioneWindow : Window
         if (!DangerGate.Confirm(
             Loc.T("Cancellare i file temporanei e le cache?", "Delete temporary files and caches?"),
             Loc.T("Vengono tolti solo i file temporanei e le cache, come nella pulizia normale. Il Cestino, la cronologia dei browser e i documenti non vengono toccati.", "Only temporary files and caches are removed, as in the normal cleanup. The Recycle Bin, browser history and documents aren't touched."),
-            warningCaption: true, confirmText: Loc.T("Cancella i file", "Delete the files"), cancelText: Loc.T("Annulla", "Cancel")))
+            true, testoSi: Loc.T("Cancella i file", "Delete the files"), testoNo: Loc.T("Annulla", "Cancel")))
             return;
 
         // All space rows still to do are cleaned in one pass, so they are marked busy together and
@@ -397,7 +397,7 @@ public partial class EsitoScansioneWindow : Window
         if (!DangerGate.Confirm(
             daFare.Count == 1 ? Loc.T("Applicare 1 ottimizzazione?", "Apply 1 optimization?") : Loc.T("Applicare {0} ottimizzazioni?", "Apply {0} optimizations?", daFare.Count),
             Loc.T("Sono modifiche di sistema reversibili: si annullano in qualsiasi momento dalla pagina Regolazioni di Windows.", "These are reversible system changes: they can be undone at any time from the Windows tweaks page."),
-            warningCaption: true, confirmText: Loc.T("Applica", "Apply"), cancelText: Loc.T("Annulla", "Cancel")))
+            true, testoSi: Loc.T("Applica", "Apply"), testoNo: Loc.T("Annulla", "Cancel")))
             return;
 
         voce.Stato = StatoVoce.InLavorazione;
