@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows;
 
 namespace BraleTra.Helpers;
@@ -7,13 +8,14 @@ namespace BraleTra.Helpers;
 /// </summary>
 public static class FiloGrafico
 {
-    public static bool SonoQui
+    // Fuori da Windows la grafica non c'è (e le sue librerie neppure): nessun filo è il suo.
+    public static bool SonoQui => OperatingSystem.IsWindows() && SulFiloDellApplicazione();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool SulFiloDellApplicazione()
     {
-        get
-        {
-            var dp = Application.Current?.Dispatcher;
-            // False without an Application, for example during shutdown.
-            return dp is not null && dp.CheckAccess();
-        }
+        var dp = Application.Current?.Dispatcher;
+        // False without an Application, for example during shutdown.
+        return dp is not null && dp.CheckAccess();
     }
 }
