@@ -135,12 +135,12 @@ public static class Calcolatrice
     private static string Ripulisci(string frase)
     {
         StringBuilder a = new(frase.Length);
-        // Letters and digits are kept so the words can be matched later; '.' and ',' are kept as
-        // decimal separators.
+        // Letters (without accents, as the words above are written: "più" → "piu") and digits are
+        // kept so the words can be matched later; '.' and ',' are kept as decimal separators.
         foreach (char ch in frase.ToLowerInvariant())
         {
             if (char.IsLetterOrDigit(ch) || ch is '+' or '-' or '*' or '/' or '^'
-                or '%' or '(' or ')' or ',' or '.') a.Append(ch);
+                or '%' or '(' or ')' or ',' or '.') a.Append(Testo.SenzaAccento(ch));
             else if (ch is '=' or '?' or '!') continue;   // non separa numeri: "5+3=" è un conto
             else a.Append(' ');
         }

@@ -197,7 +197,7 @@ public static class Testo
     public static bool HaPuntoInterrogativo(string testoGrezzo) =>
         !string.IsNullOrEmpty(testoGrezzo) && testoGrezzo.Contains('?');
 
-    private static char SenzaAccento(char c) => c switch
+    internal static char SenzaAccento(char c) => c switch
     {
         'à' or 'á' or 'â' or 'ä' or 'å' => 'a',
         'è' or 'é' or 'ê' or 'ë' => 'e',
