@@ -31,13 +31,15 @@ public partial class AssistenteViewModel : ObservableObject
     private readonly HealthHistoryService? _salute;
     private readonly RegistroCure? _registroCure;
     private readonly INavigationService? _nav;
+    private readonly IAttivatoreBackup? _attivatore;
 
     /// <summary>Le sessioni ferme davanti a un passo giallo, per la riga che chiede conferma.</summary>
     private readonly Dictionary<RigaConversazione, SessioneSkill> _inAttesa = new();
     private int _turno;
 
     public AssistenteViewModel(MotoreCervello motore, IAttrezzi attrezzi, DiarioService? diario = null,
-        HealthHistoryService? salute = null, RegistroCure? registroCure = null, INavigationService? nav = null)
+        HealthHistoryService? salute = null, RegistroCure? registroCure = null, INavigationService? nav = null,
+        IAttivatoreBackup? attivatore = null)
     {
         _motore = motore ?? throw new ArgumentNullException(nameof(motore));
         _attrezzi = attrezzi ?? throw new ArgumentNullException(nameof(attrezzi));
@@ -45,6 +47,7 @@ public partial class AssistenteViewModel : ObservableObject
         _salute = salute;
         _registroCure = registroCure;
         _nav = nav;
+        _attivatore = attivatore;
         // Il motore legge le schede e le cure fatte dagli stessi servizi delle pagine.
         _motore.SchedaDellaCura = _attrezzi.SchedaDellaCura;
         _motore.CureFatte = CureFatte;
@@ -206,6 +209,9 @@ public partial class AssistenteViewModel : ObservableObject
         finally { StaPensando = false; }
 
         var risposta = Mostra(r);
+        // Il sì al riepilogo del backup impostato a parole: lo attiva il servizio della pagina, e il motore dice com'è andata.
+        if (r.AttivaBackup)
+            Mostra(_motore.Procedura.Conferma(_attivatore == null ? null : await Task.Run(() => _attivatore.Attiva(_motore.Procedura.Configurazione()))));
         if (r.ApriSubito && PaginaDiSchermata(r.Schermata) is { } pagina) Naviga(pagina);
         if (r.AvviaSubito && r.Skill.Length > 0)
         {

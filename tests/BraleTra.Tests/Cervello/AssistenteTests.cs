@@ -34,6 +34,43 @@ public class AssistenteTests
     }
 
     [Fact]
+    public void LaCalcolatriceFaSoloIContiCheSaFare()
+    {
+        Assert.Equal(42, Calcolatrice.Prova("quant'è 23 più 19")!.Valore);
+        Assert.Equal(30, Calcolatrice.Prova("il 20 per cento di 150")!.Valore);
+        Assert.Equal(2, Calcolatrice.Prova("2048 mb in gb")!.Valore);
+        Assert.True(double.IsNaN(Calcolatrice.Prova("5 diviso 0")!.Valore));
+        // Una frase qualsiasi con dei numeri dentro non è un conto.
+        Assert.Null(Calcolatrice.Prova("ho 2 dischi e 3 chiavette"));
+        Assert.True(Calcolatrice.OltreIlMioConto("radice quadrata di 16"));
+    }
+
+    [Fact]
+    public void IlBackupImpostatoAParoleSiAttivaSoloAlSiDelRiepilogo()
+    {
+        var motore = Motore();
+        var modi = motore.Ascolta("impostami il backup");
+        motore.Ascolta(Assert.Single(modi.Modi, m => m.Frase == ModiDelBackup.FraseFalloTu).Frase);
+        motore.Ascolta(@"E:\Copie");
+        motore.Ascolta(@"C:\Lavoro; C:\Foto");
+        Assert.False(motore.Ascolta("21:30").AttivaBackup);
+        Assert.True(motore.Ascolta("va bene").AttivaBackup);
+
+        // Quello che si è detto è quello che l'attivatore riceve.
+        var cfg = motore.Procedura.Configurazione();
+        Assert.Equal(@"E:\Copie", cfg.TargetPath);
+        Assert.Equal(new[] { @"C:\Lavoro", @"C:\Foto" }, cfg.Folders);
+        Assert.Equal((21, 30, true), (cfg.Hour, cfg.Minute, cfg.Enabled));
+
+        // Senza l'attività pianificata non è attivo: la procedura resta al riepilogo.
+        motore.Procedura.Conferma(new BraleTra.Services.EsitoBackup { DestinazioneOk = true, ConfigurazioneSalvata = true });
+        Assert.Equal(PassoBackup.Riepilogo, motore.Procedura.Passo);
+        var fatta = motore.Procedura.Conferma(new BraleTra.Services.EsitoBackup { DestinazioneOk = true, ConfigurazioneSalvata = true, AttivitaCreata = true });
+        Assert.False(motore.Procedura.InCorso);
+        Assert.Equal("backup", fatta.Schermata);
+    }
+
+    [Fact]
     public void UnaDomandaFuoriTemaNonDiventaUnaRisposta()
     {
         var r = Motore().Ascolta("mi consigli un buon film da vedere stasera?");
