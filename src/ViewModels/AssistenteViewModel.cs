@@ -39,7 +39,7 @@ public partial class AssistenteViewModel : ObservableObject
 
     public AssistenteViewModel(MotoreCervello motore, IAttrezzi attrezzi, DiarioService? diario = null,
         HealthHistoryService? salute = null, RegistroCure? registroCure = null, INavigationService? nav = null,
-        IAttivatoreBackup? attivatore = null)
+        IAttivatoreBackup? attivatore = null, DashboardViewModel? statoDelComputer = null)
     {
         _motore = motore ?? throw new ArgumentNullException(nameof(motore));
         _attrezzi = attrezzi ?? throw new ArgumentNullException(nameof(attrezzi));
@@ -51,6 +51,10 @@ public partial class AssistenteViewModel : ObservableObject
         // Il motore legge le schede e le cure fatte dagli stessi servizi delle pagine.
         _motore.SchedaDellaCura = _attrezzi.SchedaDellaCura;
         _motore.CureFatte = CureFatte;
+        // Chi chiede «perché è arancione» sente le segnalazioni che lo Stato del computer sta mostrando.
+        if (statoDelComputer != null)
+            _motore.SegnalazioniMostrate = () => statoDelComputer.ListaDelleCose()
+                .Select(c => new SegnalazioneMostrata(c.Voce, c.DaSistemare, c.Frase, Parole: c.Breve is { } b ? new[] { b } : null)).ToList();
         _motore.ModalitaEsperto = !string.Equals(AppSettings.Current.Mode, "base", StringComparison.Ordinal);
     }
 
@@ -212,6 +216,8 @@ public partial class AssistenteViewModel : ObservableObject
         // Il sì al riepilogo del backup impostato a parole: lo attiva il servizio della pagina, e il motore dice com'è andata.
         if (r.AttivaBackup)
             Mostra(_motore.Procedura.Conferma(_attivatore == null ? null : await Task.Run(() => _attivatore.Attiva(_motore.Procedura.Configurazione()))));
+        // La guida passo passo chiesta a parole parte sulla sua pagina, anche se questa si apre adesso.
+        if (r.GuidaNellaPagina.Length > 0) CoachDiPagina.Richiedi(r.GuidaNellaPagina);
         if (r.ApriSubito && PaginaDiSchermata(r.Schermata) is { } pagina) Naviga(pagina);
         if (r.AvviaSubito && r.Skill.Length > 0)
         {

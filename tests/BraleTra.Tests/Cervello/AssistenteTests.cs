@@ -80,6 +80,24 @@ public class AssistenteTests
     }
 
     [Fact]
+    public void UnaDomandaSulloStatoRaccontaLeSegnalazioniMostrate()
+    {
+        var motore = Motore();
+        motore.SegnalazioniMostrate = () => new[]
+        {
+            new SegnalazioneMostrata("Spazio sul disco", true, "restano 3 GB liberi", Parole: new[] { "disco" }),
+            new SegnalazioneMostrata("Punti di ripristino", false, "non ce n'è nessuno"),
+        };
+        var tutte = motore.Ascolta("perché lo stato è arancione?");
+        Assert.Contains(tutte.Dettagli, d => d.StartsWith("Spazio sul disco"));
+        Assert.Contains(tutte.Dettagli, d => d.StartsWith("Punti di ripristino"));
+
+        var una = motore.Ascolta("cosa devo fare per l'avviso del disco?");
+        Assert.StartsWith("Spazio sul disco", una.Testo);
+        Assert.Contains("3 GB", una.Testo);
+    }
+
+    [Fact]
     public void LaStessaDomandaDueVolteHaLaStessaRisposta()
     {
         var motore = Motore();
