@@ -145,6 +145,16 @@ public class AssistenteTests
         Assert.DoesNotContain("Cestino", mondo.Pulite);
     }
 
+    [Fact]
+    public async Task UnPassoCheSiRompeFermaLoSkillAncheColSiGiaDato()
+    {
+        var mondo = new AttrezziDiProva { MisuraRotta = true };
+        var tappa = await Motore().Preparami("pulizia", mondo, frase: "pulisci il disco").AvanzaAsync(consenso: true);
+        Assert.True(tappa.Fallita);
+        Assert.False(Assert.Single(tappa.Esiti).Riuscita);
+        Assert.Empty(mondo.Pulite);
+    }
+
     /// <summary>Gli attrezzi di un computer di prova: uno spazio da pulire e il tema scuro.</summary>
     private sealed class AttrezziDiProva : IAttrezzi
     {
@@ -158,7 +168,9 @@ public class AssistenteTests
         };
         public bool CambiaImpostazione(string chiave, string valore, out string? dubbio) { dubbio = null; return false; }
 
-        public RilevazionePulizia? MisuraPulizia(CancellationToken annulla) => new()
+        public bool MisuraRotta { get; init; }
+
+        public RilevazionePulizia? MisuraPulizia(CancellationToken annulla) => MisuraRotta ? throw new System.IO.IOException("disco non leggibile") : new RilevazionePulizia
         {
             Riuscita = true,
             BytePredefiniti = 3L << 30,
