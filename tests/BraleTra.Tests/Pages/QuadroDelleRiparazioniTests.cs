@@ -8,8 +8,9 @@ public class QuadroDelleRiparazioniTests
 {
     private static GuaioVista Tessera(GravitaGuaio gravita, bool letta = true, bool nonPresente = false)
     {
+        // A grave card with no cure and no grave signal turns informative (RegolaDellAzione.Applica): these have one.
         var v = new GuaioVista();
-        v.Imposta(new DiagnosiGuaio { Letta = letta, Gravita = gravita, NonPresente = nonPresente });
+        v.Imposta(new DiagnosiGuaio { Letta = letta, Gravita = gravita, NonPresente = nonPresente, CuraConsigliata = "rete.ripristina" });
         return v;
     }
 
