@@ -19,4 +19,18 @@ public class DischiDellAnalisiTests
         Assert.Equal(new[] { @"C:\", @"D:\" }, righe.Select(r => r.FullPath));
         Assert.Equal(new long?[] { 60, 0 }, righe.Select(r => r.Byte));
     }
+
+    [Fact]
+    public void LAnelloTieneLeQuattroPiuPesantiEMetteIlRestoInUnaPorzione()
+    {
+        var voci = SpaceAnalyzerViewModel.VociDellAnello(new (string, long?)[]
+        {
+            ("a", 10), ("b", 50), ("c", null), ("d", 30), ("e", 0), ("f", 20), ("g", 5), ("h", 40),
+        });
+
+        Assert.Equal(new[] { "b", "h", "d", "f" }, voci.Take(4).Select(v => v.Testo));
+        Assert.Equal(15, voci[4].Byte);
+        Assert.Equal(5, voci.Count);
+        Assert.Empty(SpaceAnalyzerViewModel.VociDellAnello(new (string, long?)[] { ("x", 0) }));
+    }
 }
