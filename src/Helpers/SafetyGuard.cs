@@ -96,7 +96,7 @@ public static class SafetyGuard
         {
             string chi = p[(Normale(l.Profili).Length + 1)..].Split('\\')[0];
             if (ProfiliDiWindows.Any(n => n.Equals(chi, StringComparison.OrdinalIgnoreCase))) return MotivoProtezione.Windows;
-            bool mio = Uguale(Path.Combine(l.Profili, chi), l.Profilo);
+            bool mio = Uguale(Normale(l.Profili) + "\\" + chi, l.Profilo);
             if (!mio && !chi.Equals("Public", StringComparison.OrdinalIgnoreCase)) return MotivoProtezione.AltroUtente;
         }
         if (Uguale(p, l.Profilo)) return MotivoProtezione.Windows;
