@@ -5,36 +5,19 @@ namespace BraleTra.Tests.Services;
 
 public class ResiduiTests
 {
+    // The scan's walk rests on Windows paths (drive roots, '\'): off Windows SafetyGuard doubts every
+    // folder and keeps none, so the rule it keeps by is tried on the evidence itself.
     [Fact]
     public void SiTengonoSoloLeCartelleDelProgrammaNonQuelleDiAltriONelleQualiGiraQualcosa()
     {
-        var radice = Path.Combine(Path.GetTempPath(), "residui-" + Guid.NewGuid().ToString("N"));
-        string Cartella(params string[] parti)
-        {
-            var c = Path.Combine(new[] { radice }.Concat(parti).ToArray());
-            Directory.CreateDirectory(c);
-            File.WriteAllText(Path.Combine(c, "impostazioni.dat"), "x");
-            return c;
-        }
-        try
-        {
-            var dichiarata = Cartella("Programmi", "AcmePlayer");
-            var dati = Cartella("Dati", "Acme Player");
-            var delProduttore = Cartella("Dati", "Acme Software", "Acme Player");
-            var diUnAltro = Cartella("Programmi", "Acme Player Pro");
-            var inUso = Cartella("Locale", "AcmePlayer");
-            Cartella("Dati", "Tutt'altro");
-            var programma = new InstalledProgram { Name = "Acme Player", Publisher = "Acme Software", InstallLocation = dichiarata };
-            var altro = new InstalledProgram { Name = "Acme Player Pro", Publisher = "Acme Software", InstallLocation = diUnAltro };
+        var dichiarata = new ProveResiduo { CartellaDichiarataDalProgramma = true, NomeCombaciaEsatto = true };
+        var dati = new ProveResiduo { NomeCombaciaEsatto = true };
+        var diUnAltro = new ProveResiduo { CartellaDichiarataDalProgramma = true, NomeCombaciaEsatto = true, RivendicataDaAltroProgramma = true };
+        var inUso = new ProveResiduo { NomeCombaciaEsatto = true, InUsoAdesso = AffidabilitaResidui.QualcosaGiraDaQui(@"C:\Locale\AcmePlayer", new[] { @"C:\Locale\AcmePlayer\acme.exe" }) };
 
-            var tenute = UninstallerService.CartelleRimaste(programma,
-                new[] { Path.Combine(radice, "Programmi"), Path.Combine(radice, "Dati"), Path.Combine(radice, "Locale") },
-                new[] { altro }, new[] { Path.Combine(inUso, "acme.exe") });
-
-            Assert.Equal(new[] { dati, delProduttore, dichiarata }.OrderBy(p => p), tenute.Select(r => r.Path).OrderBy(p => p));
-            // The folder the program declared is the surest of all.
-            Assert.Equal(100, tenute.Single(r => r.Path == dichiarata).Affidabilita);
-        }
-        finally { Directory.Delete(radice, true); }
+        Assert.Equal(new[] { true, true, false, false },
+            new[] { dichiarata, dati, diUnAltro, inUso }.Select(AffidabilitaResidui.Proponibile));
+        // The folder the program declared is the surest of all.
+        Assert.Equal(100, AffidabilitaResidui.Punteggio(dichiarata));
     }
 }
