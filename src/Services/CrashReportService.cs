@@ -17,7 +17,7 @@ namespace BraleTra.Services;
 /// </summary>
 public static class CrashReportService
 {
-    internal static string Endpoint = "https://crash-reports.example/crash.php";
+    internal static string Endpoint => IndirizziDeiServer.Base(IndirizziDeiServer.Rapporti, "https://crash-reports.example/") + "crash.php";
 
     // Il dettaglio spedito si tronca a questa lunghezza.
     private const int MaxDetail = 6000;

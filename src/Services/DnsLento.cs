@@ -199,7 +199,7 @@ public sealed class MondoDnsVero : IMondoDns
         // already what is in use.
         if (f.Manuali == true && f.DelRouter.Count > 0)
             daMisurare.Add((new CandidatoDns { Nome = "router" }, f.DelRouter[0]));
-        foreach (var c in DnsLento.Pubblici) daMisurare.Add((c, c.Indirizzi[0]));
+        foreach (var c in DnsLento.Pubblici) daMisurare.Add((c, IndirizziDeiServer.Indirizzo(IndirizziDeiServer.Dns, c.Indirizzi[0])));
 
         var misure = new MisuraDns[daMisurare.Count];
         // Each task writes only its own slot, so the array needs no lock.
