@@ -32,6 +32,12 @@ public sealed class MisuraSpazio
     {
         try
         {
+            // Fuori da Windows kernel32 non c'è: lo spazio del volume lo dice DriveInfo.
+            if (!OperatingSystem.IsWindows() && Directory.Exists(cartella))
+            {
+                var d = new DriveInfo(cartella);
+                return new() { Volume = cartella, UsabiliGb = d.AvailableFreeSpace / Giga, DisponibiliGb = d.TotalFreeSpace / Giga, TotaleGb = d.TotalSize / Giga };
+            }
             if (!string.IsNullOrWhiteSpace(cartella) && GetDiskFreeSpaceEx(cartella, out var usabili, out var totale, out var liberi))
                 return new() { Volume = cartella, UsabiliGb = usabili / Giga, DisponibiliGb = liberi / Giga, TotaleGb = totale / Giga };
         }
