@@ -36,7 +36,10 @@ public static class PortablePaths
             lock (Chiave)
             {
                 if (_dataDir != null) return _dataDir;
-                string dir = IsPortable
+                // Una prova isolata (BRALETRA_DATA_DIR, vedi BackupDiAltriProgrammi.ProvaIsolata) tiene i dati lì.
+                var prova = Environment.GetEnvironmentVariable("BRALETRA_DATA_DIR");
+                string dir = !string.IsNullOrWhiteSpace(prova) ? prova
+                    : IsPortable
                     ? CartellaPortatile
                     : MigrazioneDati.Risolvi(CartellaDatiVecchia, () => CartellaSicura.DellUtente(""), note);
                 try { Directory.CreateDirectory(dir); }
