@@ -1,3 +1,4 @@
+using System.IO;
 using BraleTra.Services.Risoluzioni;
 
 namespace BraleTra.Tests.Risoluzioni2;
@@ -10,20 +11,22 @@ internal sealed class OraDiProva : IMondoOra
     public bool ImpostaTipo(string tipo) { Tipo = tipo; return true; }
     public double? ScartoDalServer(string server) => Scarto;
     public (string Nome, bool FusoAutomatico) Fuso() => ("Europa occidentale", true);
-    public EsitoComando Risincronizza() => new() { Codice = 0 };
+    /// <summary>Con la sincronizzazione accesa, il server rimette l'orologio.</summary>
+    public EsitoComando Risincronizza() { if (Tipo != "NoSync") Scarto = 0.3; return new() { Codice = 0 }; }
     public void Aspetta(int millisecondi) { }
 }
 
 internal sealed class StoreDiProva : IMondoStore
 {
     public List<DateTime> Fallite = new();
+    public int Azzeramenti;
     public bool StorePresente() => true;
     public (long Byte, int Voci) Cache() => (50L << 20, 3);
     public (int Fallite, DateTime? Ultima, List<DateTime> Date) InstallazioniFallite(int giorni, DateTime dal)
         => (Fallite.Count, Fallite.Count > 0 ? Fallite.Max() : null, Fallite);
-    public int MettiDaParteLaCache(string cartella) => 3;
+    public int MettiDaParteLaCache(string cartella) { Directory.CreateDirectory(cartella); return 3; }
     public int RimettiLaCache(string cartella) => 3;
-    public EsitoComando Wsreset() => new() { Codice = 0 };
+    public EsitoComando Wsreset() { Azzeramenti++; return new() { Codice = 0 }; }
     public void Aspetta(int millisecondi) { }
 }
 
@@ -50,8 +53,11 @@ internal sealed class TemperaturaDiProva : IMondoTemperatura
     public DiscoCaldo DiscoPiuCaldoColTipo() => new();
     public List<ProcessoCaldo> ProcessiPerCpu(int quanti) => Processi;
     public bool Portatile() => false;
-    public bool Chiudi(int pid, out string messaggio) { messaggio = ""; return true; }
-    public IdentitaProcesso Identita(int pid) => IdentitaProcesso.Nessuno;
+    /// <summary>Chi c'è adesso a quel pid, se non è più il programma dell'elenco.</summary>
+    public IdentitaProcesso? Riaperto;
+    public bool Chiudi(int pid, out string messaggio) { messaggio = ""; Processi.RemoveAll(p => p.Pid == pid); Cpu = 60; return true; }
+    public IdentitaProcesso Identita(int pid) => Riaperto
+        ?? (Processi.Find(p => p.Pid == pid) is { } p ? new IdentitaProcesso(true, p.Nome, null) : IdentitaProcesso.Nessuno);
     public void Aspetta(int millisecondi) { }
 }
 
@@ -67,8 +73,10 @@ internal sealed class SpazioDiProva : IMondoSpazioNascosto
     public int WindowsOldGiorni() => -1;
     public (double Liberi, double Totale) DiscoDiSistema() => (80, 256);
     public (double Recuperabile, double Provvisorio, bool Raccomandato)? AnalizzaComponenti() => Componenti;
-    public bool AnalisiInCorso() => false;
-    public EsitoComando PulisciComponenti(Action<string> avanzamento) => new() { Codice = 0 };
+    public bool InAnalisi;
+    public int Pulizie;
+    public bool AnalisiInCorso() => InAnalisi;
+    public EsitoComando PulisciComponenti(Action<string> avanzamento) { Pulizie++; return new() { Codice = 0 }; }
 }
 
 internal sealed class WifiDiProva : IMondoWifi
@@ -78,7 +86,7 @@ internal sealed class WifiDiProva : IMondoWifi
     public FattiWifi Leggi() => new() { SchedaPresente = true, Connesso = true, Rete = "Casa", SegnalePercento = 80, Canale = 36 };
     public List<CadutaWifi> Cadute(int giorni) => Staccato;
     public EnergiaWifi LeggiEnergia() => new() { Letta = true, ChiaveClasse = "0001", SpegnimentoConsentito = Risparmio };
-    public bool ImpostaEnergia(string chiaveClasse, int? pnp, string piano, int ca, int cc) { Risparmio = false; return true; }
+    public bool ImpostaEnergia(string chiaveClasse, int? pnp, string piano, int ca, int cc) { Risparmio = pnp != DottoreWifi.PnpSenzaSpegnimento; return true; }
     public bool SalvaRapporto(out string file, out string messaggio) { file = ""; messaggio = ""; return false; }
     public void Apri(string file) { }
 }
