@@ -229,7 +229,8 @@ public sealed class DottoreStore
         int rimessi = 0;
         try { rimessi = _mondo.RimettiLaCache(cartella); }
         catch (Exception ex) { Log.Warn("dottore-store", "rimetti cache: " + ex.Message); }
-        bool ok = rimessi > 0 && MessaDaParte.Restano(cartella) == 0;
+        // The cache holds folders as well as files: whatever is still set aside means not all came back.
+        bool ok = rimessi > 0 && (!Directory.Exists(cartella) || !Directory.EnumerateFileSystemEntries(cartella).Any());
         if (ok) _registro?.SegnaAnnullata(voce.Id);
         return new EsitoCura
         {

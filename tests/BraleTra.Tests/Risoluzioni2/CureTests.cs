@@ -63,7 +63,7 @@ public class CureTests
     }
 
     [Fact]
-    public void StoreMetteDaParteLaCacheLAzzeraELaRimette()
+    public void StoreMetteDaParteLaCacheLAzzeraELaRimetteTutta()
     {
         var (windows, cure) = Servizi();
         var mondo = new StoreDiProva();
@@ -73,6 +73,10 @@ public class CureTests
         Assert.True(e.Riuscita, e.Testo);
         Assert.Equal(1, mondo.Azzeramenti);
         Assert.True(cure.Annulla(e.Voce!).Riuscita);
+
+        mondo.CartellaBloccata = true;
+        var bloccata = new DottoreStore(windows, mondo, cure, null, cartella).Ripara();
+        Assert.False(cure.Annulla(bloccata.Voce!).Riuscita);
     }
 
     [Fact]

@@ -24,8 +24,15 @@ internal sealed class StoreDiProva : IMondoStore
     public (long Byte, int Voci) Cache() => (50L << 20, 3);
     public (int Fallite, DateTime? Ultima, List<DateTime> Date) InstallazioniFallite(int giorni, DateTime dal)
         => (Fallite.Count, Fallite.Count > 0 ? Fallite.Max() : null, Fallite);
-    public int MettiDaParteLaCache(string cartella) { Directory.CreateDirectory(cartella); return 3; }
-    public int RimettiLaCache(string cartella) => 3;
+    /// <summary>Una cartella della cache che non si lascia rimettere (aperta da qualcuno).</summary>
+    public bool CartellaBloccata;
+    public int MettiDaParteLaCache(string cartella) { Directory.CreateDirectory(Path.Combine(cartella, "cache")); return 3; }
+    public int RimettiLaCache(string cartella)
+    {
+        if (CartellaBloccata) return 2;
+        Directory.Delete(cartella, true);
+        return 3;
+    }
     public EsitoComando Wsreset() { Azzeramenti++; return new() { Codice = 0 }; }
     public void Aspetta(int millisecondi) { }
 }
