@@ -32,7 +32,7 @@ public sealed class MondoReteLentaVero : IMondoReteLenta
 
     /// <summary>Le IP stanno su due servizi diversi — cloudflare e google, per
     /// non lasciare la lettura in mano a un'azienda sola.</summary>
-    public static readonly string[] Pubblici = { "1.1.1.1", "8.8.8.8" };
+    public static readonly string[] Pubblici = new[] { "1.1.1.1", "8.8.8.8" }.Select(ip => IndirizziDeiServer.Indirizzo(IndirizziDeiServer.Dns, ip)).ToArray();
 
     public FattiReteLenta Leggi()
     {

@@ -254,7 +254,7 @@ public sealed class MondoReteVero : IMondoRete
     {
         return DueVolte(() =>
         {
-            var da = new[] { "1.1.1.1", "8.8.8.8", "9.9.9.9" };
+            var da = new[] { "1.1.1.1", "8.8.8.8", "9.9.9.9" }.Select(ip => IndirizziDeiServer.Indirizzo(IndirizziDeiServer.Dns, ip)).Distinct();
             try
             {
                 var prove = da.Select(ip => Task.Run(() =>
