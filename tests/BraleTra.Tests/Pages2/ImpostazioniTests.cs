@@ -1,45 +1,44 @@
 using BraleTra.Helpers;
-using BraleTra.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
+using BraleTra.Services;
 using Xunit;
 
 namespace BraleTra.Tests.Pages2;
 
 /// <summary>
-/// Le impostazioni come le tiene la pagina: il modello viene dai servizi dell'app, scrive in
-/// settings.json e un modello nuovo, dopo la rilettura del file, ritrova i valori.
+/// Le impostazioni come le tiene la pagina: SettingsViewModel scrive ogni scelta in
+/// AppSettings.Current e la salva in settings.json; un modello nuovo, dopo la rilettura del file,
+/// parte da AppSettings.Current e dalle soglie che <see cref="SoglieSentinella.Da"/> ne ricava.
+/// (Il modello stesso non si costruisce qui: il suo tema legge i colori di WPF.)
 /// </summary>
 public class ImpostazioniTests
 {
-    private static SettingsViewModel Impostazioni() =>
-        ServiceConfig.Build().GetRequiredService<SettingsViewModel>();
-
     [Fact]
     public void LeImpostazioniSiSalvanoESiRileggono()
     {
-        var vm = Impostazioni();
-        bool faccia = vm.FacciaAssistente;
-        int soglia = vm.SogliaSpazioPercento;
+        bool faccia = AppSettings.Current.FacciaAssistente;
+        int soglia = AppSettings.Current.SentinellaSpazioPercento;
         try
         {
-            vm.FacciaAssistente = !faccia;
-            vm.SogliaSpazioPercento = soglia == 12 ? 13 : 12;
-            int scelta = vm.SogliaSpazioPercento;
+            AppSettings.Current.FacciaAssistente = !faccia;
+            AppSettings.Current.SentinellaSpazioPercento = soglia == 12 ? 13 : 12;
+            int scelta = AppSettings.Current.SentinellaSpazioPercento;
+            AppSettings.Current.Save();
 
             AppSettings.Ricarica();
-            var riletto = Impostazioni();
-            Assert.Equal(!faccia, riletto.FacciaAssistente);
-            Assert.Equal(scelta, riletto.SogliaSpazioPercento);
+            Assert.Equal(!faccia, AppSettings.Current.FacciaAssistente);
+            Assert.Equal(scelta, SoglieSentinella.Da(AppSettings.Current).SpazioPercentoLibero);
 
             // Fuori dai limiti si tiene il più vicino: 3-30 per cento.
-            riletto.SogliaSpazioPercento = 90;
+            AppSettings.Current.SentinellaSpazioPercento = 90;
+            AppSettings.Current.Save();
             AppSettings.Ricarica();
-            Assert.Equal(30, Impostazioni().SogliaSpazioPercento);
+            Assert.Equal(30, SoglieSentinella.Da(AppSettings.Current).SpazioPercentoLibero);
         }
         finally
         {
-            vm.FacciaAssistente = faccia;
-            vm.SogliaSpazioPercento = soglia;
+            AppSettings.Current.FacciaAssistente = faccia;
+            AppSettings.Current.SentinellaSpazioPercento = soglia;
+            AppSettings.Current.Save();
         }
     }
 }
