@@ -295,6 +295,9 @@ public partial class App : Application
         }
         catch (Exception ex) { Log.Warn("avvisi", "sorveglianza non avviata: " + ex.Message); }
 
+        try { BackupDiscoWindow.Sorveglia(Services.GetRequiredService<BackupService>()); }
+        catch (Exception ex) { Log.Warn("backup", "disco del backup non sorvegliato: " + ex.Message); }
+
         try { MettiIlVassoio(); }
         catch (Exception ex) { Log.Warn("tray", "icona non messa: " + ex.Message); }
 

@@ -68,6 +68,27 @@ namespace BraleTra.Views
             };
         }
 
+        /// <summary>
+        /// Il backup al collegamento del disco (<see cref="BackupConfig.PartiQuandoSiCollega"/>): ogni 5 secondi
+        /// guarda se il disco del backup è appena comparso e allora mostra il foglio. Un disco già collegato
+        /// all'avvio non conta: conta il collegamento.
+        /// </summary>
+        public static void Sorveglia(BackupService svc)
+        {
+            string Collegato(BackupConfig c) => c.PartiQuandoSiCollega ? DiscoDiBackup.Trova(c) : "";
+            string prima = Collegato(svc.Load());
+            var guardia = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+            guardia.Tick += (_, _) =>
+            {
+                var cfg = svc.Load();
+                var adesso = Collegato(cfg);
+                if (adesso.Length > 0 && adesso != prima && !BackupService.BackupInCorso())
+                    new BackupDiscoWindow(svc, cfg, adesso).Show();
+                prima = adesso;
+            };
+            guardia.Start();
+        }
+
         private void AggiornaIlConto()
             => Frase.Text = Loc.N(_restano, "Il backup parte tra {0} secondo. Si può annullare.", "Il backup parte tra {0} secondi. Si può annullare.",
                                             "The backup starts in {0} second. You can cancel it.", "The backup starts in {0} seconds. You can cancel it.");
