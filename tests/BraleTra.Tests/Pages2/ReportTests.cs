@@ -42,3 +42,38 @@ public class ReportTests
         Assert.DoesNotContain(archivio, v => v.Path == estraneo || v.Path == nuovo);
     }
 }
+
+/// <summary>
+/// Il capitolo «Cosa fare» del report, da uno stato dato: solo le aree che tolgono punti, la
+/// peggiore prima, una sola volta per pagina, al più cinque.
+/// </summary>
+public class CosaFareNelReportTests
+{
+    private static VoceSalute Voce(string area, int tolti, string nome = "") =>
+        new() { Area = area, Nome = nome, PuntiTolti = tolti, PuntiMax = 40, Dettaglio = "Letto." };
+
+    [Fact]
+    public void LeCoseDaFareVengonoDalleAreeCheTolgonoPuntiLaPeggiorePrima()
+    {
+        var report = new HealthReport
+        {
+            Voci =
+            {
+                Voce("pulizia", 10), Voce("avvio", 30), Voce("disco", 0), Voce("memoria", 5),
+                Voce("rete", 25, "Rete lenta"), Voce("audio", 22, "Audio muto"),
+                Voce("spazio", 20), Voce("errori", 15),
+            }
+        };
+        var servizio = new ReportService(new HealthScoreService(), new CleanupService(),
+            new StartupService(), new SystemInfoService());
+
+        var azioni = servizio.AzioniDaFare(report, 1000L << 20, 500L << 20, out int tutte);
+
+        // «audio» porta alla stessa pagina di «rete»: una volta sola; «memoria» resta fuori dai cinque.
+        Assert.Equal(new[] { "avvio", "rete", "spazio", "errori", "pulizia" }, azioni.Select(a => a.Area));
+        Assert.Equal(7, tutte);
+        Assert.Equal("Rete lenta", azioni[1].Titolo);
+        // Le scelte di serie liberano meno di tutto: la pulizia dice quanto.
+        Assert.Contains(CleanupService.FormatBytes(500L << 20), azioni[4].Perche);
+    }
+}
