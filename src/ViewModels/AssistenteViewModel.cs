@@ -133,6 +133,8 @@ public partial class AssistenteViewModel : ObservableObject
         try { dati.Misure = _attrezzi.LeggiMisure(Misure.Spazio | Misure.Batteria); } catch (Exception ex) { Log.Warn("assistente", "misure: " + ex.Message); }
         StatoBackup? backup = null;
         try { backup = _attrezzi.LeggiStatoBackup(); } catch (Exception ex) { Log.Warn("assistente", "backup: " + ex.Message); }
+        if (backup != null) dati.BackupGiorniFa = backup.GiorniDallUltimo;
+        dati.AvvioProgrammiAdesso = _attrezzi.ContoAvvio().Abilitati;
         return (RaccoglitoreSegnali.Componi(dati), backup);
     }
 
