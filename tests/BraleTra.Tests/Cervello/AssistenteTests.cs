@@ -98,6 +98,17 @@ public class AssistenteTests
     }
 
     [Fact]
+    public async Task UnaDomandaSulloSpazioLoMisuraAdesso()
+    {
+        var motore = Motore();
+        var r = motore.Ascolta("quanto spazio libero ho sul disco?");
+        Assert.True(r.AvviaSubito);
+        var tappa = await motore.Preparami(r.Skill, new AttrezziDiProva(), frase: r.FraseSkill).AvanzaAsync();
+        Assert.True(tappa.Finita);
+        Assert.Contains(tappa.Esiti, e => e.Riuscita && (e.Racconto + e.Fatto).Contains("12"));
+    }
+
+    [Fact]
     public void LaStessaDomandaDueVolteHaLaStessaRisposta()
     {
         var motore = Motore();
@@ -201,7 +212,7 @@ public class AssistenteTests
         public bool UltimoEsitoSoloAperta => false;
         public bool UltimoEsitoServeRiavvio => false;
         public bool ServonoPermessiDiAmministratore() => false;
-        public MisureAdesso? LeggiMisure(Misure sensori) => null;
+        public MisureAdesso? LeggiMisure(Misure sensori) => new() { SpazioGbLiberi = 12, SpazioGbTotali = 240 };
         public List<(string, string)>? LeggiHardware(string chiave) => null;
         public DriverLetti? LeggiDriver() => null;
         public bool ApriPaginaDriver(string pagina) => false;
