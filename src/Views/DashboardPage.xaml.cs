@@ -55,10 +55,10 @@ public partial class DashboardPage : Page
 		// Handlers are attached on every Loaded and removed on every Unloaded, so navigating away
 		// and back never stacks duplicate subscriptions. The colour and the measurement time are
 		// refreshed here because changes made while the page was unloaded were not heard.
-		Loaded += (s, e) => { _vm.PropertyChanged += AlCambioDelLivello; SaluteCorrente.Cambiato += AlCambioDelQuadro; SaluteCorrente.OraCambiata += AlCambioDellOra; AggiornaColoreDellArea(); _vm.RiscriviLOraDellaMisura(); _vm.RinfrescaLoStato(); };
+		Loaded += (s, e) => { _vm.PropertyChanged += AlCambioDelLivello; _vm.ApriIlPasso += AlPassoDaAprire; SaluteCorrente.Cambiato += AlCambioDelQuadro; SaluteCorrente.OraCambiata += AlCambioDellOra; AggiornaColoreDellArea(); _vm.RiscriviLOraDellaMisura(); _vm.RinfrescaLoStato(); };
         // This mirrors the Loaded handler above. It must detach the same three handlers, or the
         // static SaluteCorrente events would keep this page alive and keep redrawing it.
-        Unloaded += (s, e) => { _vm.PropertyChanged -= AlCambioDelLivello; SaluteCorrente.Cambiato -= AlCambioDelQuadro; SaluteCorrente.OraCambiata -= AlCambioDellOra; };
+        Unloaded += (s, e) => { _vm.PropertyChanged -= AlCambioDelLivello; _vm.ApriIlPasso -= AlPassoDaAprire; SaluteCorrente.Cambiato -= AlCambioDelQuadro; SaluteCorrente.OraCambiata -= AlCambioDellOra; };
 		// The medals are drawn once at load and then again on every change. The Unloaded line
 		// below detaches the handler.
 		Loaded += (s, e) => { MostraITraguardi(); Traguardi().Cambiato += AlCambioDeiTraguardi; };
@@ -564,6 +564,12 @@ public partial class DashboardPage : Page
     {
         if (Apri.SchermataDiWindows("ms-settings:windowsupdate-optionalupdates").Length > 0)
             Apri.SchermataDiWindowsEDillo("ms-settings:windowsupdate");
+    }
+
+    // Il percorso non apre pagine da sé: il passo da aprire porta qui la sua.
+    private void AlPassoDaAprire(PassoDelPercorso passo)
+    {
+        if (passo.Pagina != null) NavigateTo(passo.Pagina);
     }
 
     private void NavigateTo(Type pageType)
