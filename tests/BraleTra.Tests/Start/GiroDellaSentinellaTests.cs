@@ -27,6 +27,40 @@ public class GiroDellaSentinellaTests
         return avviso;
     }
 
+    /// <summary>Il notificatore al posto della notifica di Windows: tiene quello che gli si mostra.</summary>
+    private sealed class NotificaFinta : INotificatoreAvvisi
+    {
+        public List<AvvisoDaMostrare> Mostrati { get; } = new();
+        public bool Mostra(AvvisoDaMostrare avviso, Action? quandoCliccato) { Mostrati.Add(avviso); return true; }
+    }
+
+    /// <summary>
+    /// Il giro come lo fa «--sentinella» (GiroUnico): legge, mostra, ricorda in avvisi.json; il giro
+    /// dopo non ripete. Il tempo passato si finge spostando indietro le date salvate.
+    /// </summary>
+    [Fact]
+    public void IlGiroUnicoMostraERicordaQuelloCheHaDetto()
+    {
+        var prima = AvvisiService.CaricaStato();
+        try
+        {
+            var stato = new StatoAvvisi();
+            stato.ServiziVistiFermiUtc["Audiosrv"] = DateTime.UtcNow.AddHours(-7);
+            AvvisiService.SalvaStato(stato);
+            var notifica = new NotificaFinta();
+            var avvisi = Servizio("Audiosrv");
+
+            Assert.True(avvisi.GiroUnico(notifica, _ => { }, _ => { }));
+            var detto = Assert.Single(notifica.Mostrati);
+            Assert.Equal(TipoAvviso.Servizio, detto.Tipo);
+            Assert.True(AvvisiService.CaricaStato().Ottieni(TipoAvviso.Servizio).DettoAlmenoUnaVolta);
+
+            Assert.False(avvisi.GiroUnico(notifica, _ => { }, _ => { }));
+            Assert.Single(notifica.Mostrati);
+        }
+        finally { AvvisiService.SalvaStato(prima); }
+    }
+
     [Fact]
     public void UnServizioFermoAvvisaUnaVoltaEPoiTaceFinoAlSilenzio()
     {
