@@ -298,6 +298,17 @@ public partial class App : Application
         try { MettiIlVassoio(); }
         catch (Exception ex) { Log.Warn("tray", "icona non messa: " + ex.Message); }
 
+        // Chi sa fare una misura nuova (la chiedono il telefono e «ripara tutto»): il cruscotto,
+        // sul filo della finestra.
+        SaluteCorrente.ChiediUnaMisura = () => Dispatcher.InvokeAsync(
+            () => Services.GetRequiredService<DashboardViewModel>().RicalcolaIlPunteggioAsync()).Task.Unwrap();
+
+        // Il giro dei traguardi e le statistiche d'uso (queste solo col consenso).
+        try { Services.GetRequiredService<BraleTra.Services.Traguardi.RaccoltaTraguardi>().Avvia(); }
+        catch (Exception ex) { Log.Warn("traguardi", "raccolta non avviata: " + ex.Message); }
+        try { Services.GetRequiredService<ITelemetryService>().Start(); }
+        catch (Exception ex) { Log.Warn("telemetria", "statistiche non avviate: " + ex.Message); }
+
         try
         {
             var telefono = Services.GetRequiredService<ServizioTelefono>();
