@@ -315,6 +315,8 @@ public partial class App : Application
             telefono.Ponte.AvvisoPerIlPc += (titolo, testo) =>
                 Dispatcher.BeginInvoke(new Action(() => Toast.Show(titolo, testo, ToastKind.Warning)));
             telefono.Avvia(PrimaAttesaDelTelefono);
+            // All'apertura, con un telefono collegato, l'avvio con Windows si accende (una volta sola).
+            AvvioPerIlTelefono.Allinea(telefono.Ponte.Dati);
         }
         catch (Exception ex) { Log.Warn("telefono", "ponte non avviato: " + ex.Message); }
 
