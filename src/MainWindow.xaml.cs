@@ -55,6 +55,9 @@ public partial class MainWindow : Window
         MouseWheelHelper.AttachToWindow(this);
 
         SaluteCorrente.Cambiato += QuandoCambiaLaSalute;
+        // Il «torna in cima» delle barre d'azione: la finestra guarda lo scorrimento della pagina.
+        Contenuto.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(QuandoLaPaginaScorre));
+        BarraDellAzione.QuandoTornaInCima = () => _scorrimentoDellaPagina?.ScrollToTop();
         App.Services.GetRequiredService<TraguardiService>().MedagliaNuova += QuandoArrivaUnaMedaglia;
 
         // La prima pagina: quella scelta nelle impostazioni (lo stato, l'assistente o l'ultima aperta).
@@ -466,6 +469,23 @@ public partial class MainWindow : Window
             return bersaglio.TransformToVisual(Visita).TransformBounds(new Rect(bersaglio.RenderSize));
         }
         catch (InvalidOperationException) { return null; }
+    }
+
+    private ScrollViewer? _scorrimentoDellaPagina;
+
+    /// <summary>La pagina scorre (il suo scorrimento, non quello di un elenco): le sue barre d'azione mostrano il «torna in cima».</summary>
+    private void QuandoLaPaginaScorre(object sender, ScrollChangedEventArgs e)
+    {
+        if (e.VerticalChange == 0 || e.OriginalSource is not ScrollViewer sv || sv.TemplatedParent != null) return;
+        _scorrimentoDellaPagina = sv;
+        if (Contenuto.Content is DependencyObject pagina) MostraTornaInCima(pagina, sv.VerticalOffset > 0);
+    }
+
+    private static void MostraTornaInCima(DependencyObject radice, bool si)
+    {
+        if (radice is BarraDellAzione barra) { barra.MostraTornaInCima(si); return; }
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(radice); i++)
+            MostraTornaInCima(VisualTreeHelper.GetChild(radice, i), si);
     }
 
     private static FrameworkElement? ConIlSegno(DependencyObject radice, string id)
