@@ -77,6 +77,11 @@ public partial class App : Application
             return;
         }
 
+        // L'identità Windows del programma, prima di ogni finestra e di ogni notifica; i dati delle
+        // cure passano nella cartella protetta, una volta sola, prima che le si legga.
+        IdentitaWindows.Imposta();
+        CureDati.MigraSeServe();
+
         // Un'automazione a orario (AutomationService la pianifica con «--auto id»): il lavoro, il
         // suo rapporto, e basta.
         if (ValoreDi(args, ArgomentoAutomazione) is { } automazione)
