@@ -81,6 +81,8 @@ public partial class App : Application
         // cure passano nella cartella protetta, una volta sola, prima che le si legga.
         IdentitaWindows.Imposta();
         CureDati.MigraSeServe();
+        // Le misure pubblicate (spazio, errori, punti di ripristino) restano nel diario.
+        RegistroMisure.ScriviNelDiario = punto => Services.GetRequiredService<DiarioService>().Record(punto);
 
         // Un'automazione a orario (AutomationService la pianifica con «--auto id»): il lavoro, il
         // suo rapporto, e basta.
