@@ -26,6 +26,8 @@ namespace BraleTra.Views
         {
             InitializeComponent();
 
+            // Il tipo dei supporti si chiede subito: quando si elencano le unità è già pronto.
+            Services.Recupero.Volumi.PreparaInSottofondo();
             var vm = App.Services.GetRequiredService<RecuperoFileViewModel>();
             DataContext = vm;
             CreaIlCoach(vm);
