@@ -27,8 +27,8 @@ public static class LetturaMinidump
 
     /// <summary>
     /// L'intestazione comincia con "PAGE": "DU64" per i sistemi a 64 bit (codice a 0x38, parametri
-    /// da 8 byte a 0x40, dati del triage a 0x2000), "DUMP" per quelli a 32 bit (codice a 0x20,
-    /// parametri da 4 byte a 0x24). L'elenco dei driver si legge solo nei 64 bit.
+    /// da 8 byte a 0x40, dati del triage a 0x2000), "DUMP" per quelli a 32 bit (codice a 0x28,
+    /// parametri da 4 byte a 0x2C). L'elenco dei driver si legge solo nei 64 bit.
     /// </summary>
     internal static DumpLetto? Leggi(byte[] b)
     {
@@ -37,8 +37,8 @@ public static class LetturaMinidump
         var d = new DumpLetto();
         if (tipo == "DUMP")
         {
-            d.Codice = BitConverter.ToUInt32(b, 0x20);
-            for (int i = 0; i < 4; i++) d.Parametri[i] = BitConverter.ToUInt32(b, 0x24 + 4 * i);
+            d.Codice = BitConverter.ToUInt32(b, 0x28);
+            for (int i = 0; i < 4; i++) d.Parametri[i] = BitConverter.ToUInt32(b, 0x2C + 4 * i);
             return d;
         }
         if (tipo != "DU64") return null;

@@ -6,28 +6,6 @@ namespace BraleTra.Tests.Risoluzioni;
 public class CuraServiziTests
 {
     [Fact]
-    public void RiattivaRimetteLAvvioDiWindowsEAnnullaLoRiportaComEra()
-    {
-        var windows = new ServiziFinti().Con("Spooler", StatoServizio.Fermo, TipoAvvio.Disabilitato);
-        var registro = ServiziFinti.RegistroNuovo();
-        var cure = new CuraServizi(windows, registro);
-
-        var esito = cure.Riattiva("Spooler");
-
-        Assert.True(esito.Riuscita);
-        Assert.Equal(TipoAvvio.Automatico, windows.Servizi["Spooler"].Avvio);
-        Assert.Equal(StatoServizio.InEsecuzione, windows.Servizi["Spooler"].Stato);
-        var voce = registro.Elenco().Single(v => v.Annullabile);
-        Assert.Equal(TipoAvvio.Disabilitato, voce.AvvioPrima);
-
-        var annullo = cure.Annulla(voce);
-
-        Assert.True(annullo.Riuscita);
-        Assert.Equal(TipoAvvio.Disabilitato, windows.Servizi["Spooler"].Avvio);
-        Assert.True(registro.Trova(voce.Id).Annullata);
-    }
-
-    [Fact]
     public void IServiziDiSicurezzaNonSiToccano()
     {
         var windows = new ServiziFinti().Con("WinDefend", StatoServizio.Fermo, TipoAvvio.Disabilitato);
@@ -67,5 +45,32 @@ public class CuraServiziTests
         Assert.Equal("2", registro.Trova(voce.Id).Dati["id"]);
         Assert.False(registro.Trova(voce.Id).Annullata);
         Assert.True(cure.Annulla(new VoceCura { Ripristino = "sconosciuto" }).Rifiutata);
+    }
+
+    private sealed class ServiziLetti(IServiziDiWindows w) : IMondoServizi
+    {
+        public FattiServizi Leggi() => new() { Servizi = { w.Leggi("Spooler") } };
+    }
+
+    [Fact]
+    public void IlServizioCheIlDottoreTrovaDisattivatoSiRiattivaESiAnnulla()
+    {
+        var windows = new ServiziFinti().Con("Spooler", StatoServizio.Fermo, TipoAvvio.Disabilitato);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        var dottore = new DottoreServizi(new ServiziLetti(windows));
+        var d = dottore.Rileva();
+        Assert.True(d.InDifficolta);
+        Assert.True(d.Ha("servizio-disattivato:spooler"));
+
+        Assert.True(cure.Riattiva(d.ServizioDaRiattivare).Riuscita);
+
+        Assert.Equal(TipoAvvio.Automatico, windows.Servizi["Spooler"].Avvio);
+        Assert.True(dottore.Rileva().APosto);
+        var voce = registro.Elenco().Single(v => v.Annullabile);
+        Assert.Equal(TipoAvvio.Disabilitato, voce.AvvioPrima);
+        Assert.True(cure.Annulla(voce).Riuscita);
+        Assert.True(registro.Trova(voce.Id).Annullata);
+        Assert.True(dottore.Rileva().InDifficolta);
     }
 }

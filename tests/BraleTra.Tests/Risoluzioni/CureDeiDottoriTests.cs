@@ -1,0 +1,114 @@
+using BraleTra.Services.Risoluzioni;
+using Xunit;
+
+namespace BraleTra.Tests.Risoluzioni;
+
+/// <summary>Le cure dei dottori e il loro annullo, attraverso CuraServizi e RegistroCure.</summary>
+public class CureDeiDottoriTests
+{
+    private static string Cartella() => Path.Combine(Path.GetTempPath(), "braletra-cure-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>Una stampante con la sua coda: i documenti si spostano davvero in una cartella e tornano.</summary>
+    private sealed class StampaFinta : IMondoStampa
+    {
+        public List<string> Coda = new();
+        public List<StampanteLetta> Stampanti() => new()
+        {
+            new StampanteLetta { Nome = "HP", Predefinita = true, Lavori = Coda.Count, LavoriInErrore = Coda.Count },
+        };
+        public bool Ping(string indirizzo) => true;
+        public List<string> FileDellaCoda() => Coda.ToList();
+        public bool ImpostaPausa(string stampante, bool inPausa) => true;
+        public bool ImpostaOffline(string stampante, bool offline) => true;
+        public int MettiDaParteLaCoda(string cartella)
+        {
+            Directory.CreateDirectory(cartella);
+            foreach (var f in Coda) File.WriteAllText(Path.Combine(cartella, f), "");
+            int n = Coda.Count;
+            Coda.Clear();
+            return n;
+        }
+        public int RimettiLaCoda(string cartella)
+        {
+            var tornati = Directory.GetFiles(cartella).Select(Path.GetFileName).ToList();
+            Coda.AddRange(tornati!);
+            return tornati.Count;
+        }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LaCodaBloccataSiMetteDaParteEDaCosaECambiatoTorna()
+    {
+        var mondo = new StampaFinta { Coda = { "00001.SPL", "00001.SHD" } };
+        var windows = new ServiziFinti().Con("Spooler", StatoServizio.InEsecuzione, TipoAvvio.Automatico);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        var dottore = new DottoreStampa(windows, mondo, cure, registro, Cartella());
+        var d = dottore.Rileva();
+        Assert.True(d.InDifficolta);
+        Assert.True(d.Ha("coda-bloccata"));
+
+        var esito = dottore.Ripara();
+
+        Assert.True(esito.Riuscita);
+        Assert.Empty(mondo.Coda);
+        Assert.True(dottore.Rileva().APosto);
+        Assert.Equal(StatoServizio.InEsecuzione, windows.Servizi["Spooler"].Stato);
+
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(2, mondo.Coda.Count);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+    }
+
+    /// <summary>I programmi all'avvio: si mettono da parte e si rimettono; uno può rifiutarsi di tornare.</summary>
+    private sealed class AvvioFinto : IMondoAvvioLento
+    {
+        public List<ProgrammaAllAvvio> Elenco = new();
+        public string NonTorna = "";
+        public (double Solito, double UltimaVolta) SecondiDiAccensione() => (90, 95);
+        public List<ProgrammaAllAvvio> Programmi() => Elenco.Select(p => new ProgrammaAllAvvio { Nome = p.Nome, Attivo = p.Attivo, Pesante = p.Pesante }).ToList();
+        public bool? AvvioRapido() => true;
+        public bool DiscoDiSistemaMeccanico() => false;
+        public bool Disattiva(string nome, out string messaggio) { messaggio = ""; Elenco.Single(p => p.Nome == nome).Attivo = false; return true; }
+        public bool Riattiva(string nome, out string messaggio)
+        {
+            messaggio = nome == NonTorna ? "accesso negato" : "";
+            if (nome == NonTorna) return false;
+            Elenco.Single(p => p.Nome == nome).Attivo = true;
+            return true;
+        }
+    }
+
+    [Fact]
+    public void IProgrammiPesantiSiMettonoDaParteEAnnullareAMetaTieneSoloQuelloCheManca()
+    {
+        var mondo = new AvvioFinto { Elenco = { new() { Nome = "Dropbox", Pesante = true }, new() { Nome = "Steam", Pesante = true } } };
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var dottore = new DottoreAvvioLento(mondo, cure, registro);
+        var d = dottore.Rileva();
+        Assert.True(d.Ha("programmi-all-avvio"));
+        Assert.True(d.Ha("accensione-lenta"));
+
+        var esito = dottore.Ripara();
+
+        Assert.True(esito.Riuscita);
+        Assert.All(mondo.Elenco, p => Assert.False(p.Attivo));
+        Assert.False(dottore.Rileva().Ha("programmi-all-avvio"));
+
+        mondo.NonTorna = "Steam";
+        var annullo = cure.Annulla(esito.Voce);
+
+        Assert.False(annullo.Riuscita);
+        Assert.True(mondo.Elenco.Single(p => p.Nome == "Dropbox").Attivo);
+        var resta = registro.Trova(esito.Voce.Id);
+        Assert.False(resta.Annullata);
+        Assert.Equal("Steam", resta.Dati["voci"]);
+
+        mondo.NonTorna = "";
+        Assert.True(cure.Annulla(resta).Riuscita);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+        Assert.All(mondo.Elenco, p => Assert.True(p.Attivo));
+    }
+}
