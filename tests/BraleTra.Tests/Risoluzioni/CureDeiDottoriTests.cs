@@ -111,4 +111,40 @@ public class CureDeiDottoriTests
         Assert.True(registro.Trova(esito.Voce.Id).Annullata);
         Assert.All(mondo.Elenco, p => Assert.True(p.Attivo));
     }
+
+    /// <summary>Le schede video: pnputil le accende e le spegne davvero, e il codice d'errore lo dice.</summary>
+    private sealed class VideoFinto : IMondoVideo
+    {
+        public List<SchedaVideo> Elenco = new();
+        public List<SchedaVideo> Schede() => Elenco.Select(v => new SchedaVideo { Nome = v.Nome, Id = v.Id, CodiceErrore = v.CodiceErrore }).ToList();
+        public (int quanti, DateTime? ultimo) RipristiniDriver(int giorni) => (0, null);
+        public DateTime? UltimoAggiornamentoWindows(int giorni) => null;
+        public EsitoComando Pnputil(params string[] argomenti)
+        {
+            var v = Elenco.Single(x => x.Id == argomenti[1]);
+            if (argomenti[0] == "/enable-device") v.CodiceErrore = 0;
+            if (argomenti[0] == "/disable-device") v.CodiceErrore = 22;
+            return new EsitoComando();
+        }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LaSchedaVideoSpentaSiRiaccendeESiRispegneDaCosaECambiato()
+    {
+        var mondo = new VideoFinto { Elenco = { new SchedaVideo { Nome = "GeForce", Id = "PCI\\VEN_10DE", CodiceErrore = 22 } } };
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var dottore = new DottoreVideo(mondo, cure, registro);
+        Assert.True(dottore.Rileva().Ha("scheda-disattivata"));
+
+        var esito = dottore.Ripara();
+
+        Assert.True(esito.Riuscita);
+        Assert.Equal(0, mondo.Elenco[0].CodiceErrore);
+        Assert.False(dottore.Rileva().Ha("scheda-disattivata"));
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(22, mondo.Elenco[0].CodiceErrore);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+    }
 }

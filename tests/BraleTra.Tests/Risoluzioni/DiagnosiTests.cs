@@ -10,6 +10,12 @@ public class DiagnosiTests
     private sealed class Disco(Func<FattiDisco> leggi) : IMondoDisco { public FattiDisco Leggi() => leggi(); }
     private sealed class Certificati(Func<FattiCertificati> leggi) : IMondoCertificati { public FattiCertificati Leggi() => leggi(); }
 
+    private sealed class Sicurezza(Func<FattiSicurezzaWindows> leggi) : IMondoSicurezzaWindows
+    {
+        public FattiSicurezzaWindows Leggi() => leggi();
+        public ChiaveBitLocker LeggiChiave() => new();
+    }
+
     private sealed class SchermataBluFinta : IMondoSchermataBlu
     {
         public List<SchermataBlu>? Elenco;
@@ -74,6 +80,22 @@ public class DiagnosiTests
         Assert.True(nessuna.APosto);
         Assert.False(illeggibile.Letta);
         Assert.False(illeggibile.APosto);
+    }
+
+    [Fact]
+    public void AvvioProtettoConICertificatiVecchiSiGuardaAggiornatoEAPosto()
+    {
+        DiagnosiSicurezzaWindows Con(string stato) => new DottoreSicurezzaWindows(new Sicurezza(() => new FattiSicurezzaWindows
+            { Cifratura = StatoCifratura.NonCifrato, AvvioProtettoAcceso = true, StatoCertificati = stato })).Rileva();
+
+        var daFare = Con("NotStarted");
+        var aggiornato = Con("Updated");
+        var illeggibile = new DottoreSicurezzaWindows(new Sicurezza(() => throw new UnauthorizedAccessException())).Rileva();
+
+        Assert.True(daFare.DaGuardare);
+        Assert.True(daFare.Ha("avvio-protetto-da-fare"));
+        Assert.True(aggiornato.APosto);
+        Assert.False(illeggibile.Letta);
     }
 
     private static void Intero(byte[] b, int dove, long valore, int byte_) =>

@@ -74,4 +74,37 @@ public class DottoriTests
         Assert.Equal(2, Directory.GetFiles(cache).Length);
         Assert.True(registro.Trova(esito.Voce.Id).Annullata);
     }
+
+    [Fact]
+    public void LaCuraCheChiedeIlRiavvioSiRiverificaDopoConLaDiagnosiDelDottore()
+    {
+        var registro = ServiziFinti.RegistroNuovo();
+        var r = new Risoluzione
+        {
+            Chiave = ChiaviRisoluzione.UsbRipara, Titolo = "USB", Esegui = () => true,
+            Rilettura = ok => new EsitoRisoluzione { Stato = StatoEsito.Riuscita, ServeRiavvio = true },
+        };
+        CatalogoRisoluzioni.ChiudeAlRiavvio(r, () => registro);
+        Assert.True(r.Esegui!());
+        r.Rilettura!(true);
+        var voce = registro.Elenco().Single();
+        Assert.Equal(DopoIlRiavvio.DelGuaio(ChiaviRisoluzione.UsbRipara), voce.DopoIlRiavvio);
+
+        var mondo = new UsbFinto { Elenco = new() { new DispositivoUsb { Nome = "Hub", Id = "USB\\ROOT", Controller = true } } };
+        LettureDopoIlRiavvio Letture(DateTime avvio) => new()
+        {
+            UltimoAvvio = avvio,
+            Diagnosi = chiave => chiave == ChiaviRisoluzione.UsbRipara ? Usb(mondo).Rileva() : null!,
+        };
+
+        Assert.Empty(DopoIlRiavvio.Giro(registro, () => Letture(voce.Quando.AddHours(-1))));
+        var avvisi = DopoIlRiavvio.Giro(registro, () => Letture(DateTime.Now.AddSeconds(1)));
+
+        var (id, avviso) = Assert.Single(avvisi);
+        Assert.Equal(voce.Id, id);
+        Assert.Equal(0, avviso.Livello);
+        Assert.True(registro.Trova(voce.Id).RiuscitaDopoIlRiavvio);
+        registro.SegnaNotificatoDopoIlRiavvio(voce.Id);
+        Assert.Empty(DopoIlRiavvio.Giro(registro, () => throw new InvalidOperationException("niente da rileggere")));
+    }
 }
