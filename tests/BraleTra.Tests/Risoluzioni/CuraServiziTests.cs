@@ -73,4 +73,32 @@ public class CuraServiziTests
         Assert.True(registro.Trova(voce.Id).Annullata);
         Assert.True(dottore.Rileva().InDifficolta);
     }
+
+    [Fact]
+    public async Task IlMotoreApplicaLaCuraSoloDopoLaConfermaELaRilegge()
+    {
+        var windows = new ServiziFinti().Con("Spooler", StatoServizio.Fermo, TipoAvvio.Automatico);
+        var cure = new CuraServizi(windows, ServiziFinti.RegistroNuovo());
+        EsitoCura? ultimo = null;
+        var r = new Risoluzione
+        {
+            Chiave = ChiaviRisoluzione.Servizio(ChiaviRisoluzione.ServizioAvvia, "Spooler"), Titolo = "Avvio", MinutiMassimi = 1,
+            Esegui = () => (ultimo = cure.Avvia("Spooler")).Riuscita,
+            Rilettura = ok => new EsitoRisoluzione { Stato = ok && windows.Leggi("Spooler").Stato == StatoServizio.InEsecuzione ? StatoEsito.Riuscita : StatoEsito.NonRiuscita, Testo = ultimo?.Testo ?? "" },
+        };
+        bool risposta = false;
+        var motore = new MotoreRisoluzioni { Conferma = (_, _, _) => risposta, PuntoDiRipristino = _ => true };
+
+        var rifiutata = await motore.Applica(r);
+
+        Assert.Equal(StatoEsito.Annullata, rifiutata.Stato);
+        Assert.Null(ultimo);
+        Assert.Equal(StatoServizio.Fermo, windows.Servizi["Spooler"].Stato);
+
+        risposta = true;
+        var fatta = await motore.Applica(r);
+
+        Assert.Equal(StatoEsito.Riuscita, fatta.Stato);
+        Assert.Equal(StatoServizio.InEsecuzione, windows.Servizi["Spooler"].Stato);
+    }
 }
