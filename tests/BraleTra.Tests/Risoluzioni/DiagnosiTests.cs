@@ -8,6 +8,7 @@ namespace BraleTra.Tests.Risoluzioni;
 public class DiagnosiTests
 {
     private sealed class Disco(Func<FattiDisco> leggi) : IMondoDisco { public FattiDisco Leggi() => leggi(); }
+    private sealed class Memoria(Func<FattiMemoria> leggi) : IMondoMemoria { public FattiMemoria Leggi() => leggi(); }
     private sealed class Certificati(Func<FattiCertificati> leggi) : IMondoCertificati { public FattiCertificati Leggi() => leggi(); }
 
     private sealed class Sicurezza(Func<FattiSicurezzaWindows> leggi) : IMondoSicurezzaWindows
@@ -95,6 +96,22 @@ public class DiagnosiTests
         Assert.True(daFare.DaGuardare);
         Assert.True(daFare.Ha("avvio-protetto-da-fare"));
         Assert.True(aggiornato.APosto);
+        Assert.False(illeggibile.Letta);
+    }
+
+    [Fact]
+    public void MemoriaAlLimiteInPiuDiMetaDeiGiorniSiGuardaQualchePiccoNo()
+    {
+        FattiMemoria Giorni(params double[] percento) => new()
+            { PagingAutomatico = true, Giorni = percento.Select((p, i) => new GiornoDiMemoria { Giorno = "2025-03-0" + i, Percento = p }).ToList() };
+
+        var alLimite = new DottoreMemoria(new Memoria(() => Giorni(95, 92, 40, 97, 91, 50))).Rileva();
+        var qualchePicco = new DottoreMemoria(new Memoria(() => Giorni(95, 40, 40, 97, 50, 50))).Rileva();
+        var illeggibile = new DottoreMemoria(new Memoria(() => throw new IOException("diario"))).Rileva();
+
+        Assert.True(alLimite.DaGuardare);
+        Assert.True(alLimite.Ha("spesso-al-limite"));
+        Assert.True(qualchePicco.APosto);
         Assert.False(illeggibile.Letta);
     }
 
