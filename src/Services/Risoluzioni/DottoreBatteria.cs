@@ -115,14 +115,14 @@ public sealed class DottoreBatteria
         // Sotto soglia o no, il valore si dice: senza il numero la riga diceva a metà quanto è grave.
         if (f.SalutePercento >= 0)
         {
-            // Health below 80 needs checking and below 60 needs attention; for example 72% gives
-            // DaGuardare, 55% gives Attenzione, and 80% exactly counts as good.
+            // Health below 80 needs checking and below 60 means worn out; for example 72% gives
+            // DaGuardare, 55% gives InDifficolta, and 80% exactly counts as good.
             if (f.SalutePercento < SaluteDaGuardare)
                 segnali.Add(new SegnaleGuaio
             {
                 Codice = "salute",
                 Gravita = f.SalutePercento < SaluteInDifficolta
-                    ? GravitaGuaio.Attenzione : GravitaGuaio.DaGuardare,
+                    ? GravitaGuaio.InDifficolta : GravitaGuaio.DaGuardare,
                 Titolo = Loc.T("La batteria conserva il {0}% della capacità originale",
                     "The battery retains {0}% of its original capacity", (int)Math.Round(f.SalutePercento)),
                 Dettaglio = Capacita(f) + Loc.T(" È usura fisica: nessun programma la recupera. Sotto il {1}% si nota; sotto il {2}% conviene sostituirla. I cicli di carica{0} dicono quanto ha lavorato.", " It's physical wear: no program recovers it. Under {1}% it shows; under {2}% it is worth replacing. The charge cycles{0} say how much it has worked.",

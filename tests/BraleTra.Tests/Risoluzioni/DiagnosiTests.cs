@@ -1,4 +1,5 @@
 using System.Text;
+using BraleTra.Helpers;
 using BraleTra.Services.Risoluzioni;
 using Xunit;
 
@@ -9,6 +10,12 @@ public class DiagnosiTests
 {
     private sealed class Disco(Func<FattiDisco> leggi) : IMondoDisco { public FattiDisco Leggi() => leggi(); }
     private sealed class Memoria(Func<FattiMemoria> leggi) : IMondoMemoria { public FattiMemoria Leggi() => leggi(); }
+    private sealed class Batteria(FattiBatteria fatti) : IMondoBatteria
+    {
+        public FattiBatteria Leggi() => fatti;
+        public bool SalvaRapporto(string file, out string messaggio) { messaggio = ""; return false; }
+        public void Apri(string file) { }
+    }
     private sealed class Certificati(Func<FattiCertificati> leggi) : IMondoCertificati { public FattiCertificati Leggi() => leggi(); }
 
     private sealed class Sicurezza(Func<FattiSicurezzaWindows> leggi) : IMondoSicurezzaWindows
@@ -113,6 +120,23 @@ public class DiagnosiTests
         Assert.True(alLimite.Ha("spesso-al-limite"));
         Assert.True(qualchePicco.APosto);
         Assert.False(illeggibile.Letta);
+    }
+
+    [Fact]
+    public void LaBatteriaSottoIlSessantaPerCentoEConsumata()
+    {
+        DiagnosiBatteria Salute(double percento) => new DottoreBatteria(new Batteria(new FattiBatteria { Presente = true, SalutePercento = percento })).Rileva();
+
+        var consumata = Salute(55);
+        var daGuardare = Salute(72);
+        var buona = Salute(80);
+        var fisso = new DottoreBatteria(new Batteria(new FattiBatteria { Presente = false })).Rileva();
+
+        Assert.True(consumata.InDifficolta);
+        Assert.StartsWith(Loc.T("La batteria è consumata.", "The battery is worn out."), consumata.Spiegazione);
+        Assert.True(daGuardare.DaGuardare);
+        Assert.True(buona.APosto);
+        Assert.True(fisso.NonPresente);
     }
 
     private static void Intero(byte[] b, int dove, long valore, int byte_) =>
