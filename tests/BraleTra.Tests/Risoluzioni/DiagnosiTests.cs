@@ -16,6 +16,13 @@ public class DiagnosiTests
         public bool SalvaRapporto(string file, out string messaggio) { messaggio = ""; return false; }
         public void Apri(string file) { }
     }
+    private sealed class Connessione(double? scarto, EsitoHttps https) : IMondoConnessione
+    {
+        public double? ScartoOrologio() => scarto;
+        public EsitoHttps ProvaHttps(string host) => https;
+        public int ErroriCertificati(int giorni) => 0;
+        public bool? AggiornamentoRadiciVietato() => false;
+    }
     private sealed class Certificati(Func<FattiCertificati> leggi) : IMondoCertificati { public FattiCertificati Leggi() => leggi(); }
 
     private sealed class Sicurezza(Func<FattiSicurezzaWindows> leggi) : IMondoSicurezzaWindows
@@ -137,6 +144,21 @@ public class DiagnosiTests
         Assert.True(daGuardare.DaGuardare);
         Assert.True(buona.APosto);
         Assert.True(fisso.NonPresente);
+    }
+
+    [Fact]
+    public void LOrologioSbagliatoSpiegaLaConnessioneCheNonSiApre()
+    {
+        var orologio = new DottoreConnessione(new Connessione(2 * 3600, new EsitoHttps { Errore = "stretta" })).Rileva();
+        var buona = new DottoreConnessione(new Connessione(1, new EsitoHttps { Aperta = true })).Rileva();
+        var senzaRete = new DottoreConnessione(new Connessione(null, new EsitoHttps { Errore = "rete" })).Rileva();
+
+        Assert.True(orologio.InDifficolta);
+        Assert.True(orologio.Ha("orologio"));
+        Assert.Equal(GravitaGuaio.Nessuna, orologio.Segnali.Single(x => x.Codice == "https-stretta").Gravita);
+        Assert.True(buona.APosto);
+        Assert.False(senzaRete.InDifficolta);
+        Assert.True(senzaRete.Ha("senza-rete"));
     }
 
     private static void Intero(byte[] b, int dove, long valore, int byte_) =>
