@@ -147,4 +147,36 @@ public class CureDeiDottoriTests
         Assert.Equal(22, mondo.Elenco[0].CodiceErrore);
         Assert.True(registro.Trova(esito.Voce.Id).Annullata);
     }
+
+    /// <summary>Le uscite audio: lo stato si imposta e si rilegge.</summary>
+    private sealed class AudioFinto : IMondoAudio
+    {
+        public readonly Dictionary<string, int> Stati = new();
+        public List<SchedaAudio> Schede() => new() { new SchedaAudio { Nome = "Realtek", Id = "HDAUDIO\\X" } };
+        public List<UscitaAudio> Uscite() => Stati.Select(kv => new UscitaAudio { Nome = "Altoparlanti", Id = kv.Key, Stato = kv.Value }).ToList();
+        public EsitoComando AbilitaDispositivo(string id, bool abilita) => new();
+        public bool ImpostaStatoUscita(string id, int stato) { Stati[id] = stato; return true; }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LUscitaAudioDisattivataSiRiattivaESiRimetteComEra()
+    {
+        var mondo = new AudioFinto { Stati = { ["{0.0.0}"] = 0x10000002 } };
+        var windows = new ServiziFinti()
+            .Con("Audiosrv", StatoServizio.InEsecuzione, TipoAvvio.Automatico)
+            .Con("AudioEndpointBuilder", StatoServizio.InEsecuzione, TipoAvvio.Automatico);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        var dottore = new DottoreAudio(windows, mondo, cure, registro);
+        Assert.True(dottore.Rileva().Ha("uscita-disattivata"));
+
+        var esito = dottore.Ripara();
+
+        Assert.True(esito.Riuscita);
+        Assert.Equal(0x10000001, mondo.Stati["{0.0.0}"]);
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(0x10000002, mondo.Stati["{0.0.0}"]);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+    }
 }
