@@ -23,6 +23,13 @@ public class DiagnosiTests
         public int ErroriCertificati(int giorni) => 0;
         public bool? AggiornamentoRadiciVietato() => false;
     }
+    private sealed class Schermi(int inUso, params bool[] collegati) : IMondoSchermi
+    {
+        public List<SchermoInUso> SchermiInUso() => Enumerable.Range(0, inUso).Select(i => new SchermoInUso { Nome = "Schermo " + i, Principale = i == 0 }).ToList();
+        public List<MonitorCollegato> MonitorCollegati() => collegati.Select((a, i) => new MonitorCollegato { Nome = "Monitor " + i, Attivo = a }).ToList();
+        public (string nome, int codiceErrore, DateTime? data) SchedaVideo() => ("GeForce", 0, null);
+        public bool Portatile() => false;
+    }
     private sealed class Certificati(Func<FattiCertificati> leggi) : IMondoCertificati { public FattiCertificati Leggi() => leggi(); }
 
     private sealed class Sicurezza(Func<FattiSicurezzaWindows> leggi) : IMondoSicurezzaWindows
@@ -159,6 +166,19 @@ public class DiagnosiTests
         Assert.True(buona.APosto);
         Assert.False(senzaRete.InDifficolta);
         Assert.True(senzaRete.Ha("senza-rete"));
+    }
+
+    [Fact]
+    public void IlMonitorCollegatoCheWindowsNonUsaSiGuarda()
+    {
+        var nonUsato = new DottoreSchermi(new Schermi(1, true, false)).Rileva();
+        var tutti = new DottoreSchermi(new Schermi(2, true, true)).Rileva();
+        var illeggibile = new DottoreSchermi(new Schermi(0)).Rileva();
+
+        Assert.True(nonUsato.DaGuardare);
+        Assert.True(nonUsato.Ha("monitor-non-usato"));
+        Assert.True(tutti.APosto);
+        Assert.False(illeggibile.Letta);
     }
 
     private static void Intero(byte[] b, int dove, long valore, int byte_) =>
