@@ -179,4 +179,53 @@ public class CureDeiDottoriTests
         Assert.Equal(0x10000002, mondo.Stati["{0.0.0}"]);
         Assert.True(registro.Trova(esito.Voce.Id).Annullata);
     }
+
+    /// <summary>Esplora file con la sua cache: i file si spostano davvero nella cartella data e tornano.</summary>
+    private sealed class EsploraFinto : IMondoEsplora
+    {
+        public int FileInCache = 1200;
+        public bool Acceso = true;
+        public bool InEsecuzione() => Acceso;
+        public long MemoriaMb() => 90;
+        public (int, int, DateTime?) Guai(int giorni) => (0, 0, null);
+        public (long, int) Cache() => (FileInCache * 512L * 1024, FileInCache);
+        public EsitoComando Riavvia() => new();
+        public bool Ferma() { Acceso = false; return true; }
+        public bool Avvia() { Acceso = true; return true; }
+        public int MettiDaParteLaCache(string cartella)
+        {
+            Directory.CreateDirectory(cartella);
+            for (int i = 0; i < FileInCache; i++) File.WriteAllText(Path.Combine(cartella, "thumbcache_" + i + ".db"), "");
+            int n = FileInCache;
+            FileInCache = 0;
+            return n;
+        }
+        public int RimettiLaCache(string cartella)
+        {
+            var file = Directory.GetFiles(cartella);
+            foreach (var f in file) File.Delete(f);
+            FileInCache += file.Length;
+            return file.Length;
+        }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LaCacheGrandeDiEsploraSiMetteDaParteESiRimette()
+    {
+        var mondo = new EsploraFinto();
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var dottore = new DottoreEsplora(mondo, cure, registro, Cartella());
+        Assert.True(dottore.Rileva().Ha("cache-grande"));
+
+        var esito = dottore.RicostruisciCache();
+
+        Assert.True(esito.Riuscita);
+        Assert.False(dottore.Rileva().Ha("cache-grande"));
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(1200, mondo.FileInCache);
+        Assert.True(mondo.Acceso);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+    }
 }
