@@ -228,4 +228,43 @@ public class CureDeiDottoriTests
         Assert.True(mondo.Acceso);
         Assert.True(registro.Trova(esito.Voce.Id).Annullata);
     }
+
+    /// <summary>Gli adattatori Bluetooth: pnputil li accende e li spegne davvero.</summary>
+    private sealed class BluetoothFinto : IMondoBluetooth
+    {
+        public List<DispositivoBluetooth>? Elenco;
+        public List<DispositivoBluetooth> Dispositivi() =>
+            Elenco?.Select(d => new DispositivoBluetooth { Nome = d.Nome, Id = d.Id, CodiceErrore = d.CodiceErrore, Adattatore = d.Adattatore }).ToList()
+            ?? throw new InvalidOperationException("Gestione dispositivi non risponde");
+        public bool? ModalitaAereo() => false;
+        public EsitoComando Pnputil(params string[] argomenti)
+        {
+            var d = Elenco!.Single(x => x.Id == argomenti[1]);
+            if (argomenti[0] == "/enable-device") d.CodiceErrore = 0;
+            if (argomenti[0] == "/disable-device") d.CodiceErrore = 22;
+            return new EsitoComando();
+        }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LAdattatoreBluetoothSpentoSiRiaccendeESiRispegneIlleggibileNonEAPosto()
+    {
+        var mondo = new BluetoothFinto { Elenco = new() { new DispositivoBluetooth { Nome = "Intel Wireless Bluetooth", Id = "USB\\VID_8087", Adattatore = true, CodiceErrore = 22 } } };
+        var windows = new ServiziFinti().Con("bthserv", StatoServizio.InEsecuzione, TipoAvvio.Manuale).Con("BTAGService", StatoServizio.InEsecuzione, TipoAvvio.Manuale);
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(windows, registro);
+        var dottore = new DottoreBluetooth(windows, mondo, cure, registro);
+        Assert.True(dottore.Rileva().Ha("adattatore-disattivato"));
+
+        var esito = dottore.Ripara();
+
+        Assert.True(esito.Riuscita);
+        Assert.True(dottore.Rileva().APosto);
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(22, mondo.Elenco[0].CodiceErrore);
+        var illeggibile = new DottoreBluetooth(windows, new BluetoothFinto(), cure, registro).Rileva();
+        Assert.False(illeggibile.Letta);
+        Assert.False(illeggibile.APosto);
+    }
 }
