@@ -267,4 +267,42 @@ public class CureDeiDottoriTests
         Assert.False(illeggibile.Letta);
         Assert.False(illeggibile.APosto);
     }
+
+    /// <summary>OneDrive col criterio che lo blocca: il criterio si scrive e si rilegge.</summary>
+    private sealed class OneDriveFinto : IMondoOneDrive
+    {
+        public int? Criterio = 1;
+        public bool? InDominio = false;
+        public bool Acceso;
+        public FattiOneDrive Leggi() => new() { Installato = true, Account = true, BloccatoDaCriterio = Criterio == 1, InDominio = InDominio, InEsecuzione = Acceso };
+        public bool Avvia() { Acceso = Criterio != 1; return Acceso; }
+        public bool InEsecuzione() => Acceso;
+        public int? LeggiCriterio() => Criterio;
+        public bool ScriviCriterio(int? valore) { Criterio = valore; return true; }
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void IlBloccoDiOneDriveSiToglieSuUnPcDiCasaESiRimetteNonSuQuelloDellUfficio()
+    {
+        var mondo = new OneDriveFinto();
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var dottore = new DottoreOneDrive(mondo, null!);
+        dottore.CollegaAnnulla(cure);
+        Assert.True(dottore.Rileva().Ha("bloccato"));
+
+        var esito = dottore.TogliBlocco();
+
+        Assert.True(esito.Riuscita);
+        Assert.Null(mondo.Criterio);
+        Assert.False(dottore.Rileva().Ha("bloccato"));
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.Equal(1, mondo.Criterio);
+        Assert.True(registro.Trova(esito.Voce.Id).Annullata);
+
+        mondo.InDominio = true;
+        Assert.True(dottore.TogliBlocco().NonAvviata);
+        Assert.Equal(1, mondo.Criterio);
+    }
 }
