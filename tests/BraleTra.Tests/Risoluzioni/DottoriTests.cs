@@ -107,4 +107,35 @@ public class DottoriTests
         registro.SegnaNotificatoDopoIlRiavvio(voce.Id);
         Assert.Empty(DopoIlRiavvio.Giro(registro, () => throw new InvalidOperationException("niente da rileggere")));
     }
+
+    private sealed class RicercaFinta : IMondoRicerca
+    {
+        public (bool Presente, long Mb, DateTime? Scritto) Indice() => (true, 300L * 1024 * 1024, DateTime.Now);
+        public (int Errori, DateTime? Ultimo) Errori(int giorni) => (0, null);
+        public int? SetupCompletato() => 1;
+        public bool ImpostaSetupCompletato(int valore) => true;
+        public int MettiDaParteLIndice(string cartella) => 0;
+        public int RimettiLIndice(string cartella) => 0;
+        public void Aspetta(int millisecondi) { }
+    }
+
+    [Fact]
+    public void LaRicercaFermaDaBraleTraOAppenaAccesoNonEUnGuasto()
+    {
+        var windows = new ServiziFinti().Con(DottoreRicerca.Servizio, StatoServizio.Fermo, TipoAvvio.Automatico);
+        DiagnosiRicerca Rileva(RegistroCure registro, double ore) =>
+            new DottoreRicerca(windows, new RicercaFinta(), new CuraServizi(windows, registro), registro) { Acceso = () => TimeSpan.FromHours(ore) }.Rileva();
+        var fermataDaNoi = ServiziFinti.RegistroNuovo();
+        fermataDaNoi.Registra(new VoceCura { Chiave = ChiaviRisoluzione.ProcessoCalma, Ripristino = DottoreProcesso.RipristinoServizio, Riuscita = true, Dati = new() { ["servizio"] = DottoreRicerca.Servizio } });
+
+        var ferma = Rileva(ServiziFinti.RegistroNuovo(), 3);
+        var messaInPausa = Rileva(fermataDaNoi, 3);
+        var appenaAcceso = Rileva(ServiziFinti.RegistroNuovo(), 0.05);
+
+        Assert.True(ferma.InDifficolta);
+        Assert.True(ferma.Ha("servizio-fermo:" + DottoreRicerca.Servizio));
+        Assert.True(messaInPausa.Ha("servizio-fermato-da-braletra"));
+        Assert.False(messaInPausa.InDifficolta);
+        Assert.False(appenaAcceso.InDifficolta);
+    }
 }
