@@ -77,6 +77,13 @@ public partial class App : Application
             return;
         }
 
+        // L'identità Windows del programma, prima di ogni finestra e di ogni notifica; i dati delle
+        // cure passano nella cartella protetta, una volta sola, prima che le si legga.
+        IdentitaWindows.Imposta();
+        CureDati.MigraSeServe();
+        // Le misure pubblicate (spazio, errori, punti di ripristino) restano nel diario.
+        RegistroMisure.ScriviNelDiario = punto => Services.GetRequiredService<DiarioService>().Record(punto);
+
         // Un'automazione a orario (AutomationService la pianifica con «--auto id»): il lavoro, il
         // suo rapporto, e basta.
         if (ValoreDi(args, ArgomentoAutomazione) is { } automazione)
@@ -295,8 +302,22 @@ public partial class App : Application
         }
         catch (Exception ex) { Log.Warn("avvisi", "sorveglianza non avviata: " + ex.Message); }
 
+        try { BackupDiscoWindow.Sorveglia(Services.GetRequiredService<BackupService>()); }
+        catch (Exception ex) { Log.Warn("backup", "disco del backup non sorvegliato: " + ex.Message); }
+
         try { MettiIlVassoio(); }
         catch (Exception ex) { Log.Warn("tray", "icona non messa: " + ex.Message); }
+
+        // Chi sa fare una misura nuova (la chiedono il telefono e «ripara tutto»): il cruscotto,
+        // sul filo della finestra.
+        SaluteCorrente.ChiediUnaMisura = () => Dispatcher.InvokeAsync(
+            () => Services.GetRequiredService<DashboardViewModel>().RicalcolaIlPunteggioAsync()).Task.Unwrap();
+
+        // Il giro dei traguardi e le statistiche d'uso (queste solo col consenso).
+        try { Services.GetRequiredService<BraleTra.Services.Traguardi.RaccoltaTraguardi>().Avvia(); }
+        catch (Exception ex) { Log.Warn("traguardi", "raccolta non avviata: " + ex.Message); }
+        try { Services.GetRequiredService<ITelemetryService>().Start(); }
+        catch (Exception ex) { Log.Warn("telemetria", "statistiche non avviate: " + ex.Message); }
 
         try
         {
@@ -304,6 +325,8 @@ public partial class App : Application
             telefono.Ponte.AvvisoPerIlPc += (titolo, testo) =>
                 Dispatcher.BeginInvoke(new Action(() => Toast.Show(titolo, testo, ToastKind.Warning)));
             telefono.Avvia(PrimaAttesaDelTelefono);
+            // All'apertura, con un telefono collegato, l'avvio con Windows si accende (una volta sola).
+            AvvioPerIlTelefono.Allinea(telefono.Ponte.Dati);
         }
         catch (Exception ex) { Log.Warn("telefono", "ponte non avviato: " + ex.Message); }
 
