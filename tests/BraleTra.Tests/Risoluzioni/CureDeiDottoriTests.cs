@@ -305,4 +305,46 @@ public class CureDeiDottoriTests
         Assert.True(dottore.TogliBlocco().NonAvviata);
         Assert.Equal(1, mondo.Criterio);
     }
+
+    /// <summary>L'indicizzazione che occupa il processore finché il suo servizio gira.</summary>
+    private sealed class ProcessoFinto : IMondoProcesso
+    {
+        public bool Gira = true;
+        public double Minuti = 5;
+        public FattiProcesso Misura() => new()
+        {
+            Processi = Gira ? new() { new ProcessoIngordo { Pid = 10, Nome = "SearchIndexer", CpuPercento = 90, Servizi = { "WSearch" } } } : new(),
+            MinutiSopraSoglia = new() { ["SearchIndexer"] = Minuti },
+        };
+        public bool FermaServizio(string nome, out string messaggio) { messaggio = ""; Gira = false; return true; }
+        public bool AvviaServizio(string nome, out string messaggio) { messaggio = ""; Gira = true; return true; }
+        public bool ChiudiProcesso(int pid, out string messaggio) { messaggio = ""; return false; }
+        public IdentitaProcesso Identita(int pid) => new();
+        public void Aspetta(int millisecondi) { }
+        public StatoServizio StatoDelServizio(string nome) => Gira ? StatoServizio.InEsecuzione : StatoServizio.Fermo;
+    }
+
+    [Fact]
+    public void LIndicizzazioneCheOccupaIlProcessoreSiSospendeESiRiavviaUnPiccoNoConta()
+    {
+        var mondo = new ProcessoFinto();
+        var registro = ServiziFinti.RegistroNuovo();
+        var cure = new CuraServizi(new ServiziFinti(), registro);
+        var dottore = new DottoreProcesso(mondo, cure, registro);
+        var d = dottore.Rileva();
+        Assert.True(d.InDifficolta);
+        Assert.Equal(ChiaviRisoluzione.ProcessoCalma, d.CuraConsigliata);
+
+        var esito = dottore.Calma();
+
+        Assert.True(esito.Riuscita);
+        Assert.False(mondo.Gira);
+        Assert.NotNull(registro.FermatoDaBraleTra("WSearch", DateTime.Now.AddMinutes(-1)));
+        Assert.True(cure.Annulla(esito.Voce).Riuscita);
+        Assert.True(mondo.Gira);
+        Assert.Null(registro.FermatoDaBraleTra("WSearch", DateTime.Now.AddMinutes(-1)));
+
+        mondo.Minuti = 1;
+        Assert.False(dottore.Rileva().InDifficolta);
+    }
 }
