@@ -441,7 +441,7 @@ namespace BraleTra.ViewModels
                 : Loc.T("{0} guide trovate", "{0} guides found", $"{visibili.Count}");
         }
 
-        private static IEnumerable<Guida> Filtra(string? filtro)
+        internal static IEnumerable<Guida> Filtra(string? filtro)
         {
             if (string.IsNullOrWhiteSpace(filtro))
                 return CatalogoGuide.Tutte;

@@ -1,4 +1,5 @@
 using BraleTra.Modules;
+using BraleTra.ViewModels;
 using Xunit;
 
 namespace BraleTra.Tests.Base;
@@ -34,5 +35,15 @@ public class GuideTests
     {
         Assert.Contains("e:" + AzioneGuida.VerificaDisco, GuideVicine.Temi(CatalogoGuide.Trova("disco-rotto")!));
         Assert.DoesNotContain(GuideVicine.Temi(CatalogoGuide.Trova("pc-lento")!), t => t.StartsWith("e:"));
+    }
+
+    [Fact]
+    public void LaRicercaDelleGuideIgnoraAccentiEMaiuscoleENonFiltraSenzaParole()
+    {
+        var trovate = GuideViewModel.Filtra("COMPUTER E LENTO").ToList();
+        Assert.Contains(trovate, g => g.Chiave == "pc-lento");
+        Assert.Equal(trovate, GuideViewModel.Filtra("computer è lentò"));
+        Assert.Equal(CatalogoGuide.Tutte.Count(), GuideViewModel.Filtra(" ?! ").Count());
+        Assert.Empty(GuideViewModel.Filtra("zzqqxx"));
     }
 }
