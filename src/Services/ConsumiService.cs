@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 
 namespace BraleTra.Services;
 
@@ -88,9 +87,8 @@ public sealed class ConsumiService
                 if (p.Id == 0) continue;
                 try
                 {
-                    ulong io = 0;
-                    try { if (OperatingSystem.IsWindows() && GetProcessIoCounters(p.Handle, out var c)) io = c.ReadTransferCount + c.WriteTransferCount; }
-                    catch { /* processi protetti: il disco resta a zero */ }
+                    // Un processo che non si apre resta a zero.
+                    ulong io = OperatingSystem.IsWindows() ? ProcessService.ByteDiIo(p.Id) : 0;
                     fuori[p.Id] = new Campione(p.ProcessName, p.TotalProcessorTime, io, p.WorkingSet64);
                 }
                 catch { /* processo chiuso o protetto */ }
@@ -114,14 +112,4 @@ public sealed class ConsumiService
         _nomi[(pid, nome)] = leggibile;
         return leggibile;
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct IoCounters
-    {
-        public ulong ReadOperationCount, WriteOperationCount, OtherOperationCount;
-        public ulong ReadTransferCount, WriteTransferCount, OtherTransferCount;
-    }
-
-    [DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool GetProcessIoCounters(IntPtr processo, out IoCounters contatori);
 }

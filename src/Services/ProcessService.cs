@@ -97,7 +97,7 @@ public sealed class ProcessService
     /// e periferiche condividono lo stesso contatore. 0 se il processo non si
     /// apre.
     /// </summary>
-    private static ulong ByteDiIo(int pid)
+    internal static ulong ByteDiIo(int pid)
     {
         var h = OpenProcess(InfoLimitate, false, pid);
         // A process that cannot be opened counts as zero bytes, which the rate below treats as not
