@@ -486,6 +486,7 @@ namespace BraleTra.ViewModels
 	internal void AggiornaLaRigaDiStato()
 	{
 		PubblicaIlQuadro();
+		(App.Services?.GetService(typeof(IShellService)) as IShellService)?.SetSystemStatus(SaluteCorrente.Punteggio);
 	}
 
 	public string RestorePointsText { get => _restorePointsText; set => SetProperty(ref _restorePointsText, value); }
