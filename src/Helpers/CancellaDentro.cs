@@ -238,7 +238,7 @@ public static class CancellaDentro
                 perche = "la cartella non c'è, o porta altrove con un collegamento";
                 return false;
             }
-            if (SafetyGuard.IsProtectedFolder(da))
+            if (SafetyGuard.IsProtectedFolder(da, residuo: true))
             {
                 perche = "è una cartella protetta";
                 return false;

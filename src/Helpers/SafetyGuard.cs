@@ -62,20 +62,21 @@ public static class SafetyGuard
 
     public static bool IsProtectedFile(string? percorso) => PercheProtetto(percorso) != MotivoProtezione.Nessuno;
 
-    public static bool IsProtectedFolder(string? cartella) => PercheNonSiElimina(cartella, true) != MotivoProtezione.Nessuno;
+    /// <summary>Con <paramref name="residuo"/> la cartella di un programma tolto, sotto Programmi o ProgramData, non è protetta: le radici sì.</summary>
+    public static bool IsProtectedFolder(string? cartella, bool residuo = false) => PercheNonSiElimina(cartella, true, residuo) != MotivoProtezione.Nessuno;
 
     /// <summary>Perché un file non si tocca; Nessuno se si può.</summary>
     public static MotivoProtezione PercheProtetto(string? percorso) => PercheNonSiElimina(percorso, false);
 
     /// <summary>Perché un file o una cartella non si elimina; Nessuno se si può.</summary>
-    public static MotivoProtezione PercheNonSiElimina(string? percorso, bool cartella)
+    public static MotivoProtezione PercheNonSiElimina(string? percorso, bool cartella, bool residuo = false)
     {
-        try { return Motivo(percorso, cartella, Luoghi.Value.Note, Luoghi.Value.DiBraleTra); }
+        try { return Motivo(percorso, cartella, Luoghi.Value.Note, Luoghi.Value.DiBraleTra, residuo); }
         catch { return MotivoProtezione.NelDubbio; }
     }
 
     /// <summary>La regola, su luoghi dati.</summary>
-    internal static MotivoProtezione Motivo(string? percorso, bool cartella, CartelleNote l, IEnumerable<string> diBraleTra)
+    internal static MotivoProtezione Motivo(string? percorso, bool cartella, CartelleNote l, IEnumerable<string> diBraleTra, bool residuo = false)
     {
         if (string.IsNullOrWhiteSpace(percorso)) return MotivoProtezione.NelDubbio;
         string p;
@@ -89,7 +90,7 @@ public static class SafetyGuard
         if (NomiDiSistemaNellaRadice.Any(n => n.Equals(primo, StringComparison.OrdinalIgnoreCase))) return MotivoProtezione.Windows;
         if (Sotto(p, l.Windows, ancheLei: true)) return MotivoProtezione.Windows;
         if (l.MemoriaDiRiserva.Any(r => Uguale(p, r))) return MotivoProtezione.Windows;
-        if (Sotto(p, l.Programmi, true) || Sotto(p, l.Programmi32, true) || Sotto(p, l.DatiComuni, true))
+        if (new[] { l.Programmi, l.Programmi32, l.DatiComuni }.Any(r => residuo ? Uguale(p, r) : Sotto(p, r, true)))
             return MotivoProtezione.Programma;
         if (Uguale(p, l.Profili)) return MotivoProtezione.Windows;
         if (Sotto(p, l.Profili, ancheLei: false))

@@ -506,7 +506,7 @@ public sealed class UninstallerService
         var residui = new List<UninstallLeftover>();
         foreach (var (percorso, primo) in candidate.DistinctBy(c => c.Percorso.TrimEnd('\\', '/'), StringComparer.OrdinalIgnoreCase))
         {
-            if (SafetyGuard.IsProtectedFolder(percorso)) continue;
+            if (SafetyGuard.IsProtectedFolder(percorso, residuo: true)) continue;
             var prove = Prove(percorso, p, nome, produttore, dichiarata, altri, accesi);
             int punti = AffidabilitaResidui.Punteggio(prove);
             if (punti < AffidabilitaResidui.Soglia) continue;

@@ -129,7 +129,7 @@ namespace BraleTra.Services.Risoluzioni
         public bool FileEsiste(string percorso) => File.Exists(percorso);
 
         // ---------- roba da spostare ----------
-        public bool Protetta(string cartella) => SafetyGuard.IsProtectedFolder(cartella);
+        public bool Protetta(string cartella) => SafetyGuard.IsProtectedFolder(cartella, residuo: true);
 
         public bool Sposta(string da, string a)
         {

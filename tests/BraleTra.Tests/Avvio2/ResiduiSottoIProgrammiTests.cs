@@ -1,0 +1,27 @@
+using BraleTra.Helpers;
+using BraleTra.Services;
+using BraleTra.ViewModels;
+using Xunit;
+
+namespace BraleTra.Tests.Avvio2;
+
+public class ResiduiSottoIProgrammiTests
+{
+    private static readonly CartelleNote Luoghi = new()
+    {
+        Windows = @"C:\Windows", Programmi = @"C:\Program Files", Programmi32 = @"C:\Program Files (x86)",
+        DatiComuni = @"C:\ProgramData", Profili = @"C:\Users", Profilo = @"C:\Users\anna",
+    };
+
+    private static MotivoProtezione Residuo(string cartella)
+        => SafetyGuard.Motivo(cartella, true, Luoghi, new[] { @"C:\BraleTra" }, residuo: true);
+
+    [Fact]
+    public void LaCartellaDelProgrammaToltoSottoProgrammiEUnResiduoLeRadiciNo()
+    {
+        Assert.Equal(MotivoProtezione.Nessuno, Residuo(@"C:\Program Files\FotoMagica"));
+        Assert.Equal(MotivoProtezione.Nessuno, Residuo(@"C:\ProgramData\FotoMagica"));
+        Assert.Equal(MotivoProtezione.Programma, Residuo(@"C:\Program Files (x86)"));
+        Assert.Equal(MotivoProtezione.Windows, Residuo(@"C:\Windows\FotoMagica"));
+    }
+}
