@@ -688,6 +688,7 @@ public class UninstallerViewModel : ObservableObject
                 return;
             }
 
+            StoricoDisinstallazioni.Annota(program);
             StatusText = Loc.T("Disinstallazione completata. Ricerca dei file e delle voci di registro rimasti…", "Uninstall completed. Looking for leftover files and registry entries…");
             Toast.Show(Loc.T("Disinstallazione completata.", "Uninstall completed."), ToastKind.Success);
 
