@@ -1,5 +1,5 @@
 using BraleTra.Helpers;
-using BraleTra.Services;
+using BraleTra.Tests.Base;
 using BraleTra.ViewModels;
 using Xunit;
 
@@ -7,14 +7,8 @@ namespace BraleTra.Tests.Avvio2;
 
 public class ResiduiSottoIProgrammiTests
 {
-    private static readonly CartelleNote Luoghi = new()
-    {
-        Windows = @"C:\Windows", Programmi = @"C:\Program Files", Programmi32 = @"C:\Program Files (x86)",
-        DatiComuni = @"C:\ProgramData", Profili = @"C:\Users", Profilo = @"C:\Users\anna",
-    };
-
     private static MotivoProtezione Residuo(string cartella)
-        => SafetyGuard.Motivo(cartella, true, Luoghi, new[] { @"C:\BraleTra" }, residuo: true);
+        => SafetyGuard.Motivo(cartella, true, GuardiaTests.Luoghi, new[] { @"C:\BraleTra" }, residuo: true);
 
     [Fact]
     public void LaCartellaDelProgrammaToltoSottoProgrammiEUnResiduoLeRadiciNo()

@@ -7,7 +7,7 @@ namespace BraleTra.Tests.Base;
 
 public class GuardiaTests
 {
-    private static readonly CartelleNote Luoghi = new()
+    internal static readonly CartelleNote Luoghi = new()
     {
         Windows = @"C:\Windows", Programmi = @"C:\Program Files", Programmi32 = @"C:\Program Files (x86)",
         DatiComuni = @"C:\ProgramData", Profili = @"C:\Users", Profilo = @"C:\Users\anna",
