@@ -80,6 +80,7 @@ public sealed class DottoreOra
         try { f.LimiteCorrezioneSecondi = _mondo.LimiteCorrezione(); } catch { }
         try { f.Cambi = _mondo.CambiDOra(GiorniGuardati) ?? new List<CambioOra>(); }
         catch { f.Cambi = new List<CambioOra>(); }
+        f.Letti = f.ServizioLetto || !string.IsNullOrEmpty(f.TipoSincronizzazione) || f.ScartoSecondi != null;
         return f;
     }
 

@@ -44,13 +44,13 @@ public sealed class DottoreSospensione
 
     public FattiSospensione LeggiFatti()
     {
-        var f = new FattiSospensione();
-        try { f.TimerArmati = _mondo.TimerArmati() ?? new(); } catch { }
-        try { (f.TimerCorrente, f.TimerBatteria) = _mondo.TimerConsentiti(); } catch { }
-        try { f.Richieste = _mondo.RichiesteAttive() ?? new(); } catch { }
-        try { f.Risvegli = _mondo.Risvegli(GiorniGuardati) ?? new(); } catch { }
-        try { f.DispositiviCheSvegliano = _mondo.DispositiviCheSvegliano() ?? new(); } catch { }
-        try { f.SchedeDiRete = _mondo.SchedeDiRete() ?? new(); } catch { }
+        var f = new FattiSospensione { Letti = false };
+        try { f.TimerArmati = _mondo.TimerArmati() ?? new(); f.Letti = true; } catch { }
+        try { (f.TimerCorrente, f.TimerBatteria) = _mondo.TimerConsentiti(); f.Letti = true; } catch { }
+        try { f.Richieste = _mondo.RichiesteAttive() ?? new(); f.Letti = true; } catch { }
+        try { f.Risvegli = _mondo.Risvegli(GiorniGuardati) ?? new(); f.Letti = true; } catch { }
+        try { f.DispositiviCheSvegliano = _mondo.DispositiviCheSvegliano() ?? new(); f.Letti = true; } catch { }
+        try { f.SchedeDiRete = _mondo.SchedeDiRete() ?? new(); f.Letti = true; } catch { }
         return f;
     }
 

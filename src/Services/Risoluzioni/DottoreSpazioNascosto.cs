@@ -62,6 +62,7 @@ public sealed class DottoreSpazioNascosto
         }
         catch { }
         try { f.AnalisiInCorso = _mondo.AnalisiInCorso(); } catch { }
+        f.Letti = new[] { f.IbernazioneGb, f.PagingGb, f.FileInstallazioneGb, f.DumpGb, f.WindowsOldGb, f.LiberiGb }.Any(gb => gb >= 0) || f.ComponentiGb != null;
         return f;
     }
 

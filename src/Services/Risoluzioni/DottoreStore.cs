@@ -54,19 +54,19 @@ public sealed class DottoreStore
 
     public FattiStore LeggiFatti()
     {
-        var f = new FattiStore();
+        var f = new FattiStore { Letti = false };
         foreach (var nome in ServiziGuardati)
         {
-            try { f.Servizi[nome] = _windows.Leggi(nome); }
+            try { f.Servizi[nome] = _windows.Leggi(nome); f.Letti = true; }
             catch { f.Servizi[nome] = new InfoServizio { Nome = nome, Esiste = false }; }
         }
-        try { f.StorePresente = _mondo.StorePresente(); } catch { }
+        try { f.StorePresente = _mondo.StorePresente(); f.Letti = true; } catch { }
         try
         {
             var (byte_, voci) = _mondo.Cache();
             f.CacheMb = byte_ / (1024L * 1024L);
             f.VociCache = voci;
-            f.CacheLetta = true;
+            f.CacheLetta = f.Letti = true;
         }
         catch { }
         try
@@ -82,6 +82,7 @@ public sealed class DottoreStore
             f.Fallite = fallite;
             f.UltimaFallita = ultima;
             f.Date = date ?? new List<DateTime>();
+            f.Letti = true;
         }
         catch { }
         return f;
