@@ -181,6 +181,16 @@ public sealed class ScansioneRapidaService
                 Correzione = CorrezioneVoce.Ottimizzazioni,
                 Destinazione = Pagina("SpeedUpPage"),
             });
+        if (m == null)
+            voci.Add(new VoceDiagnosi
+            {
+                Chiave = "misura",
+                Titolo = Loc.T("Dischi, protezione e Windows non si sono potuti controllare", "Drives, protection and Windows couldn't be checked"),
+                Dettaglio = Loc.T("La misura non è riuscita: quello che non si è misurato non si può dire a posto.", "The measurement failed: what wasn't measured can't be called fine."),
+                Gravita = "verifica",
+                Azione = Loc.T("Apri", "Open"),
+                Destinazione = Pagina("DiagnosticPage"),
+            });
         if (voci.Count == 0)
             voci.Add(new VoceDiagnosi
             {
