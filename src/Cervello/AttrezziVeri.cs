@@ -188,7 +188,7 @@ public sealed class AttrezziVeri : IAttrezzi
         var r = Catalogo?.Trova(chiave);
         if (r == null) return false;
         var prima = new HashSet<string>((Registro?.Elenco() ?? new List<VoceCura>()).Select(v => v.Id));
-        var esito = _risoluzioni.Applica(r, null, giaConfermata: true, puntoGiaFatto: false).GetAwaiter().GetResult();
+        var esito = Task.Run(() => _risoluzioni.Applica(r, null, giaConfermata: true, puntoGiaFatto: false)).GetAwaiter().GetResult();
         UltimoEsitoRiparazione = esito.Testo ?? "";
         UltimoEsitoSoloAperta = esito.Stato == StatoEsito.Aperta;
         UltimoEsitoServeRiavvio = esito.ServeRiavvio;
