@@ -571,7 +571,7 @@ namespace BraleTra.Cervello
 
             // Sintomi.Leggi gets both the tokens and the normalised text. Nothing below runs
             // unless it reports a valid reading.
-            var letta = Sintomi.Leggi(parole, c.Normalizzato);
+            var letta = Sintomi.Leggi(parole, string.Join(" ", parole));
             if (!letta.Valida) return;
 
             // Il verbo fare senza soggetto dice davvero di non aver capito, non anche del resto.
