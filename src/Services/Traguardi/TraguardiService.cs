@@ -93,9 +93,9 @@ public sealed class Medaglia
             if (Prossima < 0) return Loc.T("Livello massimo raggiunto", "Top level reached");
             string valore = RegoleTraguardi.Scrivi(Famiglia, Valore);
             string soglia = RegoleTraguardi.Soglia(Famiglia, Prossima);
-            // The addition binds before the switch, so this matches on the next level: 1 bronze, 2
+            // The switch binds before the addition, so the next level is in brackets: 1 bronze, 2
             // silver, anything higher gold.
-            return Livello + 1 switch
+            return (Livello + 1) switch
             {
                 1 => Loc.T("{0} su {1} per il bronzo", "{0} of {1} for bronze", valore, soglia),
                 2 => Loc.T("{0} su {1} per l'argento", "{0} of {1} for silver", valore, soglia),
