@@ -86,6 +86,8 @@ public static class AppIndex
                 TitleIt = m.TitleIt, TitleEn = m.TitleEn,
                 SezioneIt = NomeGruppoIt(m.Group), SezioneEn = NomeGruppoEn(m.Group),
                 PageType = m.PageType, SoloEsperto = m.ExpertOnly,
+                // La schermata della mappa che fa doppio con la voce le lascia le sue parole.
+                Parole = string.Join(" ", MappaApp.Schermate.Where(s => s.Nome == m.TitleIt && AssistenteViewModel.PaginaDiSchermata(s.Chiave) == m.PageType).SelectMany(s => s.Parole)),
             });
 
         // Le schermate della mappa: la loro sezione è quella della voce del menu che le ospita.
