@@ -273,6 +273,8 @@ public partial class App : Application
 
         var finestra = new MainWindow();
         MainWindow = finestra;
+        // Le cure che sono porte («Sistemalo ora» di una notifica) aprono la loro pagina sul filo della finestra.
+        Services.GetRequiredService<MotoreRisoluzioni>().Naviga = pagina => Dispatcher.BeginInvoke(new Action(() => ApriSchermata(pagina.Name)));
         finestra.Closed += (_, _) => Shutdown();
         finestra.Show();
         schermata.Close(SchermataDiAvvio.DurataDissolvenza,

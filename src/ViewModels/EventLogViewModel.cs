@@ -164,7 +164,7 @@ public class EventLogViewModel : ObservableObject, IDisposable
         _motore = motore;
         // The engine can only navigate when there is a navigation service to hand it.
         if (_motore != null && _nav != null)
-            _motore.Naviga = t => _nav.Navigate(t);
+            _motore.Naviga ??= t => _nav.Navigate(t);
 
         // Agganciata, non mescolata: stesso refresh, cura diversa.
         AggiornamentoDopoCura.Aggancia("errori", this,
