@@ -294,9 +294,13 @@ public partial class App : Application
     /// <summary>Gli avvisi con la faccia dell'assistente, l'icona accanto all'orologio, il telefono.</summary>
     private void AvviaLeSorveglianze()
     {
+        try { MettiIlVassoio(); }
+        catch (Exception ex) { Log.Warn("tray", "icona non messa: " + ex.Message); }
+
+        // I fumetti degli avvisi escono dall'icona del vassoio: accanto all'orologio ce n'è una sola.
         try
         {
-            _fumetto = new NotificaVolante();
+            _fumetto = new NotificaVolante(_vassoio);
             Services.GetRequiredService<AvvisiService>().Avvia(
                 new NotificatoreConLaFaccia(_fumetto, domanda => Dispatcher.BeginInvoke(new Action(() => ApriAssistenteCon(domanda)))),
                 pagina => Dispatcher.BeginInvoke(new Action(() => ApriSchermata(pagina))),
@@ -306,9 +310,6 @@ public partial class App : Application
 
         try { BackupDiscoWindow.Sorveglia(Services.GetRequiredService<BackupService>()); }
         catch (Exception ex) { Log.Warn("backup", "disco del backup non sorvegliato: " + ex.Message); }
-
-        try { MettiIlVassoio(); }
-        catch (Exception ex) { Log.Warn("tray", "icona non messa: " + ex.Message); }
 
         // Chi sa fare una misura nuova (la chiedono il telefono e «ripara tutto»): il cruscotto,
         // sul filo della finestra.

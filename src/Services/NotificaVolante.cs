@@ -12,13 +12,15 @@ namespace BraleTra.Services;
 public sealed class NotificaVolante : INotificatoreAvvisi, IDisposable
 {
     private readonly Forms.NotifyIcon _icona;
+    private readonly bool _propria;   // false quando l'icona è quella del vassoio: non la si nasconde né la si chiude
     private Action? _alClic;   // il clic sul fumetto è un solo gesto: chi lo invoca non torna più
 
     public bool HaMostrato { get; private set; }
 
-    public NotificaVolante()
+    public NotificaVolante(Forms.NotifyIcon? vassoio = null)
     {
-        _icona = new Forms.NotifyIcon
+        _propria = vassoio == null;
+        _icona = vassoio ?? new Forms.NotifyIcon
         {
             Icon = CaricaIcona(),
             Text = "BraleTra",
@@ -64,7 +66,7 @@ public sealed class NotificaVolante : INotificatoreAvvisi, IDisposable
             HaMostrato = true;
             Moderna = true;
             // Sarebbero due avvisi per la stessa cosa: l'icona del fumetto non serve più.
-            try { _icona.Visible = false; } catch { }
+            if (_propria) try { _icona.Visible = false; } catch { }
             return true;
         }
         // Le notifiche di BraleTra spente nelle impostazioni di Windows: il fumetto NON si mostra – sarebbe un modo
@@ -151,8 +153,7 @@ public sealed class NotificaVolante : INotificatoreAvvisi, IDisposable
     {
         try
         {
-            _icona.Visible = false;
-            _icona.Dispose();
+            if (_propria) { _icona.Visible = false; _icona.Dispose(); }
         }
         catch { }
         // Se la notifica mostrata era quella del centro notifiche, la si toglie anche da lì.
