@@ -425,7 +425,17 @@ public partial class App : Application
             ApriStato = () => Vai(typeof(DashboardPage)),
             AvviaPercorso = () => { Vai(typeof(DashboardPage)); Stato().AvviaIlPercorso(); },
             Controlla = () => { Vai(typeof(DashboardPage)); Stato().OptimizeCommand.Execute(null); },
-            EseguiBackup = () => Vai(typeof(BackupPage)),
+            EseguiBackup = () => Task.Run(() =>
+            {
+                try
+                {
+                    var backup = Services.GetRequiredService<BackupService>();
+                    bool ok = backup.RunFileBackupNow(backup.Load(), null, null, null, "vassoio");
+                    Toast.ShowConPagina(ok ? Loc.T("Backup completato", "Backup completed") : Loc.T("Backup non riuscito", "Backup failed"),
+                        backup.FraseDellEsito(ok), ok ? ToastKind.Success : ToastKind.Error, Loc.T("Apri Backup e ripristino", "Open Backup and restore"), typeof(BackupPage));
+                }
+                catch (Exception ex) { Log.Warn("backup", "backup dal vassoio non eseguito: " + ex.Message); }
+            }),
             LiberaSpazio = () => Vai(typeof(PuliziaPage)),
             TestoInizia = () => Stato().PulsanteInizia,
             Backup = () => Services.GetRequiredService<BackupService>().Stato(),
