@@ -196,6 +196,9 @@ public partial class AssistenteViewModel : ObservableObject
             if (intento == Intenti.Consenso) { await ConfermaAsync(ferma); return; }
             if (intento == Intenti.Rifiuto || intento == Intenti.Stop) { Rifiuta(ferma); return; }
         }
+        // Un sì scritto subito dopo l'offerta di annullare fa l'annullo.
+        if (richiesta == null && Conversazione.Count > 1 && Conversazione[^2] is { InSospeso.Intento: "annulla", DaAnnullare: not null } offerta
+            && MotoreIntenti.Capisci(domanda).Intento == Intenti.Consenso) { Annulla(offerta); return; }
 
         StaPensando = true;
         Reazione r;

@@ -237,7 +237,8 @@ public sealed class RigaConversazione : INotifyPropertyChanged
     public bool Nuova { get => _nuova; set { _nuova = value; Cambiato(nameof(Nuova)); } }
 
     /// <summary>Per gli annullamenti: quale voce del registro diventa «annullata».</summary>
-    public VoceRegistro? DaAnnullare { get; set; }
+    public VoceRegistro? DaAnnullare { get => _daAnnullare; set { _daAnnullare = value; Cambiato(nameof(DaAnnullare)); } }
+    private VoceRegistro? _daAnnullare;
 
     public string Operazione { get; set; } = "";
     /// <summary>
