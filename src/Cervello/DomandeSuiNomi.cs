@@ -190,7 +190,7 @@ internal static class DomandeSuiNomi
         // Same rule as Leggi: a complaint only counts without a question.
         bool siLamenta = !chiedeChiusura && !chiedeCosE && Contiene(t, SiLamentaDi);
 
-        if (!chiedeChiusura && !chiedeCosE && !siLamenta) return null;
+        if (!chiedeChiusura && !chiedeCosE && !siLamenta && !Contiene(t, FormuleSenzaOggetto)) return null;
         // A question with no reference word ("questo", "chiuderlo"...) does not borrow the
         // previous subject.
         if (!RimandaAQualcosa(t)) return null;
