@@ -89,6 +89,7 @@ internal static class LuoghiComuni
                 "se metto piu ram va piu veloce",
                 "conviene aggiungere ram", "mi conviene mettere piu ram",
                 "aggiungere memoria serve", "con piu ram va meglio",
+                "ho comprato della ram", "ho preso della ram",
             ],
             Loc.T("Dipende, e si può sapere invece di tirare a indovinare: la memoria in più serve solo se quella che hai si riempie davvero. Se non si riempie, aggiungerla non cambia niente: è il componente su cui si spendono più soldi a vuoto.",
                   "It depends, and it can be known instead of guessed: extra memory helps only if the memory you have really does fill up. If it doesn't fill up, adding it changes nothing: it's the part most money is wasted on."),
@@ -119,7 +120,7 @@ internal static class LuoghiComuni
             [
                 "ho comprato un ssd", "ho preso un ssd",
                 "ho comprato un disco nuovo", "ho preso un disco a stato solido",
-                "devo montare un ssd", "ho comprato della ram", "ho preso della ram",
+                "devo montare un ssd",
             ],
             Loc.T("Ottima spesa: fra tutte le cose che si possono cambiare su un computer, il disco a stato solido è quella che si sente di più. Adesso ci sono due possibilità, e non sono uguali.",
                   "A good buy: of all the things that can be changed on a computer, the solid state drive is the one you feel most. Now there are two options, and they aren't the same."),
