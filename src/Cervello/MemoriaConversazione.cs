@@ -370,6 +370,17 @@ public sealed class MemoriaConversazione
         TurniDalSoggetto = 0;
         FraseDellaMisura = "";
         TurniDallaMisura = 0;
+        DomandaPrecedente = "";
+        TurniDallaDomanda = 0;
+        UltimoElenco = new System.Collections.Generic.List<VoceElencata>();
+        FraseDellElenco = "";
+        TurniDallElenco = 0;
+        AltreDetteAVoce = false;
+        VoceIndicata = null!;
+        PosizioneIndicata = -1;
+        SchermataDiPrima = "";
+        TurniDallaSchermata = 0;
+        UltimaEraUnApertura = false;
         // Chiudi runs before the set is cleared, and with rifiutata false, so the reset adds
         // nothing that would then survive.
         Chiudi(rifiutata: false);
