@@ -59,7 +59,7 @@ namespace BraleTra.Cervello
                 "sospendi", "smetti", "non deve piu partire", "non parta piu",
                 "non voglio piu", "basta backup"
             })
-                if (t.Contains(v)) return true;
+                if ((" " + t).Contains(" " + v, StringComparison.Ordinal)) return true;
             return false;
         }
 
