@@ -67,12 +67,13 @@ public static class RimandiAllElenco
 
         var faccia = false;
         // The first verb in list order that prefixes the sentence wins, and only its prefix is cut
-        // off. "fai " carries a trailing space so it does not eat the start of "fallo" or "falla".
+        // off, a final "the" kept ("fix the third" leaves "the third"). "fai " carries a trailing
+        // space so it does not eat the start of "fallo" or "falla".
         foreach (var verbo in VerbiDelFare)
         {
             if (!frase.StartsWith(verbo, StringComparison.Ordinal)) continue;
             faccia = true;
-            frase = frase[verbo.Length..].Trim();
+            frase = frase[(verbo.EndsWith(" the", StringComparison.Ordinal) ? verbo.Length - 3 : verbo.Length)..].Trim();
             break;
         }
         // «sistemalo» da solo non dice quale.
