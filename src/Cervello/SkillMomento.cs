@@ -220,12 +220,31 @@ public sealed class SkillMomento : ISkill
             }
         }
 
-        // Order matters: "sei" is tested before "tre" and "due", and "un " keeps its trailing
-        // space so it does not match inside other words; "mezzo" counts as 1 minute, not 30
-        // seconds.
+        // Number words are matched as whole words; one standing right before the unit wins,
+        // otherwise the table order decides ("sei" before "tre" and "due"); "mezzo" counts as
+        // 1 minute, not 30 seconds.
+        var parole = f.Split(new[] { ' ', ',', '.', ';', ':', '!', '?', '\'', '-', '«', '»' },
+            StringSplitOptions.RemoveEmptyEntries);
+        for (var k = 0; k + 1 < parole.Length; k++)
+        {
+            if (!parole[k + 1].StartsWith("minut", StringComparison.Ordinal)
+                && !parole[k + 1].StartsWith("second", StringComparison.Ordinal))
+            {
+                continue;
+            }
+
+            foreach (var (parola, valore) in NumeriAParole)
+            {
+                if (parole[k] == parola.Trim())
+                {
+                    return valore;
+                }
+            }
+        }
+
         foreach (var (parola, valore) in NumeriAParole)
         {
-            if (f.Contains(parola, StringComparison.Ordinal))
+            if (Array.IndexOf(parole, parola.Trim()) >= 0)
             {
                 return valore;
             }
