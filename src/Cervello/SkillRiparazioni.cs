@@ -259,9 +259,10 @@ namespace BraleTra.Cervello
             {
                 return "chkdsk";
             }
-            // "ram" is a plain substring, so any word containing those letters selects the memory
-            // test. That is why this test sits near the end, after the more specific areas.
-            if (t.Contains("memoria") || t.Contains("ram") || t.Contains("memtest") ||
+            // "ram" is matched only as a whole word, so words that merely contain those letters
+            // ("programma") do not select the memory test. This test sits near the end, after the
+            // more specific areas.
+            if (t.Contains("memoria") || (" " + t + " ").Contains(" ram ") || t.Contains("memtest") ||
                 t.Contains("mdsched"))
             {
                 return "memoria";
