@@ -195,7 +195,7 @@ internal static class TraduzioneInglese
         ("close chrome", "chiudi chrome"),
         ("close the browser", "chiudi il browser"),
         ("kill the process", "chiudi il processo"),
-        ("close ", "chiudi "),
+        ("close", "chiudi"),
         ("how much memory is chrome using", "quanta memoria sta usando chrome"),
         ("how much memory is using", "quanta memoria sta usando"),
         ("how much cpu is using", "quanta cpu sta usando"),
