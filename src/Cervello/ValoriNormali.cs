@@ -101,7 +101,8 @@ namespace BraleTra.Cervello
                     new VoceValoreNormale(
                         "gpu-temperatura",
                         Loc.T("la temperatura della scheda video", "the graphics card temperature"),
-                        new[] { "scheda video", "gpu", "grafica" },
+                        new[] { "scheda video", "gpu", "grafica", "temperatura della gpu", "temperatura gpu",
+                                "temperatura della mia gpu" },
                         Loc.T("Sotto carico una scheda video sta normalmente fra i sessantacinque e gli ottantacinque gradi. È fatta per stare lì.", "Under load a graphics card normally sits between sixty-five and eighty-five degrees. It's built to be there."),
                         Loc.T("Sopra i novanta gradi in modo continuo, o quando i giochi cominciano a scattare dopo qualche minuto.", "Above ninety degrees continuously, or when games start stuttering after a few minutes."),
                         Loc.T("L'immagine scatta, o lo schermo diventa nero per un attimo e torna: quel secondo di nero è Windows che riavvia il driver video.", "The picture stutters, or the screen goes black for a moment and comes back: that second of black is Windows restarting the graphics driver."),
