@@ -143,6 +143,7 @@ public static partial class Voce
         bool fattoNonDetto = fatto != prima.Fatto || chiedeIlRiassunto;
         // Chi chiede come si fa riceve la spiegazione dell'area al posto del numero.
         var spiegazione = chiedeIlLavoro ? Spiegazioni.Per(c.Intento) : null;
+        int primaDelRiscontro = pezzi.Count;
 
         // When the user asks how something is done and a definition exists, the explanation
         // replaces the number entirely. The else branch below only runs without one.
@@ -164,8 +165,8 @@ public static partial class Voce
         }
 
         // This early return answers with the measured number alone, skipping the cause's title and
-        // remedy. It requires at least one sentence already collected, so the text is never empty.
-        if ((operazione || chiedeIlCulprit || bastaIlNome) && raccontaIlRiscontro && pezzi.Count > 0)
+        // remedy. It requires the reading itself to have been added just above, so the text is never empty.
+        if ((operazione || chiedeIlCulprit || bastaIlNome) && raccontaIlRiscontro && pezzi.Count > primaDelRiscontro)
         {
             r.Testo = string.Join(" ", pezzi);
             r.Fatto = fatto;   // "quanto ho di spazio libero": il numero e' il fatto.
