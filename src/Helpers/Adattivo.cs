@@ -30,9 +30,19 @@ namespace BraleTra.Helpers
         public static void SetMostraSe(DependencyObject d, bool v) => d.SetValue(MostraSeProperty, v);
         public static bool GetMostraSe(DependencyObject d) => (bool)d.GetValue(MostraSeProperty);
 
+        // vero quando MostraSe ha gia' agganciato l'elemento alla sua pagina
+        private static readonly DependencyProperty MostraSeAgganciatoProperty =
+            DependencyProperty.RegisterAttached("MostraSeAgganciato", typeof(bool), typeof(Adattivo), new PropertyMetadata(false));
+
         private static void MostraSeCambiato(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not FrameworkElement fe) return;
+            if ((bool)fe.GetValue(MostraSeAgganciatoProperty))
+            {
+                if (fe.IsLoaded) Applica(fe);
+                return;
+            }
+            fe.SetValue(MostraSeAgganciatoProperty, true);
             Aggancia(fe, () => Applica(fe));
         }
 
@@ -138,14 +148,14 @@ namespace BraleTra.Helpers
 
         // il valore originale: ripristinato quando la pagina torna larga
         private static readonly DependencyProperty ColonneOriginaliProperty =
-            DependencyProperty.RegisterAttached("ColonneOriginali", typeof(int), typeof(Adattivo), new PropertyMetadata(0));
+            DependencyProperty.RegisterAttached("ColonneOriginali", typeof(int), typeof(Adattivo), new PropertyMetadata(-1));
 
         private static void ColonneCambiato(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not UniformGrid ug) return;
             // Il numero di colonne di partenza si ricorda subito, prima di qualsiasi
             // cambio, cosi' resta il valore per la pagina larga.
-            if (GetColonneOriginali(ug) == 0) ug.SetValue(ColonneOriginaliProperty, ug.Columns);
+            if (GetColonneOriginali(ug) < 0 && ug.Columns > 0) ug.SetValue(ColonneOriginaliProperty, ug.Columns);
             Aggancia(ug, () => ApplicaColonne(ug));
         }
 
@@ -156,7 +166,7 @@ namespace BraleTra.Helpers
             // With no threshold or no measured page, the current column count is left untouched.
             if (soglia <= 0 || largPagina <= 0) return;
             // se la pagina e' larga NON si restringe, e il valore normale torna da solo
-            if (GetColonneOriginali(ug) == 0) ug.SetValue(ColonneOriginaliProperty, ug.Columns);
+            if (GetColonneOriginali(ug) < 0) ug.SetValue(ColonneOriginaliProperty, ug.Columns);
             // Example: with ColonneSotto 1500 and a page 1200 wide, Columns becomes ColonneStrette
             // (2 by default); at 1600 it goes back to the saved count.
             ug.Columns = largPagina < soglia ? GetColonneStrette(ug) : GetColonneOriginali(ug);
