@@ -95,7 +95,7 @@ namespace BraleTra.Helpers
         {
             // Passing null stops the animation, so a removed adorner no longer keeps rendering.
             this.BeginAnimation(FaseProperty, null);
-            if (Parent is AdornerLayer strato) strato.Remove(this);
+            if (VisualParent is AdornerLayer strato) strato.Remove(this);
         }
     }
 }
