@@ -83,6 +83,8 @@ namespace BraleTra.Helpers
             Accesi[el] = anello;
             // Listening starts only once the ring exists, so Spegni has a matching unsubscribe.
             AscoltaIlRiempimento(el, true);
+            el.Unloaded -= SuScarico;
+            el.Unloaded += SuScarico;
             // Deferred to Loaded priority so layout is done before scrolling; failures are
             // ignored.
             el.Dispatcher.BeginInvoke(new Action(() => { try { el.BringIntoView(); } catch { } }), DispatcherPriority.Loaded);
@@ -93,6 +95,7 @@ namespace BraleTra.Helpers
             // Unsubscribing runs even when no ring was recorded; removing an absent handler does
             // nothing.
             AscoltaIlRiempimento(el, false);
+            el.Unloaded -= SuScarico;
             if (!Accesi.TryGetValue(el, out var anello)) return;
             Accesi.Remove(el);
             // The layer is looked up again because the element may have moved or left the tree.
@@ -126,6 +129,20 @@ namespace BraleTra.Helpers
                     if (ascolta) el.PreviewMouseDown += SuTocco; else el.PreviewMouseDown -= SuTocco;
                     break;
             }
+        }
+
+        private static void SuScarico(object s, RoutedEventArgs e)
+        {
+            if (s is not FrameworkElement el) return;
+            Spegni(el);
+            el.Loaded -= SuRicarico;
+            el.Loaded += SuRicarico;
+        }
+        private static void SuRicarico(object s, RoutedEventArgs e)
+        {
+            if (s is not FrameworkElement el) return;
+            el.Loaded -= SuRicarico;
+            if (GetAcceso(el)) Accendi(el);
         }
 
         private static void SuTestoCambiato(object s, TextChangedEventArgs e)
