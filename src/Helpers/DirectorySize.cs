@@ -171,6 +171,7 @@ public static class DirectorySize
             foreach (var v in elenco) { byteTot += v.Byte; fileTot++; }
             return new MisuraPulizia(byteTot, fileTot, 0, 0);
         }
+        if (elenco.Count == 0) return default;
         try
         {
             Parallel.ForEach(
