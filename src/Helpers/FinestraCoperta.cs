@@ -38,7 +38,16 @@ public static class FinestraCoperta
         }
         catch { return false; }
 
-        _coperta = hwnd;
+        var precedente = Interlocked.Exchange(ref _coperta, hwnd);
+        if (precedente != 0 && precedente != hwnd)
+        {
+            try
+            {
+                var no = 0;
+                DwmSetWindowAttribute(precedente, DWMWA_CLOAK, ref no, sizeof(int));
+            }
+            catch { }
+        }
         // Uncloaks automatically after AttesaMassima in case no one calls Scopri; this timer
         // replaces any earlier one without disposing it.
         try { _rete = new Timer(_ => Scopri(), null, AttesaMassima, Timeout.InfiniteTimeSpan); }
