@@ -98,7 +98,7 @@ public static class Loc
             // In inglese i formati di data nel modello diventano all'americana.
             if (Lang == EnglishCode && testo.IndexOf(':') >= 0)
                 return string.Format(CulturaDelleDate, FormatiDataInInglese(testo), args);
-            var fatto = string.Format(CultureInfo.InvariantCulture, testo, args);
+            var fatto = string.Format(CulturaDelleDate, testo, args);
             return string.Equals(Lang, Italian, StringComparison.Ordinal)
                 ? TestoItaliano.ArticoliDavantiAiNumeri(fatto) : fatto;
         }
