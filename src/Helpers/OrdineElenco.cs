@@ -256,11 +256,14 @@ public sealed class OrdineElenco : ObservableObject
                 CompareOptions.IgnoreCase | CompareOptions.IgnoreWidth
                 | CompareOptions.IgnoreKanaType);
 
-        // Mixed numeric types compare by value: int 5 and double 5.0 are equal; a float or double
-        // outside the decimal range makes the conversion throw.
+        // Mixed numeric types compare by value: int 5 and double 5.0 are equal; when a float or
+        // double is involved the comparison runs as double, so infinities and NaN stay comparable.
         if (IsNumero(a) && IsNumero(b))
-            return Convert.ToDecimal(a, CultureInfo.InvariantCulture)
-                .CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture));
+            return a is float or double || b is float or double
+                ? Convert.ToDouble(a, CultureInfo.InvariantCulture)
+                    .CompareTo(Convert.ToDouble(b, CultureInfo.InvariantCulture))
+                : Convert.ToDecimal(a, CultureInfo.InvariantCulture)
+                    .CompareTo(Convert.ToDecimal(b, CultureInfo.InvariantCulture));
 
         // Only same-type comparables use CompareTo, so CompareTo never meets a different type.
         if (a is IComparable ica && a.GetType() == b?.GetType())
