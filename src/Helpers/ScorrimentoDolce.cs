@@ -71,8 +71,9 @@ public static class ScorrimentoDolce
     public static void Ferma(ScrollViewer? scorri)
     {
         if (scorri == null) return;
-        // Removing the animation returns the property to its base value, which is the value set
-        // when the scroll started.
+        // Removing the animation returns the property to its base value, so the base value is
+        // first set to the current animated position.
+        SetPosizione(scorri, GetPosizione(scorri));
         scorri.BeginAnimation(PosizioneProperty, null);
     }
 }
