@@ -264,7 +264,7 @@ public static class SegnoDiLavoro
 
         private void Giro1()
         {
-            if (_barre.Count == 0)
+            if (_mostrata == default)
             {
                 // Una finestra modale aperta dopo il clic (una conferma): il tempo riparte da quando si chiude.
                 if (ComponentDispatcher.IsThreadModal && !_modaleAlClic)
@@ -296,8 +296,8 @@ public static class SegnoDiLavoro
 
         private void Mostra()
         {
-            _mostrata = DateTime.UtcNow;
             if (!_da.IsVisible) { Fine(); return; }
+            _mostrata = DateTime.UtcNow;
 
             // Once the bar is visible, checks slow to every 120 ms.
             _timer.Interval = GiroLento;
@@ -335,9 +335,9 @@ public static class SegnoDiLavoro
         {
             _timer.Stop();
             _seguiti.Remove(this);
-            // If no bar was ever shown, the status and voice text were never set, so there is
+            // If the work was never shown, the status and voice text were never set, so there is
             // nothing to undo.
-            if (_barre.Count == 0) return;
+            if (_mostrata == default) return;
 
             foreach (var s in _barre)
             {
