@@ -52,6 +52,10 @@ namespace BraleTra.Helpers
         private static int TipoScelto => DWMSBT_TABBEDWINDOW;
         public static bool Acceso { get; private set; }
 
+        // Finestre su cui il Mica è stato applicato davvero.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Window, object> ConMica =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Window, object>();
+
         /// <summary>Solo per i collaudi.</summary>
         internal static void SpegniPerTest() => Acceso = false;
 
@@ -165,6 +169,8 @@ namespace BraleTra.Helpers
 
                 // Set only after every step succeeded, so SpegniMica can later undo it.
                 Acceso = true;
+                ConMica.Remove(finestra);
+                ConMica.Add(finestra, new object());
                 AggiornaVeli(scuro);
                 return true;
             }
@@ -178,8 +184,9 @@ namespace BraleTra.Helpers
         /// solo se il Mica era acceso.</summary>
         private static void SpegniMica(Window finestra)
         {
-            if (!Acceso) return;
+            if (!ConMica.TryGetValue(finestra, out _)) return;
             // Cleared before the DWM calls, so a failure partway still leaves the flag off.
+            ConMica.Remove(finestra);
             Acceso = false;
             try
             {
