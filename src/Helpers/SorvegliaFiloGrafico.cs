@@ -209,10 +209,10 @@ namespace BraleTra.Helpers
             {
                 try
                 {
-                    var ritardo = Stopwatch.GetTimestamp() - _inviata;
+                    var ritardo = (Stopwatch.GetTimestamp() - _inviata) * TimeSpan.TicksPerSecond / Stopwatch.Frequency;
                     _ultimaRispostaTick = Stopwatch.GetTimestamp();
-                    // Stopwatch timestamps are compared with TimeSpan ticks; the two units match
-                    // only when Stopwatch.Frequency is 10,000,000.
+                    // The Stopwatch delay is converted to TimeSpan ticks before being compared
+                    // with the threshold.
                     if (ritardo < _sogliaTick) return;
                     var cosa = _contabile.UltimaInCorso;
                     // If an operation stall was logged after this probe was sent, the delay is
@@ -263,7 +263,7 @@ namespace BraleTra.Helpers
                     // Cleared only if it still names this operation; for nested operations the
                     // name of the outer one is not restored.
                     if (UltimaInCorso == entrata.Cosa) UltimaInCorso = "";
-                    var dura = tick - entrata.Tick;
+                    var dura = (tick - entrata.Tick) * TimeSpan.TicksPerSecond / Stopwatch.Frequency;
                     // Example: with a 250 ms threshold, a 300 ms operation returns 300 and a 100
                     // ms one returns -1.
                     return dura < _sogliaTick ? -1 : dura / TimeSpan.TicksPerMillisecond;
