@@ -130,14 +130,14 @@ public static class Toast
 
     /// <summary>Il riquadro con titolo, frase e azione, per le prove.</summary>
     public static FrameworkElement CostruisciCardPerLeProve(string titolo, string frase, ToastKind kind, string azione)
-        => CostruisciCard(titolo, frase, kind, azione, () => { });
+        => CostruisciCard(titolo, frase, kind, azione, () => { }, null);
 
     /// <summary>
     /// Costruisce il riquadro: titolo come intestazione, frase come contenuto,
     /// stile secondo il tipo. Le azioni vanno nel Tag, dove le prende il
     /// template: o il pannello già pronto, o un collegamento per l'azione.
     /// </summary>
-    internal static FrameworkElement CostruisciCard(string titolo, string frase, ToastKind kind, string azione, Action? alClic, FrameworkElement azioni = null)
+    internal static FrameworkElement CostruisciCard(string titolo, string frase, ToastKind kind, string azione, Action? alClic, FrameworkElement azioni)
     {
         var card = new HeaderedContentControl
         {
