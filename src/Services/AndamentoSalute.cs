@@ -74,7 +74,7 @@ public static class AndamentoSalute
         // A negative score means today has not been measured, so the history is returned without a
         // day for today.
         if (oggi < 0) return copia;
-        var giorno = adesso.ToString("yyyy-MM-dd");
+        var giorno = adesso.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         var seOggi = copia.FirstOrDefault(p => p.Date == giorno);
         if (seOggi != null) seOggi.Score = oggi;
         else copia.Add(new HealthPoint { Date = giorno, Score = oggi });
@@ -106,8 +106,8 @@ public static class AndamentoSalute
         var catena = ConOggi(storico, oggi, adesso);
         // The day keys are built from the caller's clock, so the tiles agree with the date ConOggi
         // stored.
-        var seOggi = catena.FirstOrDefault(p => p.Date == adesso.ToString("yyyy-MM-dd"));
-        var seIeri = catena.FirstOrDefault(p => p.Date == adesso.AddDays(-1).ToString("yyyy-MM-dd"));
+        var seOggi = catena.FirstOrDefault(p => p.Date == adesso.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+        var seIeri = catena.FirstOrDefault(p => p.Date == adesso.AddDays(-1).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         // Seven days including today: with today on the 10th, the 4th through the 10th count;
         // future dates give a negative difference and are excluded.
         var settimana = NelPeriodo(catena, adesso, 7);
