@@ -604,9 +604,9 @@ namespace BraleTra.Services
 
             var adesso = punti.Where(p => GiorniTra(p.Date, oggi) <= raggio).Select(misura).ToList();
             // The "then" window is centred on the target distance, giorni ± raggio. Example:
-            // giorni = 30 and raggio = 5 accept points 25 to 35 days old. For giorni = 1, a point
-            // can fall in both the "now" and the "then" windows and be counted on both sides.
-            var allora = punti.Where(p => { int g = GiorniTra(p.Date, oggi); return g >= distanza - raggio && g <= distanza + raggio; }).Select(misura).ToList();
+            // giorni = 30 and raggio = 5 accept points 25 to 35 days old. Points inside the "now"
+            // window never count as "then", so short targets keep the two sides apart.
+            var allora = punti.Where(p => { int g = GiorniTra(p.Date, oggi); return g > raggio && g >= distanza - raggio && g <= distanza + raggio; }).Select(misura).ToList();
             if (adesso.Count < MisureMinime || allora.Count < MisureMinime) return false;
 
             medianaOra = MeccanicoService.Mediana(adesso);
@@ -628,10 +628,10 @@ namespace BraleTra.Services
             {
                 if (p == null || !valido(p)) continue;
                 int g = GiorniTra(p.Date, oggi);
-                // A point can count on both sides when the windows overlap, which happens with
-                // short targets (yesterday: 0–3 and 0–4).
+                // A point in the "now" window never counts on the "then" side, even with short
+                // targets (yesterday: 0–3 and 4).
                 if (g <= raggio) nAdesso++;
-                if (g >= giorni - raggio && g <= giorni + raggio) nAllora++;
+                if (g > raggio && g >= giorni - raggio && g <= giorni + raggio) nAllora++;
             }
         }
 
@@ -697,7 +697,7 @@ namespace BraleTra.Services
         {
             int raggio = giorni <= 7 ? 3 : 5;
             var date = (diario ?? new List<DiarioPoint>())
-                .Where(p => valido(p) && GiorniTra(p.Date, oggi) >= giorni - raggio && GiorniTra(p.Date, oggi) <= giorni + raggio)
+                .Where(p => valido(p) && GiorniTra(p.Date, oggi) > raggio && GiorniTra(p.Date, oggi) >= giorni - raggio && GiorniTra(p.Date, oggi) <= giorni + raggio)
                 .Select(p => p.Date).ToList();
             if (date.Count == 0) return "";
             // Picks the middle entry in list order, not a computed middle date: with dates A, B,
