@@ -31,7 +31,7 @@ namespace BraleTra.Services
             return new MotoreDelCoach(new System.Collections.Generic.List<PassoDiGuida>
             {
                 new PassoDiGuida(Profilo, () =>
-                    cEra.Cambiato(stato().Letto, stato().Profilo ?? "") && stato().Profilo.Length > 0,
+                    cEra.Cambiato(stato().Letto, stato().Profilo ?? "") && (stato().Profilo ?? "").Length > 0,
                     () => MessaggioProfilo(stato()),
                     finale: true)
             }, () => MessaggioFine(stato()), cEra.Azzera);
