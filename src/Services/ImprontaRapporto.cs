@@ -96,6 +96,10 @@ public static class ImprontaRapporto
         for (int i = 0; i < righe.Count; ++i)
             if (!EContesto(righe[i]) && (RigaEccezione.IsMatch(righe[i]) || righe[i].StartsWith("Traceback", StringComparison.OrdinalIgnoreCase)))
             { eccezione = i; break; }
+        // After a Python "Traceback" header, the last exception line carries the type and the message.
+        if (eccezione >= 0 && righe[eccezione].StartsWith("Traceback", StringComparison.OrdinalIgnoreCase))
+            for (int i = righe.Count - 1; i > eccezione; --i)
+                if (!EContesto(righe[i]) && RigaEccezione.IsMatch(righe[i])) { eccezione = i; break; }
         // Without an exception line, at most six non-context lines are kept, normalized.
         if (eccezione < 0) return "testo|" + Normalizza(string.Join(" ", righe.Where(r => !EContesto(r)).Take(6)));
 
