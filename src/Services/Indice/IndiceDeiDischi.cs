@@ -173,7 +173,8 @@ public static class IndiceDeiDischi
             // still refresh an existing one with the journal.
             if (v.Indice == null)
                 return null;
-            var indice = Pronto(v, lettera, ct);
+            var indice = Pronto(v, lettera, ct,
+                senzaLetturaIntera: true);
             if (indice == null)
                 return null;
             v.UsatoUtc = DateTime.UtcNow;
