@@ -226,7 +226,7 @@ public static class IndiceDelDisco
                         : BinaryPrimitives.ReadInt64LittleEndian(a[0x28..]);
                 }
             }
-            else if (tipo == TipoReparse) { t.Stato[osservato] |= Collegamento;
+            else if (tipo == TipoReparse) {
                 if (residente)
                 {
                     int dd = BinaryPrimitives.ReadUInt16LittleEndian(a[20..]);
@@ -237,8 +237,11 @@ public static class IndiceDelDisco
                         if (marca == 0x80000017) t.Stato[osservato] |= CompressoDaWindows;
                         // File del cloud, qualunque sia la sottoparte del tag.
                         else if ((marca & 0xFFFF0FFF) == 0x9000001A) t.Stato[osservato] |= DelCloud;
+                        else t.Stato[osservato] |= Collegamento;
                     }
+                    else t.Stato[osservato] |= Collegamento;
                 }
+                else t.Stato[osservato] |= Collegamento;
             }
             else if (tipo == 0x20 && !residente && fuori is not null && a.Length >= 64)
             {
