@@ -10,7 +10,7 @@ namespace BraleTra.Services
     {
         private static readonly Regex Guid = new(@"[{(]?[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}[)}]?", RegexOptions.CultureInvariant);
         private static readonly Regex Sid = new(@"S-1-\d+(?:-\d+){2,}", RegexOptions.CultureInvariant);
-        private static readonly Regex NumeroLungo = new(@"(?<![A-Za-z])\d{6,}", RegexOptions.CultureInvariant);
+        private static readonly Regex NumeroLungo = new(@"(?<![A-Za-z\d])\d{6,}", RegexOptions.CultureInvariant);
         private static readonly Regex Versione = new(@"\d+(?:\.\d+){2,}", RegexOptions.CultureInvariant);
         private static readonly Regex ParentesiTecnica = new(@"\s*\(([^()\s]*)\)", RegexOptions.CultureInvariant);
         private static readonly Regex PercorsoCompleto = new(@"(?:^|[\s""'])(?:[A-Za-z]:\\|\\\\)[^\s]*", RegexOptions.CultureInvariant);
