@@ -71,7 +71,9 @@ public sealed class FiltroCartella
         if (p.Length == 0) return false; // File con il percorso vuoto: fuori dal filtro
 
         // Sotto-cartelle comprese: "dentro" vuol dire la cartella e tutto cio' che ha sotto.
-        return Comincia(p, _confronto) || Comincia(p, _senzaUnita);
+        var pSenzaUnita = p.Length >= 2 && p[1] == ':' ? p[2..] : p;
+        return Comincia(p, _confronto) || Comincia(p, _senzaUnita)
+            || (Unita.Length == 0 && Comincia(pSenzaUnita, _senzaUnita));
     }
 
     /// <summary>Comincia davvero dove comincia, su un confine di cartella: "...\Down2" non e'
