@@ -162,11 +162,23 @@ public static class CatalogoFirme
 
     // ============================================================== come finisce
 
-    /// <summary>Trova la prima FF D9 dopo l'inizio.</summary>
+    /// <summary>Trova la prima FF D9 dopo i segmenti che precedono i dati dell'immagine.</summary>
     private static EsitoFirma? FineJpeg(LettoreByte leggi, long inizio, long massimo)
     {
         // The first two bytes are FF D8 themselves, so the search starts just past them.
         long pos = inizio + 2;
+        // Si saltano i segmenti con la loro misura fino all'inizio dei dati (FF DA): un'anteprima
+        // dentro i metadati ha la sua FF D9, che non è la fine della foto.
+        while (pos - inizio < massimo)
+        {
+            byte[]? s = leggi(pos, 4);
+            if (s == null || s.Length < 4 || s[0] != 0xFF) break;
+            if (s[1] == 0xFF) { pos++; continue; }
+            if (s[1] == 0xDA || s[1] == 0xD9 || (s[1] >= 0xD0 && s[1] <= 0xD7) || s[1] == 0x01) break;
+            int lun = (s[2] << 8) | s[3];
+            if (lun < 2) break;
+            pos += 2 + lun;
+        }
         while (pos - inizio < massimo)
         {
             byte[]? b = leggi(pos, 64 * 1024);
@@ -212,19 +224,34 @@ public static class CatalogoFirme
         // rejected before any scan.
         if (v != "GIF87a" && v != "GIF89a") return null;
 
-        // Si cerca il primo byte 3B di chiusura.
-        long pos = inizio + 6;
+        // Si percorrono i blocchi fino al byte 3B di chiusura: ogni blocco dice quanto pesa.
+        byte[]? schermo = leggi(inizio + 6, 7);
+        if (schermo == null || schermo.Length < 7) return null;
+        long pos = inizio + 13;
+        // Tavolozza globale: 3 × 2^(N+1) byte.
+        if ((schermo[4] & 0x80) != 0) pos += 3L << ((schermo[4] & 0x07) + 1);
         while (pos - inizio < massimo)
         {
-            byte[]? b = leggi(pos, 64 * 1024);
+            byte[]? b = leggi(pos, 10);
             if (b == null || b.Length == 0) break;
-            // This is a heuristic: the first 3B byte is taken as the trailer even if it sits
-            // inside image data, so the length may come out short.
-            for (int i = 0; i < b.Length; i++)
-                if (b[i] == 0x3B)
-                    return new EsitoFirma { Lunghezza = pos + i + 1 - inizio, Estensione = "gif" };
-            pos += b.Length;
-            if (b.Length < 64 * 1024) break;
+            if (b[0] == 0x3B)
+                return new EsitoFirma { Lunghezza = pos + 1 - inizio, Estensione = "gif" };
+            if (b[0] == 0x21) pos += 2;                          // estensione: introduttore ed etichetta
+            else if (b[0] == 0x2C && b.Length == 10)
+            {
+                pos += 10;                                       // descrittore dell'immagine
+                if ((b[9] & 0x80) != 0) pos += 3L << ((b[9] & 0x07) + 1);
+                pos++;                                           // misura minima del codice LZW
+            }
+            else break;
+            // I sotto-blocchi: ognuno comincia con la sua misura, uno zero li chiude.
+            while (pos - inizio < massimo)
+            {
+                byte[]? s = leggi(pos, 1);
+                if (s == null || s.Length == 0) return null;
+                pos += 1 + s[0];
+                if (s[0] == 0) break;
+            }
         }
         return null;
     }
@@ -436,7 +463,7 @@ public static class CatalogoFirme
     {
         long offset = inizio;
         string brand = "";
-        bool haMoov = false, haMdat = false;
+        bool haMoov = false, haMdat = false, haMeta = false;
         int conteggio = 0;
         // At most 4096 boxes are walked, so a corrupt chain of tiny boxes cannot loop forever.
         while (offset - inizio < massimo && conteggio++ < 4096)
@@ -480,21 +507,22 @@ public static class CatalogoFirme
             if (size < 8 || (offset - inizio) + size > massimo) break;
             if (nome == "moov") haMoov = true;
             if (nome == "mdat") haMdat = true;
+            if (nome == "meta") haMeta = true;
             offset += size;
         }
 
         long lunghezza = offset - inizio;
         // Nothing more than a bare header is not a file.
         if (lunghezza <= 8) return null;
-        // Senza moov (l'indice: dove sta ogni pezzo) il file è inutilizzabile,
-        // così come senza mdat (i dati veri) non c'è niente da salvare.
-        if (!haMoov || !haMdat) return null;
 
         string est = "mp4";
         if (brand.StartsWith("qt", StringComparison.OrdinalIgnoreCase)) est = "mov";
         else if (brand.StartsWith("heic", StringComparison.OrdinalIgnoreCase)
               || brand.StartsWith("heix", StringComparison.OrdinalIgnoreCase)
               || brand.StartsWith("mif1", StringComparison.OrdinalIgnoreCase)) est = "heic";
+        // Senza moov, o meta per HEIC (l'indice: dove sta ogni pezzo) il file è inutilizzabile,
+        // così come senza mdat (i dati veri) non c'è niente da salvare.
+        if ((!haMoov && !(haMeta && est == "heic")) || !haMdat) return null;
         return new EsitoFirma { Lunghezza = lunghezza, Estensione = est };
     }
 
@@ -713,7 +741,7 @@ public static class CatalogoFirme
     }
 
     /// <summary>
-    /// Cerca le anteprime JPEG (FF D8 FF fino alla prima FF D9) dentro i byte di un file già letto
+    /// Cerca le anteprime JPEG (FF D8 FF fino alla FF D9 che chiude i dati) dentro i byte di un file già letto
     /// in memoria, e restituisce la più grande che raggiunge almeno minimoByte.
     /// </summary>
     internal static byte[]? AnteprimaDentroUnaFoto(byte[] dati, int minimoByte)
