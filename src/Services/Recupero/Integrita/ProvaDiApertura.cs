@@ -206,7 +206,7 @@ namespace BraleTra.Services.Recupero.Integrita
             return false;
         }
 
-        /// <summary>Marcatori con un segmento e la sua lunghezza: SOFn, DHT, JPG, DAC, DQT,
+        /// <summary>Marcatori con un segmento e la sua lunghezza: SOFn, DHT, JPG, DAC, SOS, DQT,
         /// DNL, DRI, DHP, EXP, APPn, JPGn e COM.</summary>
         private static bool MarcatoreConosciuto(byte m)
         {
@@ -220,7 +220,7 @@ namespace BraleTra.Services.Recupero.Integrita
             {
                 return true;
             }
-            if (m >= 0xDB && m <= 0xDF)
+            if (m >= 0xDA && m <= 0xDF)
             {
                 return true;
             }
