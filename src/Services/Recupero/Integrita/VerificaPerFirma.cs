@@ -44,7 +44,7 @@ namespace BraleTra.Services.Recupero.Integrita
                         return ProvaDiApertura.CosaNonVa(tutto, ext);
 
                     // The camera raw extensions listed here are all checked only by the TIFF
-                    // header, with II/MM, 42 and the first IFD offset.
+                    // header, with II/MM, 42 (or the ORF/RW2 variant) and the first IFD offset.
                     case "tif": case "cr2": case "arw": case "orf": case "nef": case "dng":
                     case "raw": case "rw2": case "tiff":
                         return taglieTif(testa, lunghezza);
@@ -66,7 +66,7 @@ namespace BraleTra.Services.Recupero.Integrita
                         return zipInterno(tutto);
 
                     case "mp4": case "mov": case "heic":
-                        return contenitore(testa, coda, lunghezza);
+                        return contenitore(testa, coda, lunghezza, leggiFile);
 
                     case "mkv": case "webm":
                         return matroska(testa);
@@ -113,7 +113,7 @@ namespace BraleTra.Services.Recupero.Integrita
                         return flac(testa);
 
                     case "txt":
-                        return testoIntero(tutto ?? testa);
+                        return testoIntero(tutto ?? (testa != null && lunghezza > testa.Length ? testa[..ControlloIntegrita.TaglioAlConfineUtf8(testa)] : testa));
 
                     default:
                         // Un formato senza controllo interno non e' una bugia: e' onesto
@@ -203,9 +203,10 @@ namespace BraleTra.Services.Recupero.Integrita
             {
                 return NonRegge();
             }
-            // The magic number 42 is read in the byte order that the II or MM prefix declares.
+            // The magic number (42, or the ORF and RW2 variants) is read in the byte order that
+            // the II or MM prefix declares.
             int numero = piccolo ? (testa[2] | (testa[3] << 8)) : ((testa[2] << 8) | testa[3]);
-            if (numero != 42)
+            if (numero != 42 && numero != 0x4F52 && numero != 0x5352 && numero != 0x55)
             {
                 return NonRegge();
             }
@@ -289,7 +290,7 @@ namespace BraleTra.Services.Recupero.Integrita
             return null;
         }
 
-        private static string contenitore(byte[] testa, byte[] coda, long lunghezza)
+        private static string contenitore(byte[] testa, byte[] coda, long lunghezza, LettoreByte leggiFile)
         {
             if (testa == null || testa.Length < 16)
             {
@@ -334,7 +335,8 @@ namespace BraleTra.Services.Recupero.Integrita
                 {
                     break;
                 }
-                if (nome == "moov")
+                // HEIC keeps its index in a meta box instead of moov.
+                if (nome == "moov" || nome == "meta")
                 {
                     moov = true;
                 }
@@ -353,6 +355,27 @@ namespace BraleTra.Services.Recupero.Integrita
             if (!moov && mdat && contenitoreConBoxInCoda(coda, "moov", lunghezza))
             {
                 moov = true;
+            }
+            // With moov seen and the next box starting past the head, as in a fast-start file,
+            // the walk goes on through the live reader to find mdat.
+            while (moov && !mdat && p + 8 > testa.Length && p + 8 <= lunghezza && giri++ < 4096)
+            {
+                byte[] box = leggiFile?.Invoke(p, 16);
+                if (box == null || box.Length < 8)
+                {
+                    return NonSiSaDire();
+                }
+                long dim = Be32(box, 0);
+                if (dim == 1 && box.Length == 16)
+                {
+                    dim = (long)Be64(box, 8);
+                }
+                if (dim < 8 || p + dim > lunghezza)
+                {
+                    break;
+                }
+                mdat = Encoding.ASCII.GetString(box, 4, 4) == "mdat";
+                p += dim;
             }
             if (!(moov && mdat))
             {
