@@ -103,7 +103,7 @@ namespace BraleTra.Services.Recupero.Ntfs
             var buffer = new byte[ByteBuffer];
             try
             {
-                while (risultato.Count < massimo)
+                while (massimo > 0)
                 {
                     annulla.ThrowIfCancellationRequested();
                     int letti = LeggiBlocco(presa, ref richiesta, buffer);
@@ -115,8 +115,8 @@ namespace BraleTra.Services.Recupero.Ntfs
                     {
                         if (!voce.Eliminazione) continue;
                         risultato.Add(voce);
-                        if (risultato.Count >= massimo) break;
                     }
+                    if (risultato.Count > massimo) risultato.RemoveRange(0, risultato.Count - massimo);
                 }
             }
             catch (OperationCanceledException) { throw; }
