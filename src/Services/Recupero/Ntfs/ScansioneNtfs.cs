@@ -233,8 +233,9 @@ public sealed class ScansioneNtfs
 
         record.Date(out _, out var modifica, out var cambioScheda);
         string percorso = Percorso(tabella, nome.RecordPadre, nome.SequenzaPadre, out bool percorsoAttendibile);
-        // The folder filter is applied before the content is judged, to spare the cluster work.
-        if (cartella != null && !cartella.Dentro(prefissoPercorso + percorso)) return null; // solo i file di questa cartella
+        // The folder filter is applied before the content is judged, to spare the cluster work;
+        // Recycle Bin names are checked later, on the real path read back from their $I record.
+        if (cartella != null && !DalCestinoSvuotato(nome.Nome) && !cartella.Dentro(prefissoPercorso + percorso)) return null; // solo i file di questa cartella
 
         var voce = new FileRecuperabile
         {
