@@ -349,6 +349,7 @@ namespace BraleTra.Services.Recupero
                 // included, so positions stay aligned with the file.
                 if (t.Lunghezza <= 0) continue;
                 long fineTratto = inizioTratto + t.Lunghezza;
+                if (posizione + letti < fineTratto && t.Mancante) break;
                 if (posizione + letti < fineTratto && !t.Mancante)
                 {
                     long dallo = posizione + letti - inizioTratto;
