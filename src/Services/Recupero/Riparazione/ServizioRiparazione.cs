@@ -263,6 +263,17 @@ namespace BraleTra.Services.Recupero.Riparazione
                 // The local header is copied along with the data, so each entry's PosizioneNuova
                 // points to a valid header in the output.
                 uscita.Write(contenuto, voce.Posizione, (int)totale);
+                if ((voce.Segnali & 0x08) != 0)
+                {
+                    // The descriptor is not copied, so the local header carries the real sizes itself.
+                    uscita.Position = voce.PosizioneNuova + 6;
+                    Scrivi16(uscita, (ushort)(voce.Segnali & ~0x08));
+                    uscita.Position = voce.PosizioneNuova + 14;
+                    Scrivi32(uscita, voce.Controllo);
+                    Scrivi32(uscita, voce.Compressi);
+                    Scrivi32(uscita, voce.Originali);
+                    uscita.Position = uscita.Length;
+                }
             }
 
             // The central directory begins right after the last copied entry; its offset and
@@ -398,7 +409,7 @@ namespace BraleTra.Services.Recupero.Riparazione
                 // Only 0x80–0x9F are looked up in the table, indexed by b - 0x80 across 32
                 // entries; every other byte maps straight to the same code point.
                 if (b >= 0x80 && b <= 0x9F)
-                    sb.Append("€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008DŽ\u008F\u0090‘’\"\"•–—˜™š›œ\u009DžŸ"[b - 0x80]);
+                    sb.Append("€\u0081‚ƒ„…†‡ˆ‰Š‹Œ\u008DŽ\u008F\u0090‘’\u201C\u201D•–—˜™š›œ\u009DžŸ"[b - 0x80]);
                 else sb.Append((char)b);
             }
             return sb.ToString();
