@@ -269,9 +269,11 @@ public static class RegistrazioneSetup
 
             string chiaveSetup = "";
             string? versioneMostrata = null;
-            VisitaLaVoceDelSetup((voce, nome) =>
+            RegistryView vistaSetup = RegistryView.Registry64;
+            VisitaLaVoceDelSetup((voce, nome, vista) =>
             {
                 chiaveSetup = nome;
+                vistaSetup = vista;
                 versioneMostrata = voce.GetValue("DisplayVersion") as string;
             });
             if (chiaveSetup.Length == 0) return ""; // Setup non in registro: niente da allineare
@@ -279,7 +281,7 @@ public static class RegistrazioneSetup
             string versione = VersioneDaScrivere(versioneMostrata, versioneMsi);
             if (versione.Length == 0) return "";
 
-            using RegistryKey radice = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using RegistryKey radice = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, vistaSetup);
             using RegistryKey? voce = radice.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + chiaveSetup, true);
             if (voce == null) return "";
             voce.SetValue("DisplayVersion", versione, RegistryValueKind.String);
