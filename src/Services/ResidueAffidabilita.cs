@@ -271,7 +271,8 @@ public static class AffidabilitaResidui
         try
         {
             int letti = 0;
-            foreach (var f in Directory.EnumerateFiles(cartella, "*", SearchOption.AllDirectories))
+            var opzioni = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 };
+            foreach (var f in Directory.EnumerateFiles(cartella, "*", opzioni))
             {
                 // Past 2000 files the answer is false, even if user data lies further down.
                 if (++letti > 2000) break;
