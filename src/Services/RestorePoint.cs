@@ -31,7 +31,7 @@ public class RestorePoint
                 "10" => Loc.T("Installazione di un driver", "Device driver install"),
                 "12" => Loc.T("Modifica alle impostazioni", "Settings change"),
                 "13" => Loc.T("Annullamento di un'operazione", "Canceled operation"),
-                "14" => Loc.T("Aggiornamento di Windows", "Windows update"),
+                "17" => Loc.T("Aggiornamento di Windows", "Windows update"),
                 _ => Loc.T("Punto di sistema", "System checkpoint")
             };
         }
@@ -56,7 +56,7 @@ public class RestorePoint
             string codice = (RestorePointType ?? "").Trim();
             return codice switch
             {
-                "14" => "Windows Update",
+                "17" => "Windows Update",
                 "0" or "1" or "10" => Loc.T("Un programma", "A program"),
                 _ => "Windows"
             };
