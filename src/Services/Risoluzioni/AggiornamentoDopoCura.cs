@@ -97,6 +97,7 @@ public static class AggiornamentoDopoCura
                 break;
             case "sospensione":
             case "ram":
+            case Prestazioni:
                 pagine.Add(Prestazioni);
                 break;
             case Spazio:
@@ -123,7 +124,7 @@ public static class AggiornamentoDopoCura
             // every page.
             case "audio": case "video": case "store": case "disco": case "password":
             case "batteria": case "servizio": case "firewall": case "onedrive": case "registri":
-            case "dispositivi": case Prestazioni: case "usb": case "ora": case "dns":
+            case "dispositivi": case "usb": case "ora": case "dns":
             case "stampa": case "backup": case "remoto": case "dischi": case "driver":
             case Errori: case "energia": case "schermi": case "ricerca": case "profilo":
             case "browser": case "memoria": case "outlook": case "sistema": case "caratteri":
