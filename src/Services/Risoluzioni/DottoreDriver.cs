@@ -606,9 +606,15 @@ namespace BraleTra.Services.Risoluzioni
                     return Finisci(esito);
                 }
             }
-            // With no choice passed in and no valid confirmation, the method falls back to the
-            // first driver found to go back to, without any confirmation.
-            if (fresco == null) fresco = Rileva().Fatti.Ritorni.FirstOrDefault();
+            // With no choice passed in and no valid confirmation, nothing is installed: a previous
+            // driver is put back only after confirmation. A confirmation that has expired says so;
+            // none at all means the confirmation found no driver to go back to.
+            if (fresco == null && confermato != null)
+            {
+                esito.NonAvviata = true;
+                esito.Testo = Helpers.Loc.T("Un driver si mette solo dopo la conferma: niente è cambiato.", "A driver is installed only after confirmation: nothing changed.");
+                return Finisci(esito);
+            }
             if (fresco == null)
             {
                 esito.NonAvviata = true;
