@@ -248,9 +248,9 @@ public sealed class DottoreMicrofonoWebcam
         // Nulla di funzionante e nulla in errore: su una macchina virtuale senza webcam è lo stato normale, non un guasto.
         if (d.Gravita is GravitaGuaio.Nessuna && !f.Webcam.Any() && !f.Microfoni.Any()) d.NonPresente = true;
 
-        // The repair is offered for any device error except code 28, and for working microphones
-        // disabled in the Sound panel. This matches the loops in Ripara.
-        if (f.Dispositivi.Any(x => x.CodiceErrore != 0 && x.CodiceErrore != 28) ||
+        // The repair is offered for any device error except code 28 and absent codes, and for working
+        // microphones disabled in the Sound panel. This matches the loops in Ripara.
+        if (f.Dispositivi.Any(x => x.CodiceErrore != 0 && x.CodiceErrore != 28 && !DispositiviAssenti.Assente(x.CodiceErrore)) ||
             f.Microfoni.Any(m => m.CodiceErrore == 0 && m.Stato == DispositiviAudio.Disattivato))
         {
             d.CuraConsigliata = "microfono-webcam.ripara";
@@ -331,9 +331,9 @@ public sealed class DottoreMicrofonoWebcam
         var tolte = new List<VoceCura>();
         bool trovato = false;
 
-        // Code 28 and devices with no id are skipped, since there is nothing to run on them. Code
-        // 22 is re-enabled; every other code is restarted.
-        foreach (DispositivoDiCattura x in d.Fatti.Dispositivi.Where(x => x.CodiceErrore != 0 && x.CodiceErrore != 28 && x.Id.Length > 0))
+        // Code 28, absent codes and devices with no id are skipped, since there is nothing to run on
+        // them. Code 22 is re-enabled; every other code is restarted.
+        foreach (DispositivoDiCattura x in d.Fatti.Dispositivi.Where(x => x.CodiceErrore != 0 && x.CodiceErrore != 28 && !DispositiviAssenti.Assente(x.CodiceErrore) && x.Id.Length > 0))
         {
             trovato = true;
             if (x.CodiceErrore == 22)
@@ -417,10 +417,10 @@ public sealed class DottoreMicrofonoWebcam
         Passo(Loc.T("Nuova lettura di microfono e webcam…", "Reading microphone and webcam again…"));
         DiagnosiMicrofonoWebcam dopo = Rileva();
         // Success needs all steps done, a readable second reading, and none of the faults the
-        // repair handles still present. Code 28 stays outside the count.
+        // repair handles still present. Code 28 and absent codes stay outside the count.
         e.Riuscita = e.PassiNonRiusciti.Count is 0
                      && dopo.Letta
-                     && !dopo.Fatti.Dispositivi.Any(x => x.CodiceErrore != 0 && x.CodiceErrore != 28)
+                     && !dopo.Fatti.Dispositivi.Any(x => x.CodiceErrore != 0 && x.CodiceErrore != 28 && !DispositiviAssenti.Assente(x.CodiceErrore))
                      && !dopo.Fatti.Microfoni.Any(m => m.CodiceErrore == 0 && m.Stato == DispositiviAudio.Disattivato);
         // The result links to the last recorded change. Every recorded change gets the final text.
         e.Voce = tolte.LastOrDefault();
@@ -474,10 +474,10 @@ public sealed class DottoreMicrofonoWebcam
         }
 
         // The reading throws when the webcams couldn't be read. That keeps a failed webcam list
-        // from looking the same as a webcam that is gone. Only webcam entries are matched, by id,
+        // from looking the same as a webcam that is gone. Entries of either kind are matched, by id,
         // ignoring case.
         return AnnullaDelDispositivo.Rispegni(nome,
-            () => { List<DispositivoDiCattura> cc = _mondo.Dispositivi(); if (!_mondo.WebcamLette()) throw new InvalidOperationException("webcam non lette"); return cc.FirstOrDefault(x => x.Webcam && string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))?.CodiceErrore; },
+            () => { List<DispositivoDiCattura> cc = _mondo.Dispositivi(); if (!_mondo.WebcamLette()) throw new InvalidOperationException("webcam non lette"); return cc.FirstOrDefault(x => string.Equals(x.Id, id, StringComparison.OrdinalIgnoreCase))?.CodiceErrore; },
             () => _mondo.Pnputil(["/disable-device", id]),
             _mondo.Aspetta,
             () => _registro?.SegnaAnnullata(voce.Id),
