@@ -588,7 +588,8 @@ public sealed class DottoreRete
         var presa = _mondo.Esegui("netsh.exe", new[]
             { "interface", "ip", "set", "address", "name=" + scheda.Nome, "source=dhcp" }, 20000);
         // Anche i DNS scritti a mano, se ci sono, tornano alla sorgente del router.
-        _mondo.Esegui("netsh.exe", new[]
+        if (presa.Ok)
+            _mondo.Esegui("netsh.exe", new[]
             { "interface", "ip", "set", "dns", "name=" + scheda.Nome, "source=dhcp" }, 20000);
         // The DNS command's result is ignored. Only the address change decides whether to
         // continue.
@@ -2168,8 +2169,8 @@ public sealed class DottoreRete
             return Finisci(esito);
         }
 
-        // A separate folder per minute, inside the backups folder, which Annulla later requires.
-        var cartella = Path.Combine(_cartellaRipristini, "rete-" + DateTime.Now.ToString("yyyyMMdd-HHmm"));
+        // A separate folder per run, inside the backups folder, which Annulla later requires.
+        var cartella = Path.Combine(_cartellaRipristini, "rete-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Passo(Loc.T(@"Salvataggio delle impostazioni di rete attuali…", @"Saving the current network settings…"));
         try
         {
