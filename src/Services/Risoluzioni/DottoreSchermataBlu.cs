@@ -390,12 +390,13 @@ public sealed class DottoreSchermataBlu
         // and the signals disagree.
         bool Vera(SchermataBlu x) => x.Fonte != "spegnimento" && CausaDalCodice(x.Codice) != "manuale";
         // Severity can be Nessuna with real blue screens present, for a single old one or after a
-        // rollback that worked. Schermate is not sorted here, so First takes whichever comes first
-        // in the order the facts were read.
+        // rollback that worked. Schermate is not sorted here, so the real ones are sorted newest
+        // first and the date shown is that of the latest.
         if (d.Gravita == GravitaGuaio.Nessuna && d.Fatti.Schermate.Any(Vera))
         {
-            var s = d.Fatti.Schermate.First(Vera);
-            return BraleTra.Helpers.Loc.T("Una schermata blu il {0} e nessuna da allora: un episodio passato, non un problema in corso. Se ne ricapita una, BraleTra lo segnala qui.", "One blue screen on {0} and none since: a past episode, not an ongoing problem. If another happens, BraleTra will show it here.", s.Quando.ToString(BraleTra.Helpers.Loc.FormatoData("dd/MM"), BraleTra.Helpers.Loc.CulturaDelleDate))
+            var tutte = d.Fatti.Schermate.Where(Vera).OrderByDescending(x => x.Quando).ToList();
+            var s = tutte[0];
+            return BraleTra.Helpers.Loc.N(tutte.Count, "Una schermata blu il {1} e nessuna da allora: un episodio passato, non un problema in corso. Se ne ricapita una, BraleTra lo segnala qui.", "{0} schermate blu, l'ultima il {1}, e nessuna da allora: un episodio passato, non un problema in corso. Se ne ricapita una, BraleTra lo segnala qui.", "One blue screen on {1} and none since: a past episode, not an ongoing problem. If another happens, BraleTra will show it here.", "{0} blue screens, the last on {1}, and none since: a past episode, not an ongoing problem. If another happens, BraleTra will show it here.", s.Quando.ToString(BraleTra.Helpers.Loc.FormatoData("dd/MM"), BraleTra.Helpers.Loc.CulturaDelleDate))
                  + (d.CausaProbabile.Length > 0 ? " " + BraleTra.Helpers.Loc.T("Causa probabile di allora: {0}.", "Probable cause back then: {0}.", CausaInParole(d.CausaProbabile)) : "");
         }
         if (d.Gravita == GravitaGuaio.Nessuna)
