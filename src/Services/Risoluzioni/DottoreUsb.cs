@@ -225,13 +225,11 @@ public sealed class DottoreUsb
             return Finisci(e);
         }
 
-        // Disabled devices are re-enabled only when every problem is a disabled one. If any other
-        // fault is present, the re-enable loop runs zero times and those devices stay off.
-        var altriGuai = prima.Fatti.ConProblemi.Any(x => !DispositiviAssenti.Spento(x.CodiceErrore));
+        // Disabled devices are re-enabled even when other faults are present alongside them.
 
         // prima le riaccensioni: uno spento non può essere un "cavo", né è "driver rotto"
         foreach (var dev in prima.Fatti.ConProblemi.Where(x =>
-                     DispositiviAssenti.Spento(x.CodiceErrore) && x.Id.Length > 0 && !altriGuai))
+                     DispositiviAssenti.Spento(x.CodiceErrore) && x.Id.Length > 0))
         {
             Avanti(Loc.T("Riaccensione di {0}…", "Turning {0} back on…", dev.Nome));
             var r = _mondo.Pnputil("/enable-device", dev.Id);
