@@ -23,14 +23,23 @@ namespace BraleTra.Services.Risoluzioni
             // yields null rather than an exception.
             Type? tipo = Type.GetTypeFromProgID("Microsoft.Update.Session");
             if (tipo == null) return null;
-            dynamic sessione = Activator.CreateInstance(tipo)!;
-            if (sessione == null) return null;
-            dynamic ricerca = sessione.CreateUpdateSearcher();
-            int totale = (int)ricerca.GetTotalHistoryCount();
-            if (totale <= 0) return new List<VoceStoricoWu>();
-            // History is read from index 0 and capped at 100 entries, so on long histories older
-            // attempts never enter the summary.
-            dynamic voci = ricerca.QueryHistory(0, Math.Min(totale, 100));
+            dynamic voci;
+            try
+            {
+                dynamic sessione = Activator.CreateInstance(tipo)!;
+                if (sessione == null) return null;
+                dynamic ricerca = sessione.CreateUpdateSearcher();
+                int totale = (int)ricerca.GetTotalHistoryCount();
+                if (totale <= 0) return new List<VoceStoricoWu>();
+                // History is read from index 0 and capped at 100 entries, so on long histories older
+                // attempts never enter the summary.
+                voci = ricerca.QueryHistory(0, Math.Min(totale, 100));
+            }
+            catch (Exception ex)
+            {
+                Log.Warn("dottore-wu", "storico non letto: " + ex.Message);
+                return null;
+            }
             var lista = new List<VoceStoricoWu>();
             foreach (dynamic v in voci)
             {
