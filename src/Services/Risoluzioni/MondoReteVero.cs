@@ -225,7 +225,7 @@ public sealed class MondoReteVero : IMondoRete
     }
 
     /// <summary>Se l'icona Dice Internet e una verita di questa macchina.</summary>
-    public static bool CiSiFidaDellIcona(string? proxyPerLaSonda) => string.IsNullOrEmpty(proxyPerLaSonda);
+    public static bool CiSiFidaDellIcona(string? proxyPerLaSonda) => proxyPerLaSonda?.Length == 0;
 
     /// <summary>DottoreRete sa dirlo se non si propria dal nostro lato.</summary>
     public bool? Internet()
