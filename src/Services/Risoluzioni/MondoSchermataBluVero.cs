@@ -88,19 +88,17 @@ public sealed class MondoSchermataBluVero : IMondoSchermataBlu
                         && System.Math.Abs((x.Quando - quando).TotalMinutes) < 10))
                     return;
 
-                // Il tasto letto da Properties[6]/[5], e guardato: un indice
+                // Il tasto letto da Properties[6], e guardato: un indice
                 // sballato non deve diventare "spegnimento dal pulsante" ma
                 // restare ignoto.
                 bool? premuto = null;
                 try
                 {
                     string tasto = EventiPerIDottori.Proprieta(e, 6);
-                    string flag = EventiPerIDottori.Proprieta(e, 5);
                     // A non-numeric value at index 6 leaves premuto null, so an unexpected
                     // property layout reads as unknown rather than as a button press.
                     if (tasto.Length > 0 && ulong.TryParse(tasto, out ulong n))
-                        premuto = n != 0 || (flag.Length > 0 && flag != "0"
-                                             && !flag.Equals("false", System.StringComparison.OrdinalIgnoreCase));
+                        premuto = n != 0;
                 }
                 catch { }
                 // A shutdown with no code is kept as its own entry, and section 3 skips it when
