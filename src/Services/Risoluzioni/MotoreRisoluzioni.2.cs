@@ -143,7 +143,7 @@ namespace BraleTra.Services.Risoluzioni
             {
                 _ancoraAlLavoro.TryRemove(chiave, out var _);
                 Log.Info("risoluzioni", chiave + ": finita dopo il tempo massimo");
-                try { CureEventi.Segnala(chiave, lavoro.IsCompletedSuccessfully, false); }
+                try { CureEventi.Segnala(chiave, lavoro.IsCompletedSuccessfully && lavoro is Task<bool> fatta && fatta.Result, false); }
                 catch (Exception ex) { Log.Warn("risoluzioni", "dopo il tempo massimo: " + ex.Message); }
             }, TaskScheduler.Default);
             // Per ora conta come non riuscita.
