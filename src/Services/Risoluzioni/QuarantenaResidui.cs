@@ -574,7 +574,17 @@ public sealed class QuarantenaResidui
     {
         lock (_chiaveIndice)
         {
-            var l = Elenco();
+            List<ElementoQuarantena> l;
+            try
+            {
+                // An index that cannot be read is not overwritten, so earlier entries are kept. A
+                // corrupt one starts a new list; the world keeps a copy of it before replacing it.
+                var testo = _mondo.LeggiIndice();
+                l = string.IsNullOrWhiteSpace(testo) ? new()
+                    : JsonSerializer.Deserialize<List<ElementoQuarantena>>(testo) ?? new();
+            }
+            catch (JsonException) { l = new(); }
+            catch (Exception w) { Log.Warn("quarantena", "elenco: " + w.Message); return; }
             l.Add(e);
             Scrivi(l);
         }
