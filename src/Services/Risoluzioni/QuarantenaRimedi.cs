@@ -24,11 +24,13 @@ public interface IMondoQuarantena
     public bool DiscoPresente(string percorso) => true;
 
     /// <summary>
-    /// Refuses keys shallower than depth 2 before calling the one-argument TogliChiave; what the
-    /// depth counts is left to the implementation.
+    /// Refuses keys shallower than depth 2 before calling the one-argument TogliChiave; by default
+    /// the depth counts the backslash-separated segments of the key below its root.
     /// </summary>
     public bool TogliChiave(string chiaveCompleta, int profonditaMinima)
-        => profonditaMinima >= 2 && TogliChiave(chiaveCompleta);
+        => profonditaMinima >= 2
+           && chiaveCompleta.Split('\\', StringSplitOptions.RemoveEmptyEntries).Length > profonditaMinima
+           && TogliChiave(chiaveCompleta);
 
     /// <summary>
     /// The defaults below return false or null so implementations without these targets report
