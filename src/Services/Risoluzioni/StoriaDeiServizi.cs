@@ -269,7 +269,7 @@ public static class StoriaDeiServizi
 
             // Gli eventi si possono non leggere: senza si scrive come faceva la frase, e
             // la storia non perde nulla che aveva prima.
-            StoriaServizio storia = eventi != null ? Di(info, eventi, adesso) : new StoriaServizio();
+            StoriaServizio storia = eventi != null ? Di(info, eventi, adesso, ChiaveScrittaIl(nome)) : new StoriaServizio();
             if (eventi != null)
             {
                 string frase = Frase(storia, info, entrati);
