@@ -530,13 +530,13 @@ public sealed class SegnaliSospettiService
             // checked.
             if (a == null || !a.Acceso || a.SoloARichiesta
                 || string.IsNullOrWhiteSpace(a.Programma) || !Esiste(a.Programma)) continue;
-            // For a system file name, the real signature decides. For any other name, the value is
-            // true unless the declared manufacturer claims Microsoft, so there only that claim can
-            // raise a disguise.
+            // For a system file name, or a declared manufacturer that claims Microsoft, the real
+            // signature decides. For any other entry the value is true, so no disguise is raised.
             var fdm = System.Array.Exists(NomiDiWindows,
                     n => n.Equals(System.IO.Path.GetFileName(a.Programma), System.StringComparison.OrdinalIgnoreCase))
+                    || AltriAvviiService.EDiMicrosoft(a.Produttore)
                 ? AltriAvviiService.FirmatoDaMicrosoft(a.Programma)
-                : !AltriAvviiService.EDiMicrosoft(a.Produttore);
+                : true;
 
             SegnaleSospetto? segnale = null;
             if (SiPresentaComeWindows(a.Programma, a.Produttore, fdm, cartellaWindows))
