@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Principal;
 using System.Text;
@@ -57,7 +58,7 @@ public static class SentinellaPianificata
         sb.Append("        <StopAtDurationEnd>false</StopAtDurationEnd>\r\n");
         sb.Append("      </Repetition>\r\n");
         // The start is written without an offset, so the task scheduler reads it as local time.
-        sb.Append("      <StartBoundary>").Append(inizioLocale.ToString("yyyy-MM-dd'T'HH:mm:ss")).Append("</StartBoundary>\r\n");
+        sb.Append("      <StartBoundary>").Append(inizioLocale.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture)).Append("</StartBoundary>\r\n");
         sb.Append("      <Enabled>true</Enabled>\r\n");
         sb.Append("    </TimeTrigger>\r\n");
         sb.Append("  </Triggers>\r\n");
