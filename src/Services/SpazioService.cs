@@ -62,7 +62,7 @@ public sealed class SpazioService
         {
             if (string.IsNullOrWhiteSpace(p)) return;
             foreach (var i in lista)
-                if (string.Equals(i.Percorso, p, StringComparison.OrdinalIgnoreCase)) return;
+                if (string.Equals(i.Percorso.TrimEnd('\\', '/'), p.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)) return;
             lista.Add((p, nome));
         }
         // Order matters for duplicates: if Temp or a LocalApplicationData child equals an earlier
