@@ -142,15 +142,17 @@ namespace BraleTra.Services
 
             var (blocchi, pate, hw) = Segni(f);
             // The Esito text follows the first rule in HaSegni. When that rule does not hold, the
-            // hardware-error wording is shown with hw as the number, even when the row is due only
-            // to memory codes.
+            // hardware-error wording is shown with hw as the number if there are hardware errors,
+            // otherwise the number of blocks is shown.
             if (HaSegni(f))
                 return new VoceControllo
                 {
                     Area = area, Titolo = titolo, Gravita = "verifica",
                     Esito = blocchi >= BlocchiMinimi && pate >= 2
                         ? Loc.N(blocchi, "Il computer si è bloccato 1 volta in {1} giorni.", "Il computer si è bloccato {0} volte in {1} giorni, in modi diversi.", "The computer froze once in {1} days.", "The computer froze {0} times in {1} days, in different ways.", TestDellaMemoria.GiorniSegni)
-                        : Loc.N(hw, "Windows ha registrato 1 errore dell'hardware in {1} giorni.", "Windows ha registrato {0} errori dell'hardware in {1} giorni.", "Windows recorded 1 hardware error in {1} days.", "Windows recorded {0} hardware errors in {1} days.", TestDellaMemoria.GiorniSegni),
+                        : hw > 0
+                        ? Loc.N(hw, "Windows ha registrato 1 errore dell'hardware in {1} giorni.", "Windows ha registrato {0} errori dell'hardware in {1} giorni.", "Windows recorded 1 hardware error in {1} days.", "Windows recorded {0} hardware errors in {1} days.", TestDellaMemoria.GiorniSegni)
+                        : Loc.N(blocchi, "Il computer si è bloccato 1 volta in {1} giorni.", "Il computer si è bloccato {0} volte in {1} giorni.", "The computer froze once in {1} days.", "The computer froze {0} times in {1} days.", TestDellaMemoria.GiorniSegni),
                     Perche = Loc.T("La memoria è una delle cause possibili. Il test di Windows la prova al riavvio, in 10-30 minuti.", "Memory is one of the possible causes. The Windows test checks it at restart, in 10-30 minutes.") + (f.UltimoTest != null ? " " + Loc.T("L'ultimo test, del {0}, era pulito.", "The last test, on {0}, was clean.", quando) : ""),
                     Risoluzione = "memoria.test-al-riavvio"
                 };
