@@ -469,6 +469,11 @@ public partial class DiagnosticViewModel
             EsitoNellaRiga(v, es);
             StatusText = es.Testo;
         }
+        catch (Exception ex)
+        {
+            StatusText = MessaggioDiErrore.PerLUtente("diagnostica", "la riparazione", ex);
+            MostraEsitoInCima(r.Titolo, false, StatusText);
+        }
         finally
         {
             v.InLavorazione = false;
