@@ -250,6 +250,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
     long _totaleDisco;
     long _usatoDisco;
     bool _svuotaDopoLaLettura;
+    bool _inLettura;
 
     public IAsyncRelayCommand AnalyzeCommand => analyzeCommand ??= new AsyncRelayCommand(AnalyzeAsync);
     public IAsyncRelayCommand<RigaSpazio> OpenItemCommand => openItemCommand ??= new AsyncRelayCommand<RigaSpazio>(OpenItemAsync);
@@ -308,7 +309,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
         _discoCambiato = true;
         // Cartelle, schede e il disco in alto non possono viaggiare ognuno con la propria
         // sorgente: una lettura in corso si ferma e si svuota alla fine.
-        if (IsBusy) { _svuotaDopoLaLettura = true; try { _cts?.Cancel(); } catch { } }
+        if (IsBusy) { _svuotaDopoLaLettura = true; if (_inLettura) { try { _cts?.Cancel(); } catch { } } }
         else { Svuota(); RipartiPerIlDiscoScelto(); }
     }
 
@@ -595,6 +596,8 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
         // Paths are trimmed of trailing backslashes and compared case-insensitively, so "C:\x\"
         // and "c:\X" match the same row.
         var percorsi = new HashSet<string>(toccate.Select(p => p.TrimEnd('\\')), StringComparer.OrdinalIgnoreCase);
+        // A drive change that arrived while this work ran clears the list and restarts here.
+        if (_svuotaDopoLaLettura) { Svuota(); RipartiPerIlDiscoScelto(); return; }
         if (percorsi.Count == 0) return;
         var cronometro = Stopwatch.StartNew();
 
@@ -728,6 +731,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
         if (IsBusy) return;
 
         IsBusy = true;
+        _inLettura = true;
         StatusText = "";
         _sonoITuttiIDischi = false;
         HaOccupato = false;
@@ -786,6 +790,7 @@ public partial class SpaceAnalyzerViewModel : ObservableObject
             // CambiaDisco finds null instead of a disposed source.
             _cts.Dispose();
             _cts = null;
+            _inLettura = false;
             Avanzamento.Finisci(); 
             IsBusy = false;
             FineLettura(); 
