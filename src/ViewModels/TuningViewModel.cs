@@ -435,7 +435,7 @@ public class TuningViewModel : ObservableObject, IDisposable
         set
         {
             if (SetProperty(ref _coolingActive, value) && !_suppressApply)
-                ApplyValue(() => _power.SetCoolingPolicy(value ? 0 : 1), Loc.T("Raffreddamento in applicazione…", "Applying the cooling policy…"));
+                ApplyValue(() => _power.SetCoolingPolicy(value ? 1 : 0), Loc.T("Raffreddamento in applicazione…", "Applying the cooling policy…"));
         }
     }
 
@@ -857,8 +857,8 @@ public class TuningViewModel : ObservableObject, IDisposable
             // 2. For example, 4 displays as "Aggressive".
             if (l.Boost >= 0) BoostMode = l.Boost > 2 ? 2 : l.Boost;
             if (l.Idle >= 0) IdleDisabled = l.Idle == 1;
-            // This is the reverse of the mapping in the CoolingActive setter: policy 0 is active.
-            if (l.Cooling >= 0) CoolingActive = l.Cooling == 0;
+            // This is the reverse of the mapping in the CoolingActive setter: policy 1 is active.
+            if (l.Cooling >= 0) CoolingActive = l.Cooling == 1;
             if (l.Usb >= 0) UsbSuspend = l.Usb == 1;
             // Like boost, values above 2 are shown as 2 ("Max savings").
             if (l.Aspm >= 0) PciAspm = l.Aspm > 2 ? 2 : l.Aspm;
