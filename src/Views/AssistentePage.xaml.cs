@@ -254,9 +254,9 @@ public partial class AssistentePage : Page
     // si lascia la posizione scelta, senza combatterla a ogni parola nuova.
     private void OnScorrimentoCambiato(object sender, ScrollChangedEventArgs e)
     {
-        // Changes of half a pixel or less are layout jitter; a real move away from the bottom
+        // Changes of half a pixel or less are layout jitter; a real move up, away from the bottom,
         // stops following and any running smooth scroll.
-        if (System.Math.Abs(e.VerticalChange) > 0.5 && !EraInFondo())
+        if (e.VerticalChange < -0.5 && !EraInFondo())
         {
             _seguiIlTesto = false;
             ScorrimentoDolce.Ferma(Scorri);
