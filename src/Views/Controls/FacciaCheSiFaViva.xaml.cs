@@ -53,7 +53,7 @@ namespace BraleTra.Views.Controls
             this.Visibility = Visibility.Visible;
             // With animation off, opacity and offset are set directly, because a fade-out may have
             // left Radice at 0.
-            if (!Movimento.Attive) { this.Radice.Opacity = 1; this.Entrata.Y = 0; }
+            if (!Movimento.Attive) { this.Radice.BeginAnimation(OpacityProperty, null); this.Entrata.BeginAnimation(TranslateTransform.YProperty, null); this.Radice.Opacity = 1; this.Entrata.Y = 0; }
             else
             {
                 this.Radice.Opacity = 0; this.Entrata.Y = 14;
