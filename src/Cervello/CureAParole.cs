@@ -99,7 +99,7 @@ public static class CureAParole
         C("dischi.ottimizza", O("ottimizza"), O("disco", "dischi")),
         D("disco", O("disco", "hard disk", "ssd"), O("muor", "muoi", "sta morendo", "si rompe", "si sta rompendo", "cede", "rotto"), O("salva", "copia", "metti al sicuro", "recupera")),
         C("memoria.diagnosi", O("apri", "aprimi", "open"), O("diagnosi memoria", "diagnosi della memoria", "diagnostica della memoria", "diagnostica memoria", "memory diagnostic")),
-        C("memoria.test-al-riavvio", O("test", "testa", "prova", "controlla", "verifica"), O("ram", "memoria"), O("riavvio", "riavvi", "prossima accensione")),
+        C("memoria.test-al-riavvio", O("test", "testa", "prova", "controlla", "verifica"), O(" ram", "memoria"), O("riavvio", "riavvi", "prossima accensione")),
         C("memoria.test-al-riavvio", O("test della ram", "test della memoria", "testa la ram", "testa la memoria", "prova della ram", "prova della memoria", "ram difettos", "memoria difettos", "mdsched")),
         C("spazio.componenti", O("winsxs", "archivio dei componenti", "component store")),
         // Precede la famiglia video/driver: una perdita di memoria va capita come tale.
