@@ -71,6 +71,12 @@ public class AssistenteTests
     }
 
     [Fact]
+    public void ConfermareIlBackupAutomaticoNonLoSpegne()
+    {
+        Assert.NotEqual("backup-automatico-off", Motore().Ascolta("conferma il backup automatico").Skill);
+    }
+
+    [Fact]
     public void UnaDomandaFuoriTemaNonDiventaUnaRisposta()
     {
         var r = Motore().Ascolta("mi consigli un buon film da vedere stasera?");
