@@ -77,6 +77,14 @@ public class AssistenteTests
     }
 
     [Fact]
+    public void UnProgrammaBloccatoNonPortaAlTestDellaMemoria()
+    {
+        Assert.NotEqual("memoria", SkillRiparazioni.IdDallaFrase(Testo.Normalizza("il programma si è bloccato")));
+        Assert.NotEqual("memoria.test-al-riavvio",
+            CureAParole.Riconosci(Testo.Normalizza("il programma si è bloccato, ho provato a riavviarlo")).Cura);
+    }
+
+    [Fact]
     public void UnaDomandaFuoriTemaNonDiventaUnaRisposta()
     {
         var r = Motore().Ascolta("mi consigli un buon film da vedere stasera?");
