@@ -1,3 +1,4 @@
+using BraleTra.Helpers;
 using BraleTra.Services;
 using BraleTra.ViewModels;
 using Xunit;
@@ -32,5 +33,12 @@ public class DischiDellAnalisiTests
         Assert.Equal(15, voci[4].Byte);
         Assert.Equal(5, voci.Count);
         Assert.Empty(SpaceAnalyzerViewModel.VociDellAnello(new (string, long?)[] { ("x", 0) }));
+    }
+
+    [Fact]
+    public void UnaColonnaConUnNumeroInfinitoSiOrdinaComeGliAltri()
+    {
+        Assert.True(OrdineElenco.ConfrontaValori(double.PositiveInfinity, 5) > 0);
+        Assert.True(OrdineElenco.ConfrontaValori(1e30, 2.5m) > 0);
     }
 }
