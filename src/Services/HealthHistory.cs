@@ -43,7 +43,7 @@ public sealed class HealthHistoryService
         {
             // The local clock sets the day key, so a change of time zone or clock can move the
             // point to another date.
-            var oggi = DateTime.Now.ToString("yyyy-MM-dd");
+            var oggi = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             _file.Cambia(punti => Merge(punti, oggi, score, MaxDays));
         }
         catch { /* la storia è secondaria: non deve rompere l'analisi salute */ }
