@@ -58,7 +58,7 @@ namespace BraleTra.Services
             if (punti.Count < GiorniMinimi) return new Tendenza();
 
             // Il punteggio di oggi sostituisce il punto di oggi, se c'è, altrimenti si aggiunge.
-            var oggiDate = adesso.ToString("yyyy-MM-dd");
+            var oggiDate = adesso.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             if (oggi >= 0)
             {
                 if (punti.Count > 0 && punti[^1].Date == oggiDate)
