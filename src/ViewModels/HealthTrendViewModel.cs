@@ -325,10 +325,10 @@ public class HealthTrendViewModel : ObservableObject
 
         // La misura da vivo nel grafico, se oggi non c'è ancora un punto salvato.
         if (oggi >= 0
-            && !points.Any(p => p.Date == DateTime.Now.ToString("yyyy-MM-dd")))
+            && !points.Any(p => p.Date == DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)))
             Bars.Add(new HealthBar(new HealthPoint
             {
-                Date = DateTime.Now.ToString("yyyy-MM-dd"),
+                Date = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                 Score = oggi,
             }));
 
@@ -371,7 +371,7 @@ public class HealthTrendViewModel : ObservableObject
         var oggiDato = SaluteCorrente.CeUnPunteggio ? SaluteCorrente.Punteggio : all[all.Count - 1];
         LastText = oggiDato.ToString();
 
-        var withToday = ScoresConOggi(points, oggiDato, DateTime.Now.ToString("yyyy-MM-dd"));
+        var withToday = ScoresConOggi(points, oggiDato, DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 
         // The average is rounded to the nearest whole number: scores 70, 71, 73 average 71.33 and
         // show as 71.
@@ -474,7 +474,7 @@ public class HealthTrendViewModel : ObservableObject
     public static int MisureNelPeriodo(IEnumerable<string> date, DateTime oggi, int giorni)
     {
         // Da quando conta lo storico: dalla data più antica del periodo visto.
-        var da = oggi.Date.AddDays(-(giorni - 1)).ToString("yyyy-MM-dd");
+        var da = oggi.Date.AddDays(-(giorni - 1)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         // Conteggio puro delle date che cadono nel periodo visto.
         return date.Count(d => string.CompareOrdinal(d ?? "", da) >= 0);
