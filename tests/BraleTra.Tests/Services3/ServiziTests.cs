@@ -134,6 +134,14 @@ public class ServiziTests
     }
 
     [Fact]
+    public void DueBlocchiDellaMemoriaSenzaErroriDellHardwareSiDiconoBlocchi()
+    {
+        var ieri = DateTime.Now.AddDays(-1);
+        var fatti = new FattiTestMemoria { Letto = true, Prenotato = false, Blocchi = { (ieri, "0x0000001a"), (ieri.AddHours(-3), "0x0000001a") } };
+        Assert.StartsWith(BraleTra.Helpers.Loc.T("Il computer si è bloccato 2 volte", "The computer froze 2 times"), TestDellaMemoria.Voce(fatti).Esito);
+    }
+
+    [Fact]
     public void WindowsInUnPeriodoDiProvaNonEAttivato()
     {
         Assert.Equal(1, AttivazioneService.Spiega(1).Attivo);
