@@ -92,6 +92,50 @@ public class RecuperoTests : IDisposable
         Assert.Equal(zip.Length, f.Dimensione);
     }
 
+    [Theory]
+    [InlineData("jpg")]
+    [InlineData("gif")]
+    [InlineData("heic")]
+    public void LaRicercaAFondoRitrovaLaFotoIntera(string tipo)
+    {
+        byte[] dati = Enumerable.Repeat((byte)0x3B, 1000).ToArray();
+        byte[] foto = tipo switch
+        {
+            // Una foto della fotocamera: l'anteprima nei metadati ha la sua chiusura FF D9.
+            "jpg" => [0xFF, 0xD8, 0xFF, 0xE1, 0x00, 0x0C, .. "Exif\0\0"u8, 0xFF, 0xD8, 0xFF, 0xD9,
+                      0xFF, 0xDA, 0x00, 0x08, 0x01, 0x01, 0x00, 0x00, 0x3F, 0x00, .. dati, 0xFF, 0xD9],
+            // Tavolozza e dati dell'immagine con dentro il byte 3B, che chiude il file solo in fondo.
+            "gif" => [.. "GIF89a"u8, 0x01, 0x00, 0x01, 0x00, 0x80, 0x00, 0x00, 0x3B, 0x3B, 0x3B, 0, 0, 0,
+                      0x2C, 0, 0, 0, 0, 0x01, 0x00, 0x01, 0x00, 0x00, 0x02,
+                      .. Enumerable.Range(0, 4).SelectMany(_ => new byte[] { 250 }.Concat(dati[..250])), 0x00, 0x3B],
+            // HEIC: l'indice sta in meta, non in moov.
+            _ => [0, 0, 0, 20, .. "ftypheic"u8, 0, 0, 0, 0, .. "mif1"u8, 0, 0, 0, 40, .. "meta"u8, .. dati[..32],
+                  0, 0, 0x03, 0xF0, .. "mdat"u8, .. dati],
+        };
+        var disco = new byte[1024 * 1024];
+        foto.CopyTo(disco, 128 * 1024);
+
+        var f = Assert.Single(new ServizioRecupero().ScansioneProfonda(new LettoreMemoria(disco)).File);
+        Assert.Equal(tipo, f.Estensione);
+        Assert.Equal(foto.Length, f.Dimensione);
+    }
+
+    [Fact]
+    public void LaRicercaAFondoNonDaPerRovinatoUnFilmatoConLIndiceDavanti()
+    {
+        // Indice (moov) piu' grande dei 64 KB letti in testa, prima dei dati (mdat).
+        byte[] indice = Enumerable.Range(0, 70_000).Select(i => (byte)(i % 251 + 1)).ToArray();
+        byte[] filmato = [0, 0, 0, 20, .. "ftypisom"u8, 0, 0, 0, 0, .. "isom"u8,
+                          0, 0x01, 0x11, 0x78, .. "moov"u8, .. indice, 0, 0, 0, 8, .. "free"u8,
+                          0, 0, 0x03, 0xF0, .. "mdat"u8, .. indice[..1000]];
+        var disco = new byte[1024 * 1024];
+        filmato.CopyTo(disco, 128 * 1024);
+
+        var f = Assert.Single(new ServizioRecupero().ScansioneProfonda(new LettoreMemoria(disco)).File);
+        Assert.Equal("mp4", f.Estensione);
+        Assert.Equal(StatoRecupero.Recuperabile, f.Stato);
+    }
+
     [Fact]
     public void NonSiRipristinaSulloStessoDiscoDaCuiSiLegge()
     {
