@@ -44,7 +44,7 @@ namespace BraleTra.Services.Risoluzioni
         }
 
         // ---------- l'indice, su disco ----------
-        // Il file degli interventi: null se non c'e' o non si riesce a leggere.
+        // Il file degli interventi: null se non c'e'; un errore se non si riesce a leggere.
         public string? LeggiIndice()
         {
             // Up to three tries, 150 ms apart. Only an IOException is retried, because the file
@@ -56,9 +56,9 @@ namespace BraleTra.Services.Risoluzioni
                     // E' in scrittura, un istante: si aspetta un po' e si riprova.
                     Thread.Sleep(150);
                 }
-                catch { return null; }
-            // After three busy reads the result is the same as a missing index: null.
-            return null;
+            // After three busy reads the index is unreadable, not missing: an error, so it is not
+            // written over as if empty.
+            throw new IOException("elenco occupato: " + _indice);
         }
 
         public bool ScriviIndice(string testo) => ScriviIndiceSenzaPerdere(_indice, testo);
