@@ -150,6 +150,23 @@ public class DiagnosiAltriTests
     }
 
     [Fact]
+    public void IlDriverDiPrimaSiRimetteSoloDopoLaConferma()
+    {
+        var guasto = new FattiDriver
+        {
+            Periferiche = new PerifericheOra { Misurato = true, Guaste = { new VocePeriferica { Nome = "Lettore", Id = @"PCI\LETTORE", Categoria = "Sensori", Codice = 10, Guasto = true } } },
+            Driver = new DriverOra { Misurato = true },
+        };
+        var nuovo = new PacchettoDriver { Inf = "oem9.inf", Versione = new Version(2, 0), Fornitore = "Ditta", Data = new DateTime(2025, 5, 1) };
+        var vecchio = new PacchettoDriver { Inf = "oem4.inf", Versione = new Version(1, 0), Fornitore = "Ditta", Data = new DateTime(2024, 1, 1) };
+        var dottore = new DottoreDriver(new Driver(() => guasto), new DriverNelComputer(nuovo, nuovo, vecchio), null);
+
+        Assert.True(dottore.TornaAlPrecedente().NonAvviata);
+        Assert.NotEmpty(dottore.ConfermaAdesso());
+        Assert.False(dottore.TornaAlPrecedente().NonAvviata);
+    }
+
+    [Fact]
     public void LAttivitaCheParteDaUnaCartellaTemporaneaSiGuardaIlProxyELeAltreNo()
     {
         var passaggio = new AttivitaPianificata { Nome = "Aggiorna", Comando = @"C:\Temp\agg.exe", AllAccensione = true, DaCartellaDiPassaggio = true };
