@@ -192,7 +192,7 @@ namespace BraleTra.Services
                 _timer = new System.Threading.Timer(_ =>
                 {
                     Giro();
-                    ControllaAggiornamenti(); // probe indipendente dalle sorveglianze (#161)
+                    ControllaAggiornamenti(); // probe indipendente dalle sorveglianze
                 }, null, primaMossa, cadenza);
             }
             // The log states the normal delays even when test mode uses 8 and 20 seconds.
@@ -295,7 +295,7 @@ namespace BraleTra.Services
             }
             // The retry runs in the gather mode so what silence held back can come out together.
             Giro(true);
-            ControllaAggiornamenti(); // probe indipendente dalle sorveglianze (#161)
+            ControllaAggiornamenti(); // probe indipendente dalle sorveglianze
         }
 
         // Chiamabile anche a mano (e dai test): esegue un giro completo e riporta se

@@ -69,7 +69,7 @@ public sealed class UpdateService
 
 
     /// <summary>L'elenco e il grezzo resi insieme. Il grezzo serve a chi deve
-    /// spiegare cosa ha detto winget, e non archiviarlo era il buco di #400.</summary>
+    /// spiegare cosa ha detto winget.</summary>
     public async Task<(List<UpdateItem> Lista, string Grezzo)> GetAvailableUpdatesConGrezzoAsync()
     {
         // --source winget: senza, winget interroga anche lo Store, che senza
@@ -150,7 +150,7 @@ public sealed class UpdateService
 
     /// <summary>L'elenco di oggi, se lo sappiamo. Mai uno interrogato ieri —
     /// quei pacchetti possono esser stati aggiornati stamattina, mandare ad
-    /// aggiornarli di nuovo è il loop di #398. Nessuna rilettura se manca.</summary>
+    /// aggiornarli di nuovo li ripeterebbe. Nessuna rilettura se manca.</summary>
     public static IReadOnlyList<UpdateItem>? ElencoDiOggi(DateTime adesso)
     {
         lock (_ultimoLock)
@@ -203,7 +203,7 @@ public sealed class UpdateService
     }
 
     /// <summary>Quanti pacchetti ci sono nelle tabelle che winget disegna dopo
-    /// la prima (#385).</summary>
+    /// la prima.</summary>
     internal static int ContaDelleAltreTabelle(string grezzo)
     {
         InterpretaElenco(grezzo, 0, out var resto);
@@ -323,7 +323,7 @@ public sealed class UpdateService
     /// errore e basta, o testo senza nemmeno una riga che dica dov'e' la
     /// colonna dell'id e dove quella della versione corrente.</summary>
     /// <summary><paramref name="resto"/> e' quel che viene dopo le righe buone
-    /// di questa tabella: winget ne disegna altre, una dietro l'altra (#385).</summary>
+    /// di questa tabella: winget ne disegna altre, una dietro l'altra.</summary>
     internal static List<UpdateItem>? InterpretaElenco(string grezzo, int codice, out string resto)
     {
         resto = "";
@@ -347,7 +347,7 @@ public sealed class UpdateService
         }
         var restensione = righe[linea - 1];
         // Con quattro o cinque parole nell'intestazione, le colonne sono dove
-        // cominciano le parole, in qualunque lingua (#363).
+        // cominciano le parole, in qualunque lingua.
         var probe = InizioDelleParole(restensione);
         List<UpdateItem> lista;
         int resoDatatore;
@@ -371,7 +371,7 @@ public sealed class UpdateService
     }
 
     /// <summary>Dove comincia ogni parola della riga: il posto delle colonne di
-    /// winget (#363).</summary>
+    /// winget.</summary>
     internal static int[] InizioDelleParole(string? riga)
     {
         var inizi = new List<int>();
