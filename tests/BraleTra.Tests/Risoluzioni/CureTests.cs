@@ -1,9 +1,8 @@
 using System.IO;
 using BraleTra.Services.Risoluzioni;
-using BraleTra.Tests.Risoluzioni;
 using Xunit;
 
-namespace BraleTra.Tests.Risoluzioni2;
+namespace BraleTra.Tests.Risoluzioni;
 
 /// <summary>
 /// Le cure dei dottori, su un mondo di prova: la cura cambia il mondo, e quelle che si annullano

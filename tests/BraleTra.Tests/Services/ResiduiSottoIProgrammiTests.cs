@@ -3,7 +3,7 @@ using BraleTra.Tests.Base;
 using BraleTra.ViewModels;
 using Xunit;
 
-namespace BraleTra.Tests.Avvio2;
+namespace BraleTra.Tests.Services;
 
 public class ResiduiSottoIProgrammiTests
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using BraleTra.Services;
 using Xunit;
 
-namespace BraleTra.Tests.Pages2;
+namespace BraleTra.Tests.Pages;
 
 /// <summary>
 /// La pagina dei report mostra la cartella dei report com'è: il più recente in cima, un report

@@ -1,12 +1,11 @@
 using System.IO;
 using BraleTra.Services.Risoluzioni;
-using BraleTra.Tests.Risoluzioni;
 using Xunit;
 
-namespace BraleTra.Tests.Risoluzioni2;
+namespace BraleTra.Tests.Risoluzioni;
 
 /// <summary>Ogni dottore, con un mondo di prova: un guaio trovato con la sua cura, e niente trovato.</summary>
-public class DottoriTests
+public class DottoriNeiMondiDiProvaTests
 {
     private static readonly ServiziFinti Windows = new ServiziFinti()
         .Con("W32Time", StatoServizio.Fermo, TipoAvvio.Manuale)

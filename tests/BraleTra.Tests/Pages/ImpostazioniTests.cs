@@ -2,7 +2,7 @@ using BraleTra.Helpers;
 using BraleTra.Services;
 using Xunit;
 
-namespace BraleTra.Tests.Pages2;
+namespace BraleTra.Tests.Pages;
 
 /// <summary>
 /// Le impostazioni come le tiene la pagina: SettingsViewModel scrive ogni scelta in

@@ -6,7 +6,7 @@ using BraleTra.Services;
 using BraleTra.Services.Risoluzioni;
 using Xunit;
 
-namespace BraleTra.Tests.Services3;
+namespace BraleTra.Tests.Services;
 
 /// <summary>Le regole che i servizi decidono senza Windows: aggiornamenti, aree, scheda tecnica, letture, misure.</summary>
 public class ServiziTests

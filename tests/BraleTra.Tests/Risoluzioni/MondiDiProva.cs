@@ -1,7 +1,7 @@
 using System.IO;
 using BraleTra.Services.Risoluzioni;
 
-namespace BraleTra.Tests.Risoluzioni2;
+namespace BraleTra.Tests.Risoluzioni;
 
 internal sealed class OraDiProva : IMondoOra
 {
