@@ -249,7 +249,7 @@ public static class SegnoDiLavoro
             _linguetta = linguetta;
             // The timer runs on the element's dispatcher, so all ticks stay on its UI thread.
             _timer = new DispatcherTimer(DispatcherPriority.Normal, da.Dispatcher) { Interval = Giro };
-            _timer.Tick += (_, _) => Giro1();
+            _timer.Tick += (_, _) => AdOgniGiro();
         }
 
         public void Parti() => _timer.Start();
@@ -262,7 +262,7 @@ public static class SegnoDiLavoro
             return _linguetta && SegnoDiLavoro.StaLeggendo(PaginaDellaLinguetta(_da));
         }
 
-        private void Giro1()
+        private void AdOgniGiro()
         {
             if (_barre.Count == 0)
             {

@@ -399,103 +399,103 @@ public sealed class ControlloSistemaService
     {
         if (_dottoreWu is not null)
         {
-            yield return ("windows update", x => x.WindowsUpdate = kay(() => _dottoreWu.Rileva()));
+            yield return ("windows update", x => x.WindowsUpdate = Recente(() => _dottoreWu.Rileva()));
         }
         if (_dottoreRete is not null)
         {
-            yield return ("rete", x => x.Rete = kay(() => _dottoreRete.Rileva()));
+            yield return ("rete", x => x.Rete = Recente(() => _dottoreRete.Rileva()));
         }
         if (_dottoreAudio is not null)
         {
-            yield return ("audio", x => x.Audio = kay(() => _dottoreAudio.Rileva()));
+            yield return ("audio", x => x.Audio = Recente(() => _dottoreAudio.Rileva()));
         }
         if (_dottoreStampa is not null)
         {
-            yield return ("stampa", x => x.Stampa = kay(() => _dottoreStampa.Rileva()));
+            yield return ("stampa", x => x.Stampa = Recente(() => _dottoreStampa.Rileva()));
         }
         if (_dottoreUsb is not null)
         {
-            yield return ("usb", x => x.Usb = kay(() => _dottoreUsb.Rileva()));
+            yield return ("usb", x => x.Usb = Recente(() => _dottoreUsb.Rileva()));
         }
         if (_dottoreBluetooth is not null)
         {
-            yield return ("bluetooth", x => x.Bluetooth = kay(() => _dottoreBluetooth.Rileva()));
+            yield return ("bluetooth", x => x.Bluetooth = Recente(() => _dottoreBluetooth.Rileva()));
         }
         if (_dottoreVideo is not null)
         {
-            yield return ("video", x => x.Video = kay(() => _dottoreVideo.Rileva()));
+            yield return ("video", x => x.Video = Recente(() => _dottoreVideo.Rileva()));
         }
         if (_dottoreTemperatura is not null)
         {
-            yield return ("dottore temperatura", x => x.Temperatura = kay(() => _dottoreTemperatura.Rileva()));
+            yield return ("dottore temperatura", x => x.Temperatura = Recente(() => _dottoreTemperatura.Rileva()));
         }
         if (_dottoreApp is not null)
         {
-            yield return ("programmi", x => x.App = kay(() => _dottoreApp.Rileva()));
+            yield return ("programmi", x => x.App = Recente(() => _dottoreApp.Rileva()));
         }
         if (_dottoreSchermataBlu is not null)
         {
-            yield return ("schermata blu", x => x.SchermataBlu = kay(() => _dottoreSchermataBlu.Rileva()));
+            yield return ("schermata blu", x => x.SchermataBlu = Recente(() => _dottoreSchermataBlu.Rileva()));
         }
         if (_dottoreEsplora is not null)
         {
-            yield return ("esplora", x => x.Esplora = kay(() => _dottoreEsplora.Rileva()));
+            yield return ("esplora", x => x.Esplora = Recente(() => _dottoreEsplora.Rileva()));
         }
         if (_dottoreRicerca is not null)
         {
-            yield return ("ricerca", x => x.Ricerca = kay(() => _dottoreRicerca.Rileva()));
+            yield return ("ricerca", x => x.Ricerca = Recente(() => _dottoreRicerca.Rileva()));
         }
         if (_dottoreStore is not null)
         {
-            yield return ("store", x => x.Store = kay(() => _dottoreStore.Rileva()));
+            yield return ("store", x => x.Store = Recente(() => _dottoreStore.Rileva()));
         }
         if (_dottoreOra is not null)
         {
-            yield return ("ora", x => x.Ora = kay(() => _dottoreOra.Rileva()));
+            yield return ("ora", x => x.Ora = Recente(() => _dottoreOra.Rileva()));
         }
         if (_dottoreAvvioLento is not null)
         {
-            yield return ("avvio lento", x => x.AvvioLento = kay(() => _dottoreAvvioLento.Rileva()));
+            yield return ("avvio lento", x => x.AvvioLento = Recente(() => _dottoreAvvioLento.Rileva()));
         }
         if (_dottoreSospensione is not null)
         {
-            yield return ("sospensione", x => x.Sospensione = kay(() => _dottoreSospensione.Rileva()));
+            yield return ("sospensione", x => x.Sospensione = Recente(() => _dottoreSospensione.Rileva()));
         }
         if (_dottoreProfilo is not null)
         {
-            yield return ("profilo", x => x.Profilo = kay(() => _dottoreProfilo.Rileva()));
+            yield return ("profilo", x => x.Profilo = Recente(() => _dottoreProfilo.Rileva()));
         }
         if (_dottoreSpazioNascosto is not null)
         {
-            yield return ("spazio nascosto", x => x.SpazioNascosto = kay(() => _dottoreSpazioNascosto.Rileva()));
+            yield return ("spazio nascosto", x => x.SpazioNascosto = Recente(() => _dottoreSpazioNascosto.Rileva()));
         }
         if (_dottoreMicrofonoWebcam is not null)
         {
-            yield return ("microfono/webcam", x => x.MicrofonoWebcam = kay(() => _dottoreMicrofonoWebcam.Rileva()));
+            yield return ("microfono/webcam", x => x.MicrofonoWebcam = Recente(() => _dottoreMicrofonoWebcam.Rileva()));
         }
         if (_dottoreConnessione is not null)
         {
-            yield return ("connessione", x => x.Connessione = kay(() => _dottoreConnessione.Rileva()));
+            yield return ("connessione", x => x.Connessione = Recente(() => _dottoreConnessione.Rileva()));
         }
         if (_dottoreProcesso is not null)
         {
-            yield return ("processo", x => x.Processo = kay(() => _dottoreProcesso.Rileva()));
+            yield return ("processo", x => x.Processo = Recente(() => _dottoreProcesso.Rileva()));
         }
         if (_dottoreBatteria is not null)
         {
-            yield return ("dottore batteria", x => x.Batteria = kay(() => _dottoreBatteria.Rileva()));
+            yield return ("dottore batteria", x => x.Batteria = Recente(() => _dottoreBatteria.Rileva()));
         }
         if (_dottoreSchermi is not null)
         {
-            yield return ("schermi", x => x.Schermi = kay(() => _dottoreSchermi.Rileva()));
+            yield return ("schermi", x => x.Schermi = Recente(() => _dottoreSchermi.Rileva()));
         }
         if (_dottoreLentezza is not null)
         {
-            yield return ("lentezza", x => x.Lentezza = kay(() => _dottoreLentezza.Rileva()));
+            yield return ("lentezza", x => x.Lentezza = Recente(() => _dottoreLentezza.Rileva()));
         }
         if (_dottoreSicurezzaWindows is not null)
         {
-            yield return ("sicurezza windows", x => x.SicurezzaWindows = kay(() => _dottoreSicurezzaWindows.Rileva()));
+            yield return ("sicurezza windows", x => x.SicurezzaWindows = Recente(() => _dottoreSicurezzaWindows.Rileva()));
         }
     }
 
@@ -743,5 +743,5 @@ public sealed class ControlloSistemaService
     }
 
     // Se un controllo perde una risposta sola, non deve buttar via le altre.
-    internal static T? kay<T>(Func<T?> leggi) where T : class => LettureRecenti.Usa(leggi);
+    internal static T? Recente<T>(Func<T?> leggi) where T : class => LettureRecenti.Usa(leggi);
 }

@@ -1000,7 +1000,7 @@ public sealed class PuliziaViewModel : ObservableObject
         if (Sezioni.Count > 1)
         {
             // After the first ordered scan the section order is frozen, so sections don't jump
-            // around as totals change; only a new sort column (OrdinaPer2) or a changed set of
+            // around as totals change; only a new sort column (OrdinaPer) or a changed set of
             // keys recomputes it.
             var calcolate = ConOrdineFermo(OrdinaSezioni(new List<PuliziaSezione>(Sezioni)), _ordineFermo);
             if (_ordineFermo == null && HasScanned)
@@ -1071,8 +1071,8 @@ public sealed class PuliziaViewModel : ObservableObject
         return _ordineDiscendente ? "▼" : "▲";
     }
 
-    public IRelayCommand<string> OrdinaPerCommand => ordinaPerCommand ??= new RelayCommand<string>(OrdinaPer2);
-    private void OrdinaPer2(string colonna)
+    public IRelayCommand<string> OrdinaPerCommand => ordinaPerCommand ??= new RelayCommand<string>(OrdinaPer);
+    private void OrdinaPer(string colonna)
     {
         if (string.IsNullOrWhiteSpace(colonna)) return;
         Ordine.OrdinaPer(colonna);

@@ -187,13 +187,13 @@ namespace BraleTra.Services.Risoluzioni
 
         public void Apri(string file)
         {
-            var perche = Apri2(file);
+            var perche = ApriConWindows(file);
             // An empty reason means the file opened; only a failure is logged.
             if (perche.Length > 0) Log.Warn("dottore-wifi", "apri rapporto: " + perche);
         }
 
         /// <summary>Apre il rapporto con Windows; restituisce il motivo se non ci riesce.</summary>
-        private static string Apri2(string file) => BraleTra.Helpers.Apri.SchermataDiWindows(file);
+        private static string ApriConWindows(string file) => BraleTra.Helpers.Apri.SchermataDiWindows(file);
 
     }
 }

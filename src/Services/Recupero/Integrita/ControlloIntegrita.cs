@@ -512,7 +512,7 @@ namespace BraleTra.Services.Recupero.Integrita
                 try
                 {
                     using (Stream s = apri())
-                        if (!IPEZZIDELPNGTORNANO(s))
+                        if (!IPezziDelPngTornano(s))
                             return NonSiApre();
                 }
                 catch (OutOfMemoryException) { return esito; }
@@ -616,7 +616,7 @@ namespace BraleTra.Services.Recupero.Integrita
         /// <summary>
         /// Stesso controllo su un flusso già aperto (file dal disco, flusso in memoria).
         /// </summary>
-        private static bool IPEZZIDELPNGTORNANO(Stream flusso)
+        private static bool IPezziDelPngTornano(Stream flusso)
         {
             byte[] firma = LeggiEsatti(flusso, 8);
             if (firma == null) return false;
