@@ -73,13 +73,13 @@ namespace BraleTra.Cervello
             if (Colpevole == null) return null;
             // COUNTS FROM THE FIRST DAY THE NAME APPEARS ANYWHERE IN CON TO THE LAST DAY. IF THE
             // DATES CANNOT BE PARSED, THIS IS ZERO AND NOTHING IS REPORTED.
-            int Giorni7 = GiorniDaCheCompare(Con, Colpevole);
-            if (Giorni7 <= 0) return null;
+            int GiorniDaAllora = GiorniDaCheCompare(Con, Colpevole);
+            if (GiorniDaAllora <= 0) return null;
 
             var card = new Andamento();
             card.Chiave = "avvio-affollato-nome";
             card.Aree   = new[] { "cambiato", "avvio", "lentezza", "velocizza" };
-            card.Giorni = Giorni7;
+            card.Giorni = GiorniDaAllora;
             card.Nome   = Colpevole;
             card.Cura   = "avvio-leggero";
             card.Frase  = Loc.T(
@@ -89,7 +89,7 @@ namespace BraleTra.Cervello
                 "The startup has been slower for {0}, ever since \"{1}\" appeared among the programs that start on their own. " +
                 "It used to take about {2}, now {3}. Removing \"{1}\" from startup is the first thing to try: it stays installed, " +
                 "it just no longer starts on its own.",
-                Numeri.Giorni(Giorni7), Colpevole, Numeri.Secondi(KPrima), Numeri.Secondi(KDopo));
+                Numeri.Giorni(GiorniDaAllora), Colpevole, Numeri.Secondi(KPrima), Numeri.Secondi(KDopo));
             return card;
         }
 
@@ -110,13 +110,13 @@ namespace BraleTra.Cervello
             string Nome = Puliti(PrimoConElenco.ProgrammiNuovi).First();
             // THE END DATE IS THE LAST DAY OF THE FULL DIARY, NOT THE LAST DAY WITH A SPACE
             // READING.
-            int Giorni7 = GiorniFra(PrimoConElenco.Data, giorni[giorni.Count - 1].Data);
-            if (Giorni7 <= 0) return null;
+            int GiorniDaAllora = GiorniFra(PrimoConElenco.Data, giorni[giorni.Count - 1].Data);
+            if (GiorniDaAllora <= 0) return null;
 
             var card = new Andamento();
             card.Chiave = "spazio-installazioni";
             card.Aree   = new[] { "cambiato", "spazio", "pulizia" };
-            card.Giorni = Giorni7;
+            card.Giorni = GiorniDaAllora;
             card.Nome   = Nome;
             card.Cura   = "file-grandi";
             card.Frase  = Loc.T(
@@ -124,7 +124,7 @@ namespace BraleTra.Cervello
                 "quando è stato installato \"{3}\". Se ti serve spazio, è lì che conviene guardare per primo.",
                 "The space didn't vanish on its own: the drive went from about {0} free to {1} in {2}, and it's since \"{3}\" was " +
                 "installed. If you need space, that is the first place worth looking.",
-                Numeri.Gb(Prima), Numeri.Gb(Dopo), Numeri.Giorni(Giorni7), Nome);
+                Numeri.Gb(Prima), Numeri.Gb(Dopo), Numeri.Giorni(GiorniDaAllora), Nome);
             return card;
         }
 
@@ -132,9 +132,9 @@ namespace BraleTra.Cervello
         private static int GiorniDaCheCompare(List<GiornoDiario> conAvvio, string nome)
         {
             string Oggi = conAvvio[conAvvio.Count - 1].Data;
-            foreach (var GGiorno in conAvvio)
-                if (Puliti(GGiorno.ProgrammiAvvio).Any(N => string.Equals(N, nome, StringComparison.OrdinalIgnoreCase)))
-                    return GiorniFra(GGiorno.Data, Oggi);
+            foreach (var Giorno in conAvvio)
+                if (Puliti(Giorno.ProgrammiAvvio).Any(N => string.Equals(N, nome, StringComparison.OrdinalIgnoreCase)))
+                    return GiorniFra(Giorno.Data, Oggi);
             return 0;
         }
 
@@ -201,9 +201,9 @@ namespace BraleTra.Cervello
             Risultato.SegnaliLetti = stato.QuantiMisurati;
             // RESULTS ARE KEYED BY RULE KEY. A LATER RULE WITH THE SAME KEY REPLACES AN EARLIER
             // ONE.
-            var Forza = new Dictionary<string, Causa>(StringComparer.Ordinal);
-            var MancantScopeWarn = new List<string>();            // AREE CHE SERVIREBBERO E NON SI SONO POTUTE MISURARE
-            var GuardateOgni = new List<string>();
+            var Trovate = new Dictionary<string, Causa>(StringComparer.Ordinal);
+            var NonMisurate = new List<string>();            // AREE CHE SERVIREBBERO E NON SI SONO POTUTE MISURARE
+            var Guardate = new List<string>();
 
             foreach (var Regola in BaseConoscenza.Regole)
             {
@@ -214,16 +214,16 @@ namespace BraleTra.Cervello
                 {
                     // A WARNING IS ADDED ONLY FOR SIGNALS THAT HAVE A READABLE NAME AND ARE NOT
                     // NATURALLY ABSENT. DUPLICATES ARE SKIPPED BY COMPARING THE TRANSLATED TEXT.
-                    if (!NonEUnaLetturaMancata(Mancante, stato) && NomiAree.TryGetValue(Mancante, out var De) && !MancantScopeWarn.Contains(De()))
-                        MancantScopeWarn.Add(De());
+                    if (!NonEUnaLetturaMancata(Mancante, stato) && NomiAree.TryGetValue(Mancante, out var NomeArea) && !NonMisurate.Contains(NomeArea()))
+                        NonMisurate.Add(NomeArea());
                     continue;
                 }
 
                 // AREAS ARE MARKED AS LOOKED AT BEFORE SCORING, SO A RULE THAT SCORES ZERO OR
                 // THROWS STILL COUNTS AS LOOKED AT.
-                foreach (string Sogno in Regola.Servono)
-                    if (NomiAree.TryGetValue(Sogno, out var De2) && !GuardateOgni.Contains(De2()))
-                        GuardateOgni.Add(De2());
+                foreach (string Richiesto in Regola.Servono)
+                    if (NomiAree.TryGetValue(Richiesto, out var NomeArea) && !Guardate.Contains(NomeArea()))
+                        Guardate.Add(NomeArea());
 
                 double Punteggio;
                 try { Punteggio = Regola.Forza(stato); } catch (Exception) { continue; }   // UNA REGOLA ROTTA NON DEVE FERMARE LE ALTRE
@@ -236,58 +236,58 @@ namespace BraleTra.Cervello
                 // A CAUSE WITHOUT A READABLE FACT IS DROPPED, EVEN WITH A POSITIVE SCORE.
                 if (string.IsNullOrWhiteSpace(Cosa)) continue;
 
-                var Provi = new List<string>();
+                var ProveUsate = new List<string>();
                 // THIS COPIES THE LIST, SO THE CAUSE DOES NOT SHARE THE RULE'S ARRAY.
-                foreach (var Sogno in Regola.Servono) Provi.Add(Sogno);
+                foreach (var Richiesto in Regola.Servono) ProveUsate.Add(Richiesto);
 
-                Forza[Regola.Chiave] = new Causa
+                Trovate[Regola.Chiave] = new Causa
                 {
                     Regola  = Regola.Chiave, Titolo = Regola.Titolo, Perche = Regola.Perche, CosaFare = Regola.CosaFare,
                     Fatto   = Cosa, Fiducia = Punteggio, Impatto = Regola.Impatto, Skill = Regola.Skill,
-                    Schermata = Regola.Schermata, Severita = Regola.Severita, Icona = Regola.Icona, Prove = Provi
+                    Schermata = Regola.Schermata, Severita = Regola.Severita, Icona = Regola.Icona, Prove = ProveUsate
                 };
             }
 
             // I RINFORZI.
-            foreach (var (Chiave, Cura) in Forza)
+            foreach (var (Chiave, Trovata) in Trovate)
             {
                 var Regola = BaseConoscenza.Trova(Chiave);
                 if (Regola == null || Regola.Rinforzi.Length == 0) continue;
 
                 foreach (string Altro in Regola.Rinforzi)
-                    if (Forza.ContainsKey(Altro)) Cura.Rinforzata.Add(Altro);
+                    if (Trovate.ContainsKey(Altro)) Trovata.Rinforzata.Add(Altro);
 
                 // EACH REINFORCING CAUSE ADDS 0.1, CAPPED AT 0.97. FOR EXAMPLE, 0.8 WITH TWO
                 // REINFORCEMENTS GIVES 0.97, NOT 1.0.
-                if (Cura.Rinforzata.Count > 0) Cura.Fiducia = Math.Min(FiduciaMassima, Cura.Fiducia + PassoRinforzo * Cura.Rinforzata.Count);
+                if (Trovata.Rinforzata.Count > 0) Trovata.Fiducia = Math.Min(FiduciaMassima, Trovata.Fiducia + PassoRinforzo * Trovata.Rinforzata.Count);
             }
 
-            foreach (var (_, Cura1) in Forza) Risultato.Cause.Add(Cura1);
+            foreach (var (_, Trovata) in Trovate) Risultato.Cause.Add(Trovata);
 
             // SORTED BY PESO, THEN IMPACT, BOTH DESCENDING. THE RULE KEY BREAKS TIES, SO THE ORDER
             // IS THE SAME ON EVERY RUN.
             Risultato.Cause.Sort((X, Y) =>
             {
-                int Vedi = Y.Peso.CompareTo(X.Peso);
-                if (Vedi != 0) return Vedi;
-                Vedi = Y.Impatto.CompareTo(X.Impatto);
-                if (Vedi != 0) return Vedi;
+                int Confronto = Y.Peso.CompareTo(X.Peso);
+                if (Confronto != 0) return Confronto;
+                Confronto = Y.Impatto.CompareTo(X.Impatto);
+                if (Confronto != 0) return Confronto;
                 return string.CompareOrdinal(X.Regola, Y.Regola);
             });
 
             // LE AREE GUARDATE SONO QUELLE LETTE, MENO QUELLE CHE NON SI SONO POTUTE GUARDARE.
-            Risultato.NonHoPotutoGuardare = MancantScopeWarn;
+            Risultato.NonHoPotutoGuardare = NonMisurate;
             // AN AREA THAT IS BOTH READ AND WARNED ABOUT IS LISTED ONLY AS NOT LOOKED AT.
-            foreach (string PerScopo in GuardateOgni)
-                if (!MancantScopeWarn.Contains(PerScopo)) Risultato.HoGuardato.Add(PerScopo);
+            foreach (string Guardata in Guardate)
+                if (!NonMisurate.Contains(Guardata)) Risultato.HoGuardato.Add(Guardata);
             return Risultato;
         }
 
-        private static bool InScopo(RegolaConoscenza r2, string area)
+        private static bool InScopo(RegolaConoscenza regola, string area)
         {
             if (string.IsNullOrEmpty(area)) return true;
             // AREAS ARE COMPARED EXACTLY AND CASE-SENSITIVELY.
-            foreach (var Logo1 in r2.Aree) if (Logo1 == area) return true;
+            foreach (var AreaDellaRegola in regola.Aree) if (AreaDellaRegola == area) return true;
             return false;
         }
 
@@ -306,9 +306,9 @@ namespace BraleTra.Cervello
         /// <summary>
         /// IL PRIMO SEGNALE RICHIESTO DALLA REGOLA CHE NON È STATO MISURATO, O NULL.
         /// </summary>
-        private static string PrimoSegnaleMancante(RegolaConoscenza r1, StatoPc stato)
+        private static string PrimoSegnaleMancante(RegolaConoscenza regola, StatoPc stato)
         {
-            foreach (string S in r1.Servono)
+            foreach (string S in regola.Servono)
                 if (!stato.Misurato(S)) return S;
             return null;
         }
@@ -317,8 +317,8 @@ namespace BraleTra.Cervello
         public static int QuanteRegole(string area)
         {
             int N = 0;
-            foreach (var Rule0 in BaseConoscenza.Regole)
-                if (InScopo(Rule0, area)) N++;
+            foreach (var Regola in BaseConoscenza.Regole)
+                if (InScopo(Regola, area)) N++;
             return N;
         }
 
