@@ -128,17 +128,17 @@ public static class Schermi
         // Without a handle nothing can be moved, so the call does nothing.
         if (h == nint.Zero) return;
 
-        const uint noSZ = 0x0001, noZ = 0x0004, noATT = 0x0010;
+        const uint SWP_NOSIZE = 0x0001, SWP_NOZORDER = 0x0004, SWP_NOACTIVATE = 0x0010;
 
         // The first call only moves the window. This lets it settle on the target monitor, where a
         // DPI change may resize it, before the second call sets the final size in that monitor's
         // pixels.
-        SetWindowPos(h, nint.Zero, (int)px.X, (int)px.Y, 0, 0, noSZ | noZ | noATT);
+        SetWindowPos(h, nint.Zero, (int)px.X, (int)px.Y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
 
         // With conMisura false the window keeps its current size and only the position is applied
         // again.
         SetWindowPos(h, nint.Zero, (int)px.X, (int)px.Y, (int)px.Width, (int)px.Height,
-            (conMisura ? 0u : noSZ) | noZ | noATT);
+            (conMisura ? 0u : SWP_NOSIZE) | SWP_NOZORDER | SWP_NOACTIVATE);
     }
 
     /// <summary>
