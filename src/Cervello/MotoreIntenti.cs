@@ -261,7 +261,7 @@ namespace BraleTra.Cervello
                     // Cosi una parolina sola non basta a fissare niente, e dove le accompagna
                     // qualcos'altro pesa poco. "non" e "pc" non sono "cosa", e pero insieme
                     // dicono di che parlare.
-                    if (t.Length <= 2 && (domanda || parole.Length > 3))
+                    if (t.Length <= 2 && (domanda || parole.Length > ParoleMassimePerUnaParolina))
                         continue;
 
                     // IniziaCon needs an exact match for roots of two letters or fewer, and a

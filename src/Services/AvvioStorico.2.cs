@@ -54,7 +54,7 @@ namespace BraleTra.Services
             q.Ultima = misurati[0];
 
             // A single boot has no usual time to compare against, so Solito and Verso stay unset.
-            if (misurati.Count >= 2)
+            if (misurati.Count >= MisureMinimePerConfronto)
             {
                 List<double> ordinati = misurati.Select(p => p.Secondi).OrderBy(x => x).ToList();
                 int n = ordinati.Count;

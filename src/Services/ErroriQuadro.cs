@@ -50,7 +50,7 @@ public static class ErroriQuadro
 
     //Raggruppa per chiave (fonte, codice, servizio, programma). Tiene i gruppi ripetuti almeno
     //`minimo` volte, quelli seri con una cura e quelli "attenzione", ordinati per frequenza.
-    public static List<GruppoErrori> Gruppi(IEnumerable<SystemEvent> eventi, int minimo = 2, int massimo = 5,
+    public static List<GruppoErrori> Gruppi(IEnumerable<SystemEvent> eventi, int minimo = RipetizioniMinime, int massimo = GruppiMassimi,
         Func<string, string>? nomeInterno = null)
     {
         var gruppi = (eventi ?? Enumerable.Empty<SystemEvent>())
@@ -153,7 +153,7 @@ public static class ErroriQuadro
         // Must run before Gruppi: it can turn single "verifica" events into "info", which changes
         // which groups pass the filter.
         UnaVoltaSola(errori);
-        return Gruppi(errori, 2, 5, nomeInterno);
+        return Gruppi(errori, RipetizioniMinime, GruppiMassimi, nomeInterno);
     }
 
     //Un evento "verifica" capitato meno di `minimo` volte scende a "info": sotto quella soglia

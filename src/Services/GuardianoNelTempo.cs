@@ -287,12 +287,12 @@ namespace BraleTra.Services
             if (pendenzaOraria >= 0) return null;
 
             // Uno strappo di pochi gigabyte non è un andamento, per quanto i giorni prima siano fermi
-            if (recenti.First().FreeGb - oggi < 2) return null;
+            if (recenti.First().FreeGb - oggi < SpazioCaloMinimoGb) return null;
 
             // Days left until free space reaches 10 GB. With 40 GB free, falling 1.5 GB a day,
             // that gives (40 - 10) / 1.5 = 20 days, so level 1.
             double entroGiorni = (oggi - 10) / -pendenzaOraria;
-            if (entroGiorni > 30) return null; // oltre un mese non è ancora un problema da segnalare
+            if (entroGiorni > SpazioGiorniDiPreavviso) return null; // oltre un mese non è ancora un problema da segnalare
 
             // Rounded and at least 1. About 7 days or fewer gives level 3, up to 14 gives level 2,
             // up to 30 gives level 1.
@@ -393,7 +393,7 @@ namespace BraleTra.Services
                         // Days until the drive reaches the "full" level, not until it reaches 0
                         // GB.
                         double entroGiorni = (oggi - pieno) / -ogni24;
-                        if (entroGiorni <= 30)
+                        if (entroGiorni <= SpazioGiorniDiPreavviso)
                         {
                             int tra = Math.Max(1, (int)Math.Round(entroGiorni));
                             int livello = tra <= 7 ? 3 : tra <= 14 ? 2 : 1;

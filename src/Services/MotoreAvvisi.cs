@@ -108,7 +108,7 @@ public static class MotoreAvvisi
         if (l == null || l.ServiziFermi == null) return null;
 
         var fermi = l.ServiziFermi
-            .Where(f => f != null && f.Chiave.Length > 0 && f.OreFermo >= 6)
+            .Where(f => f != null && f.Chiave.Length > 0 && f.OreFermo >= ServizioOreMinime)
             .OrderByDescending(f => f.OreFermo)
             .ToList();
         if (fermi.Count == 0) return null;

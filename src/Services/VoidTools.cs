@@ -421,7 +421,7 @@ public static class SaluteCorrente
         // Up to 10 minutes old is "just now". A time up to 1 minute ahead of adesso, such as clock
         // skew, still counts. A time further ahead falls through, and because giorni is 0 or less
         // it shows the clock time.
-        if (!daFotografiaSalvata && (adesso - quando).TotalMinutes < 10 && quando <= adesso.AddMinutes(1))
+        if (!daFotografiaSalvata && (adesso - quando).TotalMinutes < MinutiDiAdesso && quando <= adesso.AddMinutes(1))
             return Loc.T("misurato adesso", "measured just now");
         int giorni = (int)(adesso.Date - quando.Date).TotalDays;
         if (giorni <= 0) return Loc.T("misurato alle {0}", "measured at {0}", quando.ToString(Loc.FormatoData("HH:mm"), Loc.CulturaDelleDate));

@@ -60,7 +60,7 @@ public sealed class CassaforteCure
             // with its key.
             var file = Path.Combine(dove, i.ToString("00") + ".reg");
             ProcessResult p;
-            try { p = Esegui(Reg, new[] { "export", chiave, file, "/y" }, 60 * 1000); }
+            try { p = Esegui(Reg, new[] { "export", chiave, file, "/y" }, SecondiPerChiave * 1000); }
             catch (Exception ex)
             {
                 Log.Warn("cassaforte", "reg export " + chiave + ": " + ex.Message);
@@ -141,7 +141,7 @@ public sealed class CassaforteCure
         foreach (var file in per)
         {
             ProcessResult p;
-            try { p = Esegui(Reg, new[] { "import", file }, 60 * 1000); }
+            try { p = Esegui(Reg, new[] { "import", file }, SecondiPerChiave * 1000); }
             catch (Exception ex) { non.Add(Path.GetFileName(file) + " (" + ex.Message + ")"); continue; }
             if (p.StartFailed || p.TimedOut || p.ExitCode != 0)
                 non.Add(Path.GetFileName(file) + " (" + Loc.T("codice {0}", "code {0}", p.ExitCode) + ")");

@@ -362,7 +362,7 @@ public sealed class DottoreApp
             // program.
             var critico = grave && !sviluppo && EComponenteCriticoDiWindows(p.Programma);
             // "Ci torna": almeno due giorni diversi.
-            var ci = !sviluppo && p.GiorniDiversi >= 2;
+            var ci = !sviluppo && p.GiorniDiversi >= VoltePerDireGuaio;
             if (grave && !sviluppo) insiste = true;
             if (sviluppo) qualcunoSviluppo = true;
             else tuttiSviluppo = false;
@@ -439,7 +439,7 @@ public sealed class DottoreApp
 
         // This is the first recurring program that is not a development tool. It drives only the
         // graphics-driver flag below.
-        var top = d.Programmi.FirstOrDefault(p => p.GiorniDiversi >= 2 && !EStrumentoDiSviluppo(p.Programma));
+        var top = d.Programmi.FirstOrDefault(p => p.GiorniDiversi >= VoltePerDireGuaio && !EStrumentoDiSviluppo(p.Programma));
         // Repairable damage alone is enough to recommend the repair, even without a crash inside
         // Windows. The repair also always takes priority over a program update.
         if (f.Integrita == StatoIntegrita.DannoRiparabile || (cadeInWindows && insiste))

@@ -232,7 +232,7 @@ namespace BraleTra.Services.Risoluzioni
             {
                 // A rebuild needs errors on at least two different days; when no dates were read,
                 // it needs at least 3 errors instead.
-                if (d.Ha("indice-in-errore") && (f.Date.Count > 0 ? GiorniDiversi.Conta(f.Date) >= 2 : f.Errori >= 3))
+                if (d.Ha("indice-in-errore") && (f.Date.Count > 0 ? GiorniDiversi.Conta(f.Date) >= GiorniDiversi.PerRipetuto : f.Errori >= 3))
                 {
                     d.CuraConsigliata = "ricerca.ricostruisci";
                     d.EtichettaCura = BraleTra.Helpers.Loc.T("Ricostruisci l'indice", "Rebuild the index");

@@ -199,7 +199,7 @@ namespace BraleTra.Services.Risoluzioni
                             && FamigliaAggiornamento(v.Titolo ?? "") == famiglia) { chiuso = true; break; }
                     // Both conditions are required, giving the successor a week before the older
                     // failure is considered replaced.
-                    if (sett >= 7 && chiuso) continue;
+                    if (sett >= GiorniPerSuperato && chiuso) continue;
                 }
                 // A feature update naming a release not newer than the installed one is no longer
                 // relevant.
@@ -245,7 +245,7 @@ namespace BraleTra.Services.Risoluzioni
                 {
                     // Only the start day counts, so a pause begun on the 1st ends on 36 days later
                     // at midnight, whatever the hour.
-                    DateTime scadenza = pausaQualita.Value.Date.AddDays(35);
+                    DateTime scadenza = pausaQualita.Value.Date.AddDays(GiorniPausaDaCriterio);
                     if (!fine.HasValue || scadenza > fine.Value) fine = scadenza;
                 }
                 f.PausaFinoAl = fine;

@@ -403,7 +403,7 @@ namespace BraleTra.Services.Risoluzioni
                     RisoltoDa = CureDelCodice(f.UltimoCodiceEvento),
                 });
             }
-            if (f.CacheDownloadGb >= 3)
+            if (f.CacheDownloadGb >= CacheGonfiaGb)
             {
                 // A pending restart or an update waiting to install explains a large cache, so in
                 // that case it is not a fault.
@@ -415,7 +415,7 @@ namespace BraleTra.Services.Risoluzioni
                     Titolo = Loc.T("La cache dei download pesa {0}", "The download cache takes up {0}", TestiVitali.Gb(f.CacheDownloadGb)),
                     Dettaglio = attivo
                         ? Loc.T("Dentro c'è un aggiornamento scaricato che aspetta di essere installato: è normale, e si svuota dopo l'installazione.", "It holds a downloaded update waiting to be installed: that's normal, and it empties after the install.")
-                        : Loc.T("Di norma sta sotto i {0} GB: quando cresce così, dentro ci sono download rimasti a metà. Metterla da parte la fa ricostruire pulita.", "It normally stays under {0} GB: when it grows like this, it holds downloads left halfway. Setting it aside makes Windows rebuild it clean.", ((int)3).ToString("0")),
+                        : Loc.T("Di norma sta sotto i {0} GB: quando cresce così, dentro ci sono download rimasti a metà. Metterla da parte la fa ricostruire pulita.", "It normally stays under {0} GB: when it grows like this, it holds downloads left halfway. Setting it aside makes Windows rebuild it clean.", CacheGonfiaGb.ToString("0")),
                     RisoltoDa = "ripara|windows-update.ripristina",
                 });
             }
@@ -425,7 +425,7 @@ namespace BraleTra.Services.Risoluzioni
             //    questo. Sotto i 4 GB è la causa probabile.
             if (f.DiscoLiberiGb >= 0 && f.DiscoLiberiGb < DiscoBassoGb)
             {
-                bool difatti = f.DiscoLiberiGb < 4;
+                bool difatti = f.DiscoLiberiGb < DiscoCriticoGb;
                 diagnosi.ServeSpazio = true;
                 segnali.Add(new SegnaleWindowsUpdate
                 {
@@ -523,7 +523,7 @@ namespace BraleTra.Services.Risoluzioni
             }
 
             // Con meno di 4 GB liberi la cura è liberare spazio, salvo un blocco da togliere.
-            if (!diagnosi.ServeRiattivare && f.DiscoLiberiGb >= 0 && f.DiscoLiberiGb < 4 && diagnosi.CuraConsigliata != "windows-update.sblocca")
+            if (!diagnosi.ServeRiattivare && f.DiscoLiberiGb >= 0 && f.DiscoLiberiGb < DiscoCriticoGb && diagnosi.CuraConsigliata != "windows-update.sblocca")
             {
                 diagnosi.CuraConsigliata = "spazio.pulizia";
                 diagnosi.EtichettaCura = EtichettaPerCura("spazio.pulizia");

@@ -101,7 +101,7 @@ public sealed class RaccoltaTraguardi
     {
         // A null state or no successful backup gives 0. Example: a backup 47.5 hours old gives 1,
         // one at 48 hours gives 0.
-        if (b?.UltimoRiuscito is DateTime d && (adesso - d).TotalHours < 48) return 1;
+        if (b?.UltimoRiuscito is DateTime d && (adesso - d).TotalHours < RegoleTraguardi.OreBackup) return 1;
         return 0;
     }
 
