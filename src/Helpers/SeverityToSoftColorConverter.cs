@@ -14,11 +14,11 @@ namespace BraleTra.Helpers
             return (severity switch
             {
                 "critical" or "attenzione" =>
-                    (Brush)ColoriDelTema.Pennello("AppRedSoft", Color.FromRgb(250, 232, 231)),
+                    ColoriDelTema.Pennello("AppRedSoft", Color.FromRgb(250, 232, 231)),
                 "warning"  or "verifica"  =>
-                    (Brush)ColoriDelTema.Pennello("AppAmberSoft", Color.FromRgb(251, 240, 220)),
+                    ColoriDelTema.Pennello("AppAmberSoft", Color.FromRgb(251, 240, 220)),
                 _ =>
-                    (Brush)ColoriDelTema.Pennello("AppGreenSoft", Color.FromRgb(229, 245, 236)),
+                    ColoriDelTema.Pennello("AppGreenSoft", Color.FromRgb(229, 245, 236)),
             });
         }
 

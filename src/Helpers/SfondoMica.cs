@@ -195,12 +195,12 @@ namespace BraleTra.Helpers
                     var sorgente = System.Windows.Interop.HwndSource.FromHwnd(hwnd);
                     if (sorgente?.CompositionTarget != null)
                         sorgente.CompositionTarget.BackgroundColor =
-                            ((System.Windows.FrameworkElement)finestra).TryFindResource("AppBg") is SolidColorBrush ab
+                            finestra.TryFindResource("AppBg") is SolidColorBrush ab
                                 ? ab.Color : Colors.White;
                 }
             }
             catch { }
-            ((System.Windows.Controls.Control)finestra).ClearValue(System.Windows.Controls.Control.BackgroundProperty);
+            finestra.ClearValue(System.Windows.Controls.Control.BackgroundProperty);
         }
 
         /// <summary>Scrive nelle risorse dell'app il velo sopra al fondo

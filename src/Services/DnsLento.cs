@@ -285,7 +285,7 @@ public sealed class MondoDnsVero : IMondoDns
             // The reply timeout is SogliaLento × 15, so 100 × 15 = 1500 ms. The same limit also
             // ends the loop below. A slow server still gets a number above the threshold instead
             // of being counted as failed.
-            udp.Client.ReceiveTimeout = (int)DnsLento.SogliaLento * 15;
+            udp.Client.ReceiveTimeout = DnsLento.SogliaLento * 15;
             var punto = new IPEndPoint(IPAddress.Parse(server), 53);
             var t0 = System.Diagnostics.Stopwatch.StartNew();
             udp.Send(pacchetto.ToArray(), pacchetto.Count, punto);

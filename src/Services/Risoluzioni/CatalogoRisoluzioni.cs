@@ -189,7 +189,7 @@ public sealed partial class CatalogoRisoluzioni
 
         // Each shorter constructor passes null for the parameters it lacks. Any null reaching this
         // point is replaced by the default implementation built here.
-        _dottoreWu = dottoreWu ?? new DottoreWindowsUpdate((IServiziDiWindows)new ServiziDiWindowsVeri(), (RegistroCure)null);
+        _dottoreWu = dottoreWu ?? new DottoreWindowsUpdate(new ServiziDiWindowsVeri(), null);
         // CollegaAnnulla is called even on an injected instance, so undo from the history works
         // whatever the caller passed in.
         _dottoreWu.CollegaAnnulla(_servizi);
@@ -197,10 +197,10 @@ public sealed partial class CatalogoRisoluzioni
         // One services instance is shared by the specialists built below. The Windows Update
         // specialist above gets its own instance.
         var serviziVeri = new ServiziDiWindowsVeri();
-        _dottoreRete = dottoreRete ?? new DottoreRete((IServiziDiWindows)serviziVeri, (IMondoRete)new MondoReteVero(), (RegistroCure)null);
+        _dottoreRete = dottoreRete ?? new DottoreRete(serviziVeri, new MondoReteVero(), null);
         _dottoreRete.CollegaAnnulla(_servizi);
         _dottoreAudio = dottoreAudio ?? new DottoreAudio(serviziVeri, new MondoAudioVero(), _servizi, null);
-        _dottoreStampa = dottoreStampa ?? new DottoreStampa((IServiziDiWindows)serviziVeri, (IMondoStampa)new MondoStampaVero(), _servizi, (RegistroCure)null);
+        _dottoreStampa = dottoreStampa ?? new DottoreStampa(serviziVeri, new MondoStampaVero(), _servizi, null);
         _dottoreUsb = dottoreUsb ?? new DottoreUsb(new MondoUsbVero(), _servizi, null);
         _dottoreBluetooth = dottoreBluetooth ?? new DottoreBluetooth(serviziVeri, new MondoBluetoothVero(), _servizi, null);
         _dottoreVideo = dottoreVideo ?? new DottoreVideo(new MondoVideoVero(), _servizi, null);
@@ -220,27 +220,27 @@ public sealed partial class CatalogoRisoluzioni
         _dottoreOneDrive = dottoreOneDrive ?? new DottoreOneDrive(new MondoOneDriveVero(), null);
         _dottoreOneDrive.CollegaAnnulla(_servizi);
 
-        _dottoreEsplora = dottoreEsplora ?? new DottoreEsplora((IMondoEsplora)new MondoEsploraVero(), _servizi, (RegistroCure)null);
-        _dottoreRicerca = dottoreRicerca ?? new DottoreRicerca((IServiziDiWindows)serviziVeri, (IMondoRicerca)new MondoRicercaVero(), _servizi, (RegistroCure)null);
-        _dottoreStore = dottoreStore ?? new DottoreStore((IServiziDiWindows)serviziVeri, (IMondoStore)new MondoStoreVero(), _servizi, (RegistroCure)null);
+        _dottoreEsplora = dottoreEsplora ?? new DottoreEsplora(new MondoEsploraVero(), _servizi, null);
+        _dottoreRicerca = dottoreRicerca ?? new DottoreRicerca(serviziVeri, new MondoRicercaVero(), _servizi, null);
+        _dottoreStore = dottoreStore ?? new DottoreStore(serviziVeri, new MondoStoreVero(), _servizi, null);
         _dottoreOra = dottoreOra ?? new DottoreOra(serviziVeri, new MondoOraVero(), _servizi, null);
         _dottoreAvvioLento = dottoreAvvioLento ?? new DottoreAvvioLento(new MondoAvvioLentoVuoto(), _servizi, null);
         _dottoreSospensione = dottoreSospensione ?? new DottoreSospensione(new MondoSospensioneVero(), _servizi, null);
-        _dottoreProfilo = dottoreProfilo ?? new DottoreProfilo((IMondoProfilo)new MondoProfiloVero());
+        _dottoreProfilo = dottoreProfilo ?? new DottoreProfilo(new MondoProfiloVero());
         _dottoreProfilo.CollegaAnnulla(_servizi);
         _dottoreSpazioNascosto = dottoreSpazioNascosto ?? new DottoreSpazioNascosto(new MondoSpazioNascostoVero());
         _dottoreMicrofonoWebcam = dottoreMicrofonoWebcam ?? new DottoreMicrofonoWebcam(new MondoMicrofonoWebcamVero(), _servizi, null);
         _dottoreConnessione = dottoreConnessione ?? new DottoreConnessione(new MondoConnessioneVero());
         _dottoreProcesso = dottoreProcesso ?? new DottoreProcesso(new MondoProcessoVuoto(), _servizi, null);
-        _dottoreBatteria = dottoreBatteria ?? new DottoreBatteria((IMondoBatteria)new MondoBatteriaVuoto());
+        _dottoreBatteria = dottoreBatteria ?? new DottoreBatteria(new MondoBatteriaVuoto());
         _dottoreSchermi = dottoreSchermi ?? new DottoreSchermi(new MondoSchermiVero());
         _dottoreLentezza = dottoreLentezza ?? new DottoreLentezza(new MondoLentezzaVuoto(), _servizi, null);
         _dottoreDisco = dottoreDisco ?? new DottoreDisco(new MondoDiscoVuoto());
         _dottoreServizi = dottoreServizi ?? new DottoreServizi(new MondoServiziVuoto());
-        _dottoreDriver = dottoreDriver ?? new DottoreDriver((IMondoDriver)new MondoDriverVuoto());
+        _dottoreDriver = dottoreDriver ?? new DottoreDriver(new MondoDriverVuoto());
         _dottoreDriver.CollegaAnnulla(_servizi);
-        _dottoreMemoria = dottoreMemoria ?? new DottoreMemoria((IMondoMemoria)new MondoMemoriaVuoto());
-        _dottoreWifi = dottoreWifi ?? new DottoreWifi((IMondoWifi)new MondoWifiVuoto());
+        _dottoreMemoria = dottoreMemoria ?? new DottoreMemoria(new MondoMemoriaVuoto());
+        _dottoreWifi = dottoreWifi ?? new DottoreWifi(new MondoWifiVuoto());
         // The slow-network specialist reads Wi-Fi facts through a lambda, so it sees whichever
         // Wi-Fi specialist ends up in _dottoreWifi. _dottoreWifi is assigned on the line just
         // above, before the lambda can run.
@@ -265,9 +265,9 @@ public sealed partial class CatalogoRisoluzioni
         // implementations.
         _dottoreAntivirus = new DottoreAntivirus(new MondoAntivirusVero());
         _dottorePrestazioni = new DottoreRapportoPrestazioni(new MondoPrestazioniVero());
-        _dottoreCaratteri = new DottoreCaratteri((IMondoCaratteri)new MondoCaratteriSuCartella(MondoCaratteriSuCartella.CartellaDiWindows), _servizi, _servizi.Registro);
-        _cureDiWindows = new CureDiWindows((IMondoComandi)new MondoComandiVero(), _servizi, _servizi.Registro);
-        _avvioWindows = new RiparazioneAvvio((IMondoAvvio)new MondoAvvioVero(), _servizi, _servizi.Registro);
+        _dottoreCaratteri = new DottoreCaratteri(new MondoCaratteriSuCartella(MondoCaratteriSuCartella.CartellaDiWindows), _servizi, _servizi.Registro);
+        _cureDiWindows = new CureDiWindows(new MondoComandiVero(), _servizi, _servizi.Registro);
+        _avvioWindows = new RiparazioneAvvio(new MondoAvvioVero(), _servizi, _servizi.Registro);
 
         // Costruisci runs last because the risoluzioni it builds capture the specialists assigned
         // above.

@@ -220,7 +220,7 @@ namespace BraleTra.Services.Risoluzioni
                 var info = _windows.Leggi(nome);
                 // A missing service gives the default state, while a read that throws gives
                 // NonLetto, so the two stay distinct.
-                return info.Esiste ? (StatoServizio)info.Stato : default(StatoServizio);
+                return info.Esiste ? info.Stato : default(StatoServizio);
             }
             catch { return StatoServizio.NonLetto; }
         }

@@ -444,7 +444,7 @@ namespace BraleTra.Services.Recupero.Integrita
         private static bool Contiene(byte[] dati, byte[] cercato, int soloNeiPrimi = int.MaxValue)
         {
             if (dati == null || cercato == null || cercato.Length == 0) return false;
-            int fino = (int)Math.Min(dati.Length, soloNeiPrimi);
+            int fino = Math.Min(dati.Length, soloNeiPrimi);
             // When the pattern is longer than the searched range the loop does not run and the
             // answer is false.
             for (int i = 0; i <= fino - cercato.Length; i++)
