@@ -138,8 +138,7 @@ public static class CodaSuDisco
                 Testi.Remove(percorso);
             }
 
-            bool scritto = AtomicFile.WriteAllText(percorso, testo, conRiserva);
-            return scritto;
+            return AtomicFile.WriteAllText(percorso, testo, conRiserva);
         }
     }
 

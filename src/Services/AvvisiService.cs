@@ -253,9 +253,8 @@ namespace BraleTra.Services
             // Wrapping is skipped for an already silent notifier so it is never wrapped twice.
             if (n != null && !(n is NotificatoreSilenzioso))
             {
-                INotificatoreAvvisi avvolto = new NotificatoreSilenzioso(n,
+                return new NotificatoreSilenzioso(n,
                     _ => Trattenuto());
-                return avvolto;
             }
             return n;
         }
