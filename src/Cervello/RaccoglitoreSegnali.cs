@@ -30,9 +30,9 @@ namespace BraleTra.Cervello
             DateTime? ultima = UltimaData(diario);
 
             // spazio su disco — dall'ultima fotografia del diario
-            var u0 = UltimoCon(diario, p => p.FreeGb >= 0 && p.TotalGb > 0);
-            var liberoGb  = u0 != null ? u0.FreeGb  : -1;
-            var totaleGb  = u0 != null ? u0.TotalGb : -1;
+            var ultimoSpazio = UltimoCon(diario, p => p.FreeGb >= 0 && p.TotalGb > 0);
+            var liberoGb  = ultimoSpazio != null ? ultimoSpazio.FreeGb  : -1;
+            var totaleGb  = ultimoSpazio != null ? ultimoSpazio.TotalGb : -1;
             if (liberoGb >= 0 && totaleGb > 0)
             {
                 MettiDalDiario(stato, "spazio.gb-liberi",       liberoGb);
@@ -56,21 +56,21 @@ namespace BraleTra.Cervello
             catch { }
 
             // la memoria e il lavoro del processore — il diario le tiene ogni ora
-            var u1 = UltimoCon(diario, p => p.RamPercent >= 0);
-            if (u1 != null) MettiDalDiario(stato, "ram.percento", u1.RamPercent);
-            var u2 = UltimoCon(diario, p => p.ProcessCount > 0);
-            if (u2 != null) MettiDalDiario(stato, "processi.attivi", u2.ProcessCount);
-            var u3 = UltimoCon(diario, p => p.StartupCount >= 0);
+            var ultimaRam = UltimoCon(diario, p => p.RamPercent >= 0);
+            if (ultimaRam != null) MettiDalDiario(stato, "ram.percento", ultimaRam.RamPercent);
+            var ultimiProcessi = UltimoCon(diario, p => p.ProcessCount > 0);
+            if (ultimiProcessi != null) MettiDalDiario(stato, "processi.attivi", ultimiProcessi.ProcessCount);
+            var ultimoAvvio = UltimoCon(diario, p => p.StartupCount >= 0);
             // A live count of startup programs wins; the diary's last value is used only when the
             // live one is negative.
             double avvioAdesso = dati.AvvioProgrammiAdesso >= 0 ? dati.AvvioProgrammiAdesso
-                               : u3 != null ? u3.StartupCount : -1;
+                               : ultimoAvvio != null ? ultimoAvvio.StartupCount : -1;
             if (avvioAdesso >= 0)
             {
                 // The variation is computed from the diary medians even when the current count
                 // comes from dati.AvvioProgrammiAdesso.
-                var var = Variazione(diario, ultima, p => p.StartupCount >= 0 ? p.StartupCount : double.NaN);
-                MettiDalDiario(stato, "avvio.programmi", avvioAdesso, "", "", var);
+                var variazione = Variazione(diario, ultima, p => p.StartupCount >= 0 ? p.StartupCount : double.NaN);
+                MettiDalDiario(stato, "avvio.programmi", avvioAdesso, "", "", variazione);
             }
             // quanto mette ad accendersi — l'ultima accensione misurata
             double avvioSecondi = double.NaN;
@@ -88,8 +88,8 @@ namespace BraleTra.Cervello
             if (!double.IsNaN(cpuTemp)) MettiDalDiario(stato, "temperatura.cpu", cpuTemp);
 
             // errori e anello più debole
-            var u4 = UltimoCon(diario, p => p.Errors7d >= 0);
-            if (u4 != null) MettiDalDiario(stato, "errori.settimana", u4.Errors7d);
+            var ultimiErrori = UltimoCon(diario, p => p.Errors7d >= 0);
+            if (ultimiErrori != null) MettiDalDiario(stato, "errori.settimana", ultimiErrori.Errors7d);
             if (dati.SmartSegnalazioni >= 0)   MettiDalDiario(stato, "smart.segnalazioni", dati.SmartSegnalazioni);
             if (dati.DiscoMeccanico >= 0)      MettiDalDiario(stato, "disco.meccanico", dati.DiscoMeccanico);
 
@@ -106,25 +106,25 @@ namespace BraleTra.Cervello
             }
 
             // Aggiornamenti, ripristino, batteria
-            var u5 = UltimoCon(diario, p => p.PendingUpdates >= 0);
-            if (u5 != null) MettiDalDiario(stato, "aggiornamenti.mancanti", u5.PendingUpdates);
-            var u6 = UltimoCon(diario, p => p.RestorePoints >= 0);
-            if (u6 != null) MettiDalDiario(stato, "ripristino.punti", u6.RestorePoints);
-            var u7 = UltimoCon(diario, p => p.BatteryHealthPercent >= 0);
-            if (u7 != null)
+            var ultimiAggiornamenti = UltimoCon(diario, p => p.PendingUpdates >= 0);
+            if (ultimiAggiornamenti != null) MettiDalDiario(stato, "aggiornamenti.mancanti", ultimiAggiornamenti.PendingUpdates);
+            var ultimiPunti = UltimoCon(diario, p => p.RestorePoints >= 0);
+            if (ultimiPunti != null) MettiDalDiario(stato, "ripristino.punti", ultimiPunti.RestorePoints);
+            var ultimaBatteria = UltimoCon(diario, p => p.BatteryHealthPercent >= 0);
+            if (ultimaBatteria != null)
             {
                 // A measured battery health in the diary is enough to mark the PC as a laptop; the
                 // flag is never set back to false.
                 stato.Portatile = true;
-                MettiDalDiario(stato, "batteria.salute", u7.BatteryHealthPercent);
+                MettiDalDiario(stato, "batteria.salute", ultimaBatteria.BatteryHealthPercent);
             }
             // The threshold is -1, not 0, so the value -1 still passes and gets stored; only
             // values below -1 are left out.
             if (dati.BackupGiorniFa >= -1) MettiDalDiario(stato, "backup.giorni-fa", dati.BackupGiorniFa);
 
             // il diario dice quanti programmi ci sono e quali sono arrivati di recente
-            var u17 = UltimoCon(diario, p => p.InstalledCount >= 0);
-            if (u17 != null) MettiDalDiario(stato, "programmi.installati", u17.InstalledCount);
+            var ultimiInstallati = UltimoCon(diario, p => p.InstalledCount >= 0);
+            if (ultimiInstallati != null) MettiDalDiario(stato, "programmi.installati", ultimiInstallati.InstalledCount);
 
             int nuovi = ProgrammiNuoviRecenti(diario, ultima);
             if (nuovi >= 0) MettiDalDiario(stato, "programmi.nuovi", nuovi);
@@ -159,33 +159,33 @@ namespace BraleTra.Cervello
         /// </summary>
         private static void MettiIlPassato(StatoPc stato, List<DiarioPoint> diario, List<HealthPoint> salute, DateTime? ultima)
         {
-            bool c1 = false;
+            bool cePassato = false;
 
             double percPrima = Mediana(diario, ultima, GiorniDelConfronto, p =>
                 (p.FreeGb >= 0 && p.TotalGb > 0) ? p.FreeGb / p.TotalGb * 100.0 : double.NaN);
-            if (!double.IsNaN(percPrima)) { MettiDalDiario(stato, "spazio.percento-libero-prima", percPrima); c1 = true; }
+            if (!double.IsNaN(percPrima)) { MettiDalDiario(stato, "spazio.percento-libero-prima", percPrima); cePassato = true; }
 
             double avvioPrima = Mediana(diario, ultima, GiorniDelConfronto, p => p.StartupCount >= 0 ? p.StartupCount : double.NaN);
-            if (!double.IsNaN(avvioPrima)) { MettiDalDiario(stato, "avvio.programmi-prima", avvioPrima); c1 = true; }
+            if (!double.IsNaN(avvioPrima)) { MettiDalDiario(stato, "avvio.programmi-prima", avvioPrima); cePassato = true; }
 
             double tempPrima = Mediana(diario, ultima, GiorniDelConfronto, p => p.CpuTemp > 0 ? p.CpuTemp : double.NaN);
-            if (!double.IsNaN(tempPrima)) { MettiDalDiario(stato, "temperatura.cpu-prima", tempPrima); c1 = true; }
+            if (!double.IsNaN(tempPrima)) { MettiDalDiario(stato, "temperatura.cpu-prima", tempPrima); cePassato = true; }
 
             double errPrima = Mediana(diario, ultima, GiorniDelConfronto, p => p.Errors7d >= 0 ? p.Errors7d : double.NaN);
-            if (!double.IsNaN(errPrima)) { MettiDalDiario(stato, "errori.settimana-prima", errPrima); c1 = true; }
+            if (!double.IsNaN(errPrima)) { MettiDalDiario(stato, "errori.settimana-prima", errPrima); cePassato = true; }
 
             double battPrima = Mediana(diario, ultima, GiorniDelConfronto, p => p.BatteryHealthPercent >= 0 ? p.BatteryHealthPercent : double.NaN);
-            if (!double.IsNaN(battPrima)) { MettiDalDiario(stato, "batteria.salute-prima", battPrima); c1 = true; }
+            if (!double.IsNaN(battPrima)) { MettiDalDiario(stato, "batteria.salute-prima", battPrima); cePassato = true; }
 
             double progPrima = Mediana(diario, ultima, GiorniDelConfronto, p => p.InstalledCount >= 0 ? p.InstalledCount : double.NaN);
-            if (!double.IsNaN(progPrima)) { MettiDalDiario(stato, "programmi.installati-prima", progPrima); c1 = true; }
+            if (!double.IsNaN(progPrima)) { MettiDalDiario(stato, "programmi.installati-prima", progPrima); cePassato = true; }
 
             double salutePrima = MedianaSalute(salute, UltimaDataSalute(salute), GiorniDelConfronto);
-            if (!double.IsNaN(salutePrima)) { MettiDalDiario(stato, "salute.punteggio-prima", salutePrima); c1 = true; }
+            if (!double.IsNaN(salutePrima)) { MettiDalDiario(stato, "salute.punteggio-prima", salutePrima); cePassato = true; }
 
             // "confronto.giorni" is written only if at least one month-ago value exists, so its
             // presence says a comparison is available.
-            if (c1) MettiDalDiario(stato, "confronto.giorni", GiorniDelConfronto);
+            if (cePassato) MettiDalDiario(stato, "confronto.giorni", GiorniDelConfronto);
         }
 
         /// <summary>

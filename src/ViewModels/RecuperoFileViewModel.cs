@@ -76,8 +76,8 @@ public sealed class RecuperoFileViewModel : ObservableObject, IDisposable
     private VoceRecupero? _selezionata;
     private string _cerca = "";
     private string _cartellaDestinazione = "";
-    private string _stato = "";
-    private string _avanzamento = "";
+    private string _esitoRecupero = "";
+    private string _fileCorrente = "";
     private double _percentuale = -1;
     private bool _inCorso;
     private string _riepilogo = "";
@@ -748,8 +748,8 @@ public sealed class RecuperoFileViewModel : ObservableObject, IDisposable
     }
 
     public string CartellaDestinazione { get => _cartellaDestinazione; set { if (SetProperty(ref _cartellaDestinazione, value)) { OnPropertyChanged(nameof(RigaDelRecupero)); OnPropertyChanged(nameof(RigaDiscoDestinazione)); } } }
-    public string EsitoRecupero { get => _stato; set => SetProperty(ref _stato, value); }
-    public string FileCorrente { get => _avanzamento; set => SetProperty(ref _avanzamento, value); }
+    public string EsitoRecupero { get => _esitoRecupero; set => SetProperty(ref _esitoRecupero, value); }
+    public string FileCorrente { get => _fileCorrente; set => SetProperty(ref _fileCorrente, value); }
     public double Percentuale
     {
         get => _percentuale;
