@@ -223,13 +223,13 @@ namespace BraleTra.Cervello
                 r.Dettagli.Insert(0, Voce.LaConfermaNonSiSalta());
             }
 
-            // Despite its name, this flag is true for orders and numbered answers, and it is what
+            // This flag is true for orders and numbered answers, and it is what
             // suppresses the context preface below.
-            bool nonOrdina = r != null && (MotoreIntenti.Capisci(frase).Tipo == TipoFrase.Ordine || r.ApreColNumero);
+            bool senzaPremessa = r != null && (MotoreIntenti.Capisci(frase).Tipo == TipoFrase.Ordine || r.ApreColNumero);
 
             // Se nell'ultima frase c'era anche un contesto e la risposta non lo richiama già,
             // glielo si premette: è il perché del consiglio.
-            if (_contestoDellUltimaFrase.Length > 0 && r != null && !r.Dettagli.Contains(_contestoDellUltimaFrase) && !nonOrdina)
+            if (_contestoDellUltimaFrase.Length > 0 && r != null && !r.Dettagli.Contains(_contestoDellUltimaFrase) && !senzaPremessa)
             {
                 r.Dettagli.Insert(0, _contestoDellUltimaFrase);
             }

@@ -637,18 +637,18 @@ public sealed class DottoreRete
             return Finisci(esito);
         }
 
-        // Despite its name, "prima" holds the state after the change. It decides success and the
+        // "rilettura" holds the state after the change. It decides success and the
         // "stops here" text.
-        var prima = Rileva();
-        esito.Riuscita = !prima.InDifficolta;
+        var rilettura = Rileva();
+        esito.Riuscita = !rilettura.InDifficolta;
         esito.Testo = esito.Riuscita
             ? Loc.T(@"Su {0} adesso l'indirizzo lo dà il router ({1}, router {2}). Riletto: {3} L'indirizzo fisso di prima ({4}) resta in “Cosa è cambiato”.",
                 @"On {0} the router now gives the address ({1}, router {2}). Checked again: {3} The previous fixed address ({4}) stays in “What changed”.",
-                scheda.Nome, dopo.Ip, dopo.Gateway, Minuscola(prima.Spiegazione), ip)
+                scheda.Nome, dopo.Ip, dopo.Gateway, Minuscola(rilettura.Spiegazione), ip)
             : Loc.T(@"Su {0} adesso l'indirizzo lo dà il router ({1}), ma la rete non va ancora. {2} L'indirizzo fisso di prima ({3}) resta in “Cosa è cambiato”.",
                 @"On {0} the router now gives the address ({1}), but the network still doesn't work. {2} The previous fixed address ({3}) stays in “What changed”.",
                 scheda.Nome, dopo.Ip,
-                StratoCheSiRompe(prima) is { Length: > 0 } storto ? Loc.T(@"Adesso si ferma qui: {0}.", @"Now it stops here: {0}.", storto) : "",
+                StratoCheSiRompe(rilettura) is { Length: > 0 } storto ? Loc.T(@"Adesso si ferma qui: {0}.", @"Now it stops here: {0}.", storto) : "",
                 ip);
         // On this path the entry is logged even when the network still fails. The adapter did
         // change, so the old address must stay undoable.
