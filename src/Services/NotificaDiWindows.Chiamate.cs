@@ -3,7 +3,7 @@ namespace BraleTra.Services;
 public static partial class NotificaDiWindows
 {
     /// <summary>L'identità con cui il programma manda le sue notifiche: quella che dà al processo <see cref="IdentitaWindows"/>.</summary>
-    private static class Computer
+    private static class IdentitaDelleNotifiche
     {
         public static string IdApplicazioneNotifiche => IdentitaWindows.AppId;
     }

@@ -143,7 +143,7 @@ public static partial class NotificaDiWindows
             string classe = "Windows.UI.Notifications.ToastNotificationManager";
             statics = Fabbrica(classe, IID_IToastNotificationManagerStatics);
             {
-                using var appId = new HString(Computer.IdApplicazioneNotifiche);
+                using var appId = new HString(IdentitaDelleNotifiche.IdApplicazioneNotifiche);
                 // Slot 7 of IToastNotificationManagerStatics is the notifier for the given app id.
                 // Every later call goes through statics2.
                 Verifica(Chiama(statics, 7, appId.Handle, out statics2));
@@ -241,7 +241,7 @@ public static partial class NotificaDiWindows
             // needed here, not the one Mostra uses.
             Verifica(Chiama(statics, 6, out history)); // get_History
             using var gruppo = new HString(Gruppo);
-            using var appId = new HString(Computer.IdApplicazioneNotifiche);
+            using var appId = new HString(IdentitaDelleNotifiche.IdApplicazioneNotifiche);
             // Clears only the sentinella group for this app id, leaving any other notification of
             // the app in place.
             Chiama(history, 7, gruppo.Handle, appId.Handle); // IToastNotificationHistory.Clear(group, applicationId)
