@@ -444,7 +444,7 @@ namespace BraleTra.Services.Recupero.Integrita
         private static bool Contiene(byte[] dati, byte[] cercato, int soloNeiPrimi = int.MaxValue)
         {
             if (dati == null || cercato == null || cercato.Length == 0) return false;
-            int fino = (int)Math.Min(dati.Length, soloNeiPrimi);
+            int fino = Math.Min(dati.Length, soloNeiPrimi);
             // When the pattern is longer than the searched range the loop does not run and the
             // answer is false.
             for (int i = 0; i <= fino - cercato.Length; i++)
@@ -512,7 +512,7 @@ namespace BraleTra.Services.Recupero.Integrita
                 try
                 {
                     using (Stream s = apri())
-                        if (!IPEZZIDELPNGTORNANO(s))
+                        if (!IPezziDelPngTornano(s))
                             return NonSiApre();
                 }
                 catch (OutOfMemoryException) { return esito; }
@@ -616,7 +616,7 @@ namespace BraleTra.Services.Recupero.Integrita
         /// <summary>
         /// Stesso controllo su un flusso già aperto (file dal disco, flusso in memoria).
         /// </summary>
-        private static bool IPEZZIDELPNGTORNANO(Stream flusso)
+        private static bool IPezziDelPngTornano(Stream flusso)
         {
             byte[] firma = LeggiEsatti(flusso, 8);
             if (firma == null) return false;
