@@ -375,9 +375,8 @@ public static class ContoDelleCose
         // Le cose con la stessa chiave escono una volta sola: la prima, con la sua fonte.
         var chiavi = new HashSet<string>();
         var senzaDoppioni = new List<(CosaDaGuardare, object)>();
-        // Panel rows for updates, backup, restore points and antivirus carry a null key. HashSet
-        // accepts null once, so only the first null-key row survives. For example, with updates
-        // pending and the backup failing, the backup row is dropped here.
+        // Panel rows for updates, backup, restore points and antivirus carry no Id: their key is
+        // their source (CosaDaGuardare.Chiave), so each of them keeps its place.
         foreach (var voce in parziale)
             if (chiavi.Add(voce.cosa.Chiave))
                 senzaDoppioni.Add(voce);
