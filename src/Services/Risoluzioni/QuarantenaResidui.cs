@@ -579,9 +579,7 @@ public sealed class QuarantenaResidui
             {
                 // An index that cannot be read is not overwritten, so earlier entries are kept. A
                 // corrupt one starts a new list; the world keeps a copy of it before replacing it.
-                var testo = _mondo.LeggiIndice();
-                l = string.IsNullOrWhiteSpace(testo) ? new()
-                    : JsonSerializer.Deserialize<List<ElementoQuarantena>>(testo) ?? new();
+                l = LeggiElenco();
             }
             catch (JsonException) { l = new(); }
             catch (Exception w) { Log.Warn("quarantena", "elenco: " + w.Message); return; }
@@ -607,15 +605,20 @@ public sealed class QuarantenaResidui
         {
             try
             {
-                var testo = _mondo.LeggiIndice();
-                // A missing or blank index counts as an empty quarantine. A corrupt one also
-                // yields an empty list, after a warning in the log.
-                if (string.IsNullOrWhiteSpace(testo)) return new();
-                return (JsonSerializer.Deserialize<List<ElementoQuarantena>>(testo) ?? new())
-                    .OrderBy(x => x.Entrata).ToList();
+                // A corrupt or unreadable index also yields an empty list, after a warning in the log.
+                return LeggiElenco().OrderBy(x => x.Entrata).ToList();
             }
             catch (Exception w) { Log.Warn("quarantena", "elenco: " + w.Message); return new(); }
         }
+    }
+
+    // The index as written, with a missing or blank one as an empty quarantine; an index that
+    // cannot be read or parsed throws.
+    private List<ElementoQuarantena> LeggiElenco()
+    {
+        var testo = _mondo.LeggiIndice();
+        return string.IsNullOrWhiteSpace(testo) ? new()
+            : JsonSerializer.Deserialize<List<ElementoQuarantena>>(testo) ?? new();
     }
 
     /// <summary>Cancella le cose che hanno passato i giorni di quarantena. Durante una riparazione
