@@ -40,6 +40,7 @@ public static class ModiDelBackup
                 Frase  = FraseFalloTu,
                 Icona  = "Chat24",
                 InEvidenza = true,
+                Esegue = true,
             },
             new ModoProposto
             {
