@@ -70,8 +70,8 @@ public static class PassiDelBackup
         if (rete) return new ControlloDestinazione(true, "", "");
 
         // La copia sullo stesso disco delle cartelle non difende dall'avaria del disco: si dice,
-        // ma il posto è buono comunque, quindi è un avviso e non un divieto.
-        if (da.Any(c => string.Equals(CopiaDiSalvataggio.LetteraDi(c), lettera, StringComparison.OrdinalIgnoreCase)))
+        // ma il posto è buono comunque, quindi è un avviso e non un divieto; un disco che cede no.
+        if (!(lettereCede?.Contains(lettera) ?? false) && da.Any(c => string.Equals(CopiaDiSalvataggio.LetteraDi(c), lettera, StringComparison.OrdinalIgnoreCase)))
             return new ControlloDestinazione(true, "", CopiaDiSalvataggio.FraseStessoDisco(dove, true));
 
         // A disk marked as failing blocks the destination, while sharing a disk with the files

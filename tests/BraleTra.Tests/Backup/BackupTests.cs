@@ -129,4 +129,13 @@ public class BackupTests : IDisposable
         Assert.True(altrove.BraleTraInDifetto(adesso));
         Assert.False(altrove.Vecchio(adesso));
     }
+
+    [Fact]
+    public void UnDiscoCheCedeNonEUnaDestinazioneAncheSeTieneLeCartelle()
+    {
+        var cede = new HashSet<string> { "E:" };
+        var esito = PassiDelBackup.Controlla("E:\\Backup", new[] { "E:\\Foto" }, cede, cede);
+        Assert.False(esito.Valida);
+        Assert.NotEmpty(esito.Problema);
+    }
 }
