@@ -42,6 +42,10 @@ public sealed class RepairService
         return RunInConsole(SystemExe("chkdsk.exe"), $"{drive} /F", $"CHKDSK - Controllo disco {drive}");
     }
 
+    public bool RunSfc() => RunInConsole(SystemExe("sfc.exe"), "/scannow", "SFC - Controllo dei file di Windows");
+
+    public bool RunDism() => RunInConsole(SystemExe("dism.exe"), "/Online /Cleanup-Image /RestoreHealth", "DISM - Ripristino dei componenti");
+
     public static bool DiscoCheCede(string drive)
     {
         // The health list holds bare letters, hence "C:" becomes "C".

@@ -352,10 +352,14 @@ namespace BraleTra.ViewModels
 
         private bool Avvia(AzioneGuida azione)
         {
-            // Only the disk check is launched from here. For the file check and component repair
-            // without a catalog resolution this returns false, and the user sees the
-            // "administrator rights" message.
-            return azione == AzioneGuida.VerificaDisco && _riparazioni.RunChkdsk("C:");
+            // Without a catalog resolution each operation opens in its own console window.
+            return azione switch
+            {
+                AzioneGuida.VerificaDisco => _riparazioni.RunChkdsk("C:"),
+                AzioneGuida.ControlloFileWindows => _riparazioni.RunSfc(),
+                AzioneGuida.RipristinoComponenti => _riparazioni.RunDism(),
+                _ => false,
+            };
         }
 
         private static string DescrizioneRipristino(AzioneGuida azione) => azione switch
