@@ -241,9 +241,10 @@ namespace BraleTra.Cervello
                 foreach (string Parola in Voce.Parole)
                 {
                     // Strictly greater, so among keywords of equal length the first one met keeps
-                    // the win; a later entry must match something longer to take over.
+                    // the win; a later entry must match something longer to take over. Keywords
+                    // count as whole words, so "ram" is not found inside "programma".
                     if (Parola.Length > MiglioreLunghezza
-                        && fraseNormalizzata.Contains(Parola, System.StringComparison.Ordinal))
+                        && (" " + fraseNormalizzata + " ").Contains(" " + Parola + " ", System.StringComparison.Ordinal))
                     {
                         // Only the entry is kept, not which keyword matched, so the caller cannot
                         // tell why an entry was chosen.

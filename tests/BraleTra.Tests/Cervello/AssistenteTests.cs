@@ -259,4 +259,11 @@ public class AssistenteTests
         public EsitoPunto CreaPunto(string nome) => new() { NonTentato = true };
         public string CreaReport() => "";
     }
+
+    [Fact]
+    public void IlValoreNormaleNonVedeLaRamDentroProgramma()
+    {
+        Assert.Equal("ram-quanta", ValoriNormali.Riconosci(Testo.Normalizza("la ram al 80% è normale?"))?.Chiave);
+        Assert.Null(ValoriNormali.Riconosci(Testo.Normalizza("è normale che il programma si blocchi?")));
+    }
 }
